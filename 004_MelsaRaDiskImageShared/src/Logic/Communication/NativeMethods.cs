@@ -1,0 +1,24 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace MelsaRa.DiskImage.Shared.Logic.Communication
+{
+    class NativeMethods
+    {
+		/// <summary>
+		/// Same value as the broadcast handle cast inline by the message senders.
+		/// </summary>
+		public const Int32 HWND_BROADCAST = 0xffff;
+
+		[DllImport("user32")]
+		public extern static bool PostMessage(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam);
+
+		[DllImport("user32", CharSet = CharSet.Unicode)]
+		public extern static int RegisterWindowMessage(string message);
+
+		public const uint MSGFLT_ALLOW = 1;
+
+		[DllImport("user32.dll", SetLastError = true)]
+		public static extern bool ChangeWindowMessageFilterEx(IntPtr hwnd, uint message, uint action, IntPtr changeFilterStruct);
+	}
+}

@@ -1,0 +1,10 @@
+namespace MelsaRa.BuildPE.MediaWriter.Models;
+
+/// <summary>
+/// Partition table layout written to the target disk.
+/// </summary>
+public enum PartitionScheme
+{
+    Gpt,
+    Mbr
+}

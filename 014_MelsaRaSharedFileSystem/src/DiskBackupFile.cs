@@ -1,0 +1,124 @@
+using MelsaRa.Shared.Lib.Base.FileEx;
+using System;
+using System.IO;
+
+namespace MelsaRa.Shared.FileSystem
+{
+    /// <summary>
+    /// Disk Image File
+    /// </summary>
+    public class DiskBackupFile
+    {
+        // File-object metadata is Win32 FILETIME; its zero is 1601-01-01T00:00:00Z.
+        private static readonly DateTime FileTimeEpochUtc = new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        /// <summary>
+        /// Gets or sets the last write time.
+        /// </summary>
+        /// <value>
+        /// The last write time.
+        /// </value>
+        public DateTime LastWriteTime { get; set; }
+        /// <summary>
+        /// Gets or sets the last access time.
+        /// </summary>
+        /// <value>
+        /// The last access time.
+        /// </value>
+        public DateTime CreationTime { get; set; }
+        /// <summary>
+        /// Gets the full path.
+        /// </summary>
+        /// <value>
+        /// The full path.
+        /// </value>
+        public string FullPath { get { return Path.Combine(ParentFolderFullname, Name); } }
+        /// <summary>
+        /// Gets the root path.
+        /// </summary>
+        /// <value>
+        /// The root path.
+        /// </value>
+        public string RootPath { get { return Path.GetPathRoot(FullPath)!; } }
+        /// <summary>
+        /// Gets the Logical Disk Volume.
+        /// </summary>
+        /// <value>
+        /// The name.
+        /// </value>
+        public string LogicalDiskVolume { get { return FileOps.RemoveLastDirectorySeparator(RootPath); } }
+        /// <summary>
+        /// Gets or sets the parent folder fullname.
+        /// </summary>
+        /// <value>
+        /// The parent folder fullname.
+        /// </value>
+        public string ParentFolderFullname { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Gets or sets the name.
+        /// </summary>
+        /// <value>
+        /// The name.
+        /// </value>
+        public string Name { get; set; } = string.Empty;
+        /// <summary>
+        /// Gets or sets the object identifier.
+        /// </summary>
+        /// <value>
+        /// The object identifier.
+        /// </value>
+        public long ObjectID { get; set; } = -1;
+
+        /// <summary>
+        /// Gets or sets the size.
+        /// </summary>
+        /// <value>
+        /// The size.
+        /// </value>
+        public long Size { get; set; }
+
+        /// <summary>
+        /// Gets or sets the size on disk.
+        /// </summary>
+        /// <value>
+        /// The size on disk.
+        /// </value>
+        public long SizeOnDisk { get; set; }
+        /// <summary>
+        /// Gets or sets the file attributes.
+        /// </summary>
+        /// <value>
+        /// The file attributes.
+        /// </value>
+        public FileAttributes FileAttributes { get; set; }
+
+        /// <summary>
+        /// Gets a value indicating whether this instance is directory.
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> if this instance is directory; otherwise, <c>false</c>.
+        /// </value>
+        public bool IsDirectory { get { return FileAttributes.HasFlag(FileAttributes.Directory); } }
+
+        /// <summary>
+        /// True when neither timestamp is the FILETIME epoch, which is what
+        /// zero-filled metadata reports.
+        /// </summary>
+        public bool HasValidDates =>
+            !IsPlaceholder(LastWriteTime) && !IsPlaceholder(CreationTime);
+
+        /// <summary>
+        /// The epoch is compared in UTC; a Local or Unspecified value is converted first, so a
+        /// local midnight of 1601-01-01 is not a placeholder unless the zone offset is zero.
+        /// </summary>
+        private bool IsPlaceholder(DateTime creationTime)
+        {
+            var utc = creationTime.Kind == DateTimeKind.Utc
+                ? creationTime
+                : creationTime.ToUniversalTime();
+
+            return utc == FileTimeEpochUtc;
+        }
+    }
+}
