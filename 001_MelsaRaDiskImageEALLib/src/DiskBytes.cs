@@ -52,15 +52,16 @@ internal static class DiskBytes
 
     /// <summary>
     /// Reflected CRC-32, starting at all ones and inverted at the end. Castagnoli selects the
-    /// CRC-32C polynomial, otherwise the standard one is used.
+    /// CRC-32C polynomial, otherwise the standard one (GPT) is used. zeroOffset gives the VHDX
+    /// checksum: CRC-32C with the checksum field at offset 4 read as zero.
     /// </summary>
-    internal static uint Crc(ReadOnlySpan<byte> bytes, bool castagnoli)
+    internal static uint Crc(ReadOnlySpan<byte> bytes, bool castagnoli = false, bool zeroOffset = false)
     {
         uint crc = uint.MaxValue;
-        uint polynomial = castagnoli ? 0x82F63B78 : 0xEDB88320;
-        foreach (byte value in bytes)
+        uint polynomial = castagnoli || zeroOffset ? 0x82F63B78 : 0xEDB88320;
+        for (int index = 0; index < bytes.Length; index++)
         {
-            crc ^= value;
+            crc ^= zeroOffset && index is >= 4 and < 8 ? (byte)0 : bytes[index];
             for (int bit = 0; bit < 8; bit++)
                 crc = (crc >> 1) ^ ((crc & 1) == 0 ? 0U : polynomial);
         }

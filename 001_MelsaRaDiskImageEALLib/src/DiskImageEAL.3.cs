@@ -3,7 +3,6 @@ using System.Linq;
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using MelsaRa.DiskImage.EAL.Lib.Models;
 using MelsaRa.DiskImage.EAL.Lib.Support;
 
 namespace MelsaRa.DiskImage.EAL.Lib;
@@ -85,7 +84,7 @@ public partial class DiskImageEAL
     /// </summary>
     /// <param name="param">pointer to the communication structure which provides information for the call</param>
     /// <returns>0 or 1, according to the call back result</returns>
-    internal static int CommunicateCallback(IntPtr param)
+    internal static int ProcessCommunicateCallback(IntPtr param)
     {
         // The engine owns the structure behind param; it is copied into a managed value here, so
         // changes to the copy reach the engine only through the StructureToPtr call below.

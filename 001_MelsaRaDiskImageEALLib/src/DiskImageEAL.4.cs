@@ -593,7 +593,7 @@ namespace MelsaRa.DiskImage.EAL.Lib
         /// <param name="largeStatus">The large status state which have to be processed.</param>
         /// <param name="variable">The variable string which have to be processed.</param>
         /// <param name="globalScope">true if the status was called by a global call otherwise false</param>
-        private static int ProcessStatus(ulong message, ulong status, ulong largeStatus, string variable, bool globalScope)
+        private static int ProcessStatus(ulong message, ulong status = 0, ulong largeStatus = 0, string variable = "", bool globalScope = true)
         {
             DiskImageEALStatus diskImageEALStatus = new DiskImageEALStatus(message, status, largeStatus, variable, globalScope);
             DiskImageEALStatus.ResultEnum result = DiskImageEALStatus.ResultEnum.Success;
@@ -632,7 +632,7 @@ namespace MelsaRa.DiskImage.EAL.Lib
         /// This is the frontend receiver method for the TFP call function.
         /// </summary>
         /// <param name="param">Pointer to a COMMUNICATE_STATUS structure.</param>
-        internal static int CommunicateStatus(IntPtr param)
+        internal static int ProcessCommunicateStatus(IntPtr param)
         {
             COMMUNICATE_STATUS? status = (COMMUNICATE_STATUS?)Marshal.PtrToStructure(param, typeof(COMMUNICATE_STATUS));
 

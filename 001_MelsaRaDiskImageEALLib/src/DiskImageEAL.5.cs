@@ -4,7 +4,6 @@ using CompressionTypes = MelsaRa.DiskImage.EAL.Lib.DiskImageEAL.CompressionTypes
 using ChecksumTypes = MelsaRa.DiskImage.EAL.Lib.DiskImageEAL.ChecksumTypes;
 using AlignmentType = MelsaRa.DiskImage.EAL.Lib.DiskImageEAL.AlignmentType;
 using FileSystemType = MelsaRa.DiskImage.EAL.Lib.DiskImageEAL.FileSystemType;
-using WinSecurityPermissions = MelsaRa.DiskImage.EAL.Lib.DiskImageEAL.WinSecurityPermissions;
 
 namespace MelsaRa.DiskImage.EAL.Lib;
 

@@ -51,6 +51,7 @@ namespace MelsaRa.DiskImage.EAL.Lib
         public enum EngineErrors
         {
             INVALID_ERROR_CODE = -1,
+            SUCCESS = 0x0,
             ENGINE_ERROR_INTERNAL = 0x0,
             ENGINE_ERROR_NEED_DATA = 0x1,
             ERROR_NOT_ENOUGH_MEMORY = 0x2,
@@ -151,7 +152,10 @@ namespace MelsaRa.DiskImage.EAL.Lib
             UDF = 0x7,
             EXT = 0x8,
             EXT2 = 0x9,
-            ReFS = 0xA
+            ReFS = 0xA,
+            Efi = 0xB,
+            SystemReserved = 0xC,
+            UNCOMPRESSED_ARCHIVE = 0xD
         }
 
         /// <summary>

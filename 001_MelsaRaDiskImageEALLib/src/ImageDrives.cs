@@ -3,8 +3,6 @@ namespace MelsaRa.DiskImage.EAL.Lib;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using DiscUtils;
-using DiscUtils.Partitions;
 using static DiskImageEAL;
 using nint = System.IntPtr;
 

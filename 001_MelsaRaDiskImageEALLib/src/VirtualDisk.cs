@@ -18,7 +18,7 @@ public sealed class VirtualDisk : IDisposable
 
     private readonly ImageContentStream _content;
 
-    private VirtualDisk(ImageContentStream content) => _content = content;
+    internal VirtualDisk(ImageContentStream content) => _content = content;
 
     public long Capacity => _content.Length;
 

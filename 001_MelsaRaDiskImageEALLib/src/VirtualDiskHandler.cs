@@ -1,11 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using DiscUtils;
-using DiscUtils.Ntfs;
-using DiscUtils.Streams;
-using DiscUtils.Vhd;
-using DiscUtils.Vhdx;
 
 namespace MelsaRa.DiskImage.EAL.Lib;
 
@@ -20,17 +15,6 @@ public sealed class VirtualDiskHandler : IDisposable
 
     public VirtualDiskHandler()
     {
-    }
-
-    /// <summary>
-    /// Registration must run before any VirtualDisk.OpenDisk call, otherwise the library cannot map
-    /// .vhd/.vhdx files or detect NTFS volumes.
-    /// </summary>
-    static VirtualDiskHandler()
-    {
-        DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(DiscUtils.Vhd.Disk).Assembly);
-        DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(DiscUtils.Vhdx.Disk).Assembly);
-        DiscUtils.Setup.SetupHelper.RegisterAssembly(typeof(NtfsFileSystem).Assembly);
     }
 
     public VirtualDisk Disk => _disk;
@@ -122,9 +106,8 @@ public sealed class VirtualDiskHandler : IDisposable
 
             try
             {
-                // With Ownership.Dispose the Disk takes over the stream, so the stream is not
-                // disposed on success.
-                return new DiscUtils.Vhd.Disk(normalized, Ownership.Dispose);
+                // The disk takes over the stream, so the stream is not disposed on success.
+                return new VirtualDisk(normalized);
             }
             catch
             {
@@ -167,16 +150,8 @@ public sealed class VirtualDiskHandler : IDisposable
         {
             // FileMode.Create truncates an existing file at this path. If initialization then
             // fails, a partial file may remain on disk.
-            FileStream stream = new(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
-
-            if (format == DiskImageEAL.ImageFormat.VHDImage)
-            {
-                _disk = DiscUtils.Vhd.Disk.InitializeFixed(stream, Ownership.Dispose, capacity);
-            }
-            else
-            {
-                _disk = DiscUtils.Vhdx.Disk.InitializeFixed(stream, Ownership.Dispose, capacity);
-            }
+            VirtualDiskCreator.Create(path, capacity, fixedSize: true);
+            _disk = VirtualDisk.OpenDisk(path, FileAccess.ReadWrite);
 
             DiskFormat = format;
             FilePath = path;
@@ -212,16 +187,8 @@ public sealed class VirtualDiskHandler : IDisposable
 
         try
         {
-            FileStream stream = new(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
-
-            if (format == DiskImageEAL.ImageFormat.VHDImage)
-            {
-                _disk = DiscUtils.Vhd.Disk.InitializeDynamic(stream, Ownership.Dispose, capacity);
-            }
-            else
-            {
-                _disk = DiscUtils.Vhdx.Disk.InitializeDynamic(stream, Ownership.Dispose, capacity);
-            }
+            VirtualDiskCreator.Create(path, capacity, fixedSize: false);
+            _disk = VirtualDisk.OpenDisk(path, FileAccess.ReadWrite);
 
             DiskFormat = format;
             FilePath = path;
@@ -262,16 +229,9 @@ public sealed class VirtualDiskHandler : IDisposable
 
         try
         {
-            if (format == DiskImageEAL.ImageFormat.VHDImage)
-            {
-                // The parent's format is not checked, so any extension is passed straight to the
-                // library.
-                _disk = DiscUtils.Vhd.Disk.InitializeDifferencing(path, parentPath);
-            }
-            else
-            {
-                _disk = DiscUtils.Vhdx.Disk.InitializeDifferencing(path, parentPath);
-            }
+            // The creator refuses a parent of the other format.
+            VirtualDiskCreator.Create(path, 0, fixedSize: false, parentPath);
+            _disk = VirtualDisk.OpenDisk(path, FileAccess.ReadWrite);
 
             DiskFormat = format;
             FilePath = path;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DiscUtils;
 using MelsaRa.DiskImage.EAL.Lib;
 
 namespace MelsaRa.DiskImage.EAL.Lib;

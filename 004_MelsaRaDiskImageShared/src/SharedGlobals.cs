@@ -13,7 +13,7 @@ using MelsaRa.Shared.Lib.Base.Online;
 using MelsaRa.Shared.Lib.UI.Dialogs.EULADialog;
 using MelsaRa.Shared.Lib.UI.Windows.SplashWindow;
 
-namespace MelsaRa.DiskImage.Shared;
+namespace MelsaRa.DiskImage.Shared.Configuration;
 
 /// <summary>
 /// Product names, file names, registry paths, help IDs, GUIDs and vendor links shared by the main

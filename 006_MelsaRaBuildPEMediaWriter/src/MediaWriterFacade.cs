@@ -59,7 +59,7 @@ public sealed class MediaWriterFacade
         new Storage.DiskEnumerator().ListWritableMedia(includeUsbHardDisks);
 
     /// <summary>Runs the request through the writer registered for its <see cref="MediaTarget"/>.</summary>
-    public MediaWriteResult Write(MediaRequest request, IProgress<WriteProgress>? progress = null, CancellationToken ct = default)
+    public MediaWriteResult Write(MediaRequest request, IProgress<WriteProgress>? progress = null, CancellationToken token = default)
     {
         ArgumentNullException.ThrowIfNull(request);
 
@@ -71,6 +71,6 @@ public sealed class MediaWriterFacade
                     ? " (pass Core's InPlaceWinReWriter to CreateDefault)."
                     : "."));
 
-        return writer.Write(request, progress, ct);
+        return writer.Write(request, progress, token);
     }
 }

@@ -147,7 +147,7 @@ public sealed class UsbMediaWriter : IMediaWriter
         // From here on the stick is erased. Everything that can be refused without harm was
         // decided above.
         PreparedVolume prepared = new DiskPreparer().Prepare(target, options, ct);
-        Report(progress, WriteStage.FormattingVolume, $"Formatted {prepared.RootPath} as {prepared.FileSystem}" +
+        Report(progress, WriteStage.Formatting, $"Formatted {prepared.RootPath} as {prepared.FileSystem}" +
             (prepared.Fat32 is { } layout ? $" by the managed formatter ({layout})" : ""), 0.15);
 
         var expectedRelative = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

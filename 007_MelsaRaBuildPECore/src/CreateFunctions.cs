@@ -14,7 +14,6 @@ using MelsaRa.Shared.WinRE.Dism;
 using IMAPI2;
 using IMAPI2.Interop;
 using IMAPI2.MediaItem;
-using SevenZip;
 
 namespace MelsaRa.BuildPE.Core
 {
@@ -1206,6 +1205,79 @@ namespace MelsaRa.BuildPE.Core
         /// </summary>
         public static int CREATE_WINPE_MEDIA()
         {
+            return 0;
+        }
+
+        /// <summary>
+        /// The system's Windows RE image becomes the base image, as in PREPARE_IMAGE.
+        /// </summary>
+        public static int USE_WINRE()
+        {
+            return PrepareImage();
+        }
+
+        /// <summary>
+        /// The Windows PE image of the installed ADK (amd64, x86, arm64) becomes the base image.
+        /// </summary>
+        public static int CREATE_WINPE_WIM(string architecture)
+        {
+            try
+            {
+                var kitsRoot = WinPeLanguage.FindKitsRoot();
+                var source = kitsRoot is null ? null : Path.Combine(kitsRoot, "Assessment and Deployment Kit",
+                    "Windows Preinstallation Environment", architecture, "en-us", "winpe.wim");
+                if (source is null || !File.Exists(source))
+                {
+                    LogClass.WriteToLog("CREATE_WINPE_WIM: no Windows PE image of the ADK for " + architecture);
+                    return 1;
+                }
+
+                Directory.CreateDirectory(PEHelper.Vars["WIM_DIR_ABS"]);
+                File.Copy(source, PEHelper.Vars["WIM_FILE"], true);
+                File.SetAttributes(PEHelper.Vars["WIM_FILE"], FileAttributes.Normal);
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                LogClass.LogException(ex);
+                return 1;
+            }
+        }
+
+        /// <summary>
+        /// Adds one package (.cab) to the mounted image.
+        /// </summary>
+        public static int ADD_WINPE_PCKG(string mountDir, string packagePath)
+        {
+            try
+            {
+                LogClass.WriteToLog("ADD_WINPE_PCKG: " + packagePath);
+                using var session = PEDismHost.Current.OpenOfflineSession(mountDir);
+                session.AddPackage(packagePath, progress: DismProgress, cancellationToken: BuildCancellation.Token);
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                LogClass.LogException(ex);
+                return 1;
+            }
+        }
+
+        /// <summary>
+        /// Gives the mounted image the builder's UI language. An image that keeps its language (no ADK
+        /// language pack) is no failure.
+        /// </summary>
+        public static int SET_WINPE_LANGUAGE(string wimFile, string index, string mountDir)
+        {
+            try
+            {
+                var imageInfo = PEDismHost.Current.GetImageInfo(wimFile).FirstOrDefault(i => i.ImageIndex == Convert.ToUInt32(index));
+                WinPeLanguage.Apply(mountDir, imageInfo, Constants.GetCurrentCultureInfo().Name, DismProgress);
+            }
+            catch (Exception ex)
+            {
+                LogClass.LogException(ex);
+            }
             return 0;
         }
     }

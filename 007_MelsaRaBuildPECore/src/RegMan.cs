@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml;
+using MelsaRa.Shared.WinRE;
 
 namespace MelsaRa.BuildPE.Core
 {

@@ -14,10 +14,9 @@ using System.Security.Principal;
 using System.Threading;
 using System.Xml.XPath;
 using Microsoft.Win32;
-using MelsaRa.BuildPE.MediaWriter;
 using MelsaRa.Shared.Lib;
-using MelsaRa.Shared.WinRE;
-using SevenZip;
+using SharpCompress.Archives;
+using SharpCompress.Common;
 
 namespace MelsaRa.BuildPE.Core;
 
@@ -187,8 +186,7 @@ public static class ServiceFunctions
                 }
                 else
                 {
-                    var extractor = new SevenZipExtractor(tempArchive);
-                    extractor.ExtractArchive(extractFolder);
+                    ArchiveFactory.WriteToDirectory(tempArchive, extractFolder, new ExtractionOptions { ExtractFullPath = true, Overwrite = true });
                 }
 
                 if (!PlaceDownloadCopies(extractFolder, Path.Combine(pathPeSource, @".."), downloadCopies))

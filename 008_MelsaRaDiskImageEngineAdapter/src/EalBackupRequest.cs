@@ -15,10 +15,10 @@ public sealed class EalBackupRequest
     public required string DestinationPath { get; init; }
 
     /// <summary>Backup image type.</summary>
-    public DiskImageEAL.ImageTypes ImageType { get; init; } = DiskImageEAL.ImageTypes.Backup;
+    public DiskImageEAL.ImageTypes ImageType { get; init; } = DiskImageEAL.ImageTypes.UsedSectors;
 
     /// <summary>Compression used for backup image writes.</summary>
-    public DiskImageEAL.CompressionTypes Compression { get; init; } = DiskImageEAL.CompressionTypes.Best;
+    public DiskImageEAL.CompressionTypes Compression { get; init; } = DiskImageEAL.CompressionTypes.BZIP2BlockSize9K;
 
     /// <summary>Whether to create an incremental backup based on a base image.</summary>
     public bool Incremental { get; init; }
@@ -27,7 +27,7 @@ public sealed class EalBackupRequest
     public string? BaseImagePath { get; init; }
 
     /// <summary>Image container format.</summary>
-    public DiskImageEAL.ImageFormat ImageFormat { get; init; } = DiskImageEAL.ImageFormat.Single;
+    public DiskImageEAL.ImageFormat ImageFormat { get; init; } = DiskImageEAL.ImageFormat.OODiskImage;
 
     /// <summary>Whether to verify the backup after completion.</summary>
     public bool VerifyAfterBackup { get; init; }

@@ -456,7 +456,7 @@ public sealed class EalCallbackRouter
             {
                 _refusedQuestion = $"{slot}: {why} ({show})";
                 _trace?.Invoke($"question {slot} '{show}' → Cancel: {why}");
-                return DiskImageEALStatus.ResultEnum.cancel;
+                return DiskImageEALStatus.ResultEnum.Cancel;
             });
 
         // This slot is answered yes while the engine is aborted, so the run stops through the
@@ -474,14 +474,14 @@ public sealed class EalCallbackRouter
                 {
                     // No operation in flight to abort; the run still fails on the refused question.
                 }
-                return DiskImageEALStatus.ResultEnum.yes;
+                return DiskImageEALStatus.ResultEnum.Yes;
             });
 
         void Proceed(EalQuestionSlot slot, string why) =>
             _registrar.SetQuestion(slot, (string show, ref string _) =>
             {
                 _trace?.Invoke($"question {slot} '{show}' → proceed: {why}");
-                return DiskImageEALStatus.ResultEnum.yes;
+                return DiskImageEALStatus.ResultEnum.Yes;
             });
 
         // Cleared before the handlers are set, so a refusal from an earlier run cannot fail this
@@ -804,7 +804,7 @@ public sealed class EalCallbackRouter
                 {
                 }
             }
-            return DiskImageEALStatus.ResultEnum.cancel;
+            return DiskImageEALStatus.ResultEnum.Cancel;
         }
 
         // The percent is applied only when the status says it carries overall progress; other
@@ -878,7 +878,7 @@ public sealed class EalCallbackRouter
 
         // Yes tells the engine to continue; cancel is returned only on the cancellation path
         // above.
-        return DiskImageEALStatus.ResultEnum.yes;
+        return DiskImageEALStatus.ResultEnum.Yes;
     }
 
     /// <summary>

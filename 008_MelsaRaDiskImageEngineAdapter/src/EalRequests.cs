@@ -1,7 +1,7 @@
 using System.Security;
-using EAL = MelsaRa.DiskImage.EAL.Lib;
 
 namespace MelsaRa.DiskImage.EngineAdapter;
+using EAL = MelsaRa.DiskImage.EAL.Lib;
 
 /// <summary>Inputs for creating a backup.</summary>
 public sealed class EalCloneRequest
@@ -10,7 +10,7 @@ public sealed class EalCloneRequest
     public required EAL.TargetSourceLinkageList Linkages { get; init; }
 
     /// <summary>Windows image type; defaults to VHD.</summary>
-    public EAL.DiskImageEAL.ImageTypes ImageType { get; init; } = EAL.DiskImageEAL.ImageTypes.Vhd;
+    public EAL.DiskImageEAL.ImageTypes ImageType { get; init; } = EAL.DiskImageEAL.ImageTypes.UsedSectors;
 }
 
 /// <summary>Inputs for restoring a backup.</summary>

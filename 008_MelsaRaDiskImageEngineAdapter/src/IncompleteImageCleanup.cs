@@ -1,6 +1,5 @@
-using EAL = MelsaRa.DiskImage.EAL.Lib;
-
 namespace MelsaRa.DiskImage.EngineAdapter;
+using EAL = MelsaRa.DiskImage.EAL.Lib;
 
 /// <summary>
 /// Removing the backup image file a failed run left behind. Kept out of the runner so the

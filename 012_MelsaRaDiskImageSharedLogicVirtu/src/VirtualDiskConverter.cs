@@ -1,7 +1,3 @@
-using MelsaRa.DiskImage.Shared.KernelClient;
-using MelsaRa.DiskImage.Shared.Logic.VirtualDisk.Dto;
-using MelsaRa.DiskImage.Shared.Logic.VirtualDisk.Native;
-
 namespace MelsaRa.DiskImage.Shared.Logic.VirtualDisk;
 
 /// <summary>

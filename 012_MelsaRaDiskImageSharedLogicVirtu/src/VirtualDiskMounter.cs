@@ -26,6 +26,10 @@ public static class VirtualDiskMounter
     internal static Func<string> OverlayFolderProvider { get; set; } = () =>
         Path.Combine(Path.GetTempPath(), "RalleTor-MountOverlays");
 
+    /// <summary>Mounts like the overload below, waiting up to <see cref="DefaultDriveLetterWait"/> for drive letters.</summary>
+    public static MountedVirtualDisk Mount(string filePath, bool readOnly, CancellationToken cancellationToken = default)
+        => Mount(filePath, readOnly, DefaultDriveLetterWait, cancellationToken);
+
     /// <summary>
     /// Attaches the container file so its contents are visible to the host and returns the mounted handle.
     /// Waits up to <paramref name="driveLetterWait"/> for the disk's volumes to settle (see

@@ -396,11 +396,11 @@ internal sealed class Win32VirtualDiskProvider : IVirtualDiskProvider
 
         using SafeFileHandle disk = VirtDiskNativeMethods.CreateFile(
             physicalPath,
-            VirtDiskNativeMethods.GenericRead,
-            VirtDiskNativeMethods.FileShareRead | VirtDiskNativeMethods.FileShareWrite,
+            VirtDiskNativeMethods.GENERIC_READ,
+            VirtDiskNativeMethods.FILE_SHARE_READ | VirtDiskNativeMethods.FILE_SHARE_WRITE,
             IntPtr.Zero,
-            VirtDiskNativeMethods.OpenExisting,
-            VirtDiskNativeMethods.FileAttributeNormal,
+            VirtDiskNativeMethods.OPEN_EXISTING,
+            VirtDiskNativeMethods.FILE_ATTRIBUTE_NORMAL,
             IntPtr.Zero);
         // CreateFile signals failure with an invalid handle, not an exception, so the error code
         // is read from the last P/Invoke error.

@@ -1,4 +1,3 @@
-using MelsaRa.Shared.Lib.Storage;
 using System;
 using System.Threading;
 

@@ -229,7 +229,7 @@ namespace MelsaRa.Shared.FileSystem
             try
             {
                 DiskImageEngine.Start();
-                var deviceTypes = DiskImageEAL.DeviceTypes.ContainerTypesPlusVHD;
+                var deviceTypes = DiskImageEAL.DeviceTypes.NativeFilesystemDevice;
                 var eal = DiskImageEngine.DiskImageEAL;
 
                 // Without any file system container in the image, there is

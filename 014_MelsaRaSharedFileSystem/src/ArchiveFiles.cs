@@ -27,7 +27,7 @@ namespace MelsaRa.Shared.FileSystem
                 return anchor.IsFolder; // the entry is a sub folder of the archive structure
             }
             return anchor.IsFile
-                && anchor.AbstractType == AbstractTypes.File
+                && anchor.AbstractType == AbstractType.Native
                 && IsArchiveFileName(anchor.Name);
         }
 

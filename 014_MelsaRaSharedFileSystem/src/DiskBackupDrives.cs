@@ -1,5 +1,5 @@
 using MelsaRa.DiskImage.EAL.Lib;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using System;
 using System.Collections.Generic;
 using System.IO;

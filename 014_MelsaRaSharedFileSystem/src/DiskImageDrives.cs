@@ -1,5 +1,5 @@
 using MelsaRa.DiskImage.EAL.Lib;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -177,15 +177,18 @@ namespace MelsaRa.Shared.FileSystem
                         
                         // Each volume is opened by its own ID with the file's password; null means
                         // this volume cannot be browsed.
-                        var TestFileSystem = ImageInformation.GetVolumeFileSystem(volumeID, DriveImageVolume, password);
+                        // The engine does not open the volumes of a VHD/VHDX; those are read by the library's own reader.
+                        DiskImageFileSystem TestFileSystem = ImageInformation.IsVirtualDisk
+                            ? VhdImageFileSystem.Open(fullPath, volumeID)
+                            : ImageInformation.GetVolumeFileSystem(volumeID, DriveImageVolume, password);
                         if (TestFileSystem == null)
                         {
                             // A volume with no mountable file system is routine
                             // and only logged at debug level.
                             var dataless = fileSystemType is
-                                DiskImageEAL.FileSystemType.Raw or
+                                DiskImageEAL.FileSystemType.RAW or
                                 DiskImageEAL.FileSystemType.Efi or
-                                DiskImageEAL.FileSystemType.WinSysRes;
+                                DiskImageEAL.FileSystemType.SystemReserved;
 
                             // Surface the engine's own reason rather than
                             // claiming a password is needed.

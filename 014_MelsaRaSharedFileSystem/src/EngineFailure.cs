@@ -1,5 +1,4 @@
 using MelsaRa.DiskImage.EAL.Lib;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
 
 namespace MelsaRa.Shared.FileSystem
 {
@@ -25,7 +24,7 @@ namespace MelsaRa.Shared.FileSystem
                 var engineError = DiskImageEAL.GetEngineError();
                 var ntStatus = DiskImageEAL.GetNTSTATUS();
 
-                if (engineError == DiskImageEAL.EngineErrors.WrongPassword)
+                if (engineError == DiskImageEAL.EngineErrors.ERROR_PASSWORD_INVALID)
                     failure = ImageOpenFailure.WrongPassword;
 
                 var info = string.Empty;

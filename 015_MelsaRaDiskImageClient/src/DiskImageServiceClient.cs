@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using MelsaRa.DiskImage.Client;
-using MelsaRa.DiskImage.Contracts;
 using MelsaRa.DiskImage.Contracts.DTOs;
 using MelsaRa.DiskImage.Contracts.Protocol;
 
@@ -26,7 +25,9 @@ public sealed class DiskImageServiceClient : IDiskImageServiceClient, IAsyncDisp
         _jsonOptions = new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true,
-            PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+            PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+            // The service writes enums by name (MessageFraming.JsonOptions), also where a DTO does not say so.
+            Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
         };
     }
 

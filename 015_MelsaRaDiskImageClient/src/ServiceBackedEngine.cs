@@ -377,6 +377,7 @@ public sealed class ServiceBackedEngine : IDiskImageEngine, IAsyncDisposable
         EstimatedRemainingSeconds = dto.Progress?.EstimatedRemainingSeconds,
         ErrorMessage = dto.ErrorMessage,
         ContextMetadata = dto.ContextMetadata,
+        Warnings = dto.Warnings,
         Acknowledged = dto.Acknowledged,
         DefinitionId = dto.DefinitionId,
         DestinationPath = dto.DestinationPath,
@@ -402,9 +403,9 @@ public sealed class ServiceBackedEngine : IDiskImageEngine, IAsyncDisposable
     /// </summary>
     private static EngineJobState MapJobState(JobState state) => state switch
     {
-        JobState.Preparing => EngineJobState.Preparing,
+        JobState.Queued => EngineJobState.Queued,
         JobState.Running => EngineJobState.Running,
-        JobState.WaitingForSystemAccess => EngineJobState.WaitingForSystemAccess,
+        JobState.Waiting => EngineJobState.Waiting,
         JobState.Completed => EngineJobState.Completed,
         JobState.CompletedWithWarnings => EngineJobState.Completed,
         JobState.Failed => EngineJobState.Failed,

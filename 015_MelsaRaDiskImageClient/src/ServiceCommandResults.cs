@@ -6,7 +6,7 @@ namespace MelsaRa.DiskImage.Client;
 /// </summary>
 public enum ServiceCommandResult
 {
-    Done,
+    Success,
 
     Refused,
 
@@ -18,7 +18,7 @@ public enum ServiceCommandResult
 
     Failed,
 
-    NotFound,
+    NotScheduled,
 
     Declined,
 
@@ -44,7 +44,7 @@ public static class ServiceCommandResults
             {
                 "Unauthorized" => ServiceCommandResult.Refused,
                 "JobNotCancellable" or "JobNotFound" => ServiceCommandResult.NoLongerApplicable,
-                "ScheduleNotFound" => ServiceCommandResult.NotFound,
+                "ScheduleNotFound" => ServiceCommandResult.NotScheduled,
                 "ValidationFailed" => ServiceCommandResult.Declined,
                 "OperationInProgress" => ServiceCommandResult.Busy,
                 _ => ServiceCommandResult.Failed,
@@ -63,7 +63,7 @@ public static class ServiceCommandResults
         try
         {
             await command().ConfigureAwait(false);
-            return ServiceCommandResult.Done;
+            return ServiceCommandResult.Success;
         }
         catch (Exception ex)
         {

@@ -36,7 +36,7 @@ public static class ServiceJobOwnership
 
     /// <summary>
     /// Whether this is a backup started by the service for a definition, with
-    /// no application context here, that is still preparing, running, or
+    /// no application context here, that is still queued, running, or
     /// copying its second copy (<see cref="IsCopying"/>).
     /// </summary>
     public static bool IsServiceInitiatedRunInProgress(EngineJob job)
@@ -45,22 +45,22 @@ public static class ServiceJobOwnership
         return job.Type == EngineJobType.Backup
             && !HasAppContext(job)
             && !string.IsNullOrEmpty(job.DefinitionId)
-            && (job.State is EngineJobState.Preparing or EngineJobState.Running
+            && (job.State is EngineJobState.Queued or EngineJobState.Running
                 || IsCopying(job));
     }
 
     /// <summary>
     /// Whether the snapshot is a backup, restore, or clone of any provenance
-    /// that is still preparing or running.
+    /// that is still queued or running.
     /// </summary>
     public static bool IsImagingJobInProgress(EngineJob job)
     {
         // Precedence makes this two grouped checks: the type must be one of the three and the
-        // state Preparing or Running.
+        // state Queued or Running.
         return job.Type is EngineJobType.Backup
                 or EngineJobType.Restore
                 or EngineJobType.Clone
-            && job.State is EngineJobState.Preparing or EngineJobState.Running;
+            && job.State is EngineJobState.Queued or EngineJobState.Running;
     }
 
     /// <summary>
@@ -70,13 +70,30 @@ public static class ServiceJobOwnership
     /// </summary>
     public static EngineJob? FindBlockingImagingJob(IEnumerable<EngineJob> jobs)
     {
-        // Example: a preparing job started at 10:00 loses to a running one started at 10:05.
+        // Example: a queued job started at 10:00 loses to a running one started at 10:05.
         // Returns null when nothing is in progress.
         return jobs.Where(IsImagingJobInProgress)
             .OrderBy(j => j.State == EngineJobState.Running ? 0 : 1)
             .ThenBy(j => j.StartedAtUtc ?? j.CreatedAtUtc)
             .FirstOrDefault();
     }
+
+    /// <summary>Who records the result of a finished job.</summary>
+    public enum Owner
+    {
+        /// <summary>The UI that followed the job.</summary>
+        App,
+
+        /// <summary>The service's record of a definition's run, which the UI takes over from its job list.</summary>
+        Supervisor,
+    }
+
+    /// <summary>
+    /// A backup run of a service definition is recorded from the service's job list; every other job by the UI
+    /// that followed it.
+    /// </summary>
+    public static Owner CompletionOwner(EngineJob job)
+        => job.Type == EngineJobType.Backup && !string.IsNullOrEmpty(job.DefinitionId) ? Owner.Supervisor : Owner.App;
 
     /// <summary>
     /// The backup set id named by the job's <see cref="EngineJob.DefinitionId"/>,

@@ -56,7 +56,7 @@ internal sealed class TrayServiceStatusMonitor : IDisposable
         return session != null && session.JobId == jobId
             ? ServiceCommandResults.RunAsync(
                 () => session.CancelAsync(), ex => Log?.Info($"Tray status: cancelling job {session.JobId} failed: {ex.Message}"))
-            : System.Threading.Tasks.Task.FromResult(ServiceCommandResult.NotPossible);
+            : System.Threading.Tasks.Task.FromResult(ServiceCommandResult.NoLongerApplicable);
     }
 
     /// <summary>
@@ -305,7 +305,7 @@ internal sealed class TrayServiceStatusMonitor : IDisposable
             // session is tracked at a time. The others are found on later ticks once this one
             // ends.
             EngineJob active = jobs.FirstOrDefault(j =>
-                j.State is EngineJobState.Pending or EngineJobState.Running
+                j.State is EngineJobState.Queued or EngineJobState.Running
                     or EngineJobState.Cancelling
                 && j.Type is EngineJobType.Backup or EngineJobType.Compact
                     or EngineJobType.Maintenance
@@ -373,7 +373,7 @@ internal sealed class TrayServiceStatusMonitor : IDisposable
             // newest first: the newest such job is shown and the rest end in the log.
             System.DateTime since = _catchUpSinceUtc;
             pending = jobs.Where(j =>
-                    j.State is EngineJobState.Success or EngineJobState.Failed
+                    j.State is EngineJobState.Completed or EngineJobState.Failed
                         or EngineJobState.Cancelled
                     && j.Type is EngineJobType.Backup or EngineJobType.Compact
                         or EngineJobType.Maintenance

@@ -61,13 +61,13 @@ public static class CloneLinkageBuilder
             // Cast with a message naming the role instead of reaching the engine.
             bool added = pair.Kind switch
             {
-                RestoreMappingKind.DiskToDisk => linkage.Add(
+                RestoreMappingKind.Disk => linkage.Add(
                     Cast<Drive>(pair.TargetHandle, "target disk"),
                     Cast<Drive>(pair.SourceHandle, "source disk")),
-                RestoreMappingKind.VolumeToVolume => linkage.Add(
+                RestoreMappingKind.Volume => linkage.Add(
                     Cast<Volume>(pair.TargetHandle, "target volume"),
                     Cast<Volume>(pair.SourceHandle, "source volume")),
-                RestoreMappingKind.RegionToRegion => linkage.Add(
+                RestoreMappingKind.Region => linkage.Add(
                     Cast<Region>(pair.TargetHandle, "target region"),
                     Cast<Region>(pair.SourceHandle, "source region")),
                 _ => throw new InvalidOperationException($"Unsupported clone mapping kind: {pair.Kind}."),

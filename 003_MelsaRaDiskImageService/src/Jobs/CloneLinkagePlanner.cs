@@ -138,20 +138,21 @@ public static class CloneLinkagePlanner
     }
 
     /// <summary>
-    /// Any kind that is not listed falls through to WholeDisk; a drive letter never gets this far
+    /// Any kind that is not listed falls through to Disk; a drive letter never gets this far
     /// because it was refused above.
     /// </summary>
     private static RestoreMappingKind ToMappingKind(SourceVolumeToken.SelectionKind kind)
-        => kind == SourceVolumeToken.SelectionKind.WholeDisk ? RestoreMappingKind.WholeDisk
-           : kind == SourceVolumeToken.SelectionKind.Partition ? RestoreMappingKind.Partition
+        => kind == SourceVolumeToken.SelectionKind.WholeDisk ? RestoreMappingKind.Disk
+           : kind == SourceVolumeToken.SelectionKind.Partition ? RestoreMappingKind.Volume
+           : kind == SourceVolumeToken.SelectionKind.Region ? RestoreMappingKind.Region
            : kind == SourceVolumeToken.SelectionKind.OsVolume ? RestoreMappingKind.OsVolume
-           : RestoreMappingKind.WholeDisk;
+           : RestoreMappingKind.Disk;
 
     /// <summary>
     /// Matches a partition on disk identity + layout, never on a volume path. Returns null when
     /// nothing or more than one candidate matches.
     /// </summary>
-    private static TargetPartitionDescriptor? MatchPartition(
+    internal static TargetPartitionDescriptor? MatchPartition(
         IReadOnlyList<TargetPartitionDescriptor> parts,
         RestoreMappingKind kind,
         SourceVolumeToken token)
@@ -168,7 +169,7 @@ public static class CloneLinkagePlanner
                     continue;
             }
             // For a whole disk the offset is ignored, and the GUID or size alone decides.
-            if (kind != RestoreMappingKind.WholeDisk && p.Offset != token.Offset)
+            if (kind != RestoreMappingKind.Disk && p.Offset != token.Offset)
                 continue;
             candidates.Add(p);
         }

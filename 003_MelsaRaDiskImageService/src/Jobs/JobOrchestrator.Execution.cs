@@ -32,7 +32,7 @@ public sealed partial class JobOrchestrator : IDisposable
         try
         {
             await _jobManager.TransitionStateAsync(jobId, JobState.Running).ConfigureAwait(false);
-            await LogEntryAsync(jobId, JobLogLevel.Info, "Backup job started").ConfigureAwait(false);
+            await LogEntryAsync(jobId, JobLogLevel.Information, "Backup job started").ConfigureAwait(false);
             _logger.LogInformation("Job {JobId} execution started", jobId);
 
             // The executor may return Completed even with the token cancelled, because the image
@@ -65,7 +65,7 @@ public sealed partial class JobOrchestrator : IDisposable
                         // The attempt was registered, so it is cancelled rather than dropped; it
                         // is settled later through the same path as any other cancelled copy.
                         await copyAttempt.CancelAsync().ConfigureAwait(false);
-                        await LogEntryAsync(jobId, JobLogLevel.Info,
+                        await LogEntryAsync(jobId, JobLogLevel.Information,
                             "The backup was cancelled after its image had been written; the second copy is not made.")
                             .ConfigureAwait(false);
                     }
@@ -89,7 +89,7 @@ public sealed partial class JobOrchestrator : IDisposable
                 }
                 else
                 {
-                    await LogEntryAsync(jobId, JobLogLevel.Info, "Backup completed successfully").ConfigureAwait(false);
+                    await LogEntryAsync(jobId, JobLogLevel.Information, "Backup completed successfully").ConfigureAwait(false);
                 }
 
                 // A folder copy runs the tail itself after copying (see below); only the remote
@@ -106,7 +106,7 @@ public sealed partial class JobOrchestrator : IDisposable
                     }
                     else if (request.TransferAfterBackup is { Remote: not null } remoteConfig)
                     {
-                        await LogEntryAsync(jobId, JobLogLevel.Info,
+                        await LogEntryAsync(jobId, JobLogLevel.Information,
                             $"The upload of the second copy to '{remoteConfig.DestinationPath}' continues in the background.").ConfigureAwait(false);
                     }
 
@@ -203,7 +203,7 @@ public sealed partial class JobOrchestrator : IDisposable
             {
                 // The cancel landed during the run's second copy, while the committed image
                 // already exists - the run completes without the power action.
-                await LogEntryAsync(jobId, JobLogLevel.Info,
+                await LogEntryAsync(jobId, JobLogLevel.Information,
                     $"The post-backup power action ({request.PostBackupAction}) is not performed after all - the run was cancelled by the user during its second copy.")
                     .ConfigureAwait(false);
                 return;
@@ -276,7 +276,7 @@ public sealed partial class JobOrchestrator : IDisposable
         var cancelledDuringCopy = _cancelledByUser.ContainsKey(jobId);
         if (userCancelled && request.PostBackupAction != SchedulePowerAction.None)
         {
-            await LogEntryAsync(jobId, JobLogLevel.Info,
+            await LogEntryAsync(jobId, JobLogLevel.Information,
                     $"The backup was cancelled after its image had been written; the post-backup power action ({request.PostBackupAction}) is not performed.")
                 .ConfigureAwait(false);
 
@@ -285,7 +285,7 @@ public sealed partial class JobOrchestrator : IDisposable
 
         if (cancelledDuringCopy && request.PostBackupAction != SchedulePowerAction.None)
         {
-            await LogEntryAsync(jobId, JobLogLevel.Info,
+            await LogEntryAsync(jobId, JobLogLevel.Information,
                     $"The post-backup power action ({request.PostBackupAction}) is not performed - the run was cancelled by the user during its second copy.")
                 .ConfigureAwait(false);
 
@@ -298,7 +298,7 @@ public sealed partial class JobOrchestrator : IDisposable
             return false;
         }
 
-        await LogEntryAsync(jobId, JobLogLevel.Info, $"Performing post-backup power action: {request.PostBackupAction}")
+        await LogEntryAsync(jobId, JobLogLevel.Information, $"Performing post-backup power action: {request.PostBackupAction}")
             .ConfigureAwait(false);
 
         return true;
@@ -344,7 +344,7 @@ public sealed partial class JobOrchestrator : IDisposable
             removedNames = outcome.Deleted.Select(Path.GetFileName).OfType<string>().ToList();
             if (outcome.Deleted.Count > 0)
             {
-                await LogEntryAsync(jobId, JobLogLevel.Info,
+                await LogEntryAsync(jobId, JobLogLevel.Information,
                         $"Removed {outcome.Deleted.Count} version(s) no longer needed for the plan's history.",
                         string.Join(Environment.NewLine, outcome.Deleted)).ConfigureAwait(false);
 
@@ -421,7 +421,7 @@ public sealed partial class JobOrchestrator : IDisposable
                 .ConfigureAwait(false);
             if (mirrored.Count > 0)
             {
-                await LogEntryAsync(jobId, JobLogLevel.Info,
+                await LogEntryAsync(jobId, JobLogLevel.Information,
                         $"Removed the same {mirrored.Count} version(s) from the second copy.",
                         string.Join(Environment.NewLine, mirrored)).ConfigureAwait(false);
             }
@@ -450,7 +450,7 @@ public sealed partial class JobOrchestrator : IDisposable
         try
         {
             await _jobManager.TransitionStateAsync(jobId, JobState.Running).ConfigureAwait(false);
-            await LogEntryAsync(jobId, JobLogLevel.Info, "Restore job started").ConfigureAwait(false);
+            await LogEntryAsync(jobId, JobLogLevel.Information, "Restore job started").ConfigureAwait(false);
             _logger.LogInformation("Restore job {JobId} execution started", jobId);
 
             await _restoreExecutor.ExecuteAsync(jobId, request, cancellationToken).ConfigureAwait(false);
@@ -464,7 +464,7 @@ public sealed partial class JobOrchestrator : IDisposable
             }
 
             await _jobManager.TransitionStateAsync(jobId, JobState.Completed).ConfigureAwait(false);
-            await LogEntryAsync(jobId, JobLogLevel.Info, "Restore completed successfully").ConfigureAwait(false);
+            await LogEntryAsync(jobId, JobLogLevel.Information, "Restore completed successfully").ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -494,7 +494,7 @@ public sealed partial class JobOrchestrator : IDisposable
         try
         {
             await _jobManager.TransitionStateAsync(jobId, JobState.Running).ConfigureAwait(false);
-            await LogEntryAsync(jobId, JobLogLevel.Info, "Clone job started").ConfigureAwait(false);
+            await LogEntryAsync(jobId, JobLogLevel.Information, "Clone job started").ConfigureAwait(false);
             _logger.LogInformation("Clone job {JobId} execution started", jobId);
 
             await _cloneExecutor.ExecuteAsync(jobId, request, cancellationToken).ConfigureAwait(false);
@@ -508,7 +508,7 @@ public sealed partial class JobOrchestrator : IDisposable
             }
 
             await _jobManager.TransitionStateAsync(jobId, JobState.Completed).ConfigureAwait(false);
-            await LogEntryAsync(jobId, JobLogLevel.Info, "Clone completed successfully").ConfigureAwait(false);
+            await LogEntryAsync(jobId, JobLogLevel.Information, "Clone completed successfully").ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -538,7 +538,7 @@ public sealed partial class JobOrchestrator : IDisposable
         try
         {
             await _jobManager.TransitionStateAsync(jobId, JobState.Running).ConfigureAwait(false);
-            await LogEntryAsync(jobId, JobLogLevel.Info, "Validation job started").ConfigureAwait(false);
+            await LogEntryAsync(jobId, JobLogLevel.Information, "Validation job started").ConfigureAwait(false);
             _logger.LogInformation("Validation job {JobId} execution started", jobId);
 
             var result = await _validateExecutor.ExecuteAsync(jobId, request, cancellationToken).ConfigureAwait(false);
@@ -548,7 +548,7 @@ public sealed partial class JobOrchestrator : IDisposable
                 // Validation goes straight to Cancelled and does not go through
                 // SettleCancelledAsync, so a service stop reason does not apply to it.
                 await _jobManager.TransitionStateAsync(jobId, JobState.Cancelled).ConfigureAwait(false);
-                await LogEntryAsync(jobId, JobLogLevel.Info, "Validation cancelled").ConfigureAwait(false);
+                await LogEntryAsync(jobId, JobLogLevel.Information, "Validation cancelled").ConfigureAwait(false);
                 return;
             }
 
@@ -557,7 +557,7 @@ public sealed partial class JobOrchestrator : IDisposable
                 // Condition problems keep the image valid and complete the job with warnings.
                 var successState = result.Warnings.Count > 0 ? JobState.CompletedWithWarnings : JobState.Completed;
                 await _jobManager.TransitionStateAsync(jobId, successState).ConfigureAwait(false);
-                await LogEntryAsync(jobId, JobLogLevel.Info, "Validation completed: image is valid").ConfigureAwait(false);
+                await LogEntryAsync(jobId, JobLogLevel.Information, "Validation completed: image is valid").ConfigureAwait(false);
                 foreach (var warning in result.Warnings) await LogEntryAsync(jobId, JobLogLevel.Warning, warning).ConfigureAwait(false);
             }
             else
@@ -570,7 +570,7 @@ public sealed partial class JobOrchestrator : IDisposable
         catch (OperationCanceledException)
         {
             await _jobManager.TransitionStateAsync(jobId, JobState.Cancelled).ConfigureAwait(false);
-            await LogEntryAsync(jobId, JobLogLevel.Info, "Validation cancelled").ConfigureAwait(false);
+            await LogEntryAsync(jobId, JobLogLevel.Information, "Validation cancelled").ConfigureAwait(false);
             _logger.LogInformation("Validation job {JobId} was cancelled", jobId);
         }
         catch (Exception ex)
@@ -619,7 +619,7 @@ public sealed partial class JobOrchestrator : IDisposable
             while (true)
             {
                 await _jobManager.TransitionStateAsync(jobId, JobState.Running).ConfigureAwait(false);
-                await LogEntryAsync(jobId, JobLogLevel.Info, "Transfer started").ConfigureAwait(false);
+                await LogEntryAsync(jobId, JobLogLevel.Information, "Transfer started").ConfigureAwait(false);
                 _logger.LogInformation("Transfer job {JobId} execution started", jobId);
 
                 try
@@ -651,17 +651,17 @@ public sealed partial class JobOrchestrator : IDisposable
             if (cancellationToken.IsCancellationRequested)
             {
                 await _jobManager.TransitionStateAsync(jobId, JobState.Cancelled).ConfigureAwait(false);
-                await LogEntryAsync(jobId, JobLogLevel.Info, "Transfer cancelled").ConfigureAwait(false);
+                await LogEntryAsync(jobId, JobLogLevel.Information, "Transfer cancelled").ConfigureAwait(false);
                 return;
             }
 
             await _jobManager.TransitionStateAsync(jobId, JobState.Completed).ConfigureAwait(false);
-            await LogEntryAsync(jobId, JobLogLevel.Info, "Transfer completed successfully").ConfigureAwait(false);
+            await LogEntryAsync(jobId, JobLogLevel.Information, "Transfer completed successfully").ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
             await _jobManager.TransitionStateAsync(jobId, JobState.Cancelled).ConfigureAwait(false);
-            await LogEntryAsync(jobId, JobLogLevel.Info, "Transfer cancelled").ConfigureAwait(false);
+            await LogEntryAsync(jobId, JobLogLevel.Information, "Transfer cancelled").ConfigureAwait(false);
             _logger.LogInformation("Transfer job {JobId} was cancelled", jobId);
         }
         catch (Exception ex)
@@ -687,7 +687,7 @@ public sealed partial class JobOrchestrator : IDisposable
             while (retryCount < retryPolicy.MaxRetries && !cancellationToken.IsCancellationRequested)
             {
                 var waitSeconds = TransferBackoff.WaitSeconds(retryPolicy, retryCount);
-                await LogEntryAsync(jobId, JobLogLevel.Info,
+                await LogEntryAsync(jobId, JobLogLevel.Information,
                     $"Retry {retryCount + 1}/{retryPolicy.MaxRetries} in {waitSeconds}s").ConfigureAwait(false);
                 try
                 {
@@ -703,7 +703,7 @@ public sealed partial class JobOrchestrator : IDisposable
                 retryCount++;
                 if (await _destinationMonitor.IsAvailableAsync(request, cancellationToken).ConfigureAwait(false))
                 {
-                    await LogEntryAsync(jobId, JobLogLevel.Info, "Destination became available").ConfigureAwait(false);
+                    await LogEntryAsync(jobId, JobLogLevel.Information, "Destination became available").ConfigureAwait(false);
                     return true;
                 }
             }
@@ -718,7 +718,7 @@ public sealed partial class JobOrchestrator : IDisposable
             if (cancellationToken.IsCancellationRequested)
             {
                 await _jobManager.TransitionStateAsync(jobId, JobState.Cancelled).ConfigureAwait(false);
-                await LogEntryAsync(jobId, JobLogLevel.Info,
+                await LogEntryAsync(jobId, JobLogLevel.Information,
                     "Transfer cancelled while waiting for the destination").ConfigureAwait(false);
                 return;
             }

@@ -35,7 +35,7 @@ public sealed partial class JobOrchestrator : IDisposable
         if (!ScheduledBackupRequestFactory.IsDecidedAfterConnecting(request) &&
             DescribeFullBackupReason(request.FullBackupReason) is { } fullBackupReason)
         {
-            await LogEntryAsync(job.Id, JobLogLevel.Info, fullBackupReason,
+            await LogEntryAsync(job.Id, JobLogLevel.Information, fullBackupReason,
                     ScheduledBackupPath.GetFolder(request.DestinationPath))
                 .ConfigureAwait(false);
         }
@@ -168,7 +168,7 @@ public sealed partial class JobOrchestrator : IDisposable
         // The runner is already retrying, so starting another would run two transfers for one job.
         if (job.State == JobState.Waiting && _runningTasks.ContainsKey(jobId))
         {
-            await LogEntryAsync(jobId, JobLogLevel.Info,
+            await LogEntryAsync(jobId, JobLogLevel.Information,
                 "Transfer retry requested; the transfer is already waiting for its destination").ConfigureAwait(false);
 
             return true;
@@ -192,7 +192,7 @@ public sealed partial class JobOrchestrator : IDisposable
             return false; // ended in the meantime
         }
 
-        await LogEntryAsync(jobId, JobLogLevel.Info, "Transfer retry requested; re-executing").ConfigureAwait(false);
+        await LogEntryAsync(jobId, JobLogLevel.Information, "Transfer retry requested; re-executing").ConfigureAwait(false);
 
         // Not linked to any caller token, so the retry lives on after the request that started it.
         var cts = new CancellationTokenSource();
@@ -236,7 +236,7 @@ public sealed partial class JobOrchestrator : IDisposable
             try
             {
                 await copyAttempt.CancelAsync().ConfigureAwait(false);
-                await LogEntryAsync(jobId, JobLogLevel.Info, "Second copy cancelled by user")
+                await LogEntryAsync(jobId, JobLogLevel.Information, "Second copy cancelled by user")
                     .ConfigureAwait(false);
                 copyCancelled = true;
             }
@@ -267,7 +267,7 @@ public sealed partial class JobOrchestrator : IDisposable
             }
 
             await LogEntryAsync(
-                    jobId, stopReason is null ? JobLogLevel.Info : JobLogLevel.Warning,
+                    jobId, stopReason is null ? JobLogLevel.Information : JobLogLevel.Warning,
                     stopReason ?? "Job cancelled by user")
                 .ConfigureAwait(false);
 
@@ -293,7 +293,7 @@ public sealed partial class JobOrchestrator : IDisposable
         if (managerResult)
         {
             await LogEntryAsync(
-                    jobId, stopReason is null ? JobLogLevel.Info : JobLogLevel.Warning,
+                    jobId, stopReason is null ? JobLogLevel.Information : JobLogLevel.Warning,
                     stopReason ?? "Job cancelled by user")
                 .ConfigureAwait(false);
         }

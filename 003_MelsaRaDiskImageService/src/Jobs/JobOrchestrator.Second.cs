@@ -156,7 +156,7 @@ public sealed partial class JobOrchestrator : IDisposable
             return false;
         }
 
-        await LogEntryAsync(backupJobId, JobLogLevel.Info, "Making the second copy again (requested by the user).")
+        await LogEntryAsync(backupJobId, JobLogLevel.Information, "Making the second copy again (requested by the user).")
             .ConfigureAwait(false);
         if (config.Remote is { } remoteConfig)
         {
@@ -216,7 +216,7 @@ public sealed partial class JobOrchestrator : IDisposable
                 continue;
             }
 
-            await LogEntryAsync(job.Id, JobLogLevel.Info,
+            await LogEntryAsync(job.Id, JobLogLevel.Information,
                     "The upload of the second copy was interrupted when the service stopped; it goes on.")
                 .ConfigureAwait(false);
             var sourcePath = job.DestinationPath;
@@ -316,7 +316,7 @@ public sealed partial class JobOrchestrator : IDisposable
             // Only informs the log; the value can change before WaitAsync is reached.
             if (line.CurrentCount == 0)
             {
-                await LogEntryAsync(backupJobId, JobLogLevel.Info,
+                await LogEntryAsync(backupJobId, JobLogLevel.Information,
                         $"The second copy waits until an earlier copy to '{transferConfig.DestinationPath}' has finished.")
                     .ConfigureAwait(false);
             }
@@ -366,7 +366,7 @@ public sealed partial class JobOrchestrator : IDisposable
                 {
                     if (ancestors.Count > 0)
                     {
-                        await LogEntryAsync(backupJobId, JobLogLevel.Info,
+                        await LogEntryAsync(backupJobId, JobLogLevel.Information,
                                 $"The second copy is missing {ancestors.Count} earlier version(s) this run builds on; copying them first.",
                                 string.Join(Environment.NewLine, ancestors))
                             .ConfigureAwait(false);
@@ -392,7 +392,7 @@ public sealed partial class JobOrchestrator : IDisposable
                 {
                     // The destination did not answer in time: this run's file goes first, and what
                     // it builds on is asked for again once the file has arrived.
-                    await LogEntryAsync(backupJobId, JobLogLevel.Info,
+                    await LogEntryAsync(backupJobId, JobLogLevel.Information,
                             "The second copy's destination cannot be reached yet; copying this run's file first and then the earlier versions it builds on that the copy is missing.")
                         .ConfigureAwait(false);
                     tally.Plan(new[] { sourcePath });
@@ -405,7 +405,7 @@ public sealed partial class JobOrchestrator : IDisposable
                         ancestors = await MissingAncestorsAsync(backupJobId, sourcePath, transferConfig, tally, failIfUnreachable: true, token).ConfigureAwait(false);
                         if (ancestors is { Count: > 0 })
                         {
-                            await LogEntryAsync(backupJobId, JobLogLevel.Info,
+                            await LogEntryAsync(backupJobId, JobLogLevel.Information,
                                     $"The second copy is missing {ancestors.Count} earlier version(s) this run builds on; copying them now.",
                                     string.Join(Environment.NewLine, ancestors))
                                 .ConfigureAwait(false);
@@ -455,7 +455,7 @@ public sealed partial class JobOrchestrator : IDisposable
             {
                 _logger.LogInformation(
                     "Backup job {BackupJobId}: the upload of the second copy was stopped with the service; it goes on after the start", backupJobId);
-                await LogEntryAsync(backupJobId, JobLogLevel.Info,
+                await LogEntryAsync(backupJobId, JobLogLevel.Information,
                         "The upload of the second copy was stopped because the service is stopping; it goes on when the service starts again.")
                     .ConfigureAwait(false);
 
@@ -465,7 +465,7 @@ public sealed partial class JobOrchestrator : IDisposable
             switch (outcome.State)
             {
                 case SecondCopyState.Completed:
-                    await LogEntryAsync(backupJobId, JobLogLevel.Info,
+                    await LogEntryAsync(backupJobId, JobLogLevel.Information,
                             $"Second copy written to '{transferConfig.DestinationPath}' ({outcome.FilesCopied} file(s)).").ConfigureAwait(false);
                     break;
                 case SecondCopyState.Cancelled:
@@ -595,7 +595,7 @@ public sealed partial class JobOrchestrator : IDisposable
         await _jobManager.SetSecondCopyAsync(
                 backupJobId, tally.ToProgress(transferConfig, currentCopy?.StartedAtUtc ?? DateTime.UtcNow))
             .ConfigureAwait(false);
-        await LogEntryAsync(backupJobId, JobLogLevel.Info,
+        await LogEntryAsync(backupJobId, JobLogLevel.Information,
             $"Transferring '{Path.GetFileName(sourcePath)}' to '{transferConfig.DestinationPath}' (job {transferJob.Id}).").ConfigureAwait(false);
 
         if (warnAboutChain) await LogEntryAsync(transferJob.Id, JobLogLevel.Warning,

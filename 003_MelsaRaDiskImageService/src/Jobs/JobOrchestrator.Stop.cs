@@ -61,7 +61,7 @@ public sealed partial class JobOrchestrator : IDisposable
         }
 
         await _jobManager.TransitionStateAsync(jobId, JobState.Cancelled).ConfigureAwait(false);
-        await LogEntryAsync(jobId, JobLogLevel.Info, cancelledLogLine).ConfigureAwait(false);
+        await LogEntryAsync(jobId, JobLogLevel.Information, cancelledLogLine).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -95,13 +95,13 @@ public sealed class RealBackupExecutor : IBackupExecutor
             foreach (string message in (IEnumerable<string>?)request.SourceDisksLeftOut ?? Array.Empty<string>())
             {
                 if (!string.IsNullOrWhiteSpace(message))
-                    _logStore.AppendAsync(jobId, new JobLogEntryDto { TimestampUtc = DateTime.UtcNow, Level = JobLogLevel.Info, Message = message }).GetAwaiter().GetResult();
+                    _logStore.AppendAsync(jobId, new JobLogEntryDto { TimestampUtc = DateTime.UtcNow, Level = JobLogLevel.Information, Message = message }).GetAwaiter().GetResult();
             }
         }
 
-        // Every image format other than QuavaDor is written as a virtual disk by a separate path.
+        // Every image format other than Omg is written as a virtual disk by a separate path.
         // File backups always stay on the engine path, whatever their image format.
-        if (!request.IsFileBackup && request.ImageFormat != BackupImageFormat.QuavaDor)
+        if (!request.IsFileBackup && request.ImageFormat != BackupImageFormat.Omg)
             return ExecuteVirtualDiskBackup(jobId, request, destination, destinationKind, cancellationToken);
 
         // A change backup whose base does not hold every source this run names runs as a full
@@ -165,8 +165,8 @@ public sealed class RealBackupExecutor : IBackupExecutor
                     : MapCompression(request.CompressionLevel),
                 ImageType = MapImageType(request.ImageType),
                 // The engine backup format is fixed to its own image format; only the virtual disk paths write .vhd/.vhdx.
-                ImageFormat = DiskImageEAL.ImageFormat.ImageFormat_Image,
-                Encryption = encrypt ? DiskImageEAL.EncryptionTypes.esAes256 : DiskImageEAL.EncryptionTypes.esNone,
+                ImageFormat = DiskImageEAL.ImageFormat.OODiskImage,
+                Encryption = encrypt ? DiskImageEAL.EncryptionTypes.AES_CFB_Encryption256Bit : DiskImageEAL.EncryptionTypes.NonEncryption,
                 Comment = request.Description,
                 Password = password,
                 Incremental = incremental,
@@ -242,7 +242,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
 
             if (verified)
             {
-                AppendLog(jobId, JobLogLevel.Info,
+                AppendLog(jobId, JobLogLevel.Information,
                     "Validation passed: the backup was read back completely and is intact.",
                     destination);
             }
@@ -259,7 +259,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
             _logStore.AppendAsync(jobId, new JobLogEntryDto
             {
                 TimestampUtc = DateTime.UtcNow,
-                Level = JobLogLevel.Info,
+                Level = JobLogLevel.Information,
                 Message = request.IsFileBackup ? "Engine file-backup phases:" : "Engine imaging phases (reveals used-sectors vs forensic):",
                 Details = sink.DescribePhases()
             }).GetAwaiter().GetResult();
@@ -272,7 +272,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
             request.IsFileBackup ? "the file backup" : "imaging");
         // Skipped sources can only come from BuildFileBackupSet, so an image backup always ends as
         // Completed.
-        return sourcesSkipped ? BackupExecutionOutcome.CompletedWithSkippedShortcuts : BackupExecutionOutcome.Completed;
+        return sourcesSkipped ? BackupExecutionOutcome.CompletedWithWarningsUnlessCancelled : BackupExecutionOutcome.Completed;
     }
 
     /// <summary>Writes what a run resolved and is about to image into the job's log.</summary>
@@ -281,7 +281,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
     {
         // A change backup lists the base it builds on rather than counts, because its resolved
         // lists are empty. The details fall back to the requested paths when nothing was resolved.
-        AppendLog(jobId, JobLogLevel.Info,
+        AppendLog(jobId, JobLogLevel.Information,
             incremental
                 ? "Change backup: the sources are those of the version it builds on, " + request.BaseImagePath + "."
                 : $"Resolved sources for imaging: {resolved.Drives.GetCount()} whole disk(s), {resolved.Volumes.GetCount()} volume(s) [used sectors], {resolved.Regions.GetCount()} region(s) [raw/forensic].",
@@ -350,7 +350,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
         // only noted here; they are not a reason to fail.
         if (resolved.Unresolved.Count > 0)
         {
-            AppendLog(jobId, JobLogLevel.Info,
+            AppendLog(jobId, JobLogLevel.Information,
                 "Could not check whether the version this change backup builds on holds all sources: not every source could be found.",
                 string.Join(" | ", resolved.Unresolved));
             return null;
@@ -361,8 +361,8 @@ public sealed class RealBackupExecutor : IBackupExecutor
         {
             // A base whose contents cannot be read does not force a full backup. It is logged and
             // the change backup continues.
-            case BaseSourceCoverage.Verdict.Unreadable:
-                AppendLog(jobId, JobLogLevel.Info,
+            case BaseSourceCoverage.Verdict.Unknown:
+                AppendLog(jobId, JobLogLevel.Information,
                     "Could not check whether the version this change backup builds on holds all sources: its contents could not be read.",
                     baseImagePath);
                 return null;
@@ -398,7 +398,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
                 _logStore.AppendAsync(jobId, new JobLogEntryDto
                 {
                     TimestampUtc = DateTime.UtcNow,
-                    Level = JobLogLevel.Info,
+                    Level = JobLogLevel.Information,
                     Message = $"Waiting for the network destination (attempt {attempt}): " +
                               $"{NetworkDestinationWait.Describe(error)}. " +
                               $"Trying again in {(int)delay.TotalSeconds} s.",
@@ -470,7 +470,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
             _jobManager.SetFullBackupReason(jobId, decided);
             string? note = JobOrchestrator.DescribeFullBackupReason(decided);
             if (note is not null)
-                AppendLog(jobId, JobLogLevel.Info, note, ScheduledBackupPath.GetFolder(request.DestinationPath));
+                AppendLog(jobId, JobLogLevel.Information, note, ScheduledBackupPath.GetFolder(request.DestinationPath));
         }
     }
 
@@ -569,7 +569,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
             File.Exists);
         List<string> criteria = resolved.Criteria;
         List<string> skipped = resolved.Skipped;
-        // Any source left out makes the run report CompletedWithSkippedShortcuts rather than
+        // Any source left out makes the run report CompletedWithWarningsUnlessCancelled rather than
         // Completed.
         sourcesSkipped = skipped.Count > 0;
 
@@ -586,7 +586,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
         _logStore.AppendAsync(jobId, new JobLogEntryDto
         {
             TimestampUtc = DateTime.UtcNow,
-            Level = skipped.Count == 0 ? JobLogLevel.Info : JobLogLevel.Warning,
+            Level = skipped.Count == 0 ? JobLogLevel.Information : JobLogLevel.Warning,
             Message = $"Resolved sources for file backup: {criteria.Count} of {request.SourceFilePaths.Count} " +
                       $"selection(s), {request.ExcludedPaths.Count} exclusion(s).",
             Details = skipped.Count == 0
@@ -644,8 +644,8 @@ public sealed class RealBackupExecutor : IBackupExecutor
             throw new InvalidOperationException($"The selected disk has no physical device path ('{drive}').");
 
         var format = request.ImageFormat == BackupImageFormat.Vhd
-            ? MelsaRa.DiskImage.Shared.Logic.VirtualDisk.VirtualDiskFormat.Vhd
-            : MelsaRa.DiskImage.Shared.Logic.VirtualDisk.VirtualDiskFormat.Vhdx;
+            ? MelsaRa.DiskImage.Shared.Logic.VirtualDisk.VirtualDiskFormat.VHD
+            : MelsaRa.DiskImage.Shared.Logic.VirtualDisk.VirtualDiskFormat.VHDX;
 
         // The password is ignored, not refused. The backup goes ahead unencrypted, with a warning
         // in the log.
@@ -657,7 +657,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
         // A base image is ignored for the same reason: this path always writes the whole disk.
         if (request.Incremental)
         {
-            AppendLog(jobId, JobLogLevel.Info,
+            AppendLog(jobId, JobLogLevel.Information,
                 "VHD/VHDX backups are always full backups; the base image is not used.",
                 request.BaseImagePath);
         }
@@ -677,7 +677,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
         // A best-effort size for the progress denominator (0 when the layout cannot be read —
         // progress then shows what was written, without a percentage).
         ulong totalBytes = MelsaRa.DiskImage.Shared.Logic.VirtualDisk.PhysicalDiskGeometryReader.Query(sourcePhysicalPath).Length;
-        AppendLog(jobId, JobLogLevel.Info,
+        AppendLog(jobId, JobLogLevel.Information,
             $"Imaging whole disk {sourcePhysicalPath} ({totalBytes} bytes) to {format} through the Windows VirtDisk API.",
             destination);
         _logger.LogInformation("Starting VHD/VHDX job {JobId}: {Source} -> {Destination} ({Format})",
@@ -713,7 +713,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
                 () =>
                 {
                     MelsaRa.DiskImage.Shared.Logic.VirtualDisk.VirtualDiskCreator.CreateFromPhysicalDisk(sourcePhysicalPath, destination, format,
-                        imaging, cancellationToken, singlePartition: true,
+                        imaging, cancellationToken,
                         usedSectorsOnly: usedSectorsOnly, copiedBytes: copied);
 
                     // The written file must be whole before the copy counts as done.
@@ -745,7 +745,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
     private string? MarkImagingInProgress(
         string jobId, string destination, SecurityValidator.DestinationKind destinationKind)
     {
-        if (destinationKind != SecurityValidator.DestinationKind.LocalPath)
+        if (destinationKind != SecurityValidator.DestinationKind.Local)
             return null;
         string? marker = InterruptedImageMarker.TryWrite(destination, jobId, _logger);
         if (marker is not null)
@@ -771,7 +771,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
         copy();
         if (cancellationToken.IsCancellationRequested)
         {
-            log(JobLogLevel.Info, "The cancel request came after the image had been written; the VHD/VHDX backup is complete.");
+            log(JobLogLevel.Information, "The cancel request came after the image had been written; the VHD/VHDX backup is complete.");
         }
 
         // The validate setting is read after the copy, so a change made to the job's setting while
@@ -797,7 +797,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
         if (!validation.IsValid)
             throw new InvalidOperationException($"The VHD/VHDX backup did not pass validation: {validation.FailureReason}");
 
-        log(JobLogLevel.Info,
+        log(JobLogLevel.Information,
             $"Validation passed: {validation.PartitionCount} partition(s) readable (partition style {validation.PartitionStyle}).");
         return BackupExecutionOutcome.Completed;
     }
@@ -825,7 +825,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
                 _logStore.AppendAsync(jobId, new JobLogEntryDto
                 {
                     TimestampUtc = DateTime.UtcNow,
-                    Level = JobLogLevel.Info,
+                    Level = JobLogLevel.Information,
                     Message = $"Waiting for the network share of the selected files (attempt {attempt}): " +
                               $"{NetworkDestinationWait.Describe(error)}. " +
                               $"Trying again in {(int)delay.TotalSeconds} s.",
@@ -843,11 +843,11 @@ public sealed class RealBackupExecutor : IBackupExecutor
 
     private static DiskImageEAL.ImageTypes MapImageType(BackupImageType type) => type switch
     {
-        BackupImageType.UsedSectors => DiskImageEAL.ImageTypes.itUsedSectors,
-        BackupImageType.DifferentialUsedSectors => DiskImageEAL.ImageTypes.itDifferentialUsedSectors,
+        BackupImageType.UsedSectors => DiskImageEAL.ImageTypes.UsedSectors,
+        BackupImageType.DifferentialUsedSectors => DiskImageEAL.ImageTypes.UsedSectors,
         // The legacy "all sectors" mode maps to a differential image.
-        BackupImageType.DifferentialAllSectors => DiskImageEAL.ImageTypes.itDifferentialUsedSectors,
-        _ => DiskImageEAL.ImageTypes.itUsedSectors
+        BackupImageType.DifferentialAllSectors => DiskImageEAL.ImageTypes.UsedSectors,
+        _ => DiskImageEAL.ImageTypes.UsedSectors
     };
 
     /// <summary>
@@ -868,25 +868,25 @@ public sealed class RealBackupExecutor : IBackupExecutor
     /// </summary>
     private static DiskImageEAL.CompressionTypes MapCompression(CompressionLevel level) => level switch
     {
-        CompressionLevel.None => DiskImageEAL.CompressionTypes.ctNone,
-        CompressionLevel.Optimal => DiskImageEAL.CompressionTypes.ctFast,
-        CompressionLevel.Fast => DiskImageEAL.CompressionTypes.ctFast,
-        CompressionLevel.Maximum => DiskImageEAL.CompressionTypes.ctBest,
-        CompressionLevel.CompressionOnly => DiskImageEAL.CompressionTypes.ctNoSectors,
-        _ => DiskImageEAL.CompressionTypes.ctFast
+        CompressionLevel.None => DiskImageEAL.CompressionTypes.NonCompression,
+        CompressionLevel.Optimal => DiskImageEAL.CompressionTypes.LZNT1Standard,
+        CompressionLevel.Fast => DiskImageEAL.CompressionTypes.LZNT1Standard,
+        CompressionLevel.Maximum => DiskImageEAL.CompressionTypes.BZIP2BlockSize9K,
+        CompressionLevel.CompressionOnly => DiskImageEAL.CompressionTypes.ZIPDeflateCompression,
+        _ => DiskImageEAL.CompressionTypes.LZNT1Standard
     };
 
     /// <summary>Engine-native <see cref="CompressionMethod"/> to DLL compression mode.</summary>
     internal static DiskImageEAL.CompressionTypes MapCompression(CompressionMethod method) => method switch
     {
-        CompressionMethod.None => DiskImageEAL.CompressionTypes.ctNone,
-        CompressionMethod.FastOLD => DiskImageEAL.CompressionTypes.ctFast,
-        CompressionMethod.Best => DiskImageEAL.CompressionTypes.ctBest,
-        CompressionMethod.CompressionOnly => DiskImageEAL.CompressionTypes.ctNoSectors,
-        CompressionMethod.LZ4HC => DiskImageEAL.CompressionTypes.ctLZ4HC,
-        CompressionMethod.Fast => DiskImageEAL.CompressionTypes.ctLZ4,
-        CompressionMethod.UltraFast => DiskImageEAL.CompressionTypes.ctLZ4Fast,
-        _ => DiskImageEAL.CompressionTypes.ctFast
+        CompressionMethod.None => DiskImageEAL.CompressionTypes.NonCompression,
+        CompressionMethod.FastOLD => DiskImageEAL.CompressionTypes.LZNT1Standard,
+        CompressionMethod.Best => DiskImageEAL.CompressionTypes.BZIP2BlockSize9K,
+        CompressionMethod.CompressionOnly => DiskImageEAL.CompressionTypes.ZIPDeflateCompression,
+        CompressionMethod.LZ4HC => DiskImageEAL.CompressionTypes.LZNT1Maximum,
+        CompressionMethod.Fast => DiskImageEAL.CompressionTypes.LZNT1Standard,
+        CompressionMethod.UltraFast => DiskImageEAL.CompressionTypes.LZNT1Standard,
+        _ => DiskImageEAL.CompressionTypes.LZNT1Standard
     };
 
     /// <summary>

@@ -2,6 +2,7 @@ using System.Runtime.Versioning;
 
 using Microsoft.Extensions.Logging;
 
+using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.EngineAdapter;
 using MelsaRa.DiskImage.Contracts.DTOs;
 using MelsaRa.DiskImage.Service.Hosting;
@@ -155,10 +156,10 @@ public sealed class RealCloneExecutor : ICloneExecutor
     /// </summary>
     private static DiskImageEAL.ImageTypes MapImageType(CloneImageType type) => type switch
     {
-        CloneImageType.Full => DiskImageEAL.ImageTypes.TYPE__COMPLETE_DISK_IMAGE,
-        CloneImageType.FullPartition => DiskImageEAL.ImageTypes.TYPE__FULL_PARTITION_IMAGE,
-        CloneImageType.UsedPartition => DiskImageEAL.ImageTypes.TYPE__FULL_PARTITION_IMAGE,
-        _ => DiskImageEAL.ImageTypes.TYPE__COMPLETE_DISK_IMAGE,
+        CloneImageType.Full => DiskImageEAL.ImageTypes.Forensic,
+        CloneImageType.FullPartition => DiskImageEAL.ImageTypes.UsedSectors,
+        CloneImageType.UsedPartition => DiskImageEAL.ImageTypes.UsedSectors,
+        _ => DiskImageEAL.ImageTypes.Forensic,
     };
 
     /// <summary>Record the resolved clone plan in the job's audit history (Section 16.5).</summary>

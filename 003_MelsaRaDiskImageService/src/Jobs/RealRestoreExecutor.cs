@@ -3,6 +3,7 @@ using System.Security;
 
 using Microsoft.Extensions.Logging;
 
+using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.EngineAdapter;
 using MelsaRa.DiskImage.Contracts.DTOs;
 using MelsaRa.DiskImage.Service.Hosting;

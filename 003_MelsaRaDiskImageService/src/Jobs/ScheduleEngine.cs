@@ -599,9 +599,9 @@ public sealed class ScheduleEngine : BackgroundService
             _credentialManager.TryGetBackupPassword,
             out string? backupPassword);
 
-        // Any outcome other than RunEncrypted records a failed job and never starts an unencrypted
+        // Any outcome other than Ok records a failed job and never starts an unencrypted
         // backup. Returning None lets the loop go on to the next due schedule.
-        if (encryption != ScheduledRunEncryption.Outcome.RunEncrypted)
+        if (encryption != ScheduledRunEncryption.Outcome.Ok)
         {
             if (encryption == ScheduledRunEncryption.Outcome.PasswordReentryNeeded)
             {

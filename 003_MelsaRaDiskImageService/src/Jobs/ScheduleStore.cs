@@ -106,7 +106,7 @@ public sealed class ScheduleStore : IScheduleStore, IRetentionJournal, IDisposab
             LastRunAtUtc = existing?.LastRunAtUtc,
             LastRunScheduledForUtc = existing?.LastRunScheduledForUtc,
             LastJobId = existing?.LastJobId,
-            LastRunResult = existing?.LastRunResult ?? ScheduleRunResult.None,
+            LastRunResult = existing?.LastRunResult ?? ScheduleRunResult.NeverRun,
             LastRunError = existing?.LastRunError,
             RetentionRemovals = existing?.RetentionRemovals,
             OwnRunFiles = existing?.OwnRunFiles,
@@ -711,7 +711,7 @@ public sealed class ScheduleStore : IScheduleStore, IRetentionJournal, IDisposab
                 var steps = (afterUtc - anchorTarget).Ticks / step.Ticks;
                 return DateTime.SpecifyKind(anchorTarget.AddTicks((steps + 1) * step.Ticks), DateTimeKind.Utc);
             }
-            case ScheduleType.RepeatDaily:
+            case ScheduleType.Hotplug:
                 return null;
             default:
                 return null;

@@ -174,17 +174,17 @@ public static class ScheduledBackupPath
         // These checks refine only the "no base" reasons; a count or cadence reason stays as it
         // is. The order of the checks matters: an unreachable folder takes precedence over backups
         // left out by the chain start, and both take precedence over unreadable headers.
-        if (reason is FullBackupReason.NoBaseAvailable or FullBackupReason.NoBaseAvailableFallbackToFull)
+        if (reason is FullBackupReason.NoPreviousBackup or FullBackupReason.NoBaseAvailableFallbackToFull)
         {
                 // A healthy folder without backups needs no diagnosis: it is the normal first run.
                 if (!facts.FolderReachable)
-                    reason = FullBackupReason.BaseFolderUnreachable;
+                    reason = FullBackupReason.DestinationUnreachable;
                 else if (trusted.Count < existing.Count
                     && (trusted.Count == 0 || existing.Any(backup => !backup.IsIncremental)))
                     // Backups were left out because they predate the catalog chain.
                     reason = FullBackupReason.BaseMissingFromCatalog;
                 else if (facts.Unreadable > 0)
-                    reason = FullBackupReason.BaseHeaderUnreadable;
+                    reason = FullBackupReason.EarlierVersionsUnreadable;
         }
 
         return new Resolved(destinationPath, basePath, reason);
@@ -343,7 +343,7 @@ public static class ScheduledBackupPath
 
     /// <summary>
     /// Selects the base backup and reports why the run writes a full backup instead of deriving from a
-    /// base (<see cref="FullBackupReason.NoBaseAvailable"/>: no backup; <see cref="FullBackupReason.NoBaseAvailableFallbackToFull"/>:
+    /// base (<see cref="FullBackupReason.NoPreviousBackup"/>: no backup; <see cref="FullBackupReason.NoBaseAvailableFallbackToFull"/>:
     /// no full backup; <see cref="FullBackupReason.FullEveryWeekDue"/> or <see cref="FullBackupReason.FullEveryMonthDue"/>:
     /// a due cadence; <see cref="FullBackupReason.IncrementalCountReached"/>: the incremental count was
     /// reached); <see cref="FullBackupReason.Full"/> when a definition's strategy is <c>Full</c> and
@@ -367,7 +367,7 @@ public static class ScheduledBackupPath
 
         if (existing.Count == 0)
         {
-            reason = FullBackupReason.NoBaseAvailable;
+            reason = FullBackupReason.NoPreviousBackup;
             return null;
         }
 

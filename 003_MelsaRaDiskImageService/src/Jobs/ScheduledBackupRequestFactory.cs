@@ -134,7 +134,7 @@ public static class ScheduledBackupRequestFactory
    }
 
    private static bool IsVirtualDisk(BackupDefinitionDto definition) =>
-      !definition.IsFileBackup && definition.ImageFormat != BackupImageFormat.Flat;
+      !definition.IsFileBackup && definition.ImageFormat != BackupImageFormat.Omg;
 
    private static RunChain ResolveChain(
       BackupDefinitionDto definition,
@@ -153,14 +153,14 @@ public static class ScheduledBackupRequestFactory
          strategy,
          definition.FullEveryN,
          runUtc,
-         isFileBackup: definition.IsFileBackup,
-         cadence: definition.FullCadence,
+         fileBackup: definition.IsFileBackup,
+         fullCadence: definition.FullCadence,
          imageFormat: isVirtualDisk ? definition.ImageFormat : default,
          chainStartUtc: definition.ChainStartUtc,
          chainFileNames: definition.ChainFileNames,
          failedRunFileNames: failedRunFileNames,
          fileNameTemplate: definition.FileNameTemplate,
-         fileNameTemplateCulture: definition.FileNameTemplateCulture,
+         templateCulture: definition.FileNameTemplateCulture,
          // The run-file ledger (<see cref="BackupDefinitionDto.OwnRunFiles"/>).
          ownRunFiles: definition.OwnRunFiles,
          logger: logger);
@@ -179,7 +179,7 @@ public static class ScheduledBackupRequestFactory
             : isVirtualDisk
                ? FullBackupReason.VirtualDiskNonIncremental
                : forceFull
-                  ? FullBackupReason.ForcedAfterNavigationFailure
+                  ? FullBackupReason.ForcedByUser
                   : resolved.FullBackupReason);
    }
 
@@ -190,8 +190,8 @@ public static class ScheduledBackupRequestFactory
    public static IReadOnlyCollection<string> FailedRunFileNames(IEnumerable<JobDto> jobs) =>
       jobs
          .Where(j =>
-            j.Type == JobType.CreateBackup
-            && j.State is JobState.Failure or JobState.Canceled
+            j.Type == JobType.Backup
+            && j.State is JobState.Failed or JobState.Cancelled
             && !string.IsNullOrWhiteSpace(j.DestinationPath))
          .Select(j => Path.GetFileName(j.DestinationPath))
          .Where(name => !string.IsNullOrEmpty(name))

@@ -40,7 +40,7 @@ public sealed class ServiceRestoreEnumerator
         bool isEncrypted;
         // An encryption type that cannot be read is reported as not encrypted, so enumeration
         // still goes on.
-        try { isEncrypted = image.GetEncryptionType() != EncryptionType.NO_ENCRYPTION; }
+        try { isEncrypted = image.GetEncryptionType() != DiskImageEAL.EncryptionTypes.NonEncryption; }
         catch { isEncrypted = false; }
 
         var partitions = new List<ImagePartitionDescriptor>();
@@ -51,14 +51,14 @@ public sealed class ServiceRestoreEnumerator
             var drive = driveList.Get(d);
             // The whole-drive entry comes first and has offset 0, followed by that disk's volumes
             // and then its regions.
-            partitions.Add(new ImagePartitionDescriptor(DriveIndex: (int)d, Kind: RestoreMappingKind.Drive, Offset: 0,
+            partitions.Add(new ImagePartitionDescriptor(DiskIndex: (int)d, Kind: RestoreMappingKind.Disk, Offset: 0,
                 Size: SafeSize(drive.GetSize), Handle: drive));
 
             var volumeList = new ImageDriveVolumeList(drive);
             for (uint v = 0; v < volumeList.GetCount(); v++)
             {
                 var volume = volumeList.Get(v);
-                partitions.Add(new ImagePartitionDescriptor(DriveIndex: (int)d, Kind: RestoreMappingKind.Volume,
+                partitions.Add(new ImagePartitionDescriptor(DiskIndex: (int)d, Kind: RestoreMappingKind.Volume,
                     Offset: SafeSize(volume.GetOffset), Size: SafeSize(volume.GetSize), Handle: volume));
             }
 
@@ -66,7 +66,7 @@ public sealed class ServiceRestoreEnumerator
             for (uint r = 0; r < regionList.GetCount(); r++)
             {
                 var region = regionList.Get(r);
-                partitions.Add(new ImagePartitionDescriptor(DriveIndex: (int)d, Kind: RestoreMappingKind.Region,
+                partitions.Add(new ImagePartitionDescriptor(DiskIndex: (int)d, Kind: RestoreMappingKind.Region,
                     Offset: SafeSize(region.GetOffset), Size: SafeSize(region.GetSize), Handle: region));
             }
         }
@@ -115,10 +115,10 @@ public sealed class ServiceRestoreEnumerator
             var serial = SafeSerial(physicalPath);
             var driveSize = SafeSize(drive.GetSize);
 
-            partitions.Add(new TargetPartitionDescriptor(RestoreMappingKind.Drive, driveGuid, Offset: 0,
+            partitions.Add(new TargetPartitionDescriptor(RestoreMappingKind.Disk, driveGuid, Offset: 0,
                 Size: driveSize, Handle: drive, HostsRunningOs: hostsRunningOs,
                 HostsSourceImage: hostsSourceImage(0, driveSize, true),
-                DriveIndex: (int)d, DiskSignature: signature, DiskSerial: serial));
+                DiskOrdinal: (int)d, DiskSignature: signature, DiskSerial: serial));
 
             for (uint v = 0; v < volumeCount; v++)
             {
@@ -128,7 +128,7 @@ public sealed class ServiceRestoreEnumerator
                 partitions.Add(new TargetPartitionDescriptor(RestoreMappingKind.Volume, driveGuid,
                     volumeOffset, volumeSize, Handle: volume, HostsRunningOs: hostsRunningOs,
                     HostsSourceImage: hostsSourceImage(volumeOffset, volumeSize, false),
-                    DriveIndex: (int)d, DiskSignature: signature, DiskSerial: serial));
+                    DiskOrdinal: (int)d, DiskSignature: signature, DiskSerial: serial));
             }
 
             var regionList = drive.GetRegionList();
@@ -141,7 +141,7 @@ public sealed class ServiceRestoreEnumerator
                 partitions.Add(new TargetPartitionDescriptor(RestoreMappingKind.Region, driveGuid,
                     regionOffset, regionSize, Handle: region, HostsRunningOs: hostsRunningOs,
                     HostsSourceImage: hostsSourceImage(regionOffset, regionSize, false),
-                    DriveIndex: (int)d, DiskSignature: signature, DiskSerial: serial));
+                    DiskOrdinal: (int)d, DiskSignature: signature, DiskSerial: serial));
             }
         }
 

@@ -1,7 +1,5 @@
 using MelsaRa.DiskImage.Contracts.DTOs;
-using MelsaRa.DiskImage.Contracts.Helpers;
 using MelsaRa.DiskImage.Contracts.Retention;
-using MelsaRa.DiskImage.Service.Helpers;
 using System.Globalization;
 
 namespace MelsaRa.DiskImage.Service.Jobs;

@@ -99,7 +99,7 @@ public sealed class ServiceStorageResolver
                     driveEntry.VolumeOffsets.Add(offset);
                 }
                 volumeEntries.Add(new VolumeEntry(volume, guid, offset,
-                    SafeCall(volume.GetSize), NormalizeLetter(volume.GetVolumeLetter())));
+                    SafeCall(volume.GetSize), NormalizeLetter(volume.GetVolumeLetter().ToString())));
             }
 
             RegionList regList = drive.GetRegionList();
@@ -123,7 +123,7 @@ public sealed class ServiceStorageResolver
         {
             // Deduplication uses the formatted token, so two raw spellings of the same disk
             // resolve once and the second one is silently dropped, not reported as unresolved.
-            if (token.Kind != SourceVolumeToken.SelectionKind.Disk ||
+            if (token.Kind != SourceVolumeToken.SelectionKind.WholeDisk ||
                 !driveSources.Add(token.Format()))
             {
                 continue;
@@ -154,7 +154,7 @@ public sealed class ServiceStorageResolver
         {
             switch (token.Kind)
             {
-                case SourceVolumeToken.SelectionKind.Volume:
+                case SourceVolumeToken.SelectionKind.Partition:
                     // Already covered by a whole-disk selection: the disk token carries the
                     // image for both, and a duplicate would snapshot the volume a second time.
                     if (token.DiskId.Length > 0 && diskCovered.Contains(token.DiskId))
@@ -212,7 +212,7 @@ public sealed class ServiceStorageResolver
                         raw, region.Guid, region.Offset, region.Size);
                     break;
 
-                case SourceVolumeToken.SelectionKind.LegacyLetter:
+                case SourceVolumeToken.SelectionKind.DriveLetter:
                     if (!driveSources.Add(token.Format()))
                     {
                         break;

@@ -8,7 +8,6 @@ using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Info;
 using MelsaRa.DiskImage.Shared.Logic.Support;
 using MelsaRa.Shared.Lib.Base.Settings;
-using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.DiskImage.Shared.Configuration
 {
@@ -182,9 +181,9 @@ namespace MelsaRa.DiskImage.Shared.Configuration
 
 		public bool ValidateBackups { get; set; }
 
-		public bool IsForensic => ImageType == DiskImageEAL.ImageTypes.Forensic || ImageType == DiskImageEAL.ImageTypes.Raw;
+		public bool IsForensic => ImageType == DiskImageEAL.ImageTypes.Forensic || ImageType == DiskImageEAL.ImageTypes.Forensic;
 
-		public bool IsCompressed => Compression != DiskImageEAL.CompressionTypes.NONE;
+		public bool IsCompressed => Compression != DiskImageEAL.CompressionTypes.NonCompression;
 
 		/// <summary>
 		/// Folder of the image template.
@@ -310,11 +309,11 @@ namespace MelsaRa.DiskImage.Shared.Configuration
 
 		public BackupStrategy BackupStrategy { get; set; } = BackupStrategy.Incremental;
 
-		public DiskImageEAL.ImageTypes ImageType { get; set; } = DiskImageEAL.ImageTypes.Sparse;
+		public DiskImageEAL.ImageTypes ImageType { get; set; } = DiskImageEAL.ImageTypes.UsedSectors;
 
-		public DiskImageEAL.ImageFormat ImageFormat { get; set; } = DiskImageEAL.ImageFormat.Dynamic;
+		public DiskImageEAL.ImageFormat ImageFormat { get; set; } = DiskImageEAL.ImageFormat.OODiskImage;
 
-		public DiskImageEAL.CompressionTypes Compression { get; set; } = DiskImageEAL.CompressionTypes.STANDARD;
+		public DiskImageEAL.CompressionTypes Compression { get; set; } = DiskImageEAL.CompressionTypes.LZNT1Standard;
 
 		public bool ReportEnabled { get; set; } = true;
 
@@ -345,7 +344,7 @@ namespace MelsaRa.DiskImage.Shared.Configuration
 			}
 		}
 
-		public bool AreEmptyRegionsAllowed => ImageType == DiskImageEAL.ImageTypes.Forensic || ImageType == DiskImageEAL.ImageTypes.Raw;
+		public bool AreEmptyRegionsAllowed => ImageType == DiskImageEAL.ImageTypes.Forensic || ImageType == DiskImageEAL.ImageTypes.Forensic;
 
 		public static FileFolderObjectCollection DefaultExcludedFolders
 		{

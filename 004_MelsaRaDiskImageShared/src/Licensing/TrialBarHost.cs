@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using MelsaRa.License.RegWizardLib.UI.Controls;
-using MelsaRa.Shared.Lib.UI.Controls;
+using MelsaRa.DiskImage.Shared.Controls;
 using System;
 using System.Collections.Generic;
 using System.Windows;

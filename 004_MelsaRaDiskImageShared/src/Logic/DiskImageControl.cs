@@ -527,7 +527,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 
             #endregion // ToImage objects (volumes, drives) from EAL
 
-            bool isVHDorVHDX = backupSet.BackupSettings.ImageFormat is DiskImageEAL.ImageFormat.VHD or DiskImageEAL.ImageFormat.VHDX;
+            bool isVHDorVHDX = backupSet.BackupSettings.ImageFormat is DiskImageEAL.ImageFormat.VHDImage or DiskImageEAL.ImageFormat.VHDXImage;
 
             // Validate the whole VHD/VHDX selection before starting the run.
             string? virtualDiskSourcePath = null;
@@ -836,7 +836,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 
         private TaskResult CreateVirtualDiskImage(BackupFile newBackupFile, string sourcePhysicalPath, BackupSet backupSet)
         {
-            VirtualDiskFormat virtualDiskFormat = backupSet.BackupSettings.ImageFormat == DiskImageEAL.ImageFormat.VHD
+            VirtualDiskFormat virtualDiskFormat = backupSet.BackupSettings.ImageFormat == DiskImageEAL.ImageFormat.VHDImage
                 ? VirtualDiskFormat.Vhd
                 : VirtualDiskFormat.Vhdx;
 
@@ -866,7 +866,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
             if (Cancelled)
                 cancellation.Cancel();
 
-            bool fixedSizeDestination = backupSet.BackupSettings.ImageType == DiskImageEAL.ImageTypes.FIXED;
+            bool fixedSizeDestination = backupSet.BackupSettings.ImageType == DiskImageEAL.ImageTypes.Forensic;
             ulong copiedBytes = 0;
 
             // The byte counter is updated by one progress channel and read by the other, so the

@@ -179,8 +179,8 @@ public static class MountFailureDiagnostics
     public static string? SummarizeEngineErrorPair(DiskImageEAL.EngineErrors engineError, DiskImageEAL.NtStatusErrors ntStatus)
     {
         // -1 means "no information"; it would only add noise to a single-line summary.
-        if (engineError == DiskImageEAL.EngineErrors.INFORMATION_UNAVAILABLE
-            && ntStatus == DiskImageEAL.NtStatusErrors.INFORMATION_UNAVAILABLE)
+        if (engineError == DiskImageEAL.EngineErrors.INVALID_ERROR_CODE
+            && ntStatus == DiskImageEAL.NtStatusErrors.INVALID_ERROR_CODE)
             return null;
 
         // Either value alone can still be informative, so the pair is kept unless both are

@@ -42,7 +42,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 
 				Report.Info(Phase);
 
-				return DiskImageEALStatus.ResultEnum.Okay;
+				return DiskImageEALStatus.ResultEnum.Success;
 			};
 
 			DiskImageEAL.OnProcessImageRestore = (DiskImageEALStatus diskImageEALStatus) =>
@@ -57,7 +57,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 				Report.Info(Phase);
 				Report.Progress(CurrentPhaseProgress, BytesProcessed);
 
-				return DiskImageEALStatus.ResultEnum.Okay;
+				return DiskImageEALStatus.ResultEnum.Success;
 			};
 
 			// Forwards the throughput reading the image engine publishes.
@@ -66,7 +66,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 				// Only stores the reading; the property raises a change notification solely when
 				// the value differs, so repeated equal readings cause no UI traffic.
 				ThroughputReadingInBytesPerSecond = diskImageEALStatus.ThroughputBytesPerSecond;
-				return DiskImageEALStatus.ResultEnum.Okay;
+				return DiskImageEALStatus.ResultEnum.Success;
 			};
 
 
@@ -78,7 +78,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 				bufferToFill = RestoreFileBasedAnswer;
 				Log?.Info($"{nameof(StatusImageRestore)}: engine callback CREATE_TARGET_DRIVE_IDENTICAL_WITH_SOURCE " +
 				         $"answered file-based: {bufferToShow}");
-				return DiskImageEALStatus.ResultEnum.Okay;
+				return DiskImageEALStatus.ResultEnum.Success;
 			};
 
 			// Lets the user choose a substitute target volume size when the engine asks for one.
@@ -185,7 +185,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 					$"{nameof(StatusImageRestore)}.{nameof(OnDefineTargetVolumeSize)}: " +
 					$"User selected size: {newSize} bytes");
 
-				return MelsaRa.DiskImage.EAL.Lib.DiskImageEALStatus.ResultEnum.Okay;
+				return MelsaRa.DiskImage.EAL.Lib.DiskImageEALStatus.ResultEnum.Success;
 			}
 			catch (Exception exception)
 			{

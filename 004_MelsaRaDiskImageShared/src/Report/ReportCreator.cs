@@ -232,16 +232,16 @@ namespace MelsaRa.DiskImage.Shared.Report {
         /// </summary>
         public static string? MapFullBackupReason(FullBackupReason? reason) => reason switch {
             Contracts.Enums.FullBackupReason.ForcedByUser => Properties.Report.FullBackupReason_ForcedByUser,
-            Contracts.Enums.FullBackupReason.VirtualDisk => Properties.Report.FullBackupReason_VirtualDisk,
+            Contracts.Enums.FullBackupReason.VirtualDiskNonIncremental => Properties.Report.FullBackupReason_VirtualDisk,
             Contracts.Enums.FullBackupReason.DestinationUnreachable => Properties.Report.FullBackupReason_DestinationUnreachable,
-            Contracts.Enums.FullBackupReason.NoEarlierVersion => Properties.Report.FullBackupReason_NoEarlierVersion,
+            Contracts.Enums.FullBackupReason.NoPreviousBackup => Properties.Report.FullBackupReason_NoEarlierVersion,
             Contracts.Enums.FullBackupReason.EarlierVersionsUnreadable => Properties.Report.FullBackupReason_EarlierVersionsUnreadable,
-            Contracts.Enums.FullBackupReason.SourcesChanged => Properties.Report.FullBackupReason_SourcesChanged,
-            Contracts.Enums.FullBackupReason.NoFullBackupFound => Properties.Report.FullBackupReason_NoFullBackupFound,
-            Contracts.Enums.FullBackupReason.NewWeek => Properties.Report.FullBackupReason_NewWeek,
-            Contracts.Enums.FullBackupReason.NewMonth => Properties.Report.FullBackupReason_NewMonth,
-            Contracts.Enums.FullBackupReason.ChainLimitReached => Properties.Report.FullBackupReason_ChainLimitReached,
-            Contracts.Enums.FullBackupReason.BaseMissesSources => Properties.Report.FullBackupReason_BaseMissesSources,
+            Contracts.Enums.FullBackupReason.BaseMissingFromCatalog => Properties.Report.FullBackupReason_SourcesChanged,
+            Contracts.Enums.FullBackupReason.NoBaseAvailableFallbackToFull => Properties.Report.FullBackupReason_NoFullBackupFound,
+            Contracts.Enums.FullBackupReason.FullEveryWeekDue => Properties.Report.FullBackupReason_NewWeek,
+            Contracts.Enums.FullBackupReason.FullEveryMonthDue => Properties.Report.FullBackupReason_NewMonth,
+            Contracts.Enums.FullBackupReason.IncrementalCountReached => Properties.Report.FullBackupReason_ChainLimitReached,
+            Contracts.Enums.FullBackupReason.BaseMissingSources => Properties.Report.FullBackupReason_BaseMissesSources,
             Contracts.Enums.FullBackupReason.BaseNotMatchingThisComputer => Properties.Report.FullBackupReason_BaseNotMatchingThisComputer,
             _ => null
         };

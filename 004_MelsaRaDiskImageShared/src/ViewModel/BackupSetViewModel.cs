@@ -11,7 +11,6 @@ using MelsaRa.Shared.Lib.UI.Converter;
 using MelsaRa.DiskImage.Shared.Logic.Status;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using static MelsaRa.DiskImage.Shared.Logic.Backup.BackupSet;
-using MelsaRa.DiskImage.Shared.Collection;
 using System.IO;
 using System.Linq;
 
@@ -501,7 +500,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
 
         #region Methods
 
-        public DeletionRequest GetDeletionRequest()
+        public BackupSet.DeletionRequest GetDeletionRequest()
         {
             return BackupSet.CreateDeletionRequest();
         }
@@ -892,7 +891,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
                         return backupSet?.IsEmptySpaceSelected == true ? Resources.Properties.Resources.BackupSet_UsedSectorsWithForensic_Template : Resources.Properties.Resources.BackupSet_UsedSectors_Template;
                     case DiskImageEAL.ImageTypes.Forensic:
                         return Resources.Properties.Resources.BackupSet_Forensic_Template;
-                    case DiskImageEAL.ImageTypes.Direct:
+                    case DiskImageEAL.ImageTypes.DirectForensic:
                         return Resources.Properties.Resources.BackupSet_DirectForensic_Template;
                 }
             }
@@ -905,9 +904,9 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
             {
                 switch (imageFormat.Value)
                 {
-                    case DiskImageEAL.ImageFormat.VHD:
+                    case DiskImageEAL.ImageFormat.VHDImage:
                         return Resources.Properties.Settings.ImageFormat_VHD;
-                    case DiskImageEAL.ImageFormat.VHDX:
+                    case DiskImageEAL.ImageFormat.VHDXImage:
                         return Resources.Properties.Settings.ImageFormat_VHDX;
                 }
             }
@@ -969,7 +968,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
             {
                 switch (compression.Value)
                 {
-                    case DiskImageEAL.CompressionTypes.None:
+                    case DiskImageEAL.CompressionTypes.NonCompression:
                         break;
                     case DiskImageEAL.CompressionTypes.LZNT1Standard:
                         return Resources.Properties.Settings.CompressionType_LZNT1Standard;
@@ -981,7 +980,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
                         return Resources.Properties.Settings.CompressionType_BZIP2BlockSize4K;
                     case (DiskImageEAL.CompressionTypes.BZIP2BlockSize9K):
                         return Resources.Properties.Settings.CompressionType_BZIP2BlockSize9K;
-                    case (DiskImageEAL.CompressionTypes.ZIP):
+                    case (DiskImageEAL.CompressionTypes.ZIPDeflateCompression):
                         return Resources.Properties.Settings.CompressionType_ZIPDeflateCompression;
                 }
             }
@@ -996,7 +995,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
         {
             // Historical mode shows the interval and the extras side-by-side.
             if (settings != null
-                && settings.RetentionPolicy.EffectiveMode == MelsaRa.DiskImage.Contracts.Retention.RetentionMode.Historical)
+                && settings.RetentionPolicy.EffectiveMode == MelsaRa.DiskImage.Contracts.Retention.RetentionMode.History)
             {
                 var (intervalText, extrasText) = MelsaRa.DiskImage.Shared.Logic.Backup.History.HistoryOptions.Describe(settings);
 
@@ -1012,7 +1011,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
         public static string GetRetentionPolicyText(Configuration.Settings.RetentionPolicy retentionPolicy)
         {
             if (retentionPolicy != null
-                && retentionPolicy.EffectiveMode == MelsaRa.DiskImage.Contracts.Retention.RetentionMode.KeepN)
+                && retentionPolicy.EffectiveMode == MelsaRa.DiskImage.Contracts.Retention.RetentionMode.FixedNumber)
             {
                 return string.Format(Resources.Properties.Settings.RetentionPolicy_MaxBackups_Template, retentionPolicy.MaxBackupsToRetain);
             }

@@ -6,7 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 using MelsaRa.DiskImage.EAL.Lib;
-using MelsaRa.DiskImage.EAL.Lib.Region;
+using static MelsaRa.DiskImage.EAL.Lib.Region;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.Shared.Lib.DiskControls.Drives;
@@ -264,11 +264,11 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
                 {
                     switch (DiskImagePartition.RegionFlags)
                     {
-                        case RegionFlags.Mbr:
+                        case RegionFlags.MBRRegion:
                             return Resources.DiskImagePartition_DriveType_MBR;
-                        case RegionFlags.Ldm:
+                        case RegionFlags.LDMRegion:
                             return Resources.DiskImagePartition_DriveType_LDM;
-                        case RegionFlags.Gpt:
+                        case RegionFlags.GPTRegion:
                             return Resources.DiskImagePartition_DriveType_GPT;
                         default:
                             break;

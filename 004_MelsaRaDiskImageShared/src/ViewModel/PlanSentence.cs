@@ -149,10 +149,10 @@ public static class PlanSentence
             HistoryChoice.KeepEverything => Resources.PlanSentence_History_Everything,
             _ => policy.EffectiveMode switch
             {
-                RetentionMode.NewestUpTo => string.Format(
+                RetentionMode.FixedNumber => string.Format(
                     Resources.PlanSentence_History_LastN,
                     policy.MaxBackupsToRetain),
-                RetentionMode.TimeTiers => Tiers(policy),
+                RetentionMode.History => Tiers(policy),
                 _ => Resources.PlanSentence_History_Everything,
             },
         };

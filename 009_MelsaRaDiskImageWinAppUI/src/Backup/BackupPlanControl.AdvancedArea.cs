@@ -180,7 +180,7 @@ public partial class BackupPlanControl
 
         // An unrun plan with retention disabled gets smart rotation at once and may later get a
         // better default from the estimate.
-        if (firstShow && IsUnrunPlan && BackupSet.BackupSettings.RetentionPolicy.Mode == RetentionMode.RetentionDisabled)
+        if (firstShow && IsUnrunPlan && BackupSet.BackupSettings.RetentionPolicy.Mode == RetentionMode.KeepAllBackups)
         {
             HistoryChoices.Apply(HistoryChoice.SmartRotation, BackupSet.BackupSettings);
             _historyNeedsDefault = true;
@@ -402,7 +402,7 @@ public partial class BackupPlanControl
             // format.
             var formatCapable = BackupSet.IsBackupScopeFiles
                                 || (BackupSet.IsBackupScopeDrivesOrComputer
-                                    && BackupSet.BackupSettings.ImageFormat == DiskImageEAL.ImageFormat.Secure);
+                                    && BackupSet.BackupSettings.ImageFormat == DiskImageEAL.ImageFormat.OODiskImage);
 
             // A format that cannot encrypt unchecks the box without asking.
             if (!formatCapable && (UsePassword.IsChecked ?? false))

@@ -730,8 +730,8 @@ public partial class CreateBackupControl: BaseControl
         // passes.
         if (BackupSet == null ||
             !BackupSet.IsBackupScopeDrivesOrComputer ||
-            BackupSet.BackupSettings.ImageFormat != DiskImageEAL.ImageFormat.VHD &&
-            BackupSet.BackupSettings.ImageFormat != DiskImageEAL.ImageFormat.VHDX)
+            BackupSet.BackupSettings.ImageFormat != DiskImageEAL.ImageFormat.VHDImage &&
+            BackupSet.BackupSettings.ImageFormat != DiskImageEAL.ImageFormat.VHDXImage)
         {
             return true;
         }

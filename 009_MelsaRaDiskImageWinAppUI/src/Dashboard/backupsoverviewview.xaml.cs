@@ -441,7 +441,7 @@ public partial class BackupsOverviewView : UserControl
 
         // Surfaced only where it says something other than the default: a task
         // that caps the number of versions it keeps.
-        if (representative.BackupSettings.RetentionPolicy.EffectiveMode == RetentionMode.LastVersions)
+        if (representative.BackupSettings.RetentionPolicy.EffectiveMode == RetentionMode.FixedNumber)
         {
             parts.Add(string.Format(CultureInfo.CurrentCulture,
                 Properties.Resources.BackupOverview_Task_History,

@@ -672,7 +672,7 @@ public partial class ManageOneBackupControl : BaseControl
         bool canBeEncrypted = set != null
                               && (set.IsBackupScopeFiles
                                   || (set.IsBackupScopeDrivesOrComputer
-                                      && set.BackupSettings.ImageFormat == DiskImageEAL.ImageFormat.odi));
+                                      && set.BackupSettings.ImageFormat == DiskImageEAL.ImageFormat.OODiskImage));
         EncryptionRow.Value = hasPassword ? MelsaRa.DiskImage.Resources.Properties.Settings.On : MelsaRa.DiskImage.Resources.Properties.Settings.Off;
 
         if((hasPassword || canBeEncrypted) && set?.CanChangeEncryption == true)
@@ -927,7 +927,7 @@ public partial class ManageOneBackupControl : BaseControl
         bool filesTask = set.IsBackupScopeFiles;
         // Images in a format other than .odi show no compression. File backups show none of the
         // format, only compression and validation.
-        bool otherFormat = !filesTask && settings.ImageFormat != DiskImageEAL.ImageFormat.odi;
+        bool otherFormat = !filesTask && settings.ImageFormat != DiskImageEAL.ImageFormat.OODiskImage;
         var parts = new List<string>();
         if(!filesTask)
         {
@@ -936,7 +936,7 @@ public partial class ManageOneBackupControl : BaseControl
         if(!otherFormat)
         {
             var method = set.EffectiveCompression;
-            parts.Add(method == DiskImageEAL.CompressionTypes.None
+            parts.Add(method == DiskImageEAL.CompressionTypes.NonCompression
                           ? Res.ManageOneBackup_Options_NoCompression
                           : BackupSetViewModel.GetCompressionTypeText(method));
         }
@@ -989,7 +989,7 @@ public partial class ManageOneBackupControl : BaseControl
         set.BackupSettings = dialog.NewBackupSettings.Clone();
         dialog.PromoteToDefaultsIfRequested();
         // A changed image format removes a password the new one cannot carry.
-        if(!set.IsBackupScopeFiles && set.BackupSettings.ImageFormat != DiskImageEAL.ImageFormat.odi)
+        if(!set.IsBackupScopeFiles && set.BackupSettings.ImageFormat != DiskImageEAL.ImageFormat.OODiskImage)
         {
             set.TryRemovePassword();
         }

@@ -48,7 +48,7 @@ internal sealed class BackupOptionsPages
         _settings = settings;
         // NONE is never stored as the remembered type, so turning compression on always restores a
         // real type. Stored NONE gives LZNT1Standard; stored BZIP2_9 stays BZIP2_9.
-        _lastCompression = settings.Compression == DiskImageEAL.CompressionTypes.NONE
+        _lastCompression = settings.Compression == DiskImageEAL.CompressionTypes.NonCompression
             ? DiskImageEAL.CompressionTypes.LZNT1Standard
             : settings.Compression;
     }
@@ -132,7 +132,7 @@ internal sealed class BackupOptionsPages
         {
             Key = $"{PageFormat}.imageformat",
             Title = Resources.Properties.Settings.Tab_Title_ImageFormat,
-            FallbackValue = DiskImageEAL.ImageFormat.DISK_IMAGE_FORMAT,
+            FallbackValue = DiskImageEAL.ImageFormat.OODiskImage,
             Getter = () => _settings.ImageFormat,
             Setter = value =>
             {
@@ -144,33 +144,33 @@ internal sealed class BackupOptionsPages
                 }
 
                 _settings.ImageFormat = format;
-                if (format != DiskImageEAL.ImageFormat.DISK_IMAGE_FORMAT)
+                if (format != DiskImageEAL.ImageFormat.OODiskImage)
                 {
                     // The forensic technologies are enabled only for the native format, so
                     // switching to VHD or VHDX resets the technology to used sectors; otherwise a
                     // forensic type could stay stored with no enabled option to match it.
-                    _settings.ImageType = DiskImageEAL.ImageTypes.USED_SECTORS;
+                    _settings.ImageType = DiskImageEAL.ImageTypes.UsedSectors;
                 }
             },
             Describe = () => _settings.ImageFormat switch
             {
-                DiskImageEAL.ImageFormat.VHD => Resources.Properties.Settings.ImageFormat_VHD_Info,
-                DiskImageEAL.ImageFormat.VHDX => Resources.Properties.Settings.ImageFormat_VHDX_Info,
+                DiskImageEAL.ImageFormat.VHDImage => Resources.Properties.Settings.ImageFormat_VHD_Info,
+                DiskImageEAL.ImageFormat.VHDXImage => Resources.Properties.Settings.ImageFormat_VHDX_Info,
                 _ => Resources.Properties.Settings.ImageFormat_DiskImage_Info,
             },
             EnabledWhen = () => !IsReadOnly,
             ControlMinWidth = 260,
         }
-            .Add(DiskImageEAL.ImageFormat.DISK_IMAGE_FORMAT, Resources.Properties.Settings.ImageFormat_DiskImage)
-            .Add(DiskImageEAL.ImageFormat.VHD, Resources.Properties.Settings.ImageFormat_VHD)
-            .Add(DiskImageEAL.ImageFormat.VHDX, Resources.Properties.Settings.ImageFormat_VHDX);
+            .Add(DiskImageEAL.ImageFormat.OODiskImage, Resources.Properties.Settings.ImageFormat_DiskImage)
+            .Add(DiskImageEAL.ImageFormat.VHDImage, Resources.Properties.Settings.ImageFormat_VHD)
+            .Add(DiskImageEAL.ImageFormat.VHDXImage, Resources.Properties.Settings.ImageFormat_VHDX);
 
         // Technology: used sectors or forensic.
         var imageType = new SettingsChoice
         {
             Key = $"{PageFormat}.technology",
             Title = Resources.Properties.Settings.Tab_Title_ImageType,
-            FallbackValue = DiskImageEAL.ImageTypes.USED_SECTORS,
+            FallbackValue = DiskImageEAL.ImageTypes.UsedSectors,
             Getter = () => _settings.ImageType,
             Setter = value =>
             {
@@ -181,8 +181,8 @@ internal sealed class BackupOptionsPages
             },
             Describe = () => _settings.ImageType switch
             {
-                DiskImageEAL.ImageTypes.DISK_IMAGE_FORENSIC => Resources.Properties.Settings.ImageType_Forensic_Info,
-                DiskImageEAL.ImageTypes.DIRECT_DISK_IMAGE_FORENSIC => Resources.Properties.Settings.ImageType_DirectForensic_Info,
+                DiskImageEAL.ImageTypes.Forensic => Resources.Properties.Settings.ImageType_Forensic_Info,
+                DiskImageEAL.ImageTypes.DirectForensic => Resources.Properties.Settings.ImageType_DirectForensic_Info,
                 _ => Resources.Properties.Settings.ImageType_UsedSectors_Info,
             },
             Explain = () => IsRalleTor && !SharedConfig.IsFortressMode
@@ -191,11 +191,11 @@ internal sealed class BackupOptionsPages
             EnabledWhen = () => !IsReadOnly,
             ControlMinWidth = 260,
         };
-        imageType.Options.Add(new SettingsChoiceOption(DiskImageEAL.ImageTypes.USED_SECTORS, Resources.Properties.Settings.ImageType_UsedSectors));
-        imageType.Options.Add(new SettingsChoiceOption(DiskImageEAL.ImageTypes.DISK_IMAGE_FORENSIC, Resources.Properties.Settings.ImageType_Forensic) { EnabledWhen = () => IsRalleTor });
+        imageType.Options.Add(new SettingsChoiceOption(DiskImageEAL.ImageTypes.UsedSectors, Resources.Properties.Settings.ImageType_UsedSectors));
+        imageType.Options.Add(new SettingsChoiceOption(DiskImageEAL.ImageTypes.Forensic, Resources.Properties.Settings.ImageType_Forensic) { EnabledWhen = () => IsRalleTor });
         // Direct forensic needs both the native format and fortress mode; plain forensic needs
         // only the native format.
-        imageType.Options.Add(new SettingsChoiceOption(DiskImageEAL.ImageTypes.DIRECT_DISK_IMAGE_FORENSIC, Resources.Properties.Settings.ImageType_DirectForensic) { EnabledWhen = () => IsRalleTor && SharedConfig.IsFortressMode });
+        imageType.Options.Add(new SettingsChoiceOption(DiskImageEAL.ImageTypes.DirectForensic, Resources.Properties.Settings.ImageType_DirectForensic) { EnabledWhen = () => IsRalleTor && SharedConfig.IsFortressMode });
 
         // File backups hide the format and technology choices and their notes, but still show
         // compression.
@@ -216,14 +216,14 @@ internal sealed class BackupOptionsPages
         {
             // This clamp runs before the compression controls are built, so their getters never
             // return ZIP for an image backup, where ZIP is not in the option list.
-            if (_settings.Compression == DiskImageEAL.CompressionTypes.ZIP_DEFLATE_COMPRESSION)
+            if (_settings.Compression == DiskImageEAL.CompressionTypes.ZIPDeflateCompression)
             {
                 _settings.Compression = DiskImageEAL.CompressionTypes.LZNT1Standard;
             }
 
             // The remembered type is clamped too; otherwise the toggle's setter could write ZIP
             // back when compression is turned on again.
-            if (_lastCompression == DiskImageEAL.CompressionTypes.ZIP_DEFLATE_COMPRESSION)
+            if (_lastCompression == DiskImageEAL.CompressionTypes.ZIPDeflateCompression)
             {
                 _lastCompression = DiskImageEAL.CompressionTypes.LZNT1Standard;
             }
@@ -236,8 +236,8 @@ internal sealed class BackupOptionsPages
             Key = $"{PageFormat}.compression",
             Title = Resources.Properties.Settings.CompressionType_Enabled,
             Description = Resources.Properties.Settings.CompressionType_Enabled_Info,
-            Getter = () => _settings.Compression != DiskImageEAL.CompressionTypes.NONE,
-            Setter = on => _settings.Compression = on ? _lastCompression : DiskImageEAL.CompressionTypes.NONE,
+            Getter = () => _settings.Compression != DiskImageEAL.CompressionTypes.NonCompression,
+            Setter = on => _settings.Compression = on ? _lastCompression : DiskImageEAL.CompressionTypes.NonCompression,
             EnabledWhen = () => IsRalleTor,
         };
 
@@ -248,7 +248,7 @@ internal sealed class BackupOptionsPages
             Key = $"{PageFormat}.compressiontype",
             Title = Resources.Properties.Settings.CompressionType,
             FallbackValue = DiskImageEAL.CompressionTypes.LZNT1Standard,
-            Getter = () => _settings.Compression == DiskImageEAL.CompressionTypes.NONE ? _lastCompression : _settings.Compression,
+            Getter = () => _settings.Compression == DiskImageEAL.CompressionTypes.NonCompression ? _lastCompression : _settings.Compression,
             Setter = value =>
             {
                 if (value is not DiskImageEAL.CompressionTypes compression)
@@ -261,13 +261,13 @@ internal sealed class BackupOptionsPages
                 _lastCompression = compression;
                 // It is written to the settings only while compression is on; while off, the
                 // setting stays NONE.
-                if (_settings.Compression != DiskImageEAL.CompressionTypes.NONE)
+                if (_settings.Compression != DiskImageEAL.CompressionTypes.NonCompression)
                 {
                     _settings.Compression = compression;
                 }
             },
-            Describe = () => DescribeCompression(_settings.Compression == DiskImageEAL.CompressionTypes.NONE ? _lastCompression : _settings.Compression),
-            EnabledWhen = () => IsRalleTor && _settings.Compression != DiskImageEAL.CompressionTypes.NONE,
+            Describe = () => DescribeCompression(_settings.Compression == DiskImageEAL.CompressionTypes.NonCompression ? _lastCompression : _settings.Compression),
+            EnabledWhen = () => IsRalleTor && _settings.Compression != DiskImageEAL.CompressionTypes.NonCompression,
             ControlMinWidth = 260,
         }
             .Add(DiskImageEAL.CompressionTypes.LZNT1Standard, Resources.Properties.Settings.CompressionType_LZNT1Standard)
@@ -277,13 +277,13 @@ internal sealed class BackupOptionsPages
         // and BZIP2 entries.
         if (!IsImageBackup)
         {
-            compressionType.Add(DiskImageEAL.CompressionTypes.ZIP_DEFLATE_COMPRESSION, Resources.Properties.Settings.CompressionType_ZIPDeflateCompression);
+            compressionType.Add(DiskImageEAL.CompressionTypes.ZIPDeflateCompression, Resources.Properties.Settings.CompressionType_ZIPDeflateCompression);
         }
 
         compressionType
-            .Add(DiskImageEAL.CompressionTypes.BZIP2_1_BLOCK_SIZE, Resources.Properties.Settings.CompressionType_BZIP2BlockSize1K)
-            .Add(DiskImageEAL.CompressionTypes.BZIP2_4_BLOCK_SIZE, Resources.Properties.Settings.CompressionType_BZIP2BlockSize4K)
-            .Add(DiskImageEAL.CompressionTypes.BZIP2_9_BLOCK_SIZE, Resources.Properties.Settings.CompressionType_BZIP2BlockSize9K);
+            .Add(DiskImageEAL.CompressionTypes.BZIP2BlockSize1K, Resources.Properties.Settings.CompressionType_BZIP2BlockSize1K)
+            .Add(DiskImageEAL.CompressionTypes.BZIP2BlockSize4K, Resources.Properties.Settings.CompressionType_BZIP2BlockSize4K)
+            .Add(DiskImageEAL.CompressionTypes.BZIP2BlockSize9K, Resources.Properties.Settings.CompressionType_BZIP2BlockSize9K);
 
         page.Add(new SettingsGroup(compressionOn, compressionType) { Header = Resources.Properties.Settings.Tab_Title_CompressionType });
         return page;
@@ -381,7 +381,7 @@ internal sealed class BackupOptionsPages
     /// This is read on every call, so the EnabledWhen, VisibleWhen and Explain lambdas that use it
     /// follow a format change made on the same page.
     /// </summary>
-    private bool IsRalleTor => _settings.ImageFormat == DiskImageEAL.ImageFormat.DISK_IMAGE_FORMAT;
+    private bool IsRalleTor => _settings.ImageFormat == DiskImageEAL.ImageFormat.OODiskImage;
 
     private void AddReadOnlyNote(SettingsPage page)
     {
@@ -398,10 +398,10 @@ internal sealed class BackupOptionsPages
         return compression switch
         {
             DiskImageEAL.CompressionTypes.LZNT1Maximum => Resources.Properties.Settings.CompressionType_LZNT1Maximum_Info,
-            DiskImageEAL.CompressionTypes.ZIP_DEFLATE_COMPRESSION => Resources.Properties.Settings.CompressionType_ZIPDeflateCompression_Info,
-            DiskImageEAL.CompressionTypes.BZIP2_1_BLOCK_SIZE => Resources.Properties.Settings.CompressionType_BZIP2BlockSize1K_Info,
-            DiskImageEAL.CompressionTypes.BZIP2_4_BLOCK_SIZE => Resources.Properties.Settings.CompressionType_BZIP2BlockSize4K_Info,
-            DiskImageEAL.CompressionTypes.BZIP2_9_BLOCK_SIZE => Resources.Properties.Settings.CompressionType_BZIP2BlockSize9K_Info,
+            DiskImageEAL.CompressionTypes.ZIPDeflateCompression => Resources.Properties.Settings.CompressionType_ZIPDeflateCompression_Info,
+            DiskImageEAL.CompressionTypes.BZIP2BlockSize1K => Resources.Properties.Settings.CompressionType_BZIP2BlockSize1K_Info,
+            DiskImageEAL.CompressionTypes.BZIP2BlockSize4K => Resources.Properties.Settings.CompressionType_BZIP2BlockSize4K_Info,
+            DiskImageEAL.CompressionTypes.BZIP2BlockSize9K => Resources.Properties.Settings.CompressionType_BZIP2BlockSize9K_Info,
             _ => Resources.Properties.Settings.CompressionType_LZNT1Standard_Info,
         };
     }

@@ -717,7 +717,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Shared
 
             // Lists the copied files only for a successful copy with at least one file. Every
             // other state shows a single line.
-            if (result.State == SecondCopyState.Copied && result.CopiedFiles is { Count: > 0 } copiedFiles)
+            if (result.State == SecondCopyState.Completed && result.CopiedFiles is { Count: > 0 } copiedFiles)
             {
                 ShowSecondCopyText(
                     string.Format(CultureInfo.CurrentCulture, Trans.ProgressControl_SecondCopy_CopiedFiles, _secondCopyDestination, copiedFiles.Count) +
@@ -804,7 +804,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Shared
 
         private static string StateTemplate(SecondCopyState state, bool uploaded) => state switch
         {
-            SecondCopyState.Copied => uploaded ? Trans.ProgressControl_SecondCopy_Uploaded : Trans.ProgressControl_SecondCopy_Copied,
+            SecondCopyState.Completed => uploaded ? Trans.ProgressControl_SecondCopy_Uploaded : Trans.ProgressControl_SecondCopy_Copied,
             SecondCopyState.Cancelled => Trans.ProgressControl_SecondCopy_Cancelled,
             _ => Trans.ProgressControl_SecondCopy_Failed
         };
@@ -1574,8 +1574,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Shared
             else if ((ProgressStatus?.BaseOperation.IsImageBackup ?? false)
                 && ProgressStatus is StatusImageBackup)
             {
-                if ((ProgressStatus as StatusImageBackup)?.ImageFormat == DiskImageEAL.ImageFormat.VHD
-                || (ProgressStatus as StatusImageBackup)?.ImageFormat == DiskImageEAL.ImageFormat.VHDX)
+                if ((ProgressStatus as StatusImageBackup)?.ImageFormat == DiskImageEAL.ImageFormat.VHDImage
+                || (ProgressStatus as StatusImageBackup)?.ImageFormat == DiskImageEAL.ImageFormat.VHDXImage)
                 {
                     InfoPanel_RestoringDrive.Visibility = Visibility.Collapsed;
                     InfoPanel_CreatingVHD.Visibility = Visibility.Visible;

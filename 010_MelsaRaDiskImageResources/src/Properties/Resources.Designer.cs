@@ -952,5 +952,200 @@ namespace MelsaRa.DiskImage.Resources.Properties {
                 return ResourceManager.GetString("BackupSet_BackupName_Imported", resourceCulture);
             }
         }
+        public static string BackupAndRestoreProgressControl_Validation {
+            get {
+                return ResourceManager.GetString("BackupAndRestoreProgressControl_Validation", resourceCulture);
+            }
+        }
+        public static string BackupDrivesControl_PartitionTable {
+            get {
+                return ResourceManager.GetString("BackupDrivesControl_PartitionTable", resourceCulture);
+            }
+        }
+        public static string BackupDrivesControl_StorageUtil {
+            get {
+                return ResourceManager.GetString("BackupDrivesControl_StorageUtil", resourceCulture);
+            }
+        }
+        public static string BackupDrivesControl_Suitable {
+            get {
+                return ResourceManager.GetString("BackupDrivesControl_Suitable", resourceCulture);
+            }
+        }
+        public static string BackupDrivesControl_Used {
+            get {
+                return ResourceManager.GetString("BackupDrivesControl_Used", resourceCulture);
+            }
+        }
+        public static string BackupDrives_LoadDrives {
+            get {
+                return ResourceManager.GetString("BackupDrives_LoadDrives", resourceCulture);
+            }
+        }
+        public static string BackupDrives_ShowPartitionMap {
+            get {
+                return ResourceManager.GetString("BackupDrives_ShowPartitionMap", resourceCulture);
+            }
+        }
+        public static string BackupDrives_ShowUnmappedSpace {
+            get {
+                return ResourceManager.GetString("BackupDrives_ShowUnmappedSpace", resourceCulture);
+            }
+        }
+        public static string CheckAndRepairWindow_Mode {
+            get {
+                return ResourceManager.GetString("CheckAndRepairWindow_Mode", resourceCulture);
+            }
+        }
+        public static string CheckAndRepair_DiskInfo_Header {
+            get {
+                return ResourceManager.GetString("CheckAndRepair_DiskInfo_Header", resourceCulture);
+            }
+        }
+        public static string DiskImagePartitionControl_ModernShowSuitableOnly {
+            get {
+                return ResourceManager.GetString("DiskImagePartitionControl_ModernShowSuitableOnly", resourceCulture);
+            }
+        }
+        public static string DiskImagePartitionControl_ModernViewMenu {
+            get {
+                return ResourceManager.GetString("DiskImagePartitionControl_ModernViewMenu", resourceCulture);
+            }
+        }
+        public static string DiskImagePartitionControl_ViewModeDetailed {
+            get {
+                return ResourceManager.GetString("DiskImagePartitionControl_ViewModeDetailed", resourceCulture);
+            }
+        }
+        public static string DiskImagePartitionControl_ViewModeLabel {
+            get {
+                return ResourceManager.GetString("DiskImagePartitionControl_ViewModeLabel", resourceCulture);
+            }
+        }
+        public static string DiskImagePartitionControl_ViewModeModern {
+            get {
+                return ResourceManager.GetString("DiskImagePartitionControl_ViewModeModern", resourceCulture);
+            }
+        }
+        public static string DiskImagePartitionControl_ViewModeSimplified {
+            get {
+                return ResourceManager.GetString("DiskImagePartitionControl_ViewModeSimplified", resourceCulture);
+            }
+        }
+        public static string PostBackupNextSteps_Mount_Action {
+            get {
+                return ResourceManager.GetString("PostBackupNextSteps_Mount_Action", resourceCulture);
+            }
+        }
+        public static string PostBackupNextSteps_Mount_Body {
+            get {
+                return ResourceManager.GetString("PostBackupNextSteps_Mount_Body", resourceCulture);
+            }
+        }
+        public static string PostBackupNextSteps_Mount_Title {
+            get {
+                return ResourceManager.GetString("PostBackupNextSteps_Mount_Title", resourceCulture);
+            }
+        }
+        public static string PostBackupNextSteps_Schedule_Action {
+            get {
+                return ResourceManager.GetString("PostBackupNextSteps_Schedule_Action", resourceCulture);
+            }
+        }
+        public static string PostBackupNextSteps_Schedule_Body {
+            get {
+                return ResourceManager.GetString("PostBackupNextSteps_Schedule_Body", resourceCulture);
+            }
+        }
+        public static string PostBackupNextSteps_Schedule_Title {
+            get {
+                return ResourceManager.GetString("PostBackupNextSteps_Schedule_Title", resourceCulture);
+            }
+        }
+        public static string PostBackupNextSteps_StartupMedia_Action {
+            get {
+                return ResourceManager.GetString("PostBackupNextSteps_StartupMedia_Action", resourceCulture);
+            }
+        }
+        public static string PostBackupNextSteps_StartupMedia_Body {
+            get {
+                return ResourceManager.GetString("PostBackupNextSteps_StartupMedia_Body", resourceCulture);
+            }
+        }
+        public static string PostBackupNextSteps_StartupMedia_Title {
+            get {
+                return ResourceManager.GetString("PostBackupNextSteps_StartupMedia_Title", resourceCulture);
+            }
+        }
+        public static string ProgressControl_DataProcessed {
+            get {
+                return ResourceManager.GetString("ProgressControl_DataProcessed", resourceCulture);
+            }
+        }
+        public static string ProgressControl_Errors_Label {
+            get {
+                return ResourceManager.GetString("ProgressControl_Errors_Label", resourceCulture);
+            }
+        }
+        public static string ProgressControl_Operation {
+            get {
+                return ResourceManager.GetString("ProgressControl_Operation", resourceCulture);
+            }
+        }
+        public static string ProgressControl_Shutdown_CheckBox {
+            get {
+                return ResourceManager.GetString("ProgressControl_Shutdown_CheckBox", resourceCulture);
+            }
+        }
+        public static string ProgressControl_Shutdown_CheckBox_ToolTip {
+            get {
+                return ResourceManager.GetString("ProgressControl_Shutdown_CheckBox_ToolTip", resourceCulture);
+            }
+        }
+        public static string ProgressControl_ValidateAfterBackup {
+            get {
+                return ResourceManager.GetString("ProgressControl_ValidateAfterBackup", resourceCulture);
+            }
+        }
+        public static string ProgressControl_ValidateAfterBackup_ToolTip {
+            get {
+                return ResourceManager.GetString("ProgressControl_ValidateAfterBackup_ToolTip", resourceCulture);
+            }
+        }
+        public static string ResultLabel_Description {
+            get {
+                return ResourceManager.GetString("ResultLabel_Description", resourceCulture);
+            }
+        }
+        public static string ResultLabel_Source {
+            get {
+                return ResourceManager.GetString("ResultLabel_Source", resourceCulture);
+            }
+        }
+        public static string ResultLabel_Status {
+            get {
+                return ResourceManager.GetString("ResultLabel_Status", resourceCulture);
+            }
+        }
+        public static string ResultLabel_Target {
+            get {
+                return ResourceManager.GetString("ResultLabel_Target", resourceCulture);
+            }
+        }
+        public static string SelectTargetPartitionDialog_SystemReserved_Explanation {
+            get {
+                return ResourceManager.GetString("SelectTargetPartitionDialog_SystemReserved_Explanation", resourceCulture);
+            }
+        }
+        public static string SelectTargetPartitionDialog_SystemReserved_Explanation_Header {
+            get {
+                return ResourceManager.GetString("SelectTargetPartitionDialog_SystemReserved_Explanation_Header", resourceCulture);
+            }
+        }
+        public static string Shell_BackupAlreadyRunning_Text {
+            get {
+                return ResourceManager.GetString("Shell_BackupAlreadyRunning_Text", resourceCulture);
+            }
+        }
     }
 }

@@ -1624,5 +1624,59 @@ namespace MelsaRa.DiskImage.Resources.Properties {
                 return ResourceManager.GetString("VirtualDiskSubtype_Label", resourceCulture);
             }
         }
+
+        public static string BackUpNow {
+            get {
+                return ResourceManager.GetString("BackUpNow", resourceCulture);
+            }
+        }
+
+        public static string ChangeBackupSetName {
+            get {
+                return ResourceManager.GetString("ChangeBackupSetName", resourceCulture);
+            }
+        }
+
+        public static string Dashboard_SystemTools_Title {
+            get {
+                return ResourceManager.GetString("Dashboard_SystemTools_Title", resourceCulture);
+            }
+        }
+
+        public static string RemoveBackupSet {
+            get {
+                return ResourceManager.GetString("RemoveBackupSet", resourceCulture);
+            }
+        }
+
+        public static string ReportView {
+            get {
+                return ResourceManager.GetString("ReportView", resourceCulture);
+            }
+        }
+
+        public static string ResetBackupSetName {
+            get {
+                return ResourceManager.GetString("ResetBackupSetName", resourceCulture);
+            }
+        }
+
+        public static string Restore {
+            get {
+                return ResourceManager.GetString("Restore", resourceCulture);
+            }
+        }
+
+        public static string StopBackupProgress {
+            get {
+                return ResourceManager.GetString("StopBackupProgress", resourceCulture);
+            }
+        }
+
+        public static string SystemControlDeleteSelectedItem {
+            get {
+                return ResourceManager.GetString("SystemControlDeleteSelectedItem", resourceCulture);
+            }
+        }
     }
 }

@@ -74,20 +74,20 @@ public sealed class SecondCopyOutcomeDto
     public DateTime? FinishedAtUtc { get; set; }
 
     /// <summary>
-    /// Every state other than Pending counts as settled.
+    /// Every state other than Running counts as settled.
     /// </summary>
     [JsonIgnore]
-    public bool IsSettled => State != SecondCopyState.Pending;
+    public bool IsSettled => State != SecondCopyState.Running;
 
     /// <summary>
-    /// A pending outcome with no remote holds the run open; with a remote, the same pending state
+    /// A running outcome with no remote holds the run open; with a remote, the same running state
     /// means the upload continues in the background.
     /// </summary>
     [JsonIgnore]
-    public bool HoldsRunOpen => State == SecondCopyState.Pending && Remote == null;
+    public bool HoldsRunOpen => State == SecondCopyState.Running && Remote == null;
 
     [JsonIgnore]
-    public bool IsUploadingInBackground => State == SecondCopyState.Pending && Remote != null;
+    public bool IsUploadingInBackground => State == SecondCopyState.Running && Remote != null;
 
     [JsonPropertyName("destinationPath")]
     public string DestinationPath { get; set; } = string.Empty;
@@ -107,9 +107,9 @@ public sealed class SecondCopyOutcomeDto
     private double? ComputeOverallPercent()
     {
         var planned = PlannedBytes.GetValueOrDefault();
-        // No percent without a positive planned size, and none once the outcome has left Pending,
+        // No percent without a positive planned size, and none once the outcome has left Running,
         // so a settled outcome never shows a stale bar.
-        if (!PlannedBytes.HasValue || planned <= 0 || State != SecondCopyState.Pending)
+        if (!PlannedBytes.HasValue || planned <= 0 || State != SecondCopyState.Running)
             return null;
         // A verified local copy runs the file's gauge twice: once for the copy, once for the hash check.
         var halves = Verify && Remote == null ? 2 : 1;

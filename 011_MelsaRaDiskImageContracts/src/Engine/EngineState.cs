@@ -57,6 +57,11 @@ public sealed class EngineJob
     /// </summary>
     public FullBackupReason? FullBackupReason { get; set; }
     public bool CompletedWithWarnings { get; set; }
+    public IReadOnlyList<string>? Warnings { get; set; }
+    /// <summary>
+    /// The job's end waits for a restart of the machine; the UI reads it as not finished by the job itself.
+    /// </summary>
+    public bool RestartDeferred { get; set; }
 }
 
 /// <summary>
@@ -235,7 +240,7 @@ public sealed class EngineConvertRequest
     /// <summary>
     /// VHDX unless another format is chosen.
     /// </summary>
-    public EngineVirtualDiskFormat TargetFormat { get; set; } = EngineVirtualDiskFormat.VHDX;
+    public EngineVirtualDiskFormat TargetFormat { get; set; } = EngineVirtualDiskFormat.Vhdx;
     public string? Description { get; set; }
     /// <summary>
     /// The source's password ^ a sealed source cannot be converted without the key it opens with.

@@ -72,11 +72,11 @@ public static class HistoryRetentionPlanner
 
 		// Close the kept set under dependency: a restore point survives past its date while any
 		// kept restore point still builds on it.
-		foreach (var kept in reasons.Keys.ToList())
+		foreach (var keptPoint in reasons.Keys.ToList())
 		{
 			// A closure holds every transitive ancestor, so one pass over the keys taken before
 			// this loop is enough; added ancestors need no closure of their own.
-			foreach (var ancestor in resolver.Closure(kept))
+			foreach (var ancestor in resolver.Closure(keptPoint))
 			{
 				if (!reasons.ContainsKey(ancestor))
 				{

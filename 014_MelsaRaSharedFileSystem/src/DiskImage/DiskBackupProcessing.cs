@@ -204,7 +204,7 @@ namespace MelsaRa.Shared.FileSystem.DiskImage
             System.IO.FileAttributes attrs = System.IO.FileAttributes.None;
             // Only the flags tested here are copied over; any other engine bit is dropped, and a
             // type with none of them maps to None.
-            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Directory) > 0)
+            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.IsDirectory) > 0)
                 attrs |= System.IO.FileAttributes.Directory;
             if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.System) > 0)
                 attrs |= System.IO.FileAttributes.System;
@@ -214,15 +214,15 @@ namespace MelsaRa.Shared.FileSystem.DiskImage
                 attrs |= System.IO.FileAttributes.Hidden;
             if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Archive) > 0)
                 attrs |= System.IO.FileAttributes.Archive;
-            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.SparseFile) > 0)
+            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Sparse) > 0)
                 attrs |= System.IO.FileAttributes.SparseFile;
             if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Temporary) > 0)
                 attrs |= System.IO.FileAttributes.Temporary;
-            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.ReparsePoint) > 0)
+            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.IsReparsePoint) > 0)
                 attrs |= System.IO.FileAttributes.ReparsePoint;
-            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Compressed) > 0)
+            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.IsCompressed) > 0)
                 attrs |= System.IO.FileAttributes.Compressed;
-            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Encrypted) > 0)
+            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.IsCrypted) > 0)
                 attrs |= System.IO.FileAttributes.Encrypted;
 
             return attrs;

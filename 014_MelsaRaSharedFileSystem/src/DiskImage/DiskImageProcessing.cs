@@ -284,7 +284,7 @@ namespace MelsaRa.Shared.FileSystem.DiskImage
         private static System.IO.FileAttributes Map(DiskImageEAL.FileSystemEntryType fileType)
         {
             System.IO.FileAttributes attrs = System.IO.FileAttributes.None;
-            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Directory) > 0)
+            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.IsDirectory) > 0)
                 attrs |= System.IO.FileAttributes.Directory;
             if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.System) > 0)
                 attrs |= System.IO.FileAttributes.System;
@@ -294,15 +294,15 @@ namespace MelsaRa.Shared.FileSystem.DiskImage
                 attrs |= System.IO.FileAttributes.Hidden;
             if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Archive) > 0)
                 attrs |= System.IO.FileAttributes.Archive;
-            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.SparseFile) > 0)
+            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Sparse) > 0)
                 attrs |= System.IO.FileAttributes.SparseFile;
             if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Temporary) > 0)
                 attrs |= System.IO.FileAttributes.Temporary;
-            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.ReparsePoint) > 0)
+            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.IsReparsePoint) > 0)
                 attrs |= System.IO.FileAttributes.ReparsePoint;
-            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Compressed) > 0)
+            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.IsCompressed) > 0)
                 attrs |= System.IO.FileAttributes.Compressed;
-            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.Encrypted) > 0)
+            if (((uint)fileType & (uint)DiskImageEAL.FileSystemEntryType.IsCrypted) > 0)
                 attrs |= System.IO.FileAttributes.Encrypted;
 
             return attrs;

@@ -57,7 +57,7 @@ namespace MelsaRa.Shared.FileSystem.DiskImage
                         var image = ImageInformation.Create(filename);
                         if (image != null)
                         {
-                            if (image.GetEncryptionType() != DiskImageEAL.EncryptionTypes.None)
+                            if (image.GetEncryptionType() != DiskImageEAL.EncryptionTypes.NonEncryption)
                                 return IntegrityStatusEnum.Encrypted;
                         }
                         else
@@ -76,7 +76,7 @@ namespace MelsaRa.Shared.FileSystem.DiskImage
                         var backup = BackupInformation.Create(filename);
                         if (backup != null)
                         {
-                            if (backup.GetEncryptionType() != DiskImageEAL.EncryptionTypes.None)
+                            if (backup.GetEncryptionType() != DiskImageEAL.EncryptionTypes.NonEncryption)
                                 return IntegrityStatusEnum.Encrypted;
                         }
                         else

@@ -90,7 +90,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
                     return IsImage && _Compression == DiskImageEAL.CompressionTypes.CompressVHDX ? DiskImageEAL.CompressionTypes.CompressVHD : _Compression;
                 }
 
-                return DiskImageEAL.CompressionTypes.CompressNone;
+                return DiskImageEAL.CompressionTypes.NonCompression;
             }
             set => _Compression = value;
         }
@@ -471,16 +471,16 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
                     case FileTypeEnum.FileBackup:
                         // File backups share the OMG format value with images. Unknown types yield
                         // FormatNone.
-                        return DiskImageEAL.ImageFormat.FormatOMG;
+                        return DiskImageEAL.ImageFormat.OODiskImage;
 
                     case FileTypeEnum.VHDX:
-                        return DiskImageEAL.ImageFormat.FormatVHDX;
+                        return DiskImageEAL.ImageFormat.VHDXImage;
 
                     case FileTypeEnum.VHD:
-                        return DiskImageEAL.ImageFormat.FormatVHD;
+                        return DiskImageEAL.ImageFormat.VHDImage;
                 }
 
-                return DiskImageEAL.ImageFormat.FormatNone;
+                return DiskImageEAL.ImageFormat.UndefinedImage;
             }
         }
 
@@ -661,7 +661,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
                     case FileTypeEnum.VHDX:
                         // Virtual disks report no encryption without opening the file, so the
                         // engine wait above is the only cost.
-                        return DiskImageEAL.EncryptionTypes.EncryptNone;
+                        return DiskImageEAL.EncryptionTypes.NonEncryption;
                     default:
                         return null;
                 }
@@ -913,7 +913,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
                 IsImageGuid = true;
 
                 // VHD/VHDX are never encrypted, and OMG header parsing must not be applied to them.
-                Encryption = DiskImageEAL.EncryptionTypes.EncryptNone;
+                Encryption = DiskImageEAL.EncryptionTypes.NonEncryption;
 
                 // VHD/VHDX are not timestamped; FileCreatedTime falls back to the file creation time.
                 BackupCreationTime = null;
@@ -1375,7 +1375,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
         /// description for password-prompt dialogs.
         /// </summary>
         [XmlIgnore]
-        public bool IsEncrypted => Encryption is { } encryption && encryption != DiskImageEAL.EncryptionTypes.EncryptNone;
+        public bool IsEncrypted => Encryption is { } encryption && encryption != DiskImageEAL.EncryptionTypes.NonEncryption;
 
         /// <summary>
         /// Whether this backup file or any of its parent backups is encrypted.
@@ -2008,9 +2008,9 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
         {
             switch (backupSet.BackupSettings.ImageFormat)
             {
-                case DiskImageEAL.ImageFormat.FormatOMG: _FileType = FileTypeEnum.Image; break;
-                case DiskImageEAL.ImageFormat.FormatVHD: _FileType = FileTypeEnum.VHD; break;
-                case DiskImageEAL.ImageFormat.FormatVHDX: _FileType = FileTypeEnum.VHDX; break;
+                case DiskImageEAL.ImageFormat.OODiskImage: _FileType = FileTypeEnum.Image; break;
+                case DiskImageEAL.ImageFormat.VHDImage: _FileType = FileTypeEnum.VHD; break;
+                case DiskImageEAL.ImageFormat.VHDXImage: _FileType = FileTypeEnum.VHDX; break;
                 // Every format other than OMG, VHD and VHDX, including none, is treated as a file
                 // backup.
                 default: _FileType = FileTypeEnum.FileBackup; break;
@@ -2025,7 +2025,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
         {
             var format = backupSet.BackupSettings.ImageFormat;
             if (string.IsNullOrEmpty(Filename) || !backupSet.IsBackupScopeDrivesOrComputer ||
-                (format != DiskImageEAL.ImageFormat.FormatVHD && format != DiskImageEAL.ImageFormat.FormatVHDX))
+                (format != DiskImageEAL.ImageFormat.VHDImage && format != DiskImageEAL.ImageFormat.VHDXImage))
             {
                 return;
             }

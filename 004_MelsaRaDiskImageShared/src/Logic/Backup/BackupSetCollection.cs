@@ -10,12 +10,9 @@ using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Scheduling;
 using MelsaRa.DiskImage.Shared.Report;
-using MelsaRa.DiskImage.Shared.Shell.BackupControls;
-using MelsaRa.DiskImage.Shared.Shell.BackupControls.Wizard;
-using MelsaRa.DiskImage.Shared.Shell.BackupControls.Wizard.Pages;
+using MelsaRa.DiskImage.Shared.Logic.Status;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.SettingsBase;
 using static MelsaRa.DiskImage.EAL.Lib.DiskImageEAL;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Backup
@@ -267,7 +264,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
                 foreach (var backupFile in backupSet.BackupFiles.ToList())
                 {
                     // A reading that is still current does not need a new one.
-                    if (backupFile.FileAccessibilityStatus != FileAccessibilityStatusType.Unchecked
+                    if (backupFile.FileAccessibilityStatus != FileAccessibilityStatusEnum.Unknown
                         && backupFile.LastAccessibilityCheck != null
                         && now - backupFile.LastAccessibilityCheck.Value < maxAge)
                     {

@@ -1,5 +1,5 @@
 using MelsaRa.DiskImage.EAL.Lib;
-using MelsaRa.DiskImage.EAL.Lib.Region;
+using static MelsaRa.DiskImage.EAL.Lib.Region;
 using MelsaRa.DiskImage.Shared.Configuration;
 using System;
 using System.Linq;
@@ -121,7 +121,7 @@ public class DiskImageBase
 
     public bool IsRegionAlwaysToIgnore => RegionFlags == RegionFlags.NoneFlags || RegionFlags.HasFlag(RegionFlags.BootRecord) || RegionFlags.HasFlag(RegionFlags.Reserved);
 
-    public bool IsRegionWithFileSystem => RegionFlags.HasFlag(RegionFlags.LogicalPartition) || RegionFlags.HasFlag(RegionFlags.Extended) || RegionFlags.HasFlag(RegionFlags.PrimaryPartition);
+    public bool IsRegionWithFileSystem => RegionFlags.HasFlag(RegionFlags.LogicalPartition) || RegionFlags.HasFlag(RegionFlags.Extended) || RegionFlags.HasFlag(RegionFlags.PartitionRegion);
 
     public bool IsRegionHidden
     {

@@ -766,16 +766,16 @@ public class DiskImagePartitionCollection : List<DiskImagePartition>
 
     private Region.RegionFlags GetDriveType(Region.RegionFlags regionFlags)
     {
-        // Checked in a fixed order: when several flags are set, FAT12 wins over FAT16, and FAT16
-        // wins over NTFS.
-        if ((regionFlags & Region.RegionFlags.Fat12) > 0)
-            return Region.RegionFlags.Fat12;
+        // Checked in a fixed order: when several flags are set, MBR wins over LDM, and LDM
+        // wins over GPT.
+        if ((regionFlags & Region.RegionFlags.MBRRegion) > 0)
+            return Region.RegionFlags.MBRRegion;
 
-        if ((regionFlags & Region.RegionFlags.Fat16) > 0)
-            return Region.RegionFlags.Fat16;
+        if ((regionFlags & Region.RegionFlags.LDMRegion) > 0)
+            return Region.RegionFlags.LDMRegion;
 
-        if ((regionFlags & Region.RegionFlags.NTFS) > 0)
-            return Region.RegionFlags.NTFS;
+        if ((regionFlags & Region.RegionFlags.GPTRegion) > 0)
+            return Region.RegionFlags.GPTRegion;
 
         return 0;
     }

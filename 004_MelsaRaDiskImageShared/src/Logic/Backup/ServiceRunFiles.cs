@@ -24,14 +24,14 @@ public static class ServiceRunFiles
     /// True once <paramref name="state"/> is final: <c>Succeeded</c>,
     /// <c>CompletedWithWarnings</c>, <c>Failed</c> or <c>Cancelled</c>.
     /// </summary>
-    public static bool HasEnded(JobState state) => state is JobState.Succeeded
+    public static bool HasEnded(JobState state) => state is JobState.Completed
                                                          or JobState.CompletedWithWarnings
                                                          or JobState.Failed
                                                          or JobState.Cancelled;
 
     /// <summary>The subset of <see cref="HasEnded"/> that counts as a good copy —
     /// <c>CompletedWithWarnings</c> counts, <c>Failed</c> and <c>Cancelled</c> never do.</summary>
-    public static bool Succeeded(JobState state) => state is JobState.Succeeded or JobState.CompletedWithWarnings;
+    public static bool Succeeded(JobState state) => state is JobState.Completed or JobState.CompletedWithWarnings;
 
     /// <summary>
     /// True while something still holds <paramref name="path"/> open for writing.

@@ -479,7 +479,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
                         int interval = Math.Max(1, schedule.RecurEvery);
                         return new MelsaRa.DiskImage.Contracts.DTOs.ScheduleDto
                         {
-                            Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Daily,
+                            Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.DailyRecurring,
                             Hour = start.Hour,
                             Minute = start.Minute,
                             RecurEvery = interval,
@@ -491,7 +491,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
                         int interval = Math.Max(1, schedule.RecurEvery);
                         return new MelsaRa.DiskImage.Contracts.DTOs.ScheduleDto
                         {
-                            Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Weekly,
+                            Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.WeeklyRecurring,
                             Hour = start.Hour,
                             Minute = start.Minute,
                             DaysOfWeek = WeeklyDays(schedule),
@@ -505,7 +505,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
                 case Schedule.RecurrencePattern.Monthly:
                     return new MelsaRa.DiskImage.Contracts.DTOs.ScheduleDto
                     {
-                        Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Monthly,
+                        Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.MonthlyRecurring,
                         Hour = start.Hour,
                         Minute = start.Minute,
                         DayOfMonth = start.Day,
@@ -515,7 +515,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
                 case Schedule.RecurrencePattern.Hourly:
                     return new MelsaRa.DiskImage.Contracts.DTOs.ScheduleDto
                     {
-                        Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Hourly,
+                        Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Sequence,
                         IntervalMinutes = Math.Max(1, schedule.RecurEvery) * 60,
                         StartDate = start,
                         // Same conversion as StartBoundary, null when unset.
@@ -531,12 +531,12 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
                         int minutes = schedule.ContinuousInterval > 0
                             ? Math.Max(1, schedule.ContinuousInterval / 60)
                             : 1;
-                        // Back-to-back runs travel as the Hourly type with no start date; the
+                        // Back-to-back runs travel as the Sequence type with no start date; the
                         // after-completion flag is what sets them apart from a plain hourly
                         // interval.
                         return new MelsaRa.DiskImage.Contracts.DTOs.ScheduleDto
                         {
-                            Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Hourly,
+                            Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Sequence,
                             IntervalMinutes = minutes,
                             AfterCompletion = serviceTimesFromCompletion,
                         };
@@ -579,7 +579,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
                         bool weekly = schedule.Recurrence == Schedule.RecurrencePattern.Weekly;
                         return new MelsaRa.DiskImage.Contracts.DTOs.ScheduleDto
                         {
-                            Type = weekly ? MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Weekly : MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Daily,
+                            Type = weekly ? MelsaRa.DiskImage.Contracts.Enums.ScheduleType.WeeklyRecurring : MelsaRa.DiskImage.Contracts.Enums.ScheduleType.DailyRecurring,
                             Hour = start.Hour,
                             Minute = start.Minute,
                             DaysOfWeek = weekly ? WeeklyDays(schedule) : null,
@@ -591,7 +591,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
                 case Schedule.RecurrencePattern.Monthly:
                     return new MelsaRa.DiskImage.Contracts.DTOs.ScheduleDto
                     {
-                        Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Monthly,
+                        Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.MonthlyRecurring,
                         Hour = start.Hour,
                         Minute = start.Minute,
                         DayOfMonth = start.Day,
@@ -601,7 +601,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
                 case Schedule.RecurrencePattern.Hourly:
                     return new MelsaRa.DiskImage.Contracts.DTOs.ScheduleDto
                     {
-                        Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Hourly,
+                        Type = MelsaRa.DiskImage.Contracts.Enums.ScheduleType.Sequence,
                         IntervalMinutes = Math.Max(1, schedule.RecurEvery) * 60,
                     };
                 default:

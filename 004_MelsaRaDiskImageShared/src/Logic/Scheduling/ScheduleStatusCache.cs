@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
-using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
 {

@@ -26,7 +26,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Status
         {
             switch (finalStatus.State)
             {
-                case EngineJobState.Succeeded:
+                case EngineJobState.Completed:
                     // Second-copy Failed is checked before Cancelled. When warnings are reported
                     // but neither second-copy state applies, including a missing SecondCopy, the
                     // cause is taken to be skipped sources.

@@ -113,11 +113,11 @@ namespace MelsaRa.DiskImage.Shared.Logic.Status
                     }
 
                     // A real NtStatus value wins over the engine error.
-                    if (this.NtStatusError != null && this.NtStatusError != DiskImageEAL.NtStatusErrors.NTSTATUS_INVALID_ERROR_CODE)
+                    if (this.NtStatusError != null && this.NtStatusError != DiskImageEAL.NtStatusErrors.INVALID_ERROR_CODE)
                     {
                         this.ErrorInformation = TranslateNtStatusError;
                     }
-                    else if (this.EngineError != null && this.EngineError != DiskImageEAL.EngineErrors.ENGINE_INVALID_ERROR_CODE)
+                    else if (this.EngineError != null && this.EngineError != DiskImageEAL.EngineErrors.INVALID_ERROR_CODE)
                     {
                         this.ErrorInformation = TranslateEngineError;
                     }
@@ -187,8 +187,8 @@ namespace MelsaRa.DiskImage.Shared.Logic.Status
         /// null or set to their invalid marker.
         /// </summary>
         private bool IsUnrecognizedError =>
-            (this.NtStatusError == null || this.NtStatusError == DiskImageEAL.NtStatusErrors.NTSTATUS_INVALID_ERROR_CODE)
-            && (this.EngineError == null || this.EngineError == DiskImageEAL.EngineErrors.ENGINE_INVALID_ERROR_CODE);
+            (this.NtStatusError == null || this.NtStatusError == DiskImageEAL.NtStatusErrors.INVALID_ERROR_CODE)
+            && (this.EngineError == null || this.EngineError == DiskImageEAL.EngineErrors.INVALID_ERROR_CODE);
 
         /// <summary>
         /// Builds the fallback text from the numeric values. For example NtStatus -1073741790
@@ -249,42 +249,42 @@ namespace MelsaRa.DiskImage.Shared.Logic.Status
 
                 switch (this.NtStatusError)
                 {
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_INVALID_ERROR_CODE:
+                    case DiskImageEAL.NtStatusErrors.INVALID_ERROR_CODE:
                         return Errors.NTSTATUS_INVALID_ERROR_CODE;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_NEED_CREDENTIALS:
+                    case DiskImageEAL.NtStatusErrors.ERROR_NEED_CREDENTIALS:
                         return Errors.NTSTATUS_ERROR_NEED_CREDENTIALS;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_ACCESS_DENIED:
+                    case DiskImageEAL.NtStatusErrors.ERROR_ACCESS_DENIED:
                         return Errors.NTSTATUS_ERROR_ACCESS_DENIED;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_LOGON_FAILURE:
+                    case DiskImageEAL.NtStatusErrors.ERROR_LOGON_FAILURE:
                         return Errors.NTSTATUS_ERROR_LOGON_FAILURE;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_ACCOUNT_RESTRICTION:
+                    case DiskImageEAL.NtStatusErrors.ERROR_ACCOUNT_RESTRICTION:
                         return Errors.NTSTATUS_ERROR_ACCOUNT_RESTRICTION;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_INVALID_LOGON_HOURS:
+                    case DiskImageEAL.NtStatusErrors.ERROR_INVALID_LOGON_HOURS:
                         return Errors.NTSTATUS_ERROR_INVALID_LOGON_HOURS;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_PASSWORD_EXPIRED:
+                    case DiskImageEAL.NtStatusErrors.ERROR_PASSWORD_EXPIRED:
                         return Errors.NTSTATUS_ERROR_PASSWORD_EXPIRED;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_INVALID_KEYWORD_PARAMETER:
+                    case DiskImageEAL.NtStatusErrors.ERROR_INVALID_KEYWORD_PARAMETER:
                         return Errors.NTSTATUS_ERROR_INVALID_KEYWORD_PARAMETER;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_ACCOUNT_DISABLED:
+                    case DiskImageEAL.NtStatusErrors.ERROR_ACCOUNT_DISABLED:
                         return Errors.NTSTATUS_ERROR_ACCOUNT_DISABLED;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_ACCOUNT_LOCKED_OUT:
+                    case DiskImageEAL.NtStatusErrors.ERROR_ACCOUNT_LOCKED_OUT:
                         return Errors.NTSTATUS_ERROR_ACCOUNT_LOCKED_OUT;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_OBJECT_NAME:
+                    case DiskImageEAL.NtStatusErrors.ERROR_OBJECT_NAME:
                         return Errors.NTSTATUS_ERROR_OBJECT_NAME;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_OBJECT_PATH:
+                    case DiskImageEAL.NtStatusErrors.ERROR_OBJECT_PATH:
                         return Errors.NTSTATUS_ERROR_OBJECT_PATH;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_OBJECT_COLLISION:
+                    case DiskImageEAL.NtStatusErrors.ERROR_OBJECT_COLLISION:
                         return Errors.NTSTATUS_ERROR_OBJECT_COLLISION;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_DISK_FULL:
+                    case DiskImageEAL.NtStatusErrors.ERROR_DISK_FULL:
                         return Errors.NTSTATUS_ERROR_DISK_FULL;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_SERVICE_BUSY:
+                    case DiskImageEAL.NtStatusErrors.ERROR_SERVICE_BUSY:
                         return Errors.NTSTATUS_ERROR_SERVICE_BUSY;
-                    case DiskImageEAL.NtStatusErrors.NTSTATUS_ERROR_MAIL_NOT_EXPECTED_ANSWER:
+                    case DiskImageEAL.NtStatusErrors.ERROR_MAIL_NOT_EXPECTED_ANSWER:
                         return Errors.NTSTATUS_ERROR_MAIL_NOT_EXPECTED_ANSWER;
                         // Values with no case of their own are tried against the SMB mapper, then
                         // fall back to the generic unknown text.
                         default:
-                        if (this.NtStatusError != null && this.NtStatusError != DiskImageEAL.NtStatusErrors.NTSTATUS_INVALID_ERROR_CODE)
+                        if (this.NtStatusError != null && this.NtStatusError != DiskImageEAL.NtStatusErrors.INVALID_ERROR_CODE)
                         {
                             string? smb = SmbErrorMapper.GetFriendlyMessage((int)this.NtStatusError);
                             if (smb != null) return smb;
@@ -309,13 +309,13 @@ namespace MelsaRa.DiskImage.Shared.Logic.Status
 
                 switch (this.EngineError)
                 {
-                    case DiskImageEAL.EngineErrors.ENGINE_INVALID_ERROR_CODE:
+                    case DiskImageEAL.EngineErrors.INVALID_ERROR_CODE:
                         return Errors.ENGINE_INVALID_ERROR_CODE;
                     case DiskImageEAL.EngineErrors.ENGINE_ERROR_INTERNAL:
                         return Errors.ENGINE_ERROR_INTERNAL;
                     case DiskImageEAL.EngineErrors.ENGINE_ERROR_NEED_DATA:
                         return Errors.ENGINE_ERROR_NEED_DATA;
-                    case DiskImageEAL.EngineErrors.ENGINE_ERROR_NOT_ENOUGH_MEMORY:
+                    case DiskImageEAL.EngineErrors.ERROR_NOT_ENOUGH_MEMORY:
                         return Errors.ENGINE_ERROR_NOT_ENOUGH_MEMORY;
                     case DiskImageEAL.EngineErrors.ENGINE_ERROR_DEVICE_OPEN:
                         return Errors.ENGINE_ERROR_DEVICE_OPEN;
@@ -329,9 +329,9 @@ namespace MelsaRa.DiskImage.Shared.Logic.Status
                         return Errors.ENGINE_ERROR_OS_INVALID;
                     case DiskImageEAL.EngineErrors.ENGINE_ERROR_IMAGEFILE_INVALID:
                         return Errors.ENGINE_ERROR_IMAGEFILE_INVALID;
-                    case DiskImageEAL.EngineErrors.ENGINE_ERROR_INVALID_KEYWORD_PARAMETER:
+                    case DiskImageEAL.EngineErrors.ERROR_INVALID_KEYWORD_PARAMETER:
                         return Errors.ENGINE_ERROR_INVALID_KEYWORD_PARAMETER;
-                    case DiskImageEAL.EngineErrors.ENGINE_ERROR_PASSWORD_INVALID:
+                    case DiskImageEAL.EngineErrors.ERROR_PASSWORD_INVALID:
                         return Errors.ENGINE_ERROR_PASSWORD_INVALID;
                     case DiskImageEAL.EngineErrors.ENGINE_ERROR_IMAGEFILE_SOURCE:
                         return Errors.ENGINE_ERROR_IMAGEFILE_SOURCE;
@@ -361,26 +361,26 @@ namespace MelsaRa.DiskImage.Shared.Logic.Status
                         return Errors.ENGINE_ERROR_INVALID_CHECKSUM;
                     case DiskImageEAL.EngineErrors.ENGINE_ERROR_INVALID_DEVICE:
                         return Errors.ENGINE_ERROR_INVALID_DEVICE;
-                    case DiskImageEAL.EngineErrors.ENGINE_ERROR_APP_EDITION:
+                    case DiskImageEAL.EngineErrors.ERROR_APP_EDITION:
                         return Errors.ENGINE_ERROR_APP_EDITION;
-                    case DiskImageEAL.EngineErrors.ENGINE_ERROR_SERVICE_BUSY:
+                    case DiskImageEAL.EngineErrors.ERROR_SERVICE_BUSY:
                         return Errors.ENGINE_ERROR_SERVICE_BUSY;
-                    case DiskImageEAL.EngineErrors.ENGINE_ERROR_MAIL_NOT_EXPECTED_ANSWER:
+                    case DiskImageEAL.EngineErrors.ERROR_MAIL_NOT_EXPECTED_ANSWER:
                         return Errors.ENGINE_ERROR_MAIL_NOT_EXPECTED_ANSWER;
-                    case DiskImageEAL.EngineErrors.ENGINE_ERROR_VERSION_RESTORE_RESTRICTIONS_CONFLICT:
+                    case DiskImageEAL.EngineErrors.ERROR_VERSION_RESTORE_RESTRICTIONS_CONFLICT:
                         return Errors.ENGINE_ERROR_VERSION_RESTORE_RESTRICTIONS_CONFLICT;
-                    case DiskImageEAL.EngineErrors.ENGINE_ERROR_JOB_PRE_PROCESSING:
+                    case DiskImageEAL.EngineErrors.ERROR_JOB_PRE_PROCESSING:
                         return Errors.ENGINE_ERROR_JOB_PRE_PROCESSING;
-                    case DiskImageEAL.EngineErrors.ENGINE_ERROR_JOB_POST_PROCESSING:
+                    case DiskImageEAL.EngineErrors.ERROR_JOB_POST_PROCESSING:
                         return Errors.ENGINE_ERROR_JOB_POST_PROCESSING;
-                    case DiskImageEAL.EngineErrors.ENGINE_ERROR_NEED_CREDENTIALS:
+                    case DiskImageEAL.EngineErrors.ERROR_NEED_CREDENTIALS:
                         return Errors.ENGINE_ERROR_NEED_CREDENTIALS;
-                        case DiskImageEAL.EngineErrors.ENGINE_ERROR_INVALID_IMAGE_PATH:
+                        case DiskImageEAL.EngineErrors.ERROR_INVALID_IMAGE_PATH:
                         return Errors.ENGINE_ERROR_INVALID_IMAGE_PATH;
                     default:
                         // This test is always true here, because null and the invalid code are
                         // handled earlier; it only guards the cast.
-                        if (this.EngineError != null && this.EngineError != DiskImageEAL.EngineErrors.ENGINE_INVALID_ERROR_CODE)
+                        if (this.EngineError != null && this.EngineError != DiskImageEAL.EngineErrors.INVALID_ERROR_CODE)
                         {
                             string? smb = SmbErrorMapper.GetFriendlyMessage((int)this.EngineError);
                             if (smb != null) return smb;

@@ -1,6 +1,5 @@
 using System.Globalization;
 using MelsaRa.Shared.Lib.Base;
-using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Support;
 

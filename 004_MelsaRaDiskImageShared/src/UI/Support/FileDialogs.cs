@@ -240,13 +240,13 @@ namespace MelsaRa.DiskImage.Shared.UI.Support
                 // the given extension is not used.
                 switch (imageFormat)
                 {
-                    case DiskImageEAL.ImageFormat.OMG:
+                    case DiskImageEAL.ImageFormat.OODiskImage:
                         lFilters.Add(Resources.SelectTargetFolder_SaveFileDialog_Image_Filter + "|" + extension);
                         break;
-                    case DiskImageEAL.ImageFormat.VHD:
+                    case DiskImageEAL.ImageFormat.VHDImage:
                         lFilters.Add(Resources.SelectTargetFolder_SaveFileDialog_VHD_Filter + "|" + extension);
                         break;
-                    case DiskImageEAL.ImageFormat.VHDX:
+                    case DiskImageEAL.ImageFormat.VHDXImage:
                         lFilters.Add(Resources.SelectTargetFolder_SaveFileDialog_VHDX_Filter + "|" + extension);
                         break;
                 }

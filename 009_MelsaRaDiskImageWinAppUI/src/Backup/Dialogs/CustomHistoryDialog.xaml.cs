@@ -61,7 +61,7 @@ public partial class CustomHistoryDialog : Window
 		{
 			Item(MelsaRa.DiskImage.Resources.Properties.Resources.CustomHistory_Cadence_Month, FullBackupCadence.EveryMonth),
 			Item(MelsaRa.DiskImage.Resources.Properties.Resources.CustomHistory_Cadence_Week, FullBackupCadence.EveryWeek),
-			Item(MelsaRa.DiskImage.Resources.Properties.Resources.CustomHistory_Cadence_EveryN, FullBackupCadence.EveryN),
+			Item(MelsaRa.DiskImage.Resources.Properties.Resources.CustomHistory_Cadence_EveryN, FullBackupCadence.EveryNIncrementals),
 			Item(MelsaRa.DiskImage.Resources.Properties.Resources.CustomHistory_Cadence_Never, FullBackupCadence.Never)
 		};
 
@@ -178,7 +178,7 @@ public partial class CustomHistoryDialog : Window
 		// hidden.
 		CadenceCombo.IsEnabled = strategy != BackupStrategy.Full;
 		EveryNPanel.Visibility = strategy != BackupStrategy.Full
-		                         && Tag(CadenceCombo, FullBackupCadence.EveryMonth) == FullBackupCadence.EveryN
+		                         && Tag(CadenceCombo, FullBackupCadence.EveryMonth) == FullBackupCadence.EveryNIncrementals
 			? Visibility.Visible
 			: Visibility.Collapsed;
 

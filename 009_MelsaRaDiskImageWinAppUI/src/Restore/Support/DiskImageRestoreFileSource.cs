@@ -124,8 +124,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Support
                     // Cancellation is only seen between engine callbacks; ST_EXIT asks the engine
                     // to stop the scan.
                     return token.IsCancellationRequested
-                        ? DiskImageEALStatus.ResultEnum.ST_EXIT
-                        : DiskImageEALStatus.ResultEnum.ST_OK;
+                        ? DiskImageEALStatus.ResultEnum.Cancel
+                        : DiskImageEALStatus.ResultEnum.Success;
                 };
                 DiskImageEAL.OnReadSectors = scanHandler;
 

@@ -120,7 +120,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 			string targetFilename = FileDialogs.BrowseForBackupFileToSave
 					(
 					TargetPathTextBox.Text,
-					FileDialogs.BuildFileDialogFilter(true, ImageFormat.VHDX, GetImageFormatExtension(ImageFormat.VHDX))
+					FileDialogs.BuildFileDialogFilter(true, ImageFormat.VHDXImage, GetImageFormatExtension(ImageFormat.VHDXImage))
 					);
 			if(targetFilename != null)
 			{
@@ -397,7 +397,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 					DiskImageEAL.OnReadDataFromImage = (DiskImageEALStatus diskImageEALStatus) =>
 								{
 									progress.Report(((int)diskImageEALStatus.Status, null));
-									return ResultEnum.Ok;
+									return ResultEnum.Success;
 								};
 					if(route == VirtualDiskConvertRoute.EngineAdapter && password != null)
 					{
@@ -405,7 +405,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 						// Read right after the engine call returns, before anything else can
 						// change the engine error. The flag is volatile because the progress
 						// callback reads it on the UI thread.
-						_failedOnPassword = convertResult != 0 && DiskImageEAL.GetEngineError() == DiskImageEAL.EngineErrors.WrongPassword;
+						_failedOnPassword = convertResult != 0 && DiskImageEAL.GetEngineError() == DiskImageEAL.EngineErrors.ERROR_PASSWORD_INVALID;
 					}
 					else
 						convertResult = App.DiskImageEAL.ConvertToVHDX(sourceFilename, string.Empty, targetFilename, string.Empty);
@@ -445,10 +445,10 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 		/// the source password and the convert information.</summary>
 		private static int ConvertDecrypting(DiskImageEAL diskImageEAL, string sourceFilename, SecureString password, string targetFilename, string comments)
 		{
-			using ImageParameter imageParameter = ImageParameter.CreateForImage(sourceFilename, DeviceTypes.RealDevices | DeviceTypes.Volumes | DeviceTypes.Files);
+			using ImageParameter imageParameter = ImageParameter.CreateForImage(sourceFilename, DeviceTypes.NativeFilesystemDevice);
 			// Any failure while building the parameters returns -1 before the engine starts, so
 			// DoProcessing treats it as a failed conversion and its cleanup still runs.
-			if(imageParameter == null || !imageParameter.SetConvertInformation(sourceFilename, password.ConvertToString(), DeviceTypes.RealDevices | DeviceTypes.Volumes | DeviceTypes.Files) || !imageParameter.SetTargetFormat(ImageFormat.VHDX))
+			if(imageParameter == null || !imageParameter.SetConvertInformation(sourceFilename, password.ConvertToString(), DeviceTypes.NativeFilesystemDevice) || !imageParameter.SetTargetFormat(ImageFormat.VHDXImage))
 			{
 				Internals.Log?.Error($"Conversion: no parameter object for {sourceFilename}");
 				return -1;
@@ -460,9 +460,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 			{
 				// The target is written unencrypted and uncompressed. This matches the warning
 				// that AskForSourcePasswordAsync shows before asking for the password.
-				return diskImageEAL.ConvertImage(imageParameter: imageParameter, targetImageFile: targetFilename, compression: CompressionTypes.None,
-												   encryption: EncryptionTypes.None, password: String.Empty, comment: comments ?? String.Empty,
-												   size: -1, target: ImageEngineParameter.None, targetDriveLetter: null, deviceTypes: DeviceTypes.RealDevices | DeviceTypes.Volumes | DeviceTypes.Files);
+				return diskImageEAL.ConvertImage(imageParameter: imageParameter, targetImageFile: targetFilename, compression: CompressionTypes.NonCompression,
+												   encryption: EncryptionTypes.NonEncryption, password: String.Empty, comment: comments ?? String.Empty,
+												   size: -1, target: ImageEngineParameter.NoParameterFlag, targetDriveLetter: null, deviceTypes: DeviceTypes.NativeFilesystemDevice);
 			}
 			finally
 			{

@@ -884,7 +884,7 @@ public partial class MountImageDialog : Window
                 }
 
                 progress.Report(((int)diskImageEALStatus.Status, null, null));
-                return DiskImageEALStatus.ResultEnum.OK;
+                return DiskImageEALStatus.ResultEnum.Success;
             };
 
             // Drive letters successfully mounted so far — used to decide whether a

@@ -782,7 +782,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.Validate
         {
             try
             {
-                return DiskImageEAL.GetEngineError() == DiskImageEAL.EngineErrors.EngineErrorInvalidPassword;
+                return DiskImageEAL.GetEngineError() == DiskImageEAL.EngineErrors.ERROR_PASSWORD_INVALID;
             }
             catch (Exception ex)
             {

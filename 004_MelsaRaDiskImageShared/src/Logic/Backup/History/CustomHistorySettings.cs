@@ -13,7 +13,7 @@ public sealed record CustomHistorySettings
     /// Monthly is both the default explicit cadence and the cadence that From treats as "automatic"
     /// for non-history modes; ApplyTo writes the same value when automatic is on.
     /// </summary>
-    const FullBackupCadence AutomaticCadenceWithoutHistory = FullBackupCadence.Monthly;
+    const FullBackupCadence AutomaticCadenceWithoutHistory = FullBackupCadence.EveryMonth;
 
     /// <summary>Gets or initializes the selected retention mode.</summary>
     public CustomKeepKind Keep { get; init; }
@@ -46,7 +46,7 @@ public sealed record CustomHistorySettings
         CustomKeepKind keep = policy.EffectiveMode switch
         {
             RetentionMode.FixedNumber => CustomKeepKind.FixedNumber,
-            RetentionMode.TimeBased => CustomKeepKind.History,
+            RetentionMode.History => CustomKeepKind.History,
             _ => CustomKeepKind.Everything
         };
 
@@ -91,7 +91,7 @@ public sealed record CustomHistorySettings
         switch (Keep)
         {
             case CustomKeepKind.History:
-                policy.Mode = RetentionMode.TimeBased;
+                policy.Mode = RetentionMode.History;
                 // When the rules equal a preset exactly, that preset is stored, so the wizard can
                 // show it as a named choice again.
                 policy.HistoryPreset = MatchingPreset(rules) ?? HistoryPreset.Custom;
@@ -126,7 +126,7 @@ public sealed record CustomHistorySettings
             else
             {
                 execution.FullCadenceAutomatic = false;
-                execution.FullCadence = FullBackupCadence.Monthly;
+                execution.FullCadence = FullBackupCadence.EveryMonth;
             }
 
             execution.FullEveryNIncrementalEnabled = false;

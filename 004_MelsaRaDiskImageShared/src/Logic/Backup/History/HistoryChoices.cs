@@ -42,7 +42,7 @@ public static class HistoryChoices
             case RetentionMode.KeepAllBackups:
                 return HistoryChoice.KeepEverything;
 
-            case RetentionMode.TimeBased:
+            case RetentionMode.History:
                 // A preset only counts as that named choice while cadence is automatic; a manual
                 // cadence makes it Custom.
                 if (policy.HistoryPreset == HistoryPreset.Custom || !settings.ExecutionPolicy.FullCadenceAutomatic)
@@ -87,11 +87,11 @@ public static class HistoryChoices
             execution.FullCadenceAutomatic = false;
             // Keep-everything uses a fixed Monthly full cadence, the same value
             // CustomHistorySettings treats as automatic outside history mode.
-            execution.FullCadence = FullBackupCadence.Monthly;
+            execution.FullCadence = FullBackupCadence.EveryMonth;
         }
         else
         {
-            policy.Mode = RetentionMode.TimeBased;
+            policy.Mode = RetentionMode.History;
             policy.HistoryPreset = ToPreset(choice);
             execution.FullCadenceAutomatic = true;
         }
@@ -112,7 +112,7 @@ public static class HistoryChoices
         // yearlies and at least 3 newest.
         HistoryRetentionRules reference = HistoryRetentionRules.ForPreset(HistoryPreset.Month);
 
-        policy.Mode = RetentionMode.TimeBased;
+        policy.Mode = RetentionMode.History;
         policy.HistoryPreset = HistoryPreset.Custom;
         policy.KeepDaily = reference.KeepDaily;
         policy.KeepWeekly = reference.KeepWeekly;
@@ -142,7 +142,7 @@ public static class HistoryChoices
     public static HistoryRetentionRules? RulesOf(HistoryChoice choice, BackupSettings settings) => choice switch
     {
         HistoryChoice.KeepEverything => null,
-        HistoryChoice.Custom => settings.RetentionPolicy.EffectiveMode == RetentionMode.TimeBased
+        HistoryChoice.Custom => settings.RetentionPolicy.EffectiveMode == RetentionMode.History
             ? settings.RetentionPolicy.GetHistoryRules()
             : null,
         _ => HistoryRetentionRules.ForPreset(ToPreset(choice)),

@@ -126,7 +126,7 @@ public sealed class HistoryOptions
 
         // A policy in NoLimit mode is a plain last-N count. It has no tier rules to estimate, so
         // its fit stays Unknown and it carries no size.
-        if (policy.EffectiveMode == RetentionMode.NoLimit)
+        if (policy.EffectiveMode == RetentionMode.FixedNumber)
         {
             var count = string.Format(Resources.History_Custom_LastN, policy.MaxBackupsToRetain);
             return new HistoryOption
@@ -397,16 +397,16 @@ public sealed class HistoryOptions
         // Keep everything always reports the monthly full schedule. Custom reads the configured
         // cadence, and the presets read the cadence derived from their rules.
         var cadence = choice == HistoryChoice.KeepEverything
-            ? FullBackupCadence.Monthly
+            ? FullBackupCadence.EveryMonth
             : choice == HistoryChoice.Custom
                 ? settings.ExecutionPolicy.GetEffectiveCadence(settings.RetentionPolicy)
                 : HistoryRetentionRules.ForPreset(HistoryChoices.ToPreset(choice)).DerivedFullBackupCadence;
 
         var full = cadence switch
         {
-            FullBackupCadence.Monthly => Resources.History_Method_Full_StartOfMonth,
-            FullBackupCadence.Weekly => Resources.History_Method_Full_StartOfWeek,
-            FullBackupCadence.NoLimit => string.Format(Resources.History_Method_Full_EveryN,
+            FullBackupCadence.EveryMonth => Resources.History_Method_Full_StartOfMonth,
+            FullBackupCadence.EveryWeek => Resources.History_Method_Full_StartOfWeek,
+            FullBackupCadence.EveryNIncrementals => string.Format(Resources.History_Method_Full_EveryN,
                 settings.ExecutionPolicy.FullEveryNIncrementalCount),
             _ => Resources.History_Method_Full_Never
         };

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Input; // To use ICommand
 
-namespace MelsaRa.DiskImage.Shared.Resources.Dictionaries.Controls
+namespace MelsaRa.DiskImage.Shared.Controls
 {
     /// <summary>
     /// Card showing an icon, title, description, checklist and a button. It has no logic of its

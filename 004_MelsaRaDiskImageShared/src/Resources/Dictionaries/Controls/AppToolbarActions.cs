@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
-namespace MelsaRa.DiskImage.Shared.Resources.Dictionaries.Controls
+namespace MelsaRa.DiskImage.Shared.Logic.Backup
 {
     // Factory for the action buttons shown in a toolbar's actions area.
     public static class AppToolbarActions

@@ -5,7 +5,7 @@ using System.Windows.Input;
 using MelsaRa.DiskImage.Shared.Licensing;
 using MelsaRa.License.RegWizardLib.UI.Controls;
 
-namespace MelsaRa.DiskImage.Shared.Resources.Dictionaries.Controls
+namespace MelsaRa.DiskImage.Shared.Controls
 {
     // Standard header band for an app tab: the Title/Description block beside
     // a composable actions content plus a count/selection status. Its look

@@ -133,7 +133,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls.SchedulingControl
             // The action list is filled only once, so a later Initialize only reselects an item.
             if (PostBackupActionComboBox.Items.Count == 0)
             {
-                PostBackupActionComboBox.Items.Add(new PostBackupActionItem(SchedulePowerAction.DoNothing, Scheduling.Schedule_PostAction_DoNothing));
+                PostBackupActionComboBox.Items.Add(new PostBackupActionItem(SchedulePowerAction.None, Scheduling.Schedule_PostAction_DoNothing));
                 PostBackupActionComboBox.Items.Add(new PostBackupActionItem(SchedulePowerAction.Shutdown, Scheduling.Schedule_PostAction_Shutdown));
                 PostBackupActionComboBox.Items.Add(new PostBackupActionItem(SchedulePowerAction.Sleep, Scheduling.Schedule_PostAction_Sleep));
                 PostBackupActionComboBox.Items.Add(new PostBackupActionItem(SchedulePowerAction.Hibernate, Scheduling.Schedule_PostAction_Hibernate));
@@ -176,7 +176,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls.SchedulingControl
             schedule.RunOnBattery = RunOnBatteryRow.Visibility == Visibility.Visible && RunOnBatteryCheckBox.IsChecked == true;
             schedule.PostBackupAction = PostBackupActionComboBox.SelectedItem is PostBackupActionItem actionItem
                 ? actionItem.Action
-                : SchedulePowerAction.DoNothing;
+                : SchedulePowerAction.None;
         }
 
         private sealed class PostBackupActionItem

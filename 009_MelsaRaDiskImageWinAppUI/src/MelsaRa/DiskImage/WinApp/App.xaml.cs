@@ -578,7 +578,7 @@ namespace MelsaRa.DiskImage.WinApp
 
                 // A short bound, so an absent service does not keep this launch waiting.
                 var result = LegacyScheduledLaunchForwarder.ForwardAsync(
-                    new DiskImageServiceClient(new NamedPipeTransport(timeout: TimeSpan.FromSeconds(2))),
+                    new DiskImageServiceClient(new NamedPipeTransport(requestTimeout: TimeSpan.FromSeconds(2))),
                     backupSetId).GetAwaiter().GetResult();
                 if (result.Succeeded)
                     Logging.Internals.Log?.Info("Legacy scheduled-backup launch: " + result.Detail);
@@ -776,7 +776,7 @@ namespace MelsaRa.DiskImage.WinApp
                     return;
                 }
 
-                var client = new DiskImageServiceClient(new NamedPipeTransport(timeout: TimeSpan.FromSeconds(2)));
+                var client = new DiskImageServiceClient(new NamedPipeTransport(requestTimeout: TimeSpan.FromSeconds(2)));
                 if (!client.IsServiceAvailableAsync().GetAwaiter().GetResult()) return;
 
                 // OrdinalIgnoreCase, because Guid.ToString gives lowercase ids while the service's
@@ -1653,7 +1653,7 @@ namespace MelsaRa.DiskImage.WinApp
         {
             try
             {
-                var client = new DiskImageServiceClient(new NamedPipeTransport(timeout: TimeSpan.FromSeconds(2)));
+                var client = new DiskImageServiceClient(new NamedPipeTransport(requestTimeout: TimeSpan.FromSeconds(2)));
                 if (!client.IsServiceAvailableAsync().GetAwaiter().GetResult())
                 {
                     Logging.Internals.Log?.Info("RemoveAllServiceSchedules: service not available; nothing to remove.");

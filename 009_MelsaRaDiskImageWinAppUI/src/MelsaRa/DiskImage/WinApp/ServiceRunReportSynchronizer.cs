@@ -97,7 +97,7 @@ internal sealed class ServiceRunReportSynchronizer
 
         // Oldest first.
         List<JobDto> completedProtectionJobs = jobs.Jobs
-            .Where(j => j.Type == JobType.Protection && !string.IsNullOrEmpty(j.DefinitionId) && IsTerminal(j.State))
+            .Where(j => j.Type == JobType.Backup && !string.IsNullOrEmpty(j.DefinitionId) && IsTerminal(j.State))
             .OrderBy(CompletionTimeUtc)
             .ToList();
 
@@ -371,7 +371,7 @@ internal sealed class ServiceRunReportSynchronizer
     {
         bool changed = false;
 
-        foreach (JobDto job in jobs.Where(j => j.Type == JobType.Protection && j.SecondCopy?.IsSettled == true))
+        foreach (JobDto job in jobs.Where(j => j.Type == JobType.Backup && j.SecondCopy?.IsSettled == true))
         {
             // Without a definition id the backup-set id is taken from the job's metadata.
             string? definitionId = string.IsNullOrEmpty(job.DefinitionId)
@@ -606,7 +606,7 @@ internal sealed class ServiceRunReportSynchronizer
     {
         return state switch
         {
-            JobState.Succeeded or JobState.CompletedWithErrors => PhaseEnum.Completed,
+            JobState.Completed or JobState.CompletedWithWarnings => PhaseEnum.Completed,
             JobState.Cancelled => PhaseEnum.Cancelled,
             _ => PhaseEnum.Failed
         };
@@ -616,7 +616,7 @@ internal sealed class ServiceRunReportSynchronizer
     {
         return new TaskResult
         {
-            Result = job.State is JobState.Succeeded or JobState.CompletedWithErrors ? 0 : -1,
+            Result = job.State is JobState.Completed or JobState.CompletedWithWarnings ? 0 : -1,
             Cancelled = job.State == JobState.Cancelled,
             Filename = job.DestinationPath,
             ErrorInformation = LocalizeServiceError(job.ErrorMessage)
@@ -648,5 +648,5 @@ internal sealed class ServiceRunReportSynchronizer
     /// Only these four states are final; a job in any other state is ignored until a later pass.
     /// </summary>
     private static bool IsTerminal(JobState state)
-        => state is JobState.Succeeded or JobState.CompletedWithErrors or JobState.Failed or JobState.Cancelled;
+        => state is JobState.Completed or JobState.CompletedWithWarnings or JobState.Failed or JobState.Cancelled;
 }

@@ -457,7 +457,7 @@ namespace MelsaRa.DiskImage.WinApp
             => ScheduleStrategyMapper.ToKind(strategy);
 
         /// <summary>
-        /// A VHD/VHDX backup travels with its virtual disk format; every other backup as Raw.
+        /// A VHD/VHDX backup travels with its virtual disk format; every other backup as Omg.
         /// </summary>
         private static MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat MapImageFormat(BackupSet backupSet)
         {
@@ -466,8 +466,8 @@ namespace MelsaRa.DiskImage.WinApp
             if (backupSet.IsVirtualDiskImage)
                 return backupSet.BackupSettings.ImageFormat == DiskImageEAL.ImageFormat.VDI
                     ? MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat.VirtualDiskVdi
-                    : MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat.VirtualDiskVhd;
-            return MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat.Raw;
+                    : MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat.Vhd;
+            return MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat.Omg;
         }
 
         private static BackupImageType MapImageType(DiskImageEAL.ImageTypes imageType)

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 
-namespace MelsaRa.DiskImage.Shared.Resources.Dictionaries.Controls.SideNavigation;
+namespace MelsaRa.DiskImage.Shared.Controls.SideNavigation;
 
 // Presents each TabItem's Content in its own ContentPresenter and toggles them
 // with Visibility (Collapsed ↔ Visible) instead of destroying/recreating the

@@ -715,7 +715,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
         }
 
         private static bool IsTerminalState(EngineJobState state)
-            => state is EngineJobState.Succeeded or EngineJobState.Failed or EngineJobState.Cancelled;
+            => state is EngineJobState.Completed or EngineJobState.Failed or EngineJobState.Cancelled;
 
 
         // Step 1b discounts an idle job's "Copying" text: the supervisor leaves its last phase name

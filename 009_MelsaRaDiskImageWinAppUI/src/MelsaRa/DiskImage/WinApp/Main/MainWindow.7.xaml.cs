@@ -137,7 +137,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static TaskResult ToTaskResult(OperationStatus status, string filename) => new()
     {
-        Result = status.State == EngineJobState.Succeeded ? 0 : -1,
+        Result = status.State == EngineJobState.Completed ? 0 : -1,
         Cancelled = status.State == EngineJobState.Cancelled,
         Filename = filename,
         ErrorInformation = ServiceRunReportSynchronizer.LocalizeServiceError(status.ErrorMessage),
@@ -262,9 +262,9 @@ public partial class MainWindow : Window
         DiskImageEAL.CompressionTypes.Fast => EngineCompressionLevel.Fast,
         DiskImageEAL.CompressionTypes.Optimal => EngineCompressionLevel.Optimal,
         DiskImageEAL.CompressionTypes.Balancedv2 => EngineCompressionLevel.Optimal,
-        DiskImageEAL.CompressionTypes.Max => EngineCompressionLevel.Max,
-        DiskImageEAL.CompressionTypes.Lzx => EngineCompressionLevel.Max,
-        DiskImageEAL.CompressionTypes.Lx6 => EngineCompressionLevel.Max,
+        DiskImageEAL.CompressionTypes.Max => EngineCompressionLevel.Maximum,
+        DiskImageEAL.CompressionTypes.Lzx => EngineCompressionLevel.Maximum,
+        DiskImageEAL.CompressionTypes.Lx6 => EngineCompressionLevel.Maximum,
         _ => EngineCompressionLevel.Fast,
     };
     #endregion

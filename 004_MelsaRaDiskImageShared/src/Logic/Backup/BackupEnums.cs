@@ -1,0 +1,38 @@
+namespace MelsaRa.DiskImage.Shared.Logic.Backup
+{
+    public enum BackupScope { Computer, Drives, Files, WholePc = Computer, EntirePC = Computer, FullSystem = Computer, Drive = Drives, DrivesPartitions = Drives, DrivePartition = Drives, FileFolder = Files, File = Files }
+
+    public enum BackupStrategy { Incremental, Differential, Full, FullOnly }
+
+    public enum BackupMaintenanceResult
+    {
+        Success, Cancelled, Error, DestinationUnreachable, FolderMissing, FilesKept, FolderStatusFailed,
+        Aborted = Cancelled, Failed = Error, VersionNotReachable = DestinationUnreachable, FilesUnreachable = DestinationUnreachable
+    }
+
+    public enum CustomKeepKind { History, FixedNumber, Everything }
+
+    public enum InitiationSource { Manual, Automatic, HotplugEvent, ScheduledTask, ScheduledWindowsTask, ScheduledExternal, ExternalCommandLine, Remote }
+
+    public enum ManualBackupRunRefusal { None, PasswordMissing }
+
+    public enum RecommendationType { Fixed, Removable, Network }
+
+    public enum TaskScheduleKind { Manual, Scheduled, Automatic }
+
+    public enum VirtualDiskBackupVerdict { Ok, PartitionOrRegionSelected, NoDriveSelected, MultipleDrives, SourcePathUnknown, SystemDisk, Allowed = Ok, Proceed = Ok }
+}
+
+namespace MelsaRa.DiskImage.Shared.Logic.Backup.History
+{
+    public enum HistoryChoice { Month, Week, Quarter, Year, KeepEverything, SmartRotation, Custom }
+
+    public enum BackupDeletionReason { None }
+}
+
+namespace MelsaRa.DiskImage.Shared.Logic.BackupImport
+{
+    public enum ImportCandidateOrigin { FromFile, FromScan, PulledInAsParent }
+
+    public enum ImportCandidateState { Pending, Reading, Imported, Failed, Successful = Imported }
+}
