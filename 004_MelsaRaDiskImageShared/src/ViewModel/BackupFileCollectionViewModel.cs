@@ -119,21 +119,21 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
 
                 if (count == 0)
                 {
-                    retVal = Resources.BackupFileCollectionViewModel_Count_0;
+                    retVal = Properties.Resources.BackupFileCollectionViewModel_Count_0;
                 }
                 else
                     if (count == 1)
                 {
-                    retVal = Resources.BackupFileCollectionViewModel_Count_1;
+                    retVal = Properties.Resources.BackupFileCollectionViewModel_Count_1;
                 }
                 else
                 {
-                    retVal = String.Format(Resources.BackupFileCollectionViewModel_Count_N, count);
+                    retVal = String.Format(Properties.Resources.BackupFileCollectionViewModel_Count_N, count);
                 }
 
                 if (SizeOfBackups > 0)
                 {
-                    retVal += String.Format(Resources.BackupFileCollectionViewModel_Size, Converter.ConvertBytes(SizeOfBackups));
+                    retVal += String.Format(Properties.Resources.BackupFileCollectionViewModel_Size, Converter.ConvertBytes(SizeOfBackups));
                 }
 
                 return retVal;

@@ -271,7 +271,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
                 // volumes.
                 if (BackupFile?.BackedUpVolumesInFile == null)
                 {
-                    return Resources.BackupType_Drives_Neutral;
+                    return Properties.Resources.BackupType_Drives_Neutral;
                 }
 
                 string retVal = string.Empty;
@@ -302,15 +302,15 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
                     // system volume name passed the filter.
                     if (numberOfVolumes != 1)
                     {
-                        return String.Format(Resources.BackupType_DrivesN_WithSystem, retVal);
+                        return String.Format(Properties.Resources.BackupType_DrivesN_WithSystem, retVal);
                     }
-                    return String.Format(Resources.BackupType_Drives1_System, retVal);
+                    return String.Format(Properties.Resources.BackupType_Drives1_System, retVal);
                 }
                 if (numberOfVolumes != 1)
                 {
-                    return String.Format(Resources.BackupType_DrivesN, retVal);
+                    return String.Format(Properties.Resources.BackupType_DrivesN, retVal);
                 }
-                return String.Format(Resources.BackupType_Drives1, retVal);
+                return String.Format(Properties.Resources.BackupType_Drives1, retVal);
             }
         }
 
@@ -328,9 +328,9 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
                 // Without a file and folder count, a neutral text is shown instead of a number.
                 if (BackupFile?.FileAndFolderCount != null)
                 {
-                    return String.Format(Resources.BackupDescription_FilesN, BackupFile.FileAndFolderCount);
+                    return String.Format(Properties.Resources.BackupDescription_FilesN, BackupFile.FileAndFolderCount);
                 }
-                return Resources.BackupDescription_Files_Neutral;
+                return Properties.Resources.BackupDescription_Files_Neutral;
             }
         }
     }

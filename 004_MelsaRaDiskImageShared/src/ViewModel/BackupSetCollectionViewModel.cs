@@ -65,12 +65,12 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
 
                 if (hotplug)
                 {
-                    return Resources.MainWindow_StatusBar_BackupsScheduleNextRun_Hotplug;
+                    return Properties.Resources.MainWindow_StatusBar_BackupsScheduleNextRun_Hotplug;
                 }
             }
 
             // Reached when no enabled set has either a next run time or a hotplug trigger.
-            return Resources.MainWindow_StatusBar_BackupsScheduleNextRun_None;
+            return Properties.Resources.MainWindow_StatusBar_BackupsScheduleNextRun_None;
         }
 
         #region Properties
@@ -89,32 +89,32 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
 
                 if (count == 0 && countOfBackupsFiles == 0)
                 {
-                    retVal = Resources.BackupSetCollectionViewModel_Count_0_0;
+                    retVal = Properties.Resources.BackupSetCollectionViewModel_Count_0_0;
                 }
                 else
                     if (count == 1 && countOfBackupsFiles == 1)
                 {
-                    retVal = Resources.BackupSetCollectionViewModel_Count_1_1;
+                    retVal = Properties.Resources.BackupSetCollectionViewModel_Count_1_1;
                 }
                 else
                         if (count == 1 && countOfBackupsFiles > 1)
                 {
-                    retVal = String.Format(Resources.BackupSetCollectionViewModel_Count_1_N, countOfBackupsFiles);
+                    retVal = String.Format(Properties.Resources.BackupSetCollectionViewModel_Count_1_N, countOfBackupsFiles);
 
                 }
                 else
                             if (count > 1 && countOfBackupsFiles == 1)
                 {
-                    retVal = String.Format(Resources.BackupSetCollectionViewModel_Count_N_1, count);
+                    retVal = String.Format(Properties.Resources.BackupSetCollectionViewModel_Count_N_1, count);
                 }
                 else
                 {
-                    retVal = String.Format(Resources.BackupSetCollectionViewModel_Count_N_N, count, countOfBackupsFiles);
+                    retVal = String.Format(Properties.Resources.BackupSetCollectionViewModel_Count_N_N, count, countOfBackupsFiles);
                 }
 
                 if (SizeOfBackups > 0)
                 {
-                    retVal += String.Format(Resources.BackupSetCollectionViewModel_Size, Converter.ConvertBytes(SizeOfBackups));
+                    retVal += String.Format(Properties.Resources.BackupSetCollectionViewModel_Size, Converter.ConvertBytes(SizeOfBackups));
                 }
 
                 return retVal;

@@ -71,6 +71,6 @@ public static class OverviewRowFit
         // When every row is listed the footer shows no count. The count only appears once rows are
         // hidden, for example 4 of 9.
         if (total <= visible) return text;
-        return string.Format(System.Globalization.CultureInfo.CurrentCulture, Resources.Overview_Footer_WithCount, text, total);
+        return string.Format(System.Globalization.CultureInfo.CurrentCulture, Properties.Resources.Overview_Footer_WithCount, text, total);
     }
 }

@@ -70,11 +70,11 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
             get
             {
                 var n = Count;
-                if (n == 0) return Resources.ReportFileCollectionViewModel_Count_0;
+                if (n == 0) return Properties.Resources.ReportFileCollectionViewModel_Count_0;
                 // The single-item text takes no count argument, so Format is given only the
                 // resource string.
-                if (n == 1) return string.Format(Resources.ReportFileCollectionViewModel_Count_1);
-                return string.Format(Resources.ReportFileCollectionViewModel_Count_N, n);
+                if (n == 1) return string.Format(Properties.Resources.ReportFileCollectionViewModel_Count_1);
+                return string.Format(Properties.Resources.ReportFileCollectionViewModel_Count_N, n);
             }
         }
     }

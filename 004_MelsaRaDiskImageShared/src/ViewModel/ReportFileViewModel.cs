@@ -24,9 +24,9 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
                 // An unknown status yields an empty label rather than an exception.
                 var csr = ReportStatus switch
                 {
-                    StatusEnum.OK => Resources.RestoreBackupSet_RestorePointStatus_OK,
-                    StatusEnum.Warning => Resources.RestoreBackupSet_HealthBadge_Warning,
-                    StatusEnum.Error => Resources.RestoreBackupSet_HealthBadge_Failed,
+                    StatusEnum.OK => Properties.Resources.RestoreBackupSet_RestorePointStatus_OK,
+                    StatusEnum.Warning => Properties.Resources.RestoreBackupSet_HealthBadge_Warning,
+                    StatusEnum.Error => Properties.Resources.RestoreBackupSet_HealthBadge_Failed,
                     _ => string.Empty,
                 };
                 // A report with no creation time shows only its status label.

@@ -39,7 +39,8 @@ namespace MelsaRa.Shared.Lib.UI.Controls
     public class StatusCardViewModel : ObservableObject
     {
         private StatusCardSymbol _symbol;
-        private string _headline, _bodyText, _leadText, _leadDetail, _primaryActionText, _metaText, _metaActionText, _moreActionsToolTip;
+        private bool _isPrimaryActionQuiet;
+        private string _symbolToolTip, _headline, _bodyText, _leadText, _leadDetail, _primaryActionText, _metaText, _metaActionText, _moreActionsToolTip;
         private ICommand _primaryCommand, _metaCommand;
         private IReadOnlyList<StatusCardFactViewModel> _facts = new List<StatusCardFactViewModel>();
         private IReadOnlyList<StatusCardRowViewModel> _rows = new List<StatusCardRowViewModel>();
@@ -47,6 +48,9 @@ namespace MelsaRa.Shared.Lib.UI.Controls
         private IReadOnlyList<StatusCardMenuItemViewModel> _moreActions = new List<StatusCardMenuItemViewModel>();
 
         public StatusCardSymbol Symbol { get => _symbol; set => SetProperty(ref _symbol, value); }
+        public string SymbolToolTip { get => _symbolToolTip; set => SetProperty(ref _symbolToolTip, value); }
+        /// <summary>Shows the primary action as a plain button instead of the accented one.</summary>
+        public bool IsPrimaryActionQuiet { get => _isPrimaryActionQuiet; set => SetProperty(ref _isPrimaryActionQuiet, value); }
         public string Headline { get => _headline; set => SetProperty(ref _headline, value); }
 
         public string BodyText
@@ -80,14 +84,18 @@ namespace MelsaRa.Shared.Lib.UI.Controls
         public StatusCardControl()
         {
             var panel = new StackPanel { Margin = new Thickness(16) };
-            panel.Children.Add(Text(nameof(StatusCardViewModel.Headline), 18, FontWeights.SemiBold));
+            var headline = Text(nameof(StatusCardViewModel.Headline), 18, FontWeights.SemiBold);
+            headline.SetBinding(ToolTipProperty, nameof(StatusCardViewModel.SymbolToolTip));
+            panel.Children.Add(headline);
             panel.Children.Add(Text(nameof(StatusCardViewModel.BodyText), 13, FontWeights.Normal));
             panel.Children.Add(Text(nameof(StatusCardViewModel.LeadText), 13, FontWeights.SemiBold));
             panel.Children.Add(Text(nameof(StatusCardViewModel.LeadDetail), 12, FontWeights.Normal));
             panel.Children.Add(List(nameof(StatusCardViewModel.Facts), "{0}: {1}", nameof(StatusCardFactViewModel.Label), nameof(StatusCardFactViewModel.Value)));
             panel.Children.Add(List(nameof(StatusCardViewModel.Rows), "{0} – {1} {2}", nameof(StatusCardRowViewModel.Label), nameof(StatusCardRowViewModel.PillText), nameof(StatusCardRowViewModel.DetailText)));
             var actions = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
-            actions.Children.Add(CommandButton(nameof(StatusCardViewModel.PrimaryActionText), nameof(StatusCardViewModel.PrimaryCommand)));
+            var primary = CommandButton(nameof(StatusCardViewModel.PrimaryActionText), nameof(StatusCardViewModel.PrimaryCommand));
+            primary.SetBinding(FontWeightProperty, new Binding(nameof(StatusCardViewModel.IsPrimaryActionQuiet)) { Converter = new QuietToWeight() });
+            actions.Children.Add(primary);
             var alternatives = new ItemsControl { ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))) };
             alternatives.SetBinding(ItemsControl.ItemsSourceProperty, nameof(StatusCardViewModel.Alternatives));
             var button = new FrameworkElementFactory(typeof(Button));
@@ -102,6 +110,12 @@ namespace MelsaRa.Shared.Lib.UI.Controls
             meta.Children.Add(CommandButton(nameof(StatusCardViewModel.MetaActionText), nameof(StatusCardViewModel.MetaCommand)));
             panel.Children.Add(meta);
             Content = new Border { BorderThickness = new Thickness(1), BorderBrush = ToneBrushes.Gray, CornerRadius = new CornerRadius(6), Child = panel };
+        }
+
+        private sealed class QuietToWeight : IValueConverter
+        {
+            public object Convert(object value, System.Type t, object p, System.Globalization.CultureInfo c) => value is true ? FontWeights.Normal : FontWeights.SemiBold;
+            public object ConvertBack(object value, System.Type t, object p, System.Globalization.CultureInfo c) => throw new System.NotSupportedException();
         }
 
         private static TextBlock Text(string path, double size, FontWeight weight)

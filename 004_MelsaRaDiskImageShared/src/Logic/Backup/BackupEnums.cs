@@ -26,8 +26,6 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
 namespace MelsaRa.DiskImage.Shared.Logic.Backup.History
 {
     public enum HistoryChoice { Month, Week, Quarter, Year, KeepEverything, SmartRotation, Custom }
-
-    public enum BackupDeletionReason { None }
 }
 
 namespace MelsaRa.DiskImage.Shared.Logic.BackupImport

@@ -785,7 +785,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
             {
                 try
                 {
-                    SharedConfig.GlobalSettings.Save(reduceWrites: false);
+                    SharedConfig.GlobalSettings.Save(false);
                 }
                 catch (Exception ex)
                 {
@@ -820,7 +820,17 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
             UserRequest = 2,
             UserCancellation = 3,
             ErrorDuringBackup = 4,
-            Error = 5
+            Error = 5,
+            EmptyBackupFile = 6,
+            BaseSuperseded = 7,
+            NotDeleted = None,
+            DeleteMeNot = None,
+            Retention = RetentionPolicy,
+            Policy = RetentionPolicy,
+            DeletedByEndUser = UserRequest,
+            Cancelled = UserCancellation,
+            CancelledRun = UserCancellation,
+            FailedRun = ErrorDuringBackup
         }
 
         public enum FileTypeEnum
@@ -1016,7 +1026,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
 
             try
             {
-                SharedConfig.GlobalSettings.Save(reduceWrites: false);
+                SharedConfig.GlobalSettings.Save(false);
             }
             catch (Exception ex)
             {
@@ -1796,7 +1806,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
                 // The save is skipped when the caller batches several updates and saves once.
                 if (saveConfig)
                 {
-                    SharedConfig.GlobalSettings.Save(reduceWrites: false);
+                    SharedConfig.GlobalSettings.Save(false);
                 }
 
                 Logging.Internals.Log?.Debug("Backup file information were updated successfully");

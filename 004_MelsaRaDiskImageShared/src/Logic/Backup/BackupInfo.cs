@@ -32,9 +32,9 @@ public class BackupInfo
     {
         // Compares against the trimmed colon so a label that already ends with it is not given a
         // second one. Empty labels stay empty.
-        if (!string.IsNullOrEmpty(label) && !label.EndsWith(Report.Colon.Trim()))
+        if (!string.IsNullOrEmpty(label) && !label.EndsWith(Properties.Report.Colon.Trim()))
         {
-            label += Report.Colon;
+            label += Properties.Report.Colon;
         }
 
         return label;

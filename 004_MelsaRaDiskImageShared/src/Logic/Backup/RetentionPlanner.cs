@@ -98,7 +98,7 @@ public static class RetentionPlanner
 
         // Logged rows and files already marked for deletion are not restore points.  The first
         // occurrence of each path wins.
-        List<BackupFile> live = files.Where(f => f.DeletionReason == DeletionReason.NotDeleted               &&
+        List<BackupFile> live = files.Where(f => f.DeletionReason == BackupFile.DeletionReasonType.NotDeleted               &&
                                                  !f.IsFromFailedRun                                           &&
                                                  !string.IsNullOrEmpty(f.Filename)                            &&
                                                  IsAccessible(f, useLiveCheck))
@@ -300,7 +300,7 @@ public static class RetentionPlanner
         }
 
         // Presumed, not checked from disk: a network share makes every existence probe a round trip.
-        List<BackupFile> live = backupSet.BackupFiles.Where(f => f.DeletionReason == DeletionReason.NotDeleted &&
+        List<BackupFile> live = backupSet.BackupFiles.Where(f => f.DeletionReason == BackupFile.DeletionReasonType.NotDeleted &&
                                                                  !f.IsFromFailedRun                            &&
                                                                  !string.IsNullOrEmpty(f.Filename)             &&
                                                                  f.IsPresumedAccessible)
@@ -387,7 +387,7 @@ public static class RetentionPlanner
         // filename keeps the first copy.  Logged rows are already gone from disk, and re-planning
         // must not try to schedule them again.
         var seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        List<BackupFile> live = files.Where(f => f.DeletionReason == DeletionReason.NotDeleted &&
+        List<BackupFile> live = files.Where(f => f.DeletionReason == BackupFile.DeletionReasonType.NotDeleted &&
                                                  !f.IsFromFailedRun                            &&
                                                  IsAccessible(f, useLiveCheck)                 &&
                                                  (string.IsNullOrEmpty(f.Filename) || seenPaths.Add(f.Filename)))

@@ -103,7 +103,7 @@ public static class ComputerBackupSourcePolicy
 			: string.IsNullOrWhiteSpace(volume.VolumeLabel) ? volume.Name : volume.Name + " " + volume.VolumeLabel.Trim();
 		// When both model and volume are missing the name is empty.
 		var name = string.IsNullOrWhiteSpace(drive.Model) ? volumeText : drive.Model.Trim();
-		return string.Format(Report.Info_DestinationDiskLeftOut, name, volumeText);
+		return string.Format(Properties.Report.Info_DestinationDiskLeftOut, name, volumeText);
 	}
 
 	private static IEnumerable<DiskImagePartition> LetteredVolumes(DiskImagePartition drive)

@@ -104,7 +104,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
             // deduplicated case-insensitively; files already deleted or unnamed are left out.
             List<string> pinned = backupSet.BackupFiles?
                 .Where(f => (f.IsPinned || shared.Contains(f.Filename))
-                    && f.DeletionReason == BackupFileDeletionReason.None
+                    && f.DeletionReason == BackupFile.DeletionReasonType.None
                     && !string.IsNullOrEmpty(f.Filename))
                 .Select(f => Path.GetFileName(f.Filename))
                 .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -181,15 +181,15 @@ public sealed class WhenChoice
             // With no destination name the sentence is worded without one instead of leaving an
             // empty slot.
             facts.Add(string.IsNullOrWhiteSpace(destinationName)
-                ? Resources.When_Summary_Hotplug_NoName
-                : string.Format(Resources.When_Summary_Hotplug, destinationName));
+                ? Properties.Resources.When_Summary_Hotplug_NoName
+                : string.Format(Properties.Resources.When_Summary_Hotplug, destinationName));
 
             //	A one-day delay between runs is worth naming.
             if (schedule.HotplugNextRunDelay == 86400)
-                facts.Add(Resources.When_Summary_OncePerDay);
+                facts.Add(Properties.Resources.When_Summary_OncePerDay);
         }
         else if (schedule.Recurrence == Schedule.RecurrencePattern.Daily && schedule.RecurEvery <= 1)
-            facts.Add(string.Format(Resources.When_Summary_Daily,
+            facts.Add(string.Format(Properties.Resources.When_Summary_Daily,
                 schedule.StartBoundary.ToString("t", CultureInfo.CurrentCulture)));
         else
             facts.Add(ScheduleViewModel.ReccurencePattern(schedule, false, null, true));
@@ -198,10 +198,10 @@ public sealed class WhenChoice
         // Hotplug-only or one-off line.
         if (schedule.IsPlanned && schedule.RunIfMissed && schedule.Recurrence != Schedule.RecurrencePattern.None)
             //	Modifier, not content: the pattern line already names the recurrence.
-            facts.Add(Resources.When_Summary_RunIfMissed);
+            facts.Add(Properties.Resources.When_Summary_RunIfMissed);
 
         // At most two facts: the pattern line and one modifier.
-        return string.Join(Resources.Home_Hero_Fact_Separator, facts);
+        return string.Join(Properties.Resources.Home_Hero_Fact_Separator, facts);
     }
 
     private void ApplyAutomatic(bool removableDestination)

@@ -96,28 +96,28 @@ namespace MelsaRa.DiskImage.Shared.Logic.Status
             switch (_Operation)
             {
                 case OperationEnum.ImageBackup:
-                    return Report.Phase_ImageBackup;
+                    return Properties.Report.Phase_ImageBackup;
 
                 case OperationEnum.ImageRestore:
-                    return Report.Phase_ImageRestore;
+                    return Properties.Report.Phase_ImageRestore;
 
                 case OperationEnum.FileBackup:
-                    return Report.Phase_FileBackup;
+                    return Properties.Report.Phase_FileBackup;
 
                 case OperationEnum.FileRestore:
-                    return Report.Phase_FileRestore;
+                    return Properties.Report.Phase_FileRestore;
 
                 case OperationEnum.CloneDisk:
-                    return Report.Phase_Clone;
+                    return Properties.Report.Phase_Clone;
 
                 case OperationEnum.ValidateImage:
-                    return Report.Phase_ImageValidation;
+                    return Properties.Report.Phase_ImageValidation;
 
                 case OperationEnum.ValidateBackup:
-                    return Report.Phase_BackupValidation;
+                    return Properties.Report.Phase_BackupValidation;
 
                 case OperationEnum.DeleteBackup:
-                    return Report.Phase_DeleteBackup;
+                    return Properties.Report.Phase_DeleteBackup;
 
                 default:
                     // A value without a phase name falls back to the type name.

@@ -91,10 +91,10 @@ namespace MelsaRa.DiskImage.Shared.ViewModel.RestoreBackupSets
             get
             {
                 if (RestorePointCount == 0)
-                    return Resources.RestoreBackupSet_NoRestorePoints;
+                    return Properties.Resources.RestoreBackupSet_NoRestorePoints;
                 if (RestorePointCount == 1)
-                    return Resources.RestoreBackupSet_OneRestorePoint;
-                return string.Format(Resources.RestoreBackupSet_NRestorePoints, RestorePointCount);
+                    return Properties.Resources.RestoreBackupSet_OneRestorePoint;
+                return string.Format(Properties.Resources.RestoreBackupSet_NRestorePoints, RestorePointCount);
             }
         }
 
@@ -169,13 +169,13 @@ namespace MelsaRa.DiskImage.Shared.ViewModel.RestoreBackupSets
                 switch (Status)
                 {
                     case RestoreBackupSetStatus.Successful:
-                        return Resources.RestoreBackupSet_HealthBadge_Healthy;
+                        return Properties.Resources.RestoreBackupSet_HealthBadge_Healthy;
                     case RestoreBackupSetStatus.CompletedWithWarnings:
-                        return Resources.RestoreBackupSet_HealthBadge_Warning;
+                        return Properties.Resources.RestoreBackupSet_HealthBadge_Warning;
                     case RestoreBackupSetStatus.Failed:
-                        return Resources.RestoreBackupSet_HealthBadge_Failed;
+                        return Properties.Resources.RestoreBackupSet_HealthBadge_Failed;
                     default:
-                        return Resources.RestoreBackupSet_HealthBadge_Paused;
+                        return Properties.Resources.RestoreBackupSet_HealthBadge_Paused;
                 }
             }
         }
@@ -215,15 +215,15 @@ namespace MelsaRa.DiskImage.Shared.ViewModel.RestoreBackupSets
                 switch (Status)
                 {
                     case RestoreBackupSetStatus.Successful:
-                        return Resources.RestoreBackupSet_Status_Successful;
+                        return Properties.Resources.RestoreBackupSet_Status_Successful;
                     case RestoreBackupSetStatus.CompletedWithWarnings:
-                        return Resources.RestoreBackupSet_Status_Warnings;
+                        return Properties.Resources.RestoreBackupSet_Status_Warnings;
                     case RestoreBackupSetStatus.Failed:
-                        return Resources.RestoreBackupSet_Status_Failed;
+                        return Properties.Resources.RestoreBackupSet_Status_Failed;
                     case RestoreBackupSetStatus.NoBackupsFound:
-                        return Resources.RestoreBackupSet_Status_NoBackups;
+                        return Properties.Resources.RestoreBackupSet_Status_NoBackups;
                     case RestoreBackupSetStatus.StorageDisconnected:
-                        return Resources.RestoreBackupSet_Status_Disconnected;
+                        return Properties.Resources.RestoreBackupSet_Status_Disconnected;
                     default:
                         // StorageDisconnected is never produced by Status as written, but still
                         // has its own text.

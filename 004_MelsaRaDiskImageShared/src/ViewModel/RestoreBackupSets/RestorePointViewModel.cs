@@ -61,13 +61,13 @@ namespace MelsaRa.DiskImage.Shared.ViewModel.RestoreBackupSets
                 switch (Status)
                 {
                     case StatusEnum.OK:
-                        return Resources.RestoreBackupSet_RestorePointStatus_OK;
+                        return Properties.Resources.RestoreBackupSet_RestorePointStatus_OK;
                     case StatusEnum.Warning:
                         // Warning and Error reuse the health badge texts so rows and card badges
                         // read alike.
-                        return Resources.RestoreBackupSet_HealthBadge_Warning;
+                        return Properties.Resources.RestoreBackupSet_HealthBadge_Warning;
                     case StatusEnum.Error:
-                        return Resources.RestoreBackupSet_HealthBadge_Failed;
+                        return Properties.Resources.RestoreBackupSet_HealthBadge_Failed;
                     default:
                         return string.Empty;
                 }

@@ -26,7 +26,7 @@ public sealed record HistoryInputs(ulong FullBytes, ulong ChangeBytes, ulong? Av
         // Only surviving files with a known size count; deleted or zero-size entries would distort
         // both the average and the reclaimable space.
         List<BackupFile> files = backupSet.BackupFiles?
-            .Where(f => f.DeletionReason == BackupDeletionReason.None && f.Size > 0)
+            .Where(f => f.DeletionReason == BackupFile.DeletionReasonType.None && f.Size > 0)
             .ToList() ?? [];
         List<BackupFile> incrementals = files.Where(f => f.IsIncremental).ToList();
 
