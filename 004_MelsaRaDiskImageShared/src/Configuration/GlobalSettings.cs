@@ -6,11 +6,9 @@ namespace MelsaRa.DiskImage.Shared.Configuration
     using System.Linq;
     using DiskImage.Shared.Logic;
     using DiskImage.Shared.Logic.Backup;
-    using DiskImage.Shared.Logic.Backup.Schedule;
-    using DiskImage.Shared.Logic.Globals;
     using DiskImage.Shared.Recovery;
     using DiskImage.Shared.Report;
-    using License.SharedLib.Data;
+    using License.SharedLib;
     using Settings;
     using Log = MelsaRa.Shared.Lib.Base.Logging;
     using MelsaRa.Shared.Lib.Base.Settings;

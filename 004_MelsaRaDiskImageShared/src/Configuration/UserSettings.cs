@@ -3,9 +3,7 @@ namespace MelsaRa.DiskImage.Shared.Configuration
     using System;
     using System.Collections.Generic;
     using System.Xml.Serialization;
-    using DiskImage.Shared.Logic.Computer;
     using DiskImage.Shared.Logic.Info;
-    using DiskImage.Shared.Logic.Storage;
     using DiskImage.Shared.Logic.Support;
     using Settings;
     using Log = MelsaRa.Shared.Lib.Base.Logging;

@@ -5,7 +5,6 @@ using MelsaRa.DiskImage.EngineAdapter;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Network;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.Base.Logging.Serilog;
 using System;
 using System.Collections.Generic;
 using System.Threading;

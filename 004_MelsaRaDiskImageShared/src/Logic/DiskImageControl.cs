@@ -8,7 +8,6 @@ using MelsaRa.DiskImage.Shared.Logic.Status;
 using MelsaRa.DiskImage.Shared.Logic.Support;
 using MelsaRa.DiskImage.Shared.Logic.VirtualDisk;
 using MelsaRa.DiskImage.Shared.Support;
-using MelsaRa.DiskImage.Shared.UI.Dialogs.Window;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.Base.FileEx;
 using MelsaRa.Shared.Lib.Base.Logging;

@@ -1,4 +1,4 @@
-using MelsaRa.DiskImage.Shared.Logic.DiskImageControl;
+using static MelsaRa.DiskImage.Shared.Logic.DiskImageControl;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 
 namespace MelsaRa.DiskImage.Shared.ViewModel;

@@ -65,7 +65,8 @@ namespace MelsaRa.Shared.Lib.DiskControls.TaskDetail
     {
         public static readonly DependencyProperty IconTemplateProperty = DependencyProperty.Register(nameof(IconTemplate), typeof(DataTemplate), typeof(TaskDetailRow));
         public static readonly DependencyProperty LabelProperty = DependencyProperty.Register(nameof(Label), typeof(string), typeof(TaskDetailRow));
-        public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(nameof(Value), typeof(string), typeof(TaskDetailRow));
+        public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(nameof(Value), typeof(string), typeof(TaskDetailRow),
+            new PropertyMetadata(null, (d, e) => ((TaskDetailRow)d)._valueBox.Text = (string)e.NewValue ?? string.Empty));
         public static readonly DependencyProperty ValueToolTipProperty = DependencyProperty.Register(nameof(ValueToolTip), typeof(object), typeof(TaskDetailRow));
         public static readonly DependencyProperty TrailingValueProperty = DependencyProperty.Register(nameof(TrailingValue), typeof(string), typeof(TaskDetailRow));
         public static readonly DependencyProperty ActionContentProperty = DependencyProperty.Register(nameof(ActionContent), typeof(object), typeof(TaskDetailRow));
@@ -122,7 +123,6 @@ namespace MelsaRa.Shared.Lib.DiskControls.TaskDetail
 
         private void ShowEditor(bool editable)
         {
-            _valueBox.Text = Value ?? string.Empty;
             _valueBox.Visibility = editable ? Visibility.Visible : Visibility.Collapsed;
             _valueText.Visibility = editable ? Visibility.Collapsed : Visibility.Visible;
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using MelsaRa.DiskImage.Shared.Shell.BackupControls.Wizard;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Backup
 {

@@ -1,5 +1,4 @@
 using MelsaRa.DiskImage.Shared.Logic.Backup;
-using MelsaRa.DiskImage.Shared.Logic.Support.Interop;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Support;
 

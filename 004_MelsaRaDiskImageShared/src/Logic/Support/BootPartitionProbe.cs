@@ -1,6 +1,5 @@
 using System.Management;
 using MelsaRa.DiskImage.Shared.Logic.Network;
-using MelsaRa.DiskImage.Shared.Logic.Support.Interop;
 using MelsaRa.Shared.Lib.Support;
 using EnumerationOptions = System.Management.EnumerationOptions;
 

@@ -4,7 +4,7 @@ using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.ViewModel.BackupHeatmap;
 using MelsaRa.DiskImage.Shared.ViewModel.BackupSetCards;
-using MelsaRa.Shared.Lib.UI.Grouping;
+using MelsaRa.DiskImage.Shared.ViewModel.Grouping;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using System.Globalization;
-using MelsaRa.DiskImage.Contracts.Backup;
 using MelsaRa.DiskImage.Contracts.Retention;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Configuration.Settings;

@@ -1,6 +1,5 @@
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 
-using MelsaRa.Shared.Lib.Base.Exceptions;
 using MelsaRa.Shared.Lib.Base.Logging;
 
 using System;

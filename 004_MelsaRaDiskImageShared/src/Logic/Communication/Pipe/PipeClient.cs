@@ -2,7 +2,6 @@ using MelsaRa.DiskImage.Shared.Logic.Backup;
 
 using MelsaRa.Shared.Lib.Base.Logging;
 
-using MelsaRa.Shared.Lib.Base.Exceptions;
 
 using System;
 using System.Collections.Concurrent;

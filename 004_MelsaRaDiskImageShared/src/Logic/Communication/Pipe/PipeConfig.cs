@@ -1,4 +1,3 @@
-using MelsaRa.Shared.Lib.Base.Exceptions;
 
 using System.Security.AccessControl;
 using System.Security.Principal;

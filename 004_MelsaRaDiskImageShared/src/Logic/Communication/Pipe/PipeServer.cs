@@ -1,10 +1,6 @@
-using MelsaRa.Shared.Lib.Base.FileSystem;
 
-using MelsaRa.Shared.Lib.Storage.LocalFS;
 
-using MelsaRa.Shared.Lib.Processes.Settings;
 
-using MelsaRa.Shared.Lib.Base.Exceptions;
 using MelsaRa.Shared.Lib.Base.Logging;
 
 using System;
