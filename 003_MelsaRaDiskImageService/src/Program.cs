@@ -70,7 +70,7 @@ public static class Program
             sp.GetRequiredService<IValidateExecutor>(), sp.GetRequiredService<ITransferExecutor>(),
             sp.GetRequiredService<IDestinationMonitor>(), sp.GetRequiredService<IJobLogStore>(),
             sp.GetRequiredService<ILogger<JobOrchestrator>>(), sp.GetRequiredService<IRetentionJournal>(),
-            sp.GetRequiredService<ISecondCopyMirror>()));
+            sp.GetRequiredService<ISecondCopyMirror>(), sp.GetRequiredService<IScheduleStore>()));
         services.AddSingleton<EmailNotifier>();
         services.AddSingleton<IRequestDispatcher, RequestDispatcher>();
 

@@ -21,18 +21,11 @@ global using System.Windows;
 global using System.Windows.Controls;
 global using System.Windows.Media;
 global using Microsoft.Win32;
-global using Microsoft.WindowsAPICodePack.Dialogs;
-global using Microsoft.WindowsAPICodePack.Taskbar;
 global using MelsaRa.BuildPE.Core;
 global using MelsaRa.BuildPE.MediaWriter;
 global using MelsaRa.Shared.Lib.Base;
-global using MelsaRa.Shared.Lib.Logging;
 global using MelsaRa.Shared.Lib.UI;
 global using MelsaRa.Shared.Lib.UI.Support;
-global using MelsaRa.Shared.Lib.Win32;
-global using MelsaRa.Shared.Lib.Win32.Helpers;
-global using MelsaRa.Shared.Lib.Win32.Unmanaged;
-global using Syspectr;
 using MelsaRa.Shared.Lib.UI.Support;
 using MelsaRa.BuildPE.WinApp.Support;
 

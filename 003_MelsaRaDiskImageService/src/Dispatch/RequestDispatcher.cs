@@ -324,6 +324,7 @@ public sealed class RequestDispatcher : IRequestDispatcher
         _logger.LogInformation("Started backup job {JobId} of plan {DefinitionId} on request{Trigger}",
             job.Id, definition.Id, dto.DriveArrival ? " (its drive arrived)" : string.Empty);
         await _scheduleStore.UpdateLastRunAsync(definition.Id, DateTime.UtcNow, job.Id, ct).ConfigureAwait(false);
+        await _scheduleStore.RecordRunStateAsync(job, ct).ConfigureAwait(false);
         await _scheduleStore.RecordOwnRunAsync(definition.Id, Path.GetFileName(backup.DestinationPath), DateTime.UtcNow, ct)
             .ConfigureAwait(false);
         return job;

@@ -58,6 +58,12 @@ public interface IScheduleStore
         DateTime? scheduledForUtc = default);
 
     /// <summary>
+    /// Copies how the definition's last run (<c>LastJobId</c>) stands from its job: in progress,
+    /// result, error, end and second copy. Other jobs are ignored.
+    /// </summary>
+    Task RecordRunStateAsync(JobDto job, CancellationToken cancellationToken = default);
+
+    /// <summary>
     /// Appends one run's file-name+content-hash to the registry of this service's own
     /// scheduled run files for the definitions day bucket. Seeds lazily from the existing
     /// chain on first use per definition; pruned to the buckets the stores still retain.

@@ -143,6 +143,8 @@ public sealed partial class JobOrchestrator : IDisposable
             }
         }
 
+        await RecordPlanRunAsync(jobId).ConfigureAwait(false);
+
         // The imaging slot is free when this run settled with no power action to follow.
         if (!PowerActionFollows(succeeded, cancelledAfterCompletion, request.PostBackupAction))
         {

@@ -293,6 +293,7 @@ public sealed partial class JobOrchestrator : IDisposable
             StartedAtUtc = copy?.StartedAtUtc ?? DateTime.UtcNow,
             FinishedAtUtc = DateTime.UtcNow
         }).ConfigureAwait(false);
+        await RecordPlanRunAsync(backupJobId).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -492,6 +493,7 @@ public sealed partial class JobOrchestrator : IDisposable
             }
 
             await _jobManager.SetSecondCopyAsync(backupJobId, outcome).ConfigureAwait(false);
+            await RecordPlanRunAsync(backupJobId).ConfigureAwait(false);
         }
         finally
         {

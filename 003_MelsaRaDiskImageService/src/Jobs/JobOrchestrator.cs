@@ -26,6 +26,7 @@ public sealed partial class JobOrchestrator
     private readonly ILogger<JobOrchestrator> _logger;
     private readonly IRetentionJournal? _retentionJournal;
     private readonly ISecondCopyMirror? _secondCopyMirror;
+    private readonly IScheduleStore? _scheduleStore;
     private readonly ConcurrentDictionary<string, CancellationTokenSource> _runningJobs = new();
     private readonly ConcurrentDictionary<string, Task> _runningTasks = new();
     private readonly ConcurrentDictionary<string, StartTransferRequestDto> _transferRequests = new();
@@ -58,11 +59,13 @@ public sealed partial class JobOrchestrator
         IJobLogStore logStore,
         ILogger<JobOrchestrator> logger,
         IRetentionJournal? retentionJournal = null,
-        ISecondCopyMirror? secondCopyMirror = null)
+        ISecondCopyMirror? secondCopyMirror = null,
+        IScheduleStore? scheduleStore = null)
     {
         // Both are optional; without them retention skips the journal and mirroring is skipped.
         _retentionJournal = retentionJournal;
         _secondCopyMirror = secondCopyMirror;
+        _scheduleStore = scheduleStore;
         _jobManager = jobManager;
         _backupExecutor = backupExecutor;
         _restoreExecutor = restoreExecutor;
@@ -76,6 +79,18 @@ public sealed partial class JobOrchestrator
         // Runs synchronously in the constructor, blocking on the store; failures are only logged,
         // so construction never fails because of it.
         RemoveOrphanLogs();
+    }
+
+    /// <summary>
+    /// Hands how a plan's run stands (its end, its second copy) to the plan's definition.
+    /// </summary>
+    private async Task RecordPlanRunAsync(string jobId)
+    {
+        if (_scheduleStore is not null &&
+            await _jobManager.GetJobAsync(jobId).ConfigureAwait(false) is { DefinitionId.Length: > 0 } job)
+        {
+            await _scheduleStore.RecordRunStateAsync(job).ConfigureAwait(false);
+        }
     }
 
     // A job whose record is gone takes its log with it.

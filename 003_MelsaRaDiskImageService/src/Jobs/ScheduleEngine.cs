@@ -640,6 +640,7 @@ public sealed class ScheduleEngine : BackgroundService
                 failedJob.Id,
                 cancellationToken,
                 definition.NextRunAtUtc).ConfigureAwait(false);
+            await _scheduleStore.RecordRunStateAsync(failedJob, cancellationToken).ConfigureAwait(false);
             return JobOrchestrator.ImagingBusy.None;
         }
 
@@ -680,6 +681,8 @@ public sealed class ScheduleEngine : BackgroundService
             job.Id,
             cancellationToken,
             definition.NextRunAtUtc).ConfigureAwait(false);
+        // The run may already have ended before it was recorded as the last one.
+        await _scheduleStore.RecordRunStateAsync(job, cancellationToken).ConfigureAwait(false);
 
         // Record the started run as one of the definition's own runs.
         await _scheduleStore.RecordOwnRunAsync(

@@ -108,6 +108,9 @@ public sealed class ScheduleStore : IScheduleStore, IRetentionJournal, IDisposab
             LastJobId = existing?.LastJobId,
             LastRunResult = existing?.LastRunResult ?? ScheduleRunResult.NeverRun,
             LastRunError = existing?.LastRunError,
+            LastRunCompletedAtUtc = existing?.LastRunCompletedAtUtc,
+            LastRunInProgress = existing?.LastRunInProgress ?? false,
+            LastSecondCopy = existing?.LastSecondCopy,
             RetentionRemovals = existing?.RetentionRemovals,
             OwnRunFiles = existing?.OwnRunFiles,
         };
@@ -298,6 +301,28 @@ public sealed class ScheduleStore : IScheduleStore, IRetentionJournal, IDisposab
             definition.DisabledReason = DisabledReasonFor(wasEnabled, definition.Enabled, definition.DisabledReason);
             definition.LastModifiedAtUtc = DateTime.UtcNow;
             _definitions[id] = definition;
+            _ = PersistAsync();
+        }
+
+        return Task.CompletedTask;
+    }
+
+    public Task RecordRunStateAsync(JobDto job, CancellationToken cancellationToken = default)
+    {
+        if (job.DefinitionId is { } id && _definitions.TryGetValue(id, out var definition)
+            && string.Equals(definition.LastJobId, job.Id, StringComparison.Ordinal))
+        {
+            definition.LastRunInProgress = job.State is JobState.Queued or JobState.Running or JobState.Waiting or JobState.Paused;
+            definition.LastRunCompletedAtUtc = definition.LastRunInProgress ? null : job.CompletedAtUtc;
+            definition.LastRunResult = job.State switch
+            {
+                JobState.Completed => ScheduleRunResult.Success,
+                JobState.CompletedWithWarnings => ScheduleRunResult.Warning,
+                JobState.Failed or JobState.Cancelled => ScheduleRunResult.Failed,
+                _ => definition.LastRunResult
+            };
+            definition.LastRunError = definition.LastRunInProgress ? definition.LastRunError : job.ErrorMessage;
+            definition.LastSecondCopy = job.SecondCopy;
             _ = PersistAsync();
         }
 

@@ -71,21 +71,21 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery
             // the whole detail block.
             if (state.IsConfigured)
             {
-                details.Add(new RecoveryDetailViewModel(Resources.Properties.Resources.FortressModeOverview_Version_Label,
-                    state.Version ?? Resources.Properties.Resources.Recovery_Value_Unknown));
-                details.Add(new RecoveryDetailViewModel(Resources.Properties.Resources.FortressModeOverview_WindowsReStatus_Label,
-                    state.WindowsReEnabled ? Resources.Properties.Resources.FortressModeOverview_WindowsRe_Enabled : Resources.Properties.Resources.FortressModeOverview_WindowsRe_Disabled));
-                details.Add(new RecoveryDetailViewModel(Resources.Properties.Resources.FortressModeOverview_InstallLocation_Label,
-                    string.IsNullOrEmpty(state.InstallPath) ? Resources.Properties.Resources.Recovery_Value_NotAvailable : state.InstallPath));
+                details.Add(new RecoveryDetailViewModel(DiskImage.Resources.Properties.Resources.FortressModeOverview_Version_Label,
+                    state.Version ?? DiskImage.Resources.Properties.Resources.Recovery_Value_Unknown));
+                details.Add(new RecoveryDetailViewModel(DiskImage.Resources.Properties.Resources.FortressModeOverview_WindowsReStatus_Label,
+                    state.WindowsReEnabled ? DiskImage.Resources.Properties.Resources.FortressModeOverview_WindowsRe_Enabled : DiskImage.Resources.Properties.Resources.FortressModeOverview_WindowsRe_Disabled));
+                details.Add(new RecoveryDetailViewModel(DiskImage.Resources.Properties.Resources.FortressModeOverview_InstallLocation_Label,
+                    string.IsNullOrEmpty(state.InstallPath) ? DiskImage.Resources.Properties.Resources.Recovery_Value_NotAvailable : state.InstallPath));
                 // Stored in UTC and shown in local time with the short "g" pattern, so the text
                 // follows the user's culture.
-                details.Add(new RecoveryDetailViewModel(Resources.Properties.Resources.FortressModeOverview_LastUpdated_Label,
-                    state.LastUpdatedUtc.HasValue ? state.LastUpdatedUtc.Value.ToLocalTime().ToString("g") : Resources.Properties.Resources.Recovery_Value_NotAvailable));
+                details.Add(new RecoveryDetailViewModel(DiskImage.Resources.Properties.Resources.FortressModeOverview_LastUpdated_Label,
+                    state.LastUpdatedUtc.HasValue ? state.LastUpdatedUtc.Value.ToLocalTime().ToString("g") : DiskImage.Resources.Properties.Resources.Recovery_Value_NotAvailable));
             }
 
             var option = new RecoveryOptionViewModel();
             option.IconSource = Icon("fortress-mode-56.png");
-            option.Title = Resources.Properties.Resources.RecoveryOverview_FortressMode_Title;
+            option.Title = DiskImage.Resources.Properties.Resources.RecoveryOverview_FortressMode_Title;
             option.HelpID = 220;
             option.Status = state.Status;
             option.StatusText = FortressModeStatusText(state);
@@ -93,36 +93,36 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery
             switch (state.Status)
             {
                 case RecoveryStatus.Ready:
-                    option.Description = Resources.Properties.Resources.RecoveryOverview_FortressMode_Ready;
+                    option.Description = DiskImage.Resources.Properties.Resources.RecoveryOverview_FortressMode_Ready;
                     break;
                 // Outdated has several causes; the more specific reasons get their own wording,
                 // and any other reason falls back to the generic outdated text.
                 case RecoveryStatus.Outdated:
                     if (state.UpdateReason == FortressModeUpdateReason.VersionUnknown)
-                        option.Description = Resources.Properties.Resources.RecoveryOverview_FortressMode_VersionUnknown;
+                        option.Description = DiskImage.Resources.Properties.Resources.RecoveryOverview_FortressMode_VersionUnknown;
                     else if (state.UpdateReason == FortressModeUpdateReason.LicenseChanged)
-                        option.Description = Resources.Properties.Resources.RecoveryOverview_FortressMode_LicenseChanged;
+                        option.Description = DiskImage.Resources.Properties.Resources.RecoveryOverview_FortressMode_LicenseChanged;
                     else
-                        option.Description = Resources.Properties.Resources.RecoveryOverview_FortressMode_Outdated;
+                        option.Description = DiskImage.Resources.Properties.Resources.RecoveryOverview_FortressMode_Outdated;
                     break;
                 default:
-                    option.Description = Resources.Properties.Resources.RecoveryOverview_FortressMode_Description;
+                    option.Description = DiskImage.Resources.Properties.Resources.RecoveryOverview_FortressMode_Description;
                     break;
             }
 
-            option.WhenNeeded = Resources.Properties.Resources.RecoveryOverview_FortressMode_WhenNeeded;
+            option.WhenNeeded = DiskImage.Resources.Properties.Resources.RecoveryOverview_FortressMode_WhenNeeded;
             option.Details = details;
 
             option.PrimaryButtonText = state.IsConfigured
-                ? Resources.Properties.Resources.RecoveryOverview_BuildAgain_Button
-                : Resources.Properties.Resources.FortressModeOverview_Configure_Button;
+                ? DiskImage.Resources.Properties.Resources.RecoveryOverview_BuildAgain_Button
+                : DiskImage.Resources.Properties.Resources.FortressModeOverview_Configure_Button;
             // Configure and build-again share one callback; the caller tells the two cases apart
             // by its own state. A null callback makes the button do nothing.
             option.PrimaryCommand = new RelayCommand(_ => ConfigureFortressModeCallback?.Invoke(), null);
 
             // An empty text together with a null command makes HasSecondary false, which both
             // hides and disables the button.
-            option.SecondaryButtonText = state.IsConfigured ? Resources.Properties.Resources.FortressModeOverview_Deactivate_Button : string.Empty;
+            option.SecondaryButtonText = state.IsConfigured ? DiskImage.Resources.Properties.Resources.FortressModeOverview_Deactivate_Button : string.Empty;
             option.SecondaryCommand = state.IsConfigured
                 ? new RelayCommand(_ => RemoveFortressModeCallback?.Invoke(), null)
                 : null;
@@ -130,7 +130,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery
             // Restarting is offered only when Ready, not merely configured, so an outdated
             // environment cannot be booted from here.
             bool ready = state.Status == RecoveryStatus.Ready;
-            option.TertiaryButtonText = ready ? Resources.Properties.Resources.RestartIntoRecovery_Button : string.Empty;
+            option.TertiaryButtonText = ready ? DiskImage.Resources.Properties.Resources.RestartIntoRecovery_Button : string.Empty;
             option.TertiaryCommand = ready
                 ? new RelayCommand(_ => RestartIntoRecoveryCallback?.Invoke(), null)
                 : null;
@@ -141,8 +141,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery
                 option.Hint = string.Empty;
             else
                 option.Hint = state.WindowsReEnabled
-                    ? Resources.Properties.Resources.RecoveryOverview_FortressMode_Hint_ReEnabled
-                    : Resources.Properties.Resources.RecoveryOverview_FortressMode_Hint_ReDisabled;
+                    ? DiskImage.Resources.Properties.Resources.RecoveryOverview_FortressMode_Hint_ReEnabled
+                    : DiskImage.Resources.Properties.Resources.RecoveryOverview_FortressMode_Hint_ReDisabled;
 
             return option;
         }
@@ -155,13 +155,13 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery
             switch (state.Status)
             {
                 case RecoveryStatus.Ready:
-                    return Resources.Properties.Resources.FortressModeOverview_Status_Installed;
+                    return DiskImage.Resources.Properties.Resources.FortressModeOverview_Status_Installed;
                 case RecoveryStatus.Outdated:
-                    return Resources.Properties.Resources.FortressModeOverview_Status_UpdateRecommended;
+                    return DiskImage.Resources.Properties.Resources.FortressModeOverview_Status_UpdateRecommended;
                 case RecoveryStatus.NotInstalled:
-                    return Resources.Properties.Resources.FortressModeOverview_Status_NotInstalled;
+                    return DiskImage.Resources.Properties.Resources.FortressModeOverview_Status_NotInstalled;
                 default:
-                    return Resources.Properties.Resources.Recovery_Value_Unknown;
+                    return DiskImage.Resources.Properties.Resources.Recovery_Value_Unknown;
             }
         }
 
@@ -174,21 +174,21 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery
             var details = new List<RecoveryDetailViewModel>();
             if (state.IsConfigured)
             {
-                details.Add(new RecoveryDetailViewModel(Resources.Properties.Resources.StartupMediaOverview_LastCreated_Label,
-                    state.LastUpdatedUtc.HasValue ? state.LastUpdatedUtc.Value.ToLocalTime().ToString("g") : Resources.Properties.Resources.Recovery_Value_NotAvailable));
-                details.Add(new RecoveryDetailViewModel(Resources.Properties.Resources.StartupMediaOverview_Version_Label,
-                    string.IsNullOrEmpty(state.Version) ? Resources.Properties.Resources.Recovery_Value_NotAvailable : state.Version));
-                details.Add(new RecoveryDetailViewModel(Resources.Properties.Resources.StartupMediaOverview_MediaType_Label,
+                details.Add(new RecoveryDetailViewModel(DiskImage.Resources.Properties.Resources.StartupMediaOverview_LastCreated_Label,
+                    state.LastUpdatedUtc.HasValue ? state.LastUpdatedUtc.Value.ToLocalTime().ToString("g") : DiskImage.Resources.Properties.Resources.Recovery_Value_NotAvailable));
+                details.Add(new RecoveryDetailViewModel(DiskImage.Resources.Properties.Resources.StartupMediaOverview_Version_Label,
+                    string.IsNullOrEmpty(state.Version) ? DiskImage.Resources.Properties.Resources.Recovery_Value_NotAvailable : state.Version));
+                details.Add(new RecoveryDetailViewModel(DiskImage.Resources.Properties.Resources.StartupMediaOverview_MediaType_Label,
                     MediaTypeText(state.MediaType)));
-                details.Add(new RecoveryDetailViewModel(Resources.Properties.Resources.StartupMediaOverview_TargetDevice_Label,
-                    string.IsNullOrEmpty(state.TargetDevice) ? Resources.Properties.Resources.Recovery_Value_NotAvailable : state.TargetDevice));
-                details.Add(new RecoveryDetailViewModel(Resources.Properties.Resources.StartupMediaOverview_Architecture_Label,
-                    string.IsNullOrEmpty(state.Architecture) ? Resources.Properties.Resources.Recovery_Value_NotAvailable : state.Architecture));
+                details.Add(new RecoveryDetailViewModel(DiskImage.Resources.Properties.Resources.StartupMediaOverview_TargetDevice_Label,
+                    string.IsNullOrEmpty(state.TargetDevice) ? DiskImage.Resources.Properties.Resources.Recovery_Value_NotAvailable : state.TargetDevice));
+                details.Add(new RecoveryDetailViewModel(DiskImage.Resources.Properties.Resources.StartupMediaOverview_Architecture_Label,
+                    string.IsNullOrEmpty(state.Architecture) ? DiskImage.Resources.Properties.Resources.Recovery_Value_NotAvailable : state.Architecture));
             }
 
             var option = new RecoveryOptionViewModel();
             option.IconSource = Icon("boot-medium-56.png");
-            option.Title = Resources.Properties.Resources.RecoveryOverview_StartupMedia_Title;
+            option.Title = DiskImage.Resources.Properties.Resources.RecoveryOverview_StartupMedia_Title;
             option.HelpID = 228;
             option.Status = state.Status;
             option.StatusText = StartupMediaStatusText(state);
@@ -197,35 +197,35 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery
             // fills the format placeholder and may be null or empty.
             if (state.MediumMissing)
             {
-                option.Description = string.Format(Resources.Properties.Resources.RecoveryOverview_StartupMedia_MediumMissing, state.TargetDevice);
+                option.Description = string.Format(DiskImage.Resources.Properties.Resources.RecoveryOverview_StartupMedia_MediumMissing, state.TargetDevice);
             }
             else
             {
                 switch (state.Status)
                 {
                     case RecoveryStatus.Ready:
-                        option.Description = Resources.Properties.Resources.RecoveryOverview_StartupMedia_Ready;
+                        option.Description = DiskImage.Resources.Properties.Resources.RecoveryOverview_StartupMedia_Ready;
                         break;
                     case RecoveryStatus.Outdated:
-                        option.Description = Resources.Properties.Resources.RecoveryOverview_StartupMedia_Outdated;
+                        option.Description = DiskImage.Resources.Properties.Resources.RecoveryOverview_StartupMedia_Outdated;
                         break;
                     default:
-                        option.Description = Resources.Properties.Resources.RecoveryOverview_StartupMedia_Description;
+                        option.Description = DiskImage.Resources.Properties.Resources.RecoveryOverview_StartupMedia_Description;
                         break;
                 }
             }
 
-            option.WhenNeeded = Resources.Properties.Resources.RecoveryOverview_StartupMedia_WhenNeeded;
+            option.WhenNeeded = DiskImage.Resources.Properties.Resources.RecoveryOverview_StartupMedia_WhenNeeded;
             option.Details = details;
 
             option.PrimaryButtonText = state.IsConfigured
-                ? Resources.Properties.Resources.RecoveryOverview_BuildAgain_Button
-                : Resources.Properties.Resources.RecoveryOverview_StartupMedia_Button;
+                ? DiskImage.Resources.Properties.Resources.RecoveryOverview_BuildAgain_Button
+                : DiskImage.Resources.Properties.Resources.RecoveryOverview_StartupMedia_Button;
             // Startup media has no secondary or tertiary action, so those stay at their empty
             // defaults and remain hidden.
             option.PrimaryCommand = new RelayCommand(_ => CreateStartupMediaCallback?.Invoke(), null);
 
-            option.Hint = state.IsConfigured ? string.Empty : Resources.Properties.Resources.RecoveryOverview_StartupMedia_Hint_Requirements;
+            option.Hint = state.IsConfigured ? string.Empty : DiskImage.Resources.Properties.Resources.RecoveryOverview_StartupMedia_Hint_Requirements;
 
             return option;
         }
@@ -235,13 +235,13 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery
             switch (state.Status)
             {
                 case RecoveryStatus.Ready:
-                    return Resources.Properties.Resources.StartupMediaOverview_Status_Created;
+                    return DiskImage.Resources.Properties.Resources.StartupMediaOverview_Status_Created;
                 case RecoveryStatus.Outdated:
-                    return Resources.Properties.Resources.StartupMediaOverview_Status_RecreateRecommended;
+                    return DiskImage.Resources.Properties.Resources.StartupMediaOverview_Status_RecreateRecommended;
                 case RecoveryStatus.NotInstalled:
-                    return Resources.Properties.Resources.StartupMediaOverview_Status_NotCreated;
+                    return DiskImage.Resources.Properties.Resources.StartupMediaOverview_Status_NotCreated;
                 default:
-                    return Resources.Properties.Resources.Recovery_Value_Unknown;
+                    return DiskImage.Resources.Properties.Resources.Recovery_Value_Unknown;
             }
         }
 
@@ -258,7 +258,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery
                 case StartupMediaType.Iso:
                     return "ISO";
                 default:
-                    return Resources.Properties.Resources.Recovery_Value_NotAvailable;
+                    return DiskImage.Resources.Properties.Resources.Recovery_Value_NotAvailable;
             }
         }
 

@@ -3,12 +3,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using MelsaRa.DiskImage.Shared.Helper_Classes;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Status;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.Shared.Lib.UI;
-using MelsaRa.Shared.Lib.UI.Grouping;
+using MelsaRa.DiskImage.Shared.ViewModel.Grouping;
 using MelsaRa.Shared.Lib.UI.MVVM;
 namespace MelsaRa.DiskImage.WinApp.UI.Reports;
     /// <summary>

@@ -315,9 +315,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Reports
             return card.FileType switch
             {
                 BackupFile.FileTypeEnum.Image => FilterTypeImage.IsChecked == true,
-                BackupFile.FileTypeEnum.File => FilterTypeFileBackup.IsChecked == true,
-                BackupFile.FileTypeEnum.Vhd => FilterTypeVhd.IsChecked == true,
-                BackupFile.FileTypeEnum.Vhdx => FilterTypeVhdx.IsChecked == true,
+                BackupFile.FileTypeEnum.FileBackup => FilterTypeFileBackup.IsChecked == true,
+                BackupFile.FileTypeEnum.VHD => FilterTypeVhd.IsChecked == true,
+                BackupFile.FileTypeEnum.VHDX => FilterTypeVhdx.IsChecked == true,
                 _ => FilterTypeUnknown.IsChecked == true,
             };
         }

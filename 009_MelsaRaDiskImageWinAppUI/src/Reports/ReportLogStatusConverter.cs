@@ -7,6 +7,8 @@ using MelsaRa.DiskImage.Shared.Logic.Status;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Reports;
 
+using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
+
 /// <summary>
 ///     Maps a <see cref="StatusEnum" /> to a foreground/background brush or a display tag
 ///     for the report history list.

@@ -2,9 +2,10 @@ using System.IO;
 using System.Resources;
 using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Report;
-using MelsaRa.DiskImage.Shared.Utils;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Reports;
+
+using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
 
 /// <summary>Fields extracted from a .log report.</summary>
 internal readonly struct ReportSummary

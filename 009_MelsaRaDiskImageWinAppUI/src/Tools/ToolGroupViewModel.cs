@@ -1,4 +1,4 @@
-using MelsaRa.Shared.Lib.UI.Controls;
+using MelsaRa.DiskImage.WinApp.UI.Dashboard;
 using System.Collections.ObjectModel;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Tools;

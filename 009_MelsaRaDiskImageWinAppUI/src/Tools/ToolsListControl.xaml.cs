@@ -20,7 +20,7 @@ using MelsaRa.DiskImage.WinApp.UI.Tools.Validate;
 using MelsaRa.Shared.CheckAndRepair.Dialog;
 using MelsaRa.Shared.CheckAndRepair.Library;
 using MelsaRa.Shared.Lib.Base.Support;
-using MelsaRa.Shared.Lib.UI.Controls;
+using MelsaRa.DiskImage.WinApp.UI.Dashboard;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 using ToolTexts = MelsaRa.DiskImage.Resources.Properties.Tools;
@@ -266,7 +266,7 @@ public partial class ToolsListControl : BaseControl
 			// Refresh rebuilds the cards.
 			if (trialGated && SharedConfig.IsTrial)
 			{
-				PremiumDialog premiumDialog = PremiumDialog.Create();
+				var premiumDialog = PremiumDialog.Create();
 				premiumDialog.ShowDialog();
 				return;
 			}
@@ -341,7 +341,7 @@ public partial class ToolsListControl : BaseControl
 
 	private void MountImageCallback()
 	{
-		MainWindow.Instance?.MountOneBackupFile(editImage: true);
+		MainWindow.Instance?.MountOneBackupFile(true);
 	}
 
 	private void UnmountImageCallback()

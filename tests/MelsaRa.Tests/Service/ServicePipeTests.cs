@@ -2,6 +2,8 @@ using MelsaRa.DiskImage.Client;
 using MelsaRa.DiskImage.Contracts.DTOs;
 using MelsaRa.DiskImage.Contracts.Enums;
 using MelsaRa.DiskImage.Contracts.Protocol;
+using MelsaRa.DiskImage.Service.Jobs;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
 namespace MelsaRa.Tests.Service;
@@ -12,6 +14,7 @@ public sealed class ServiceHostFixture : IAsyncLifetime
     public string PipeName { get; } = "melsara-service-test-" + Guid.NewGuid().ToString("N");
     public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "melsara-service-" + Guid.NewGuid().ToString("N"));
     private IHost? _host;
+    public IServiceProvider Services => _host!.Services;
 
     public DiskImageServiceClient NewClient() =>
         new(new NamedPipeTransport(PipeName, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(20)));
@@ -36,6 +39,8 @@ public sealed class ServiceHostFixture : IAsyncLifetime
     }
 }
 
+// One collection with the other service hosts: ServiceIdentity.DataDirectory is static.
+[Collection("stores")]
 public class ServicePipeTests : IClassFixture<ServiceHostFixture>
 {
     private readonly ServiceHostFixture _service;
@@ -77,6 +82,18 @@ public class ServicePipeTests : IClassFixture<ServiceHostFixture>
 
         var listed = await client.GetSchedulesAsync();
         Assert.Contains(listed.Definitions, d => d.Id == created.Id && d.Name == "Nightly");
+
+        // Run now (the machine-wide mutex check is Windows'): it fails here, and the plan shows how its last run ended.
+        _service.Services.GetRequiredService<JobOrchestrator>().IsInterlockAvailable = () => true;
+        var run = await client.RunScheduleAsync(created.Id);
+        BackupDefinitionDto ran;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30);
+             ((ran = await client.GetScheduleAsync(created.Id)).LastRunInProgress || ran.LastRunResult == ScheduleRunResult.NeverRun) && DateTime.UtcNow < deadline;)
+            await Task.Delay(100);
+        Assert.Equal(run!.Id, ran.LastJobId);
+        Assert.Equal(ScheduleRunResult.Failed, ran.LastRunResult);
+        Assert.Equal((await client.GetJobAsync(run.Id)).ErrorMessage, ran.LastRunError);
+        Assert.NotNull(ran.LastRunCompletedAtUtc);
 
         var disabled = await client.DisableScheduleAsync(created.Id);
         Assert.False(disabled.Enabled);

@@ -6,7 +6,7 @@ using System.Text;
 
 namespace MelsaRa.Tests.SharedLib;
 
-/// <summary>moto_server (S3) and Apache mod_dav (WebDAV) on 127.0.0.1, started for the store tests and stopped after.</summary>
+/// <summary>moto_server (S3) and Apache mod_dav (WebDAV; /dav with a login, /pub without) on 127.0.0.1, started for the store tests and stopped after.</summary>
 public sealed class StoreServers : IDisposable
 {
     public const string DavUser = "tester", DavSecret = "secret", Bucket = "copies";
@@ -15,12 +15,14 @@ public sealed class StoreServers : IDisposable
     public string Folder { get; } = Directory.CreateTempSubdirectory("storetests").FullName;
     public string S3Url { get; }
     public string DavUrl { get; }
+    public string PubUrl { get; }
 
     public StoreServers()
     {
         int s3Port = FreePort(), davPort = FreePort();
         S3Url = $"http://127.0.0.1:{s3Port}";
         DavUrl = $"http://127.0.0.1:{davPort}/dav";
+        PubUrl = $"http://127.0.0.1:{davPort}/pub";
         try
         {
             Start("moto_server", "-H", "127.0.0.1", "-p", s3Port.ToString());
@@ -39,10 +41,10 @@ public sealed class StoreServers : IDisposable
 
     private string WriteApacheConfig(int port)
     {
-        string root = Path.Combine(Folder, "dav");
-        Directory.CreateDirectory(root);
-        Directory.CreateDirectory(Path.Combine(Folder, "lock"));
-        foreach (string dir in new[] { root, Path.Combine(Folder, "lock") })
+        string root = Path.Combine(Folder, "dav"), pub = Path.Combine(Folder, "pub");
+        foreach (string dir in new[] { root, pub, Path.Combine(Folder, "lock") })
+            Directory.CreateDirectory(dir);
+        foreach (string dir in new[] { root, pub, Path.Combine(Folder, "lock") })
             File.SetUnixFileMode(dir, (UnixFileMode)0x1FF);
         File.SetUnixFileMode(Folder, (UnixFileMode)0x1ED);
         string users = Path.Combine(Folder, "users");
@@ -65,6 +67,11 @@ public sealed class StoreServers : IDisposable
               AuthName dav
               AuthUserFile {users}
               Require valid-user
+            </Directory>
+            Alias /pub {pub}
+            <Directory {pub}>
+              Dav On
+              Require all granted
             </Directory>
             """;
         string path = Path.Combine(Folder, "httpd.conf");

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.WinRE;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Recovery.Services

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Recovery;
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.WinRE;
 

@@ -7,6 +7,13 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery.Services
     /// <summary>Outcome of a startup media creation run.</summary>
     public sealed class StartupMediaCreationResult
     {
+        /// <summary>Outcomes known from the builder's exit code alone, with no recorded media type or target.</summary>
+        public static StartupMediaCreationResult Succeeded { get; } = new() { Success = true };
+
+        public static StartupMediaCreationResult Aborted { get; } = new();
+
+        public static StartupMediaCreationResult Failed { get; } = new();
+
         public bool Success { get; init; }
 
         public StartupMediaType MediaType { get; init; } = StartupMediaType.Unknown;

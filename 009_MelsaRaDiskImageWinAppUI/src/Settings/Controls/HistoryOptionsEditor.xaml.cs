@@ -3,7 +3,7 @@ using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup.History;
 using MelsaRa.DiskImage.WinApp.UI.Backup.Controls;
 using MelsaRa.DiskImage.WinApp.UI.Backup.Dialogs;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using MelsaRa.Shared.Lib.Base.Settings;
 using System;
 using System.Threading.Tasks;

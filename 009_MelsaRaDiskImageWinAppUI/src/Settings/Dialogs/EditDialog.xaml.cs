@@ -5,7 +5,6 @@ using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 using System.Windows;
 using System.Text.RegularExpressions;
-using MelsaRa.DiskImage.EAL.Lib;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Settings.Dialogs;
 
@@ -17,7 +16,7 @@ public partial class EditDialog : Window {
     /// Raw text box content. After OK it holds the normalized form.
     /// </summary>
     public string Path => EditDialog_TextBox.Text;
-    BackupSet BackupSetForCheck;
+    EAL.Lib.BackupSet BackupSetForCheck;
 
     public EditDialog(FileFolderObject? fileFolderObject) {
         InitializeComponent();
@@ -31,7 +30,7 @@ public partial class EditDialog : Window {
         }
         this.CenterWindow();
         // Used only for its criteria check.
-        BackupSetForCheck = BackupSet.CreateBackupSet("Test");
+        BackupSetForCheck = EAL.Lib.BackupSet.CreateBackupSet("Test");
     }
 
     private void EditDialog_TextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) {

@@ -2,7 +2,6 @@ using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.EAL.Lib.Support;
 using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Logic.Network;
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 using System;
@@ -13,6 +12,8 @@ using System.Windows;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConnectNetworkDrive
 {
+    using Tools = MelsaRa.DiskImage.Resources.Properties.Tools;
+
     /// <summary>
     /// Interaktionslogik für ConnectNetworkDriveDialog.xaml
     /// </summary>

@@ -274,7 +274,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 
 			// Wrong: reported the same way the standard container logon reports it, instead of failing the
 			// conversion later without saying it was the password.
-			if(passwordCheckResult == PasswordCheckResult.Wrong)
+			if(passwordCheckResult == PasswordCheckResult.WrongPassword)
 			{
 				Internals.Log?.Info($"Conversion of {sourceFilename} not started: wrong password");
 				ShowWrongPassword();
@@ -460,9 +460,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 			{
 				// The target is written unencrypted and uncompressed. This matches the warning
 				// that AskForSourcePasswordAsync shows before asking for the password.
-				return diskImageEAL.ConvertImage(imageParameter: imageParameter, targetImageFile: targetFilename, compression: CompressionTypes.NonCompression,
-												   encryption: EncryptionTypes.NonEncryption, password: String.Empty, comment: comments ?? String.Empty,
-												   size: -1, target: ImageEngineParameter.NoParameterFlag, targetDriveLetter: null, deviceTypes: DeviceTypes.NativeFilesystemDevice);
+				return diskImageEAL.ConvertImage(imageParameter: imageParameter, newImageName: targetFilename, newCompression: CompressionTypes.NonCompression,
+												   newEncryption: EncryptionTypes.NonEncryption, newPassword: String.Empty, newComments: comments ?? String.Empty,
+												   newImageSizeInMByte: -1, parameterFlags: ImageEngineParameter.NoParameterFlag, xmlInformationFile: null, newDeviceType: DeviceTypes.NativeFilesystemDevice);
 			}
 			finally
 			{
@@ -520,7 +520,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 			FileTypeEnum type = GetFileType(sourceFilename);
 			// Only dynamic and fixed virtual disk images count as virtual disk sources for
 			// choosing the conversion route.
-			return type == FileTypeEnum.VirtualDiskDynamicImage || type == FileTypeEnum.VirtualDiskFixedImage;
+			return type == FileTypeEnum.VHD || type == FileTypeEnum.VHDX;
 		}
 
 		#endregion

@@ -26,7 +26,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.MountImage
         /// <summary>
         /// Always returns a collection, built with null when no list has been set yet.
         /// </summary>
-        public DiskImagePartitionCollectionViewModel SelectedDrivesWithTargets => SourceImageInfoList?.Where(p => p is DiskImagePartitionViewModel {HasValidTarget: true }).Cast<DiskImagePartitionViewModel>().ToList() is { } v ? new DiskImagePartitionCollectionViewModel(v) : new DiskImagePartitionCollectionViewModel(null);
+        public DiskImagePartitionCollectionViewModel SelectedDrivesWithTargets => SourceImageInfoList?.Where(p => p is DiskImagePartitionViewModel {HasValidTarget: true }).Cast<DiskImagePartitionViewModel>().ToList() is { } v ? new DiskImagePartitionCollectionViewModel(v) : new DiskImagePartitionCollectionViewModel((List<DiskImagePartitionViewModel>)null);
 
         /// <summary>
         /// False until Init has supplied a list.

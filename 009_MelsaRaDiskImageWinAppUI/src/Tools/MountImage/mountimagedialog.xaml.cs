@@ -8,7 +8,7 @@ using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.Shared.UI.Support;
 using MelsaRa.DiskImage.Shared.Logic;
 using MelsaRa.DiskImage.Shared.Logic.VirtualDisk;
-using MelsaRa.Shared.FileSystem.AbstractVolumes;
+using static MelsaRa.Shared.FileSystem.AbstractVolumes;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.DiskControls.Dialogs;
 using MelsaRa.Shared.Lib.UI.Dialogs;
@@ -75,7 +75,7 @@ public partial class MountImageDialog : Window
     {
         // Backup sets get their own message. Every other non-mountable type shares the generic
         // one.
-        var message = BackupFile.GetFileType(filename) == BackupFile.FileTypeEnum.BackupSet
+        var message = BackupFile.GetFileType(filename) == BackupFile.FileTypeEnum.FileBackup
             ? MelsaRa.DiskImage.Resources.Properties.Resources.MountImageDialog_Msg_FileBackupNotMountable
             : MelsaRa.DiskImage.Resources.Properties.Resources.MountImageDialog_Msg_FileTypeNotMountable;
 
@@ -185,7 +185,7 @@ public partial class MountImageDialog : Window
 
     private void BrowseForFile_Click(object sender, RoutedEventArgs e)
     {
-        var fileName = FileDialogs.BrowseForBackupFile(MelsaRa.DiskImage.Resources.Properties.Resources.BrowseForFile_MountImageFile_Title, true);
+        var fileName = FileDialogs.BrowseForBackupFile(MelsaRa.DiskImage.Resources.Properties.Resources.BrowseForFile_MountImageFile_Title, true, false, true);
         if (fileName != null)
         {
             PathTextBox.Text = fileName;
@@ -271,7 +271,7 @@ public partial class MountImageDialog : Window
                     // The file name is copied to a local variable, so that the worker thread does
                     // not read the BackupFile property.
                     var filenameToCheck = BackupFile.Filename;
-                    result = await Task.Run(() => AbstractVolumes.CheckPassword(filenameToCheck, password));
+                    result = await Task.Run(() => CheckPassword(filenameToCheck, password));
                 }
                 finally
                 {
@@ -366,7 +366,7 @@ public partial class MountImageDialog : Window
         // cancelling a running mount and closing the dialog.
         _cancellationTokenSource = new CancellationTokenSource();
 
-        var progress = new Progress<(int Percent, bool? Result, string? ResultDetails)>(state =>
+        IProgress<(int Percent, bool? Result, string? ResultDetails)> progress = new Progress<(int Percent, bool? Result, string? ResultDetails)>(state =>
         {
             ProgressBar.Value = state.Percent;
             ProgressBarText.Text = $"{state.Percent}%";

@@ -6,7 +6,6 @@ using MelsaRa.DiskImage.Shared.Logic.VirtualDisk;
 using MelsaRa.DiskImage.Shared.Logic.Support;
 using MelsaRa.DiskImage.Shared.UI.Support;
 using MelsaRa.DiskImage.WinApp.UI.Shared;
-using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 using System.Globalization;
@@ -53,7 +52,7 @@ public partial class RestoreImageToDiskDialog : Window
     {
         PhysicalDiskSnapshot? now = PhysicalDiskTarget.Read(item.DevicePath);
         PhysicalDiskTargetState state = PhysicalDiskTarget.Compare(item.Snapshot, now);
-        if (state != PhysicalDiskTargetState.SameDisk)
+        if (state != PhysicalDiskTargetState.Unchanged)
         {
             // The log keeps both snapshots so a refusal can be traced to what changed.
             Logging.Internals.Log?.Warning($"RestoreImageToDisk: refused '{item.DevicePath}' as target - {state}; chosen: {item.Snapshot}, now: {now?.ToString() ?? "no disk"}.");
@@ -317,7 +316,7 @@ public partial class RestoreImageToDiskDialog : Window
         // Progress<T> captures the synchronization context it is created on. Restore runs on the
         // UI thread, so these callbacks can touch controls even though the worker thread reports
         // them.
-        Progress<ProgressState> progress = new(state =>
+        IProgress<ProgressState> progress = new Progress<ProgressState>(state =>
         {
             ProgressBar.Value = state.Percent;
             ProgressBarText.Text = $"{state.Percent}%";
@@ -402,7 +401,7 @@ public partial class RestoreImageToDiskDialog : Window
                                                       regenerateDiskId,
                                                       innerProgress,
                                                       ct ?? System.Threading.CancellationToken.None),
-                                              ref restoreResult))
+                                              out restoreResult))
             {
                 Logging.Internals.Log?.Error("Imaging interlock busy: another imaging operation is already running on this machine (VHD/VHDX restore to disk refused)");
 

@@ -1,4 +1,3 @@
-using MelsaRa.DiskImage.Shared.Base;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.WinApp.UI.Shared;
 

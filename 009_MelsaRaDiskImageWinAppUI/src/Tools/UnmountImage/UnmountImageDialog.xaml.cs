@@ -235,7 +235,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.UnmountImage
                         {
                             Internals.Log?.Info("Unmounting drive: " + driveControl.DisplayName);
 
-                            errorCode = unmountDrive.Unmount();
+                            errorCode = (uint)unmountDrive.Unmount();
 
                             // collect the diagnostics right after the unmount attempt;
                             // skip them when the unmount succeeded.

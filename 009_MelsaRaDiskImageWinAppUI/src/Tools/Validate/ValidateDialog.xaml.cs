@@ -3,7 +3,6 @@ using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Network;
 using MelsaRa.DiskImage.Shared.Logic.Support;
-using MelsaRa.Shared.Lib.Base;
 using MelsaRa.DiskImage.Shared.UI.Support;
 using MelsaRa.Shared.Lib.DiskControls.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;

@@ -46,6 +46,20 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
             return CreateButton(icon, label);
         }
 
+        // Builds an action button led by the icon template stored under a
+        // resource key, e.g. "Backup.Refresh".
+        public static Button CreateIconButton(string iconKey, string label)
+        {
+            var icon = new ContentControl
+            {
+                Focusable = false,
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 8, 0)
+            };
+            icon.SetResourceReference(ContentControl.ContentTemplateProperty, iconKey);
+            return CreateButton(icon, label);
+        }
+
         // Builds the button around an optional leading element and the label.
         private static Button CreateButton(FrameworkElement? lead, string label)
         {

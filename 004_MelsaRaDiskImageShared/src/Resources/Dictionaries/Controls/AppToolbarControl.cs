@@ -2,7 +2,6 @@ using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MelsaRa.DiskImage.Shared.Licensing;
 using MelsaRa.License.RegWizardLib.UI.Controls;
 
 namespace MelsaRa.DiskImage.Shared.Controls
@@ -123,6 +122,24 @@ namespace MelsaRa.DiskImage.Shared.Controls
             set => SetValue(ShowStatusProperty, value);
         }
 
+        // Right-hand corner of the band; TrialBarHost puts a header's trial bar here.
+        public static readonly DependencyProperty CornerContentProperty =
+            DependencyProperty.Register(nameof(CornerContent), typeof(object), typeof(AppToolbarControl));
+
+        public object? CornerContent
+        {
+            get => GetValue(CornerContentProperty);
+            set => SetValue(CornerContentProperty, value);
+        }
+
+        // Raised for every toolbar whose template is applied; TrialBarHost.Attach listens.
+        public static event EventHandler? TemplateApplied;
+
+        // Resource key of the logo template shown in the band, whether it is shown, and its click.
+        public static string? CompanyLogoTemplateKey { get; set; }
+        public static bool IsCompanyLogoEnabled { get; set; }
+        public static event EventHandler? CompanyLogoClicked;
+
         // Trial notice hosted in the toolbar template.
         private TrialBar2Control? _trialBar;
 
@@ -132,9 +149,16 @@ namespace MelsaRa.DiskImage.Shared.Controls
         {
             base.OnApplyTemplate();
             _trialBar = GetTemplateChild("PART_TrialBar") as TrialBar2Control;
+            if (GetTemplateChild("PART_CompanyLogo") is Button logo)
+            {
+                logo.Visibility = IsCompanyLogoEnabled && CompanyLogoTemplateKey != null ? Visibility.Visible : Visibility.Collapsed;
+                if (CompanyLogoTemplateKey != null)
+                    logo.SetResourceReference(ContentControl.ContentTemplateProperty, CompanyLogoTemplateKey);
+                logo.Click += (_, _) => CompanyLogoClicked?.Invoke(this, EventArgs.Empty);
+            }
             // Registration happens on every template application, so TrialBarHost receives the
             // same toolbar again whenever the template is re-applied.
-            TrialBarHost.Register(this);
+            TemplateApplied?.Invoke(this, EventArgs.Empty);
         }
 
         // Called by TrialBarHost to show or hide the trial bar and feed it the
