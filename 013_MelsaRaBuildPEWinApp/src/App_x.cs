@@ -6,11 +6,11 @@ using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.Lib.Base.Support;
 using MelsaRa.Shared.Lib.UI.Support;
+using MelsaRa.Shared.WinRE;
 using MelsaRa.Shared.WinRE.Dism;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.Management;
 using System.Windows;
 
 namespace MelsaRa.BuildPE.WinApp;

@@ -8,6 +8,8 @@ using System.Windows.Controls;
 using MelsaRa.BuildPE.Core;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
+using MelsaRa.Shared.WinRE;
+using MelsaRa.BuildPE.WinApp.UI.Controls;
 using System.ComponentModel;
 
 

@@ -1,4 +1,3 @@
-using MelsaRa.Shared.Lib.UI.Dialogs;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;

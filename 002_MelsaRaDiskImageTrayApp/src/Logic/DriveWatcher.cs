@@ -1,7 +1,8 @@
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Info;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using MelsaRa.Shared.Lib.Base.Logging;
+using System.Windows;
 
 namespace MelsaRa.DiskImage.TrayApp.Logic;
 

@@ -1,6 +1,6 @@
 using MelsaRa.DiskImage.Shared.Logic.Communication;
 using MelsaRa.DiskImage.Shared.Logic.Communication.Pipe;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.DiskImage.TrayApp.Logic;
 

@@ -1,5 +1,6 @@
 using MelsaRa.DiskImage.Shared.Logic.Support;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using System.Windows;
+using System.Windows.Threading;
 
 namespace MelsaRa.DiskImage.TrayApp.Logic;
 

@@ -2,7 +2,6 @@
 using System;
 using System.Linq;
 
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.DiskImage.Client;
 using MelsaRa.DiskImage.Contracts.Engine;
 using MelsaRa.DiskImage.Contracts.Enums;

@@ -1,5 +1,55 @@
+using MelsaRa.DiskImage.Contracts.Engine;
+
 namespace MelsaRa.DiskImage.TrayApp.Logic
 {
+    /// <summary>
+    /// The rules that turn the live activity, the last run's outcome, the service's reachability and the
+    /// configured plans into the tray's <see cref="TrayStatus"/>.
+    /// </summary>
+    public static class TrayStatusModel
+    {
+        /// <summary>
+        /// A live activity shows first (the main app reports its own runs over the tray pipe even while
+        /// the service is down), then an unreachable service, then the frozen outcome, then the plans.
+        /// </summary>
+        public static TrayStatus Resolve(bool serviceAvailable, TrayActivity activity, TrayOutcome outcome,
+            bool anyScheduled, bool anyHotplug) => activity switch
+        {
+            TrayActivity.Starting => TrayStatus.Starting,
+            TrayActivity.Running => TrayStatus.Running,
+            TrayActivity.Waiting => TrayStatus.Waiting,
+            _ when !serviceAvailable => TrayStatus.ServiceUnavailable,
+            _ => outcome switch
+            {
+                TrayOutcome.Success => TrayStatus.Success,
+                TrayOutcome.Warning => TrayStatus.Warning,
+                TrayOutcome.Error => TrayStatus.Error,
+                _ => anyScheduled ? TrayStatus.Scheduled : anyHotplug ? TrayStatus.Watching : TrayStatus.Idle,
+            },
+        };
+
+        /// <summary>The live activity of a job in the given state; None once it has ended.</summary>
+        public static TrayActivity ActivityOf(EngineJobState state) => state switch
+        {
+            EngineJobState.Queued => TrayActivity.Starting,
+            EngineJobState.Running or EngineJobState.Cancelling => TrayActivity.Running,
+            EngineJobState.Waiting => TrayActivity.Waiting,
+            _ => TrayActivity.None,
+        };
+
+        /// <summary>
+        /// The outcome of an ended job. A run whose end could not be read, or that was cancelled, did not
+        /// finish and counts as a warning.
+        /// </summary>
+        public static TrayOutcome OutcomeOf(EngineJobState state, bool completedWithWarnings, bool confirmed) =>
+            !confirmed ? TrayOutcome.Warning : state switch
+            {
+                EngineJobState.Completed => completedWithWarnings ? TrayOutcome.Warning : TrayOutcome.Success,
+                EngineJobState.Failed => TrayOutcome.Error,
+                _ => TrayOutcome.Warning,
+            };
+    }
+
     /// <summary>
     /// Pure state model behind the tray icon's overlay and accessibility text. The
     /// state comes from the BackupService's `ServiceStatus`

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MelsaRa.DiskImage.Shared.Base;
 using MelsaRa.DiskImage.Shared.Configuration;
-using MelsaRa.DiskImage.Shared.Enum;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.WinApp.UI.Shared;
 

@@ -10,7 +10,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dialogs
     public partial class ChooseOptionDialog : Window
     {
         /// <summary>
-        /// Returns Unspecified unless the dialog was closed with OK, so a cancelled or closed
+        /// Returns None unless the dialog was closed with OK, so a cancelled or closed
         /// window never yields an action even though Open stays checked.
         /// </summary>
         public AppParameters.FileOpenAction SelectedOption
@@ -20,13 +20,13 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dialogs
                 if (DialogResult == true)
                 {
                     if (OptionOpen.IsChecked == true)
-                        return AppParameters.FileOpenAction.Open;
+                        return AppParameters.FileOpenAction.Manage;
                     if (OptionMount.IsChecked == true)
                         return AppParameters.FileOpenAction.Mount;
                     if (OptionRestore.IsChecked == true)
                         return AppParameters.FileOpenAction.Restore;
                 }
-                return AppParameters.FileOpenAction.Unspecified;
+                return AppParameters.FileOpenAction.None;
             }
         }
         public ChooseOptionDialog(bool allowMount = true)

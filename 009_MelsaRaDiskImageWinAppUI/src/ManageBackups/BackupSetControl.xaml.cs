@@ -1,10 +1,8 @@
-using MelsaRa.DiskImage.Shared.Logic.Files;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.WinApp.UI.Backup.Controls;
 using MelsaRa.DiskImage.WinApp.UI.Dialogs;
 using MelsaRa.DiskImage.WinApp.UI.Restore.Support;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.UI.Util;
 using System;
 using System.Windows;
 using System.Windows.Controls;

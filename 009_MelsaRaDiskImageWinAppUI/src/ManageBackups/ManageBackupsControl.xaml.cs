@@ -7,7 +7,6 @@ using MelsaRa.DiskImage.Shared.ViewModel.RestoreBackupSets;
 using MelsaRa.DiskImage.WinApp.UI.ManageBackups;
 using MelsaRa.DiskImage.WinApp.UI.Backup.Controls;
 using MelsaRa.Shared.Lib.Base.Logging;
-using MelsaRa.Shared.Lib.UI.Util;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -16,5 +16,5 @@ public interface IOperationProgressHost
 	/// <summary>
 	/// force requests closing even while an operation is running.
 	/// </summary>
-	void Close(bool force);
+	void Close(bool force = false);
 }

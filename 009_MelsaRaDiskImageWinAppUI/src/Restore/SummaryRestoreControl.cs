@@ -16,7 +16,6 @@ using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.WinApp.Main;
 using MelsaRa.DiskImage.WinApp.UI.ManageBackups;
 using MelsaRa.DiskImage.WinApp.UI.Shared;
-using MelsaRa.DiskImage.WinApp.UI.Shared.Support;
 using MelsaRa.Shared.FileSystem;
 using MelsaRa.Shared.Lib.DiskControls.BackupDestination;
 

@@ -1,5 +1,4 @@
 using MelsaRa.DiskImage.Shared.Base;
-using MelsaRa.DiskImage.Shared.UI.Common;
 using MelsaRa.DiskImage.WinApp.UI.Main.Controls;
 using WPFResources = MelsaRa.DiskImage.Resources.Properties.Resources;
 using SharedResources = MelsaRa.Shared.Lib.UI.Properties.Resources;

@@ -1,5 +1,5 @@
 using MelsaRa.BuildPE.Core;
-using MelsaRa.Shared.Lib.Base;
+using Config = MelsaRa.Shared.Lib.Base.Config;
 
 namespace MelsaRa.BuildPE.WinApp.Configuration
 {

@@ -8,11 +8,10 @@ using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Backup.History;
-using MelsaRa.Shared.Lib.Base.Logging.Internals;
+using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.Lib.UI.Support;
 using ComboBox=System.Windows.Controls.ComboBox;
-using MessageBox = MelsaRa.Shared.Lib.UI.MessageBox;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Backup.Dialogs;
 

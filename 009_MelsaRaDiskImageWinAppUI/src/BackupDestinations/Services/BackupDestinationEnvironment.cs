@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using MelsaRa.DiskImage.Resources.Properties;
-using MelsaRa.DiskImage.Shared.Concurrent;
 using MelsaRa.DiskImage.Shared.Logic.Info.USB;
 using MelsaRa.DiskImage.Shared.Logic.Network;
 using MelsaRa.DiskImage.Shared.UI.Support;

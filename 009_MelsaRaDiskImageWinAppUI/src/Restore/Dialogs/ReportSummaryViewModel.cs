@@ -8,7 +8,7 @@ using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Status;
-using MelsaRa.DiskImage.Shared.Logic.Status.Operation;
+using static MelsaRa.DiskImage.Shared.Logic.Status.Operation;
 using MelsaRa.DiskImage.Shared.Report;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.WinApp.UI.Reports;

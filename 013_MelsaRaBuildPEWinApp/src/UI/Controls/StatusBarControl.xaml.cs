@@ -1,5 +1,4 @@
 using MelsaRa.BuildPE.WinApp.Configuration;
-using MelsaRa.Shared.Lib.Base.Online;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1190,12 +1190,12 @@ namespace MelsaRa.DiskImage.WinApp
                             Params.OpenAction = Shared.Configuration.AppParameters.FileOpenAction.Restore;
                             break;
 
-                        case Shared.Configuration.AppParameters.FileOpenAction.Verify:
-                            Params.OpenAction = Shared.Configuration.AppParameters.FileOpenAction.Verify;
+                        case Shared.Configuration.AppParameters.FileOpenAction.Mount:
+                            Params.OpenAction = Shared.Configuration.AppParameters.FileOpenAction.Mount;
                             break;
 
-                        case Shared.Configuration.AppParameters.FileOpenAction.Clone:
-                            Params.OpenAction = Shared.Configuration.AppParameters.FileOpenAction.Clone;
+                        case Shared.Configuration.AppParameters.FileOpenAction.Manage:
+                            Params.OpenAction = Shared.Configuration.AppParameters.FileOpenAction.Manage;
                             break;
 
                         default:
@@ -1249,7 +1249,7 @@ namespace MelsaRa.DiskImage.WinApp
                     ShutdownMode = previousShutdownMode;
                 }
 
-                if (Params.OpenAction == Shared.Configuration.AppParameters.FileOpenAction.Default)
+                if (Params.OpenAction == Shared.Configuration.AppParameters.FileOpenAction.None)
                 {
                     // Without a chosen action, a given file is restored.
                     Params.OpenAction = Shared.Configuration.AppParameters.FileOpenAction.Restore;
@@ -1540,7 +1540,7 @@ namespace MelsaRa.DiskImage.WinApp
         protected override void OnStartup(StartupEventArgs e)
         {
             // Runs before base.OnStartup, which raises Startup and so calls Application_Startup.
-            MainWindow.OnStartup();
+            WinApp.Main.MainWindow.OnStartup();
             base.OnStartup(e);
         }
 

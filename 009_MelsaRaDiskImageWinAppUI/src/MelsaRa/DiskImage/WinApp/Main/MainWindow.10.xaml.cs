@@ -19,7 +19,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
         /// the service could not be asked). Returns true when such a job exists; the user is told
         /// about it and may cancel it, and the start is held back in either case.
         /// </summary>
-        async System.Threading.Tasks.Task<bool> ShouldBlockByForeignServiceJobAsync()
+        async System.Threading.Tasks.Task<bool> BlockIfServiceImagingElsewhereAsync()
         {
             // Direct mode: no service job can hold a start back.
             if (MelsaRa.DiskImage.WinApp.App.Engine.IsDirectMode)
@@ -70,7 +70,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
             {
                 message = string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    Resources.Properties.Resources.ServiceBusy_BackupOfPlanRunning_Message,
+                    DiskImage.Resources.Properties.Resources.ServiceBusy_BackupOfPlanRunning_Message,
                     ownerSet.Description,
                     ownerStartedLocal);
             }
@@ -78,7 +78,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
             {
                 message = string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    Resources.Properties.Resources.ServiceBusy_OperationRunning_Message,
+                    DiskImage.Resources.Properties.Resources.ServiceBusy_OperationRunning_Message,
                     ownerStartedLocal);
             }
 

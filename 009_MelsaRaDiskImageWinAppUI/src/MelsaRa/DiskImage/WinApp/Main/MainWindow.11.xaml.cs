@@ -1,6 +1,6 @@
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
-using MelsaRa.Shared.FileSystem.AbstractVolumes;
+using static MelsaRa.Shared.FileSystem.AbstractVolumes;
 using MelsaRa.Shared.Lib.DiskControls.Dialogs;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support.Help;

@@ -127,6 +127,13 @@ namespace MelsaRa.DiskImage.WinApp.Main
         /// </summary>
         private async Task RetrySecondCopyAsync(BackupSet backupSet)
         {
+            // A retry never overrides a run that is still going.
+            if (IsOperationRunning)
+            {
+                MessageBoxEx.Show(MelsaRa.DiskImage.Resources.Properties.Resources.Shell_BackupAlreadyRunning_Text, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
             var latest = backupSet.LatestSecondCopyResult;
             var jobId = latest?.BackupJobId;
 
@@ -282,7 +289,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
         /// <summary>
         /// Looks for a backup the service is running; errors are logged.
         /// </summary>
-        private async Task LookForServiceInitiatedRunAsync()
+        private async Task ShowServiceRunWhenIdleAsync()
         {
             try
             {

@@ -19,7 +19,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
     /// </summary>
     public partial class MainWindow : Window
     {
-        private static async Task ApplyBackupSetDestinationCredentialsAsync(BackupSet backupSet)
+        private static async Task StoreSecondCopyShareCredentialAsync(BackupSet backupSet)
         {
             // An unconfigured second copy has no destination and so no credential to pass on.
             if (!backupSet.SecondCopy.IsConfigured)
@@ -90,7 +90,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
             }
         }
 
-        private static async Task ApplyBackupSetSourceShareCredentialsAsync(BackupSet backupSet)
+        private static async Task StoreSourceShareCredentialsAsync(BackupSet backupSet)
         {
             // Each source share is handled on its own. A missing credential or a failure on one
             // root is logged and does not stop the others from being synced.

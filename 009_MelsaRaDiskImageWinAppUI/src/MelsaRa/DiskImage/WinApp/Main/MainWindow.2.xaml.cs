@@ -8,29 +8,15 @@ using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
-using MelsaRa.DiskImage.Shared.Logic.Diagnostics;
 using MelsaRa.DiskImage.Shared.Logic.Status;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.WinApp.UI.Backup;
 using MelsaRa.DiskImage.WinApp.UI.Clone;
 using MelsaRa.DiskImage.WinApp.UI.Dashboard;
 using MelsaRa.DiskImage.WinApp.UI.Progress;
-using MelsaRa.DiskImage.WinApp.UI.Support;
 using MelsaRa.Shared.Lib.UI.Support;
-using MelsaRa.Shared.Lib.UI.Wpf.Support;
-using MelsaRa.DiskImage.WinApp.UI.Scheduler;
-using MelsaRa.DiskImage.WinApp.UI.Scheduler.Support;
-using MelsaRa.DiskImage.WinApp.UI.HelpAndSupport;
 using MelsaRa.DiskImage.WinApp.UI.Restore;
 using MelsaRa.DiskImage.WinApp.UI.Settings;
-using MelsaRa.DiskImage.WinApp.UI.Start;
-using MelsaRa.DiskImage.WinApp.UI.ToolWindows.BackupInformation;
-using MelsaRa.DiskImage.WinApp.UI.ToolWindows.CloneInformation;
-using MelsaRa.DiskImage.WinApp.UI.ToolWindows.DiskUsage;
-using MelsaRa.DiskImage.WinApp.UI.ToolWindows.PatchManager;
-using MelsaRa.DiskImage.WinApp.UI.ToolWindows.ReattachDiskImage;
-using MelsaRa.DiskImage.WinApp.UI.ToolWindows.RestoreInformation;
-using MelsaRa.DiskImage.WinApp.UI.ToolWindows.TransferLicense;
 using MelsaRa.Shared.Lib.UI.Controls;
 using System;
 using System.Collections.Generic;
@@ -44,7 +30,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
-using LiveUpdateLib;
+using BreadcrumbItem = MelsaRa.DiskImage.WinApp.UI.Controls.BreadcrumbItem;
+using TabItemContentControl = MelsaRa.DiskImage.Shared.Controls.TabItemContentControl;
 
 namespace MelsaRa.DiskImage.WinApp.Main;
 
@@ -190,7 +177,7 @@ public partial class MainWindow : Window
     /// </summary>
     private SideNavigationTabItem GetActiveWorkflowScopeTab()
     {
-        if (_shellState.CurrentWorkflow is AppWorkflow.BackupFullSystem or AppWorkflow.BackupDrivesPartitions)
+        if (_shellState.CurrentWorkflow is AppWorkflow.CreateBackup or AppWorkflow.RunBackup)
         {
             return _activeBackupScope switch
             {
@@ -340,7 +327,7 @@ public partial class MainWindow : Window
 
         return _shellState.CurrentWorkflow switch
         {
-            AppWorkflow.BackupFullSystem or AppWorkflow.BackupDrivesPartitions
+            AppWorkflow.CreateBackup or AppWorkflow.RunBackup
                 => global::MelsaRa.DiskImage.Resources.Properties.Resources.Breadcrumb_Step_Options,
             _ => global::MelsaRa.DiskImage.Resources.Properties.Resources.Breadcrumb_Step_Summary
         };

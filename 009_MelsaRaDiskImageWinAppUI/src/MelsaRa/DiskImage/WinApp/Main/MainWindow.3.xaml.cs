@@ -6,21 +6,15 @@ using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Support;
 using MelsaRa.DiskImage.Shared.Logic;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
-using MelsaRa.DiskImage.Shared.Logic.Operations;
 using MelsaRa.DiskImage.Shared.Logic.Status;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.Shared.ViewModel.BackupHeatmap;
-using MelsaRa.DiskImage.Shared.ViewModel.Operations;
-using MelsaRa.DiskImage.WinApp.UI.Main.Control;
 using MelsaRa.DiskImage.WinApp.UI.Main.Support;
 using MelsaRa.DiskImage.WinApp.UI.ManageBackups;
 using MelsaRa.DiskImage.Shared.Logic.Hardware;
 using MelsaRa.DiskImage.WinApp.Main;
-using MelsaRa.DiskImage.WinApp.UI.BackupProgress;
 using MelsaRa.DiskImage.WinApp.UI.Dashboard;
-using MelsaRa.DiskImage.WinApp.UI.Support;
 using MelsaRa.DiskImage.WinApp.UI.Restore.Support;
-using MelsaRa.DiskImage.WinApp.UI.RestoreProgress;
 using MelsaRa.DiskImage.WinApp.UI.Tools;
 using MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk;
 using MelsaRa.DiskImage.WinApp.UI.Tools.Validate;
@@ -32,9 +26,7 @@ using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
-using MelsaRa.Shared.Lib.UI.UserConfigurableHeatMap;
 using MelsaRa.Shared.WinRE;
-using MelsaRa.Shared.Native;
 using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using Res = MelsaRa.DiskImage.Resources.Properties.Resources;
 
@@ -453,7 +445,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 }
             }
 
-            if (backupSetEventEnum is BackupSetEventEnum.ViewAllBackups or BackupSetEventEnum.RestorePoints or BackupSetEventEnum.RestoreWizard) {
+            if (backupSetEventEnum is BackupSetEventEnum.RestorePC or BackupSetEventEnum.RestoreDrives or BackupSetEventEnum.RestoreFiles) {
                 // Restores started from the dashboard return to the dashboard page when the run
                 // ends, not to a restore sub tab.
                 HostRestoreOnPage(MainContentControl, () => {
@@ -582,7 +574,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
                             return;
                         }
 
-                        if (!await EnsureRestorePasswordAsync(backupTuple.Item1, backupTuple.Item2, backupSetEventEnum == BackupSetEventEnum.RestoreFiles)) {
+                        if (!await CheckRestorePasswordAsync(backupTuple.Item2, backupTuple.Item1, backupSetEventEnum == BackupSetEventEnum.RestoreFiles)) {
                             return;
                         }
 

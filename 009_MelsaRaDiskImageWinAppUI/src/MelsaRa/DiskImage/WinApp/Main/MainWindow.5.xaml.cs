@@ -13,7 +13,7 @@ using System.Windows.Threading;
 using MelsaRa.DiskImage.Contracts.DTOs;
 using MelsaRa.DiskImage.Contracts.Engine;
 using MelsaRa.DiskImage.EAL.Lib;
-using MelsaRa.DiskImage.Resources;
+using Properties = MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
@@ -459,8 +459,8 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 if (string.IsNullOrEmpty(virtualDiskTargetPath))
                 {
                     Internals.Log?.Error("RestoreImageCallback: VHD/VHDX restore without a whole-disk target: '" + backupFileToRestore.Filename + "'");
-                    MessageBoxEx.Show(Resources.Properties.Errors.ENGINE_ERROR_VHD_VOLUME_RESTORE_UNSUPPORTED,
-                        Resources.Properties.Resources.RestoreWizard_VirtualDiskWholeDiskOnly_Title, MessageBoxButton.OK,
+                    MessageBoxEx.Show(DiskImage.Resources.Properties.Errors.ENGINE_ERROR_VHD_VOLUME_RESTORE_UNSUPPORTED,
+                        DiskImage.Resources.Properties.Resources.RestoreWizard_VirtualDiskWholeDiskOnly_Title, MessageBoxButton.OK,
                         MessageBoxImage.Warning);
                     return;
                 }

@@ -10,64 +10,36 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MelsaRa.DiskImage.Client;
-using MelsaRa.DiskImage.Client.WinApp.UI.LiveUpdate;
 using MelsaRa.DiskImage.Contracts.DTOs;
 using MelsaRa.DiskImage.WinApp.UI.Progress;
-using MelsaRa.DiskImage.WinApp.UI.Update;
-using MelsaRa.DiskImage.WinApp.UI.Activation;
-using MelsaRa.DiskImage.WinApp.UI.Helpers;
-using MelsaRa.DiskImage.WinApp.UI.Inspect;
 using MelsaRa.Shared.Lib.UI;
-using MelsaRa.Shared.Lib.Logic;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Controls;
-using MelsaRa.Shared.Lib.Logic.Backups;
-using MelsaRa.Shared.Lib.Logic.MultiThreading;
-using MelsaRa.Shared.Lib.Logic.Shell;
-using MelsaRa.DiskImage.Premium.Lib.Engine;
 using MelsaRa.DiskImage.Shared.Logic.Partitions;
 using MelsaRa.DiskImage.Shared.Logic.Network;
 using MelsaRa.DiskImage.WinApp.UI.Backup;
-using MelsaRa.DiskImage.WinApp.UI.Network;
-using MelsaRa.DiskImage.WinApp.UI.ManageOne;
 using MelsaRa.DiskImage.WinApp.UI.Shared;
-using MelsaRa.Shared.Lib.UI.Scheduling;
 using MelsaRa.Shared.Lib.UI.Settings;
-using MelsaRa.DiskImage.WinApp.UI.TaskScheduler;
 using MelsaRa.DiskImage.WinApp.UI.Tools;
 using MelsaRa.License.ClientLib;
 using MelsaRa.License.RegWizardLib;
-using MelsaRa.DiskImage.EngineAdapter.Manager;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
-using MelsaRa.DiskImage.Shared.Logic.Backup.Security;
 using MelsaRa.DiskImage.Shared.Logic.Status;
-using MelsaRa.DiskImage.Shared.Logic.Status.Security;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.DiskImage.Shared.Configuration;
-using MelsaRa.DiskImage.Shared.Logic.Backup.Assets;
 using System.Runtime.InteropServices;
-using MelsaRa.Shared.Lib.Logic.Files;
 using MelsaRa.DiskImage.WinApp.UI.Settings;
-using MelsaRa.DiskImage.Shared.Logic.Clone;
 using MelsaRa.DiskImage.WinApp.UI.Clone;
-using MelsaRa.Shared.Lib.Logic.Wizards;
 using MelsaRa.Shared.Lib.Base;
-using static MelsaRa.Shared.Lib.UI.Icons.MaterialLightGray;
 using MelsaRa.DiskImage.Contracts.Engine;
-using MelsaRa.DiskImage.Premium.Lib.Logic;
 using MelsaRa.DiskImage.Shared.Logic.Scheduling;
 using MelsaRa.DiskImage.WinApp.UI.Dashboard;
 using System.Windows.Controls.Primitives;
-using MelsaRa.DiskImage.VirtualDisk.Shared;
-using MelsaRa.DiskImage.VirtualDisk.Shared.Enums;
-using MelsaRa.Shared.Lib.Logic.VirtualDisk;
 
 namespace MelsaRa.DiskImage.WinApp.Main
 {
     public partial class MainWindow : Window
     {
-        private readonly ServiceStartCancelGate _serviceStartCancel = new ServiceStartCancelGate();
-
         /// <summary>
         /// Resolves the restore source for the version the user picked: the version's own file,
         /// or -- when it cannot be reached -- its second copy.
@@ -125,38 +97,6 @@ namespace MelsaRa.DiskImage.WinApp.Main
             return secondCopy;
         }
 
-        /// <summary>
-        /// Another try at the backup to the second copy, now that the user fixed the second
-        /// copy's problem. The completion of the retry takes care of the rest: a fresh card, the
-        /// second copy's file registered with the backup set, both lists refreshed.
-        /// </summary>
-        private async Task RetrySecondCopyAsync(BackupSet backupSet)
-        {
-            // The filename is read before any check, so the file built below refers to the set's
-            // last backup as it stood when the retry was asked for.
-            string backupFilename = backupSet.LastBackupFilename;
-
-            // A retry never overrides a run that is still going. The user gets the "already
-            // running" message and nothing changes.
-            if (IsOperationRunning)
-            {
-                MessageBoxEx.Show(MelsaRa.DiskImage.Resources.Properties.Resources.Shell_BackupAlreadyRunning_Text, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            // In direct mode, or while a service backup job is still tracked, no new run is
-            // started. The outcome is handed to the overview as it is, with a null outcome and
-            // true.
-            if (App.Engine.IsDirectMode || _serviceBackupJobId != null)
-            {
-                _backupsOverviewView?.ApplySecondCopyOutcome(backupSet, null, true);
-                return;
-            }
-
-            BackupFile newBackupFile = new BackupFile();
-            newBackupFile.SetFromExistingFile(backupFilename);
-        }
-
         public void OnProgressClosed(OperationProgressView view)
         {
             // A page that has since been replaced reports its close too. Only the current page may
@@ -212,8 +152,8 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
             // A start reconciles without reporting success, and a completion does the same with
             // reportSucceeded true. Both are fire-and-forget.
-            cache.AutomaticRunStarted += (_, _) => OnServiceRunActivityAsync(reportSucceeded: false);
-            cache.AutomaticRunCompleted += (_, _) => OnServiceRunActivityAsync(reportSucceeded: true);
+            cache.AutomaticRunStarted += (_, _) => OnServiceRunChangedAsync(runEnded: false);
+            cache.AutomaticRunCompleted += (_, _) => OnServiceRunChangedAsync(runEnded: true);
             cache.AutomaticRunStarted += (_, _) => RaisePlanUseChanged(refreshCards: true);
             cache.AutomaticRunCompleted += (_, _) => RaisePlanUseChanged(refreshCards: true);
             cache.SecondCopyUploadsChanged += (_, _) => RaisePlanUseChanged(refreshCards: false);
@@ -345,9 +285,9 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
         private async Task ShowServiceRunInForegroundAsync()
         {
-            // With nothing selected, the first full-mode plan that is not a files backup is used.
-            // With no such plan there is nothing to show.
-            BackupSet serviceRunPlan = SelectedBackupSet ?? SharedConfig.GlobalSettings.BackupSets.FirstOrDefault(plan => plan.BackupMode == GlobalSettings.BackupModeFull && plan.BackupScope != BackupSet.BackupScopeFiles);
+            // With nothing selected, the first plan that is not a files backup is used. With no
+            // such plan there is nothing to show.
+            BackupSet serviceRunPlan = SelectedBackupSet ?? SharedConfig.GlobalSettings.BackupSets.FirstOrDefault(plan => !plan.IsBackupScopeFiles);
             if (serviceRunPlan == null)
             {
                 return;
@@ -580,7 +520,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
                           // which the file built below reads back.
                           BackupSet.FastAccessBackupfilename = GlobalSettings.ExecuteBackupAfterStartup;
 
-                          if (backupType == AppMode.CloneOperation)
+                          if (backupType == GlobalSettings.AppMode.CloneOperation)
                           {
                               _ = TryStartCloneOperationAsync();
                               return;
@@ -673,16 +613,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 return; // the service's own checkpoint-verified finish will land the defer mark
             }
 
-            await ServiceRunReconciler.ReconcileAsync(
-                job.State, IsRestartMarked(job),
-                TryLoadOrphanContextAsync,
-                (set, file, handled, shellVerification) => _ = CompleteServiceBackupAsync(set, file, new TaskResult
-                {
-                    Result = handled ? 0 : -1,
-                    Cancelled = job.State == EngineJobState.Cancelled || job.RestartDeferred,
-                    Filename = file.Filename,
-                    ShellVerification = shellVerification
-                }, registerBackupFile: handled, job.SecondCopy, job.Id, job.Warnings));
+            await ReconcileJobOnColdStartAsync(job);
         }
 
         private static (BackupSet backupSet, BackupFile backupFile) ReconstructFromJob(EngineJob job)
@@ -844,7 +775,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
             CancellationTokenSource cts = new CancellationTokenSource();
 
             OperationSession session = new OperationSession(App.Engine, jobId, kind);
-            session.StatusChanged += (_, status) => UpdateOperationBand(status);
+            session.StatusChanged += (_, status) => UpdateProgressControl(status);
             session.Completed += async (_, outcome) =>
             {
                 // Both branches clear the session before reporting, so IsOperationRunning is
@@ -854,11 +785,11 @@ namespace MelsaRa.DiskImage.WinApp.Main
                     _currentSession = null;
                     _currentSessionCts?.Dispose();
                     _currentSessionCts = null;
+                    _serviceBackupJobId = null;
 
-                    TaskResult restoreResult = Premium.Lib.Engine.RestoreJobResultMapper.ToTaskResult(outcome);
+                    TaskResult restoreResult = ToTaskResult(outcome, newBackupFile.Filename);
 
-                    Launcher.ShowRestoreCompletion(restoreResult, () => Dispatcher.BeginInvoke(new Action(()
-                            => CompleteServiceRestore(restoreResult))));
+                    await Dispatcher.BeginInvoke(new Action(() => CompleteServiceRestore(restoreResult)));
 
                 }
                 else
@@ -866,8 +797,9 @@ namespace MelsaRa.DiskImage.WinApp.Main
                     _currentSession = null;
                     _currentSessionCts?.Dispose();
                     _currentSessionCts = null;
+                    _serviceBackupJobId = null;
 
-                    TaskResult backupResult = OutcomeResultMapper.ToTaskResult(outcome);
+                    TaskResult backupResult = ToTaskResult(outcome, newBackupFile.Filename);
 
                     // Backup completions return to the dispatcher. This path registers the file
                     // and passes the job's second-copy outcome and warnings along.
@@ -900,7 +832,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
         /// </summary>
         private async Task TakeOverServiceFullBackupAsync(BackupFile newBackupFile, string jobId)
         {
-            await newBackupFile.UpdateIsFullBackupFromSupervisorAsync(newBackupFile.Filename, EngineStreamValidationMode.FastProbe, () => { App.Engine.GetJobAsync(jobId); });
+            await BackfillSourceFilesAsync(newBackupFile, jobId);
         }
 
         private async Task<bool> CompleteServiceBackupAsync(BackupSet backupSet, BackupFile newBackupFile, TaskResult taskResult, bool registerBackupFile, SecondCopyOutcomeDto secondCopy = null, string jobId = null, IReadOnlyList<string> runWarnings = null)
@@ -975,7 +907,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
         // newest per destination, told apart BY that destination. False when nothing was recorded
         // or the destination is not in the list (the user changed the destination while the run
         // was under way -- the outcome has no place then; the log keeps the run's one fact).
-        private static bool RecordSecondCopy(BackupSet backupSet, BackupFile backupFile, SecondCopyOutcomeDto outcome, string jobId, BackupAndRestoreProgressControl progressControl)
+        private static bool RecordSecondCopy(BackupSet backupSet, BackupFile backupFile, SecondCopyOutcomeDto outcome, string jobId, BackupAndRestoreProgressControl progressControl = null)
         {
             // An upload still running has no final result yet. The page shows it as uploading and
             // nothing is recorded on the set.

@@ -248,9 +248,9 @@ public partial class MainWindow : Window
     /// <summary>The enum map for the Engine request; adds no engine field.</summary>
     private static EngineImageType MapImageType(DiskImageEAL.ImageTypes imageType) => imageType switch
     {
-        DiskImageEAL.ImageTypes.CompleteDriveImage => EngineImageType.CompleteDrive,
-        DiskImageEAL.ImageTypes.LogicalDriveImage => EngineImageType.LogicalDrive,
-        DiskImageEAL.ImageTypes.Filelist => EngineImageType.Filelist,
+        DiskImageEAL.ImageTypes.Forensic or DiskImageEAL.ImageTypes.DirectForensic => EngineImageType.CompleteDrive,
+        DiskImageEAL.ImageTypes.UsedSectors => EngineImageType.LogicalDrive,
+        DiskImageEAL.ImageTypes.NoImage => EngineImageType.Filelist,
         _ => EngineImageType.CompleteDrive,
     };
 
@@ -258,13 +258,11 @@ public partial class MainWindow : Window
     // method itself.
     private static EngineCompressionLevel MapCompression(DiskImageEAL.CompressionTypes compression) => compression switch
     {
-        DiskImageEAL.CompressionTypes.None => EngineCompressionLevel.None,
-        DiskImageEAL.CompressionTypes.Fast => EngineCompressionLevel.Fast,
-        DiskImageEAL.CompressionTypes.Optimal => EngineCompressionLevel.Optimal,
-        DiskImageEAL.CompressionTypes.Balancedv2 => EngineCompressionLevel.Optimal,
-        DiskImageEAL.CompressionTypes.Max => EngineCompressionLevel.Maximum,
-        DiskImageEAL.CompressionTypes.Lzx => EngineCompressionLevel.Maximum,
-        DiskImageEAL.CompressionTypes.Lx6 => EngineCompressionLevel.Maximum,
+        DiskImageEAL.CompressionTypes.NonCompression => EngineCompressionLevel.None,
+        DiskImageEAL.CompressionTypes.LZNT1Standard => EngineCompressionLevel.Fast,
+        DiskImageEAL.CompressionTypes.LZNT1Maximum or DiskImageEAL.CompressionTypes.ZIPDeflateCompression => EngineCompressionLevel.Optimal,
+        DiskImageEAL.CompressionTypes.BZIP2BlockSize1K or DiskImageEAL.CompressionTypes.BZIP2BlockSize4K
+            or DiskImageEAL.CompressionTypes.BZIP2BlockSize9K => EngineCompressionLevel.Maximum,
         _ => EngineCompressionLevel.Fast,
     };
     #endregion

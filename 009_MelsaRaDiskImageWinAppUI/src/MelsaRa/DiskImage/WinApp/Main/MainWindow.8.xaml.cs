@@ -28,6 +28,7 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Logging = MelsaRa.Shared.Lib.Base.Logging;
+using TabItemContentControl = MelsaRa.DiskImage.Shared.Controls.TabItemContentControl;
 namespace MelsaRa.DiskImage.WinApp.Main;
 public partial class MainWindow : Window
 {
@@ -56,14 +57,14 @@ public partial class MainWindow : Window
             // Without any mapping the engine cannot restore anything; report it as a clear error.
             if (mappings.Count == 0)
             {
-                throw new InvalidOperationException(WinApp.Resources.Properties.Resources.ServiceRestore_NoMappings_Error);
+                throw new InvalidOperationException(DiskImage.Resources.Properties.Resources.ServiceRestore_NoMappings_Error);
             }
 
             // Every confirmed pair needs its own mapping, otherwise the engine rejects the restore.
             if (mappings.Count != confirmedPairCount)
             {
                 throw new InvalidOperationException(string.Format(
-                    WinApp.Resources.Properties.Resources.ServiceRestore_TargetsMismatch_Error,
+                    DiskImage.Resources.Properties.Resources.ServiceRestore_TargetsMismatch_Error,
                     mappings.Count,
                     confirmedPairCount));
             }
@@ -166,7 +167,6 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Create a fresh operation session for a restore job and register it as the current one.
-    /// A run that does not complete falls back to the in-process restore.
     /// </summary>
     private void StartRestoreOperationSession(BackupFile backupFileToRestore, string jobId)
     {
@@ -185,32 +185,9 @@ public partial class MainWindow : Window
             if (!ReferenceEquals(_currentSession, session))
                 return; // superseded by another operation
 
-            // Only a completed outcome that carries a TaskResult finishes the restore normally;
-            // every other outcome, including a completion without a result, falls through to the
-            // local restore.
-            if (outcome.Result is OperationResult.Completed && outcome.TaskResult is not null)
-            {
-                CompleteServiceRestore(outcome.TaskResult);
-                return;
-            }
-
-            // Deregistered means the service is going away; the process engine is cleaned up first
-            // so the local restore does not start on top of leftover job state.
-            if (outcome.Result is OperationResult.Deregistered)
-            {
-                StopServiceQueueForUiFallback();
-                Logging.Internals.Log?.Info("Service backup GoodbyeMessage received. Starting local restore fallback after job cleared.");
-                await EnsureProcessEngineCleanAfterCancelAsync().ConfigureAwait(true);
-
-                StartProcessAsync();
-                return;
-            }
-
-            // Any remaining outcome (failure, lost connection, or completion without a result) is
-            // logged and handed to the in-process restore instead of being shown as a failure.
-            Logging.Internals.Log?.Warning($"Service restore did not complete (result={outcome.Result}, error={outcome.ErrorMessage}). Falling back to in-process restore.");
-            StopServiceQueueForUiFallback();
-            StartProcessAsync();
+            _serviceBackupJobId = null;
+            // The completion clears the session, reports the outcome and acknowledges the job.
+            await await Dispatcher.InvokeAsync(() => CompleteServiceRestoreAsync(session, backupFileToRestore, outcome));
         };
 
         _currentSession = session;
@@ -288,9 +265,9 @@ public partial class MainWindow : Window
 
         string message = _shellState.CurrentWorkflow switch
         {
-            AppWorkflow.RestoreBackup => WinApp.Resources.Properties.Resources.ShellHint_RestoreSetupDiscarded,
-            AppWorkflow.CloneDisk => WinApp.Resources.Properties.Resources.ShellHint_CloneSetupDiscarded,
-            _ => WinApp.Resources.Properties.Resources.ShellHint_BackupSetupDiscarded,
+            AppWorkflow.RestoreBackup => DiskImage.Resources.Properties.Resources.ShellHint_RestoreSetupDiscarded,
+            AppWorkflow.CloneDisk => DiskImage.Resources.Properties.Resources.ShellHint_CloneSetupDiscarded,
+            _ => DiskImage.Resources.Properties.Resources.ShellHint_BackupSetupDiscarded,
         };
 
         ShowShellHint(message);
@@ -741,9 +718,9 @@ public partial class MainWindow : Window
     {
         return _shellState.CurrentWorkflow switch
         {
-            AppWorkflow.RestoreBackup => WinApp.Resources.Properties.Resources.ProgressControl_Restore_Cancel_AreYouSure_Title,
-            AppWorkflow.CloneDisk => WinApp.Resources.Properties.Resources.ProgressControl_Clone_Cancel_AreYouSure_Title,
-            _ => WinApp.Resources.Properties.Resources.ProgressControl_Backup_Cancel_AreYouSure_Title
+            AppWorkflow.RestoreBackup => DiskImage.Resources.Properties.Resources.ProgressControl_Restore_Cancel_AreYouSure_Title,
+            AppWorkflow.CloneDisk => DiskImage.Resources.Properties.Resources.ProgressControl_Clone_Cancel_AreYouSure_Title,
+            _ => DiskImage.Resources.Properties.Resources.ProgressControl_Backup_Cancel_AreYouSure_Title
         };
     }
 
@@ -751,9 +728,9 @@ public partial class MainWindow : Window
     {
         return _shellState.CurrentWorkflow switch
         {
-            AppWorkflow.RestoreBackup => WinApp.Resources.Properties.Resources.ProgressControl_Restore_Cancel_AreYouSure,
-            AppWorkflow.CloneDisk => WinApp.Resources.Properties.Resources.ProgressControl_Clone_Cancel_AreYouSure,
-            _ => WinApp.Resources.Properties.Resources.ProgressControl_Backup_Cancel_AreYouSure
+            AppWorkflow.RestoreBackup => DiskImage.Resources.Properties.Resources.ProgressControl_Restore_Cancel_AreYouSure,
+            AppWorkflow.CloneDisk => DiskImage.Resources.Properties.Resources.ProgressControl_Clone_Cancel_AreYouSure,
+            _ => DiskImage.Resources.Properties.Resources.ProgressControl_Backup_Cancel_AreYouSure
         };
     }
 

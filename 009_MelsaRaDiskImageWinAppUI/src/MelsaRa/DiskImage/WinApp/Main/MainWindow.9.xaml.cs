@@ -71,6 +71,22 @@ namespace MelsaRa.DiskImage.WinApp.Main
             // The short delays give the dispatcher time for pending layout and render work before
             // the window is shown or dialogs open.
             await Task.Delay(50);
+
+            // The work that needs the engine follows once it has started: the drives, the jobs the
+            // service holds from an earlier session, the licence and the start action.
+            await PrepareMainWindowAfterEngineStartAsync();
+            if (App.IsEngineReady)
+            {
+                try
+                {
+                    await ColdStartReconcileAsync();
+                }
+                catch (Exception ex)
+                {
+                    MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Error("Cold-start reattach failed", ex);
+                }
+                await FinishColdStartAsync();
+            }
         }
 
         // Called from the Loaded event, after the first paint cycle, to display any pending message dialogs.
@@ -196,7 +212,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
             MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Info(
                 "PendingRestore: taking up the restore of '" + pending.ImagePath + "' started before the restart.");
 
-            (BackupSet backupSet, BackupFile backupFile)? item = LoadOrImportBackupFile(pending.ImagePath);
+            (BackupSet backupSet, BackupFile backupFile)? item = LoadOrImportBackupFile(pending.ImagePath, false);
             // A pending restore whose image cannot be loaded or imported is dropped and startup
             // continues as if there were none; it was already consumed.
             if (item is null)
@@ -224,26 +240,26 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 switch (StartParameters.OpenAction)
                 {
                     case AppParameters.FileOpenAction.Manage:
-                        var result1 = LoadOrImportBackupFile(StartParameters.Filename);
+                        var result1 = LoadOrImportBackupFile(StartParameters.Filename, true);
                         if (result1 is not null)
                         {
-                            ManageOneBackupSet(result1.Value.backupSet, result1.Value.backupFile);
+                            ManageOneBackupSet(result1.Value.BackupSet, result1.Value.BackupFile);
                         }
                         break;
 
-                    case AppParameters.FileOpenAction.MountBackups:
-                        var result2 = LoadOrImportBackupFile(StartParameters.Filename);
+                    case AppParameters.FileOpenAction.Mount:
+                        var result2 = LoadOrImportBackupFile(StartParameters.Filename, true);
                         if (result2 is not null)
                         {
-                            MountOneBackupFile(false, result2.Value.backupFile);
+                            MountOneBackupFile(false, result2.Value.BackupFile);
                         }
                         break;
 
-                    case AppParameters.FileOpenAction.RestoreBackups:
-                        var result3 = LoadOrImportBackupFile(StartParameters.Filename);
+                    case AppParameters.FileOpenAction.Restore:
+                        var result3 = LoadOrImportBackupFile(StartParameters.Filename, true);
                         if (result3 is not null)
                         {
-                            RestoreOneBackupFile(result3.Value.backupSet, result3.Value.backupFile);
+                            RestoreOneBackupFile(result3.Value.BackupSet, result3.Value.BackupFile);
                         }
                         break;
                 }

@@ -12,19 +12,10 @@ using MelsaRa.DiskImage.WinApp.UI.Dialogs;
 using MelsaRa.DiskImage.WinApp.UI.Main.Support;
 using MelsaRa.DiskImage.WinApp.UI.Progress;
 using MelsaRa.DiskImage.WinApp.UI.Tools.Checksum;
-using MelsaRa.DiskImage.WinApp.UI.Tools.CompareBackups;
-using MelsaRa.DiskImage.WinApp.UI.Tools.CompareDisks;
-using MelsaRa.DiskImage.WinApp.UI.Tools.CopyImage;
-using MelsaRa.DiskImage.WinApp.UI.Tools.CopyPhysicalDrive;
 using MelsaRa.DiskImage.WinApp.UI.Tools.ImportBackups;
 using MelsaRa.DiskImage.WinApp.UI.Tools.MountImage;
-using MelsaRa.DiskImage.WinApp.UI.Tools.Mounting;
-using MelsaRa.DiskImage.WinApp.UI.Tools.RestoreImage;
-using MelsaRa.DiskImage.WinApp.UI.Tools.RootAccess;
-using MelsaRa.DiskImage.WinApp.UI.Tools.WipeHardDisk;
 using MelsaRa.Shared.FortressMode;
 using MelsaRa.Shared.Lib.Base.Config;
-using MelsaRa.Shared.Lib.Base.Extensions;
 using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.Lib.Base.Support;
@@ -604,7 +595,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 		{
 			// The progress view is flagged cancel-pending first, whichever cancel path is taken
 			// below.
-			_progress?.SetCancelPending();
+			_progress?.SetCancelPending(true);
 
 			if (false == App.Engine.IsDirectMode)
 			{
@@ -653,10 +644,9 @@ namespace MelsaRa.DiskImage.WinApp.Main
 		{
 			try
 			{
-				// Task.Run keeps the service call off the UI thread; a null EngineInstalled makes
-				// the lambda a no-op. A failure is logged and swallowed, so callers that drop the
-				// returned task see no exception.
-				await Task.Run(() => App.Engine.EngineInstalled?.Cancel(jobId));
+				// Task.Run keeps the service call off the UI thread. A failure is logged and
+				// swallowed, so callers that drop the returned task see no exception.
+				await Task.Run(() => App.Engine.CancelJobAsync(jobId));
 			}
 			catch (Exception ex)
 			{
