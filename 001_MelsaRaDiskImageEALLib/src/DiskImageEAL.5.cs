@@ -159,7 +159,9 @@ public partial class DiskImageEAL
         BZIP2BlockSize1K = 0x3,
         BZIP2BlockSize4K = 0x4,
         BZIP2BlockSize9K = 0x5,
-        ZIPDeflateCompression = 0x6
+        ZIPDeflateCompression = 0x6,
+        CompressVHD = 0x7,
+        CompressVHDX = 0x8
     }
 
     /// <summary>

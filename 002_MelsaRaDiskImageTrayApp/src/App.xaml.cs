@@ -246,7 +246,7 @@ public partial class App : System.Windows.Application
         {
             DesktopCompositionHelper.EnableSoftwareRendering();
             MessageBox.Show(
-                string.Format(CultureInfo.CurrentCulture, Shared.Lib.UI.Properties.Resources.Application_DesktopCompositionDisabled, "O&O DiskImage"),
+                string.Format(CultureInfo.CurrentCulture, MelsaRa.Shared.Lib.UI.Properties.Resources.Application_DesktopCompositionDisabled, "O&O DiskImage"),
                 SharedGlobals.ApplicationNameFull,
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);

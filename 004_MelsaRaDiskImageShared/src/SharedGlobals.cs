@@ -33,6 +33,7 @@ public static class SharedGlobals
     public const string BaseTrayAppEdition = "Premium";
 
     public const string ApplicationName = "ALRITRA " + BaseApplicationName;
+    public const string WinAppName = ApplicationName;
     public const string TrayAppName = "ALRITRA " + BaseApplicationName + " " + BaseTrayAppEdition + " Tray";
     /// <summary>
     /// Computed at type initialization from Product.MajorString, not a compile-time constant,

@@ -78,10 +78,10 @@ namespace MelsaRa.DiskImage.WinApp.UI
                 {
                     get
                     {
-                        // With no settings loaded the extension lookup receives null; the preview
-                        // is skipped in that case anyway, because Update checks BackupSettings
-                        // first.
-                        return GetImageFormatExtension(BackupSettings?.ImageFormat);
+                        // With no settings loaded the extension of the undefined format is looked up;
+                        // the preview is skipped in that case anyway, because Update checks
+                        // BackupSettings first.
+                        return GetImageFormatExtension(BackupSettings?.ImageFormat ?? default);
                     }
                 }
 

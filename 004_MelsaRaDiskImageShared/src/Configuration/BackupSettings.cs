@@ -5,6 +5,7 @@ using System.Linq;
 using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.Shared.Configuration.Settings;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
+using MelsaRa.DiskImage.Shared.Logic.Imaging;
 using MelsaRa.DiskImage.Shared.Logic.Info;
 using MelsaRa.DiskImage.Shared.Logic.Support;
 using MelsaRa.Shared.Lib.Base.Settings;
@@ -329,6 +330,9 @@ namespace MelsaRa.DiskImage.Shared.Configuration
 
 		public RetentionPolicy RetentionPolicy = new RetentionPolicy();
 
+		// Computed, not stored: the serializer would otherwise write the drive defaults into every
+		// file and, on reading, add them into whichever list the getter returns.
+		[System.Xml.Serialization.XmlIgnore]
 		public TargetPathCollection GetTargetFoldersSave
 		{
 			get

@@ -8,7 +8,7 @@ namespace MelsaRa.DiskImage.Shared.Configuration
     using DiskImage.Shared.Logic.Backup;
     using DiskImage.Shared.Recovery;
     using DiskImage.Shared.Report;
-    using License.SharedLib;
+    using License.SharedLib.Data;
     using Settings;
     using Log = MelsaRa.Shared.Lib.Base.Logging;
     using MelsaRa.Shared.Lib.Base.Settings;
@@ -103,6 +103,21 @@ namespace MelsaRa.DiskImage.Shared.Configuration
         public BackupSetCollection BackupSets { get; set; } = new BackupSetCollection();
 
         public GlobalSettings() : base(SettingsTypeEnum.Global) { }
+
+        /// <summary>The operation the application was started for (0 when none); see <see cref="ExecuteBackupAfterStartup"/>.</summary>
+        public static class AppMode
+        {
+            public static int RestoreOperation { get; set; }
+            public static int CloneOperation { get; set; }
+            public static int CreateWinRE { get; set; }
+        }
+
+        /// <summary>The backup file a start for an operation works on.</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public static string ExecuteBackupAfterStartup { get; set; }
+
+        /// <summary>The backup mode (<see cref="BackupSet.BackupMode"/>) of plans that write full backups.</summary>
+        public const BackupStrategy BackupModeFull = BackupStrategy.Full;
 
         /// <summary>
         /// Override of Load method so that it also takes care of entities that are not part of 

@@ -33,7 +33,7 @@ namespace MelsaRa.DiskImage.Shared.Configuration
         public static int DiskEnumerationWarningThresholdSeconds => 30;
         public static int FortressModeUSBInitializationDelaySeconds => 5;
 
-        private static readonly Lazy<bool> _isWinPE = new(() => RegistryKeyExists(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\MiniNT"));
+        private static readonly Lazy<bool> _isWinPE = new(() => RegistryKeyExists(@"SYSTEM\CurrentControlSet\Control\MiniNT"));
         private static readonly Lazy<string> _installPath = new(() => ReadRegistryValue(SharedGlobals.BaseRegKey, "InstallPath"));
         private static string _commonApplicationData;
         private static string _loggingPath;
@@ -275,11 +275,11 @@ namespace MelsaRa.DiskImage.Shared.Configuration
             return null;
         }
 
-        private static bool RegistryKeyExists(RegistryKey root, string key)
+        private static bool RegistryKeyExists(string key)
         {
             try
             {
-                using var k = root.OpenSubKey(key);
+                using var k = Registry.LocalMachine.OpenSubKey(key);
                 return k != null;
             }
             catch (Exception)

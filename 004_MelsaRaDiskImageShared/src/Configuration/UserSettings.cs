@@ -4,6 +4,7 @@ namespace MelsaRa.DiskImage.Shared.Configuration
     using System.Collections.Generic;
     using System.Xml.Serialization;
     using DiskImage.Shared.Logic.Info;
+    using DiskImage.Shared.Logic.Storage;
     using DiskImage.Shared.Logic.Support;
     using Settings;
     using Log = MelsaRa.Shared.Lib.Base.Logging;

@@ -799,7 +799,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 
             // Only a leftover that could serve as an incremental base is returned for the user;
             // other removals are just logged as warnings.
-            if (cleanup.Outcome == IncompleteImageCleanup.Outcome.WouldBeIncrementalBase)
+            if (cleanup.Outcome == IncompleteImageCleanup.Outcome.Failed)
             {
                 Internals.Log?.Error(logLine);
                 return logLine;
@@ -836,8 +836,8 @@ namespace MelsaRa.DiskImage.Shared.Logic
         private TaskResult CreateVirtualDiskImage(BackupFile newBackupFile, string sourcePhysicalPath, BackupSet backupSet)
         {
             VirtualDiskFormat virtualDiskFormat = backupSet.BackupSettings.ImageFormat == DiskImageEAL.ImageFormat.VHDImage
-                ? VirtualDiskFormat.Vhd
-                : VirtualDiskFormat.Vhdx;
+                ? VirtualDiskFormat.VHD
+                : VirtualDiskFormat.VHDX;
 
             // Encryption is ignored for VHD/VHDX; the image is written unencrypted.
             if (backupSet.IsEncrypted)
@@ -876,7 +876,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
             VirtualDiskProgressBridge.BeginOperation();
             try
             {
-                VirtualDiskCreator.CreateFromPhysicalDisk(sourcePhysicalPath, newBackupFile.Filename, virtualDiskFormat, phaseProgress, cancellation.Token, progressBytes: bytesProgress, fixedSizeDestination: fixedSizeDestination);
+                VirtualDiskCreator.CreateFromPhysicalDisk(sourcePhysicalPath, newBackupFile.Filename, virtualDiskFormat, phaseProgress, cancellation.Token, copiedBytes: bytesProgress, fixedSizeDestination: fixedSizeDestination);
 
                 // A cancel request observed here came after the image had been written; the image is complete.
                 if (Cancelled)
@@ -1337,7 +1337,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
             ulong totalBytes = 0;
             try
             {
-                VirtualDiskInfo info = new Win32VirtualDiskProvider().GetInfo(backupFileToRestore.Filename);
+                Logic.VirtualDisk.VirtualDiskInfo info = new Win32VirtualDiskProvider().GetInfo(backupFileToRestore.Filename);
                 totalBytes = info.VirtualSize;
             }
             catch (Exception ex)
@@ -1513,7 +1513,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
                         }
 
                         // Signal the start of processing to the EAL listeners.
-                        DiskImageEAL.OnStartEALGlobalProcessing?.Invoke(new DiskImageEALStatus());
+                        DiskImageEAL.OnStartEALGlobalProcessing?.Invoke(new DiskImageEALStatus(0, 0, 0, null, true));
 
                         if (allFiles.Count > 0)
                         {
@@ -1563,7 +1563,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 
                                         // A missing file system yields 1, which is not NO_ERROR
                                         // and stops the loop like an extraction failure.
-                                        result = currentFileSystem?.ExtractFile(selectedObject!.ObjectID, entryPath) ?? 1;
+                                        result = (int)(currentFileSystem?.ExtractFile(selectedObject!.ObjectID, entryPath) ?? 1);
 
                                         // The first extraction failure ends the loop. Only a VHD
                                         // file system supplies a message; other failures fall
@@ -1650,7 +1650,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 
                     // This end event pairs with OnStartEALGlobalProcessing above. The catch block
                     // raises it too, so listeners are not left in a processing state.
-                    DiskImageEAL.OnEndEALGlobalProcessing?.Invoke(new DiskImageEALStatus());
+                    DiskImageEAL.OnEndEALGlobalProcessing?.Invoke(new DiskImageEALStatus(0, 0, 0, null, true));
 
                     controlSurfaceInformed = true;
                     diskImageControlParameters.FinishProcess?.Invoke(taskResult);
@@ -1662,7 +1662,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
                     {
                         try
                         {
-                            DiskImageEAL.OnEndEALGlobalProcessing?.Invoke(new DiskImageEALStatus());
+                            DiskImageEAL.OnEndEALGlobalProcessing?.Invoke(new DiskImageEALStatus(0, 0, 0, null, true));
                             diskImageControlParameters.FinishProcess?.Invoke(new TaskResult { Result = -1, Cancelled = false, Filename = backupFileToRestore.Filename, ErrorInformation = ex.Message });
                         }
                         catch (Exception tailEx) { Internals.Log?.Error("RestoreBackup: error tail failed too", tailEx); }

@@ -369,7 +369,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
 
         public string DisplayLastRunShort => ScheduleViewModel.DisplayLastRunShort(LastRun);
 
-        public string DisplayRecurrencePatternCreate => ScheduleViewModel.ReccurencePattern(BackupSet.Schedule);
+        public string DisplayRecurrencePatternCreate => ScheduleViewModel.DisplayRecurrencePatternCreate(BackupSet);
 
         public string FileType => ScheduleViewModel.FileType(BackupSet);
 

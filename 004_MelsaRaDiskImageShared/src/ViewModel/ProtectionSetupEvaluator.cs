@@ -38,7 +38,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
 
             // A planned schedule counts only if it repeats; a one-off run falls through to whether
             // the task is enabled.
-            if (schedule.IsPlanned && schedule.Recurrence != MelsaRa.DiskImage.Contracts.Enums.ScheduleRecurrence.Once)
+            if (schedule.IsPlanned && schedule.Recurrence != Schedule.RecurrencePattern.Once)
                 return true;
 
             return schedule.TaskEnabled;

@@ -21,7 +21,13 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
         GoodProtection,
         ExcellentProtection,
         LastBackup,
-        FullBackupNow
+        FullBackupNow,
+        Critical,
+        Basic,
+        Setup = NoBackups,
+        AttentionRequired = LastRunFailed,
+        Good = GoodProtection,
+        Excellent = ExcellentProtection
     }
 
     public class ProtectionEvaluationResult

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Properties = MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.EngineAdapter;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;

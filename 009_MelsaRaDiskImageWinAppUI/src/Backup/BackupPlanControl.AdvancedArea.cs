@@ -216,7 +216,7 @@ public partial class BackupPlanControl
         // The estimate works on a copy of the settings.
         var settings = SettingsEx.Clone(set.BackupSettings);
 
-        var baseInputs = HistoryInputs.For(set, 0);
+        var baseInputs = HistoryInputs.For(set, 0, null);
 
         // Whether to pick a default is decided before the estimate starts.
         var pickDefault = _historyNeedsDefault && !_historyChosenByUser;
@@ -285,7 +285,7 @@ public partial class BackupPlanControl
         // The fit note appears only for a preset that will not fit or fits tightly.
         SelectTargetFileControl.CompactFitNote = selectedOption is not null
                                                  && HistoryChoices.Presets.Contains(selectedOption.Choice)
-                                                 && selectedOption.Fit is HistoryFit.WontFit or HistoryFit.Tight
+                                                 && selectedOption.Fit is HistoryFit.DoesNotFit or HistoryFit.Tight
             ? string.Format(DiskImageResources.Resources.PlanPage_FitNote, selectedOption.Title)
             : null;
         UpdateMoreOptionsSubtitle();
@@ -318,7 +318,7 @@ public partial class BackupPlanControl
         }
 
         var dialog = new CustomHistoryDialog(BackupSet.BackupSettings,
-                                             _historyInputs ?? HistoryInputs.For(BackupSet))
+                                             _historyInputs ?? HistoryInputs.For(BackupSet, null, null))
                          {Owner = Window.GetWindow(this)};
 
         if (dialog.ShowDialog() == true)

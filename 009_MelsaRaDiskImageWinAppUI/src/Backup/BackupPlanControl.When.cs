@@ -241,7 +241,7 @@ public partial class BackupPlanControl
             return;
         }
 
-        var before = BackupSet.Schedule?.Recurrence ?? Schedule.RecurrencePattern.Undefined;
+        var before = BackupSet.Schedule?.Recurrence ?? Schedule.RecurrencePattern.None;
 
         // A cancelled dialog restores the previous recurrence; the run-now choice stays the page's.
         var before1 = BackupSet.RunImmediately;

@@ -331,7 +331,7 @@ public partial class CreateBackupControl: BaseControl
             UpdateFinishButton();
             // Buttons follow the page on screen, not necessarily the page that reported; before
             // any stage is set, the reporting page is used.
-            WizardNavigation.UpdateWizardButtons((IWizardStep)(CurrentStageControl ?? baseControl));
+            WizardNavigation.UpdateWizardButtons(CurrentStageControl ?? baseControl);
 
             // While the plan page is shown, a change reported by another page refreshes
             // the plan's source.

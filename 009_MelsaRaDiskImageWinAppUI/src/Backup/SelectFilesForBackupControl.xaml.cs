@@ -5,7 +5,7 @@ using System.Diagnostics.Contracts;
 using System.Linq;
 using System.Windows;
 using System.Windows.Documents;
-using MelsaRa.DiskImage.Resources.Properties;
+using DiskImageResources = MelsaRa.DiskImage.Resources.Properties.Resources;
 using MelsaRa.DiskImage.Shared.Base;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
@@ -67,9 +67,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup
             BackupSet = backupSet;
 
             Picker.ItemsSource = DIFOC;
-            // Mounting and indexing are turned on only in this first Init. The later call in
-            // UpdateScan relies on the defaults.
-            DIFOC.Init(BackupSet, ScanCompletedCallback, enableMounting: true, enableIndexing: true);
+            // Only this first Init clears the list and refills it from the settings. The later
+            // call in UpdateScan keeps what the user added.
+            DIFOC.Init(BackupSet, ScanCompletedCallback, cancelScans: true, clearDataContext: true);
 
             UpdateButtons();
         }
@@ -95,7 +95,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup
             // below.
             if (BackupSet != null)
             {
-                DIFOC.Init(BackupSet, ScanCompletedCallback);
+                DIFOC.Init(BackupSet, ScanCompletedCallback, cancelScans: true, clearDataContext: false);
 
                 // Clones are stored, so later edits to the list do not change what was saved to
                 // the set or to the user settings.
@@ -104,7 +104,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup
                 SharedConfig.UserSettings.LastFileBackupSelection = DIFOC.AllFilesAndFolders.Clone();
                 // The save is synchronous, so the settings are on disk before control returns to
                 // the UI.
-                SharedConfig.UserSettings.Save(async: false);
+                SharedConfig.UserSettings.Save(false);
             }
 
             UpdateButtons();
@@ -128,10 +128,10 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup
             // Nothing is selected, so no confirmation is shown.
             if (sources.Count == 0) return;
 
-            string msg = (sources.Count == 1) ? Resources.FoldersControl_Remove_1Item_Msg :
-                                                    string.Format(Resources.FoldersControl_Remove_nItems_Msg, sources.Count);
+            string msg = (sources.Count == 1) ? DiskImageResources.FoldersControl_Remove_1Item_Msg :
+                                                    string.Format(DiskImageResources.FoldersControl_Remove_nItems_Msg, sources.Count);
 
-            if (MessageBoxEx.Show(msg, Resources.FoldersControl_Remove_Items_Title,
+            if (MessageBoxEx.Show(msg, DiskImageResources.FoldersControl_Remove_Items_Title,
                                   System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 foreach (DiskImageFileObject fileObject in sources)
@@ -186,15 +186,15 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup
                     // this loop are kept, but UpdateScan is not called for them.
                     if (DIFOC.FindExistingFileObject(fileName) != null)
                     {
-                        MessageBoxEx.Show(string.Format(Resources.FoldersControl_Msg_AddFile_AlreadyExists, fileName),
-                                          Resources.FoldersControl_Msg_AddFile_AlreadyExists_Title,
+                        MessageBoxEx.Show(string.Format(DiskImageResources.FoldersControl_Msg_AddFile_AlreadyExists, fileName),
+                                          DiskImageResources.FoldersControl_Msg_AddFile_AlreadyExists_Title,
                                           MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
                     }
                     if (FileOps.IsNetworkPath(fileName) || FileOps.IsNetworkDrive(fileName))
                     {
-                        MessageBoxEx.Show(string.Format(Resources.FoldersControl_Msg_AddFile_NetworkPath, fileName),
-                                          Resources.FoldersControl_Msg_AddFile_NetworkPath_Title,
+                        MessageBoxEx.Show(string.Format(DiskImageResources.FoldersControl_Msg_AddFile_NetworkPath, fileName),
+                                          DiskImageResources.FoldersControl_Msg_AddFile_NetworkPath_Title,
                                           MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
                     }
@@ -203,7 +203,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup
                     if (!string.IsNullOrEmpty(fileObject?.SourcePath))
                         RemoveFileObject(fileObject);
 
-                    DIFOC.AddFileToBackup(fileName);
+                    DIFOC.AddFileToBackup(fileName, isUserDefined: true, isSelected: true);
                 }
 
                 UpdateScan();
@@ -223,15 +223,15 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup
             // original folder.
             if (DIFOC.FindExistingFileObject(path) != null)
             {
-                MessageBoxEx.Show(string.Format(Resources.FoldersControl_Msg_AddFolder_AlreadyExists, path),
-                                  Resources.FoldersControl_Msg_AddFolder_AlreadyExists_Title,
+                MessageBoxEx.Show(string.Format(DiskImageResources.FoldersControl_Msg_AddFolder_AlreadyExists, path),
+                                  DiskImageResources.FoldersControl_Msg_AddFolder_AlreadyExists_Title,
                                   MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             if (FileOps.IsNetworkPath(path) || FileOps.IsNetworkDrive(path))
             {
-                MessageBoxEx.Show(string.Format(Resources.FoldersControl_Msg_AddFolder_NetworkPath, path),
-                                  Resources.FoldersControl_Msg_AddFolder_NetworkPath_Title,
+                MessageBoxEx.Show(string.Format(DiskImageResources.FoldersControl_Msg_AddFolder_NetworkPath, path),
+                                  DiskImageResources.FoldersControl_Msg_AddFolder_NetworkPath_Title,
                                   MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
@@ -239,7 +239,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup
             if (!string.IsNullOrEmpty(fileObject?.SourcePath))
                 RemoveFileObject(fileObject);
 
-            DIFOC.AddFolderToBackup(path);
+            DIFOC.AddFolderToBackup(path, isUserDefined: true, isSelected: true);
             UpdateScan();
         }
     }

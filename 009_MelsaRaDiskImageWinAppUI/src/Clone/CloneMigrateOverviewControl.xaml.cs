@@ -3,7 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using MelsaRa.DiskImage.WinApp.UI.Controls;
 using MelsaRa.DiskImage.WinApp.UI.Main.Support;
-using MelsaRa.Shared.Lib.UI.Controls;
+using MelsaRa.DiskImage.Shared.Controls;
+using MelsaRa.DiskImage.WinApp.UI.Dashboard;
 using Res = MelsaRa.DiskImage.Resources.Properties.Resources;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Clone;
@@ -55,7 +56,7 @@ public partial class CloneMigrateOverviewControl : UserControl
                 Command = new RelayCommand(
                     _ => TrialGate.RunOrPromptBuy(() => StartCloneCallback?.Invoke())
                 ),
-                IsTrialRestricted = Shared.Configuration.SharedConfig.IsTrial,
+                IsTrialRestricted = DiskImage.Shared.Configuration.SharedConfig.IsTrial,
             },
         };
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using MelsaRa.DiskImage.Shared.Base;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Clone;
 

@@ -13,7 +13,7 @@ using MelsaRa.DiskImage.Shared.Logic.Status;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.WinApp.UI.Restore.Controls;
 using MelsaRa.DiskImage.WinApp.UI.Shared;
-using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
@@ -140,8 +140,8 @@ public partial class CreateCloneControl : BaseControl
                     {
                         Logging.Internals.Log?.Warning($"Clone refused by the wizard: {startList.Count} of {verifyAssigned} assigned pairs could be built.");
                         MessageBoxEx.Show(
-                            string.Format(Resources.Properties.Resources.ServiceClone_TargetsMismatch_Error, startList.Count, verifyAssigned),
-                            Resources.Properties.Resources.RestoreListControl_TargetsChanged_Title,
+                            string.Format(DiskImage.Resources.Properties.Resources.ServiceClone_TargetsMismatch_Error, startList.Count, verifyAssigned),
+                            DiskImage.Resources.Properties.Resources.RestoreListControl_TargetsChanged_Title,
                             MessageBoxButton.OK,
                             MessageBoxImage.Warning);
                         break;

@@ -7,6 +7,7 @@ using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.Shared.Base;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
+using MelsaRa.DiskImage.Shared.Logic.Imaging;
 using MelsaRa.DiskImage.Shared.Logic.Partitions;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.WinApp.UI.Restore.Controls;

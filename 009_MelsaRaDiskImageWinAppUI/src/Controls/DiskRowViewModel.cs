@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Linq;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.Shared.Lib.UI.Converter;
-using MelsaRa.Shared.Lib.UI.MVVM;
 using MelsaRa.DiskImage.Resources.Properties;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Controls

@@ -8,7 +8,6 @@ using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Support;
 using MelsaRa.DiskImage.Shared.UI.Support;
 using MelsaRa.DiskImage.WinApp.UI.Settings.Dialogs;
-using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using static MelsaRa.DiskImage.Resources.Properties.Resources;
 

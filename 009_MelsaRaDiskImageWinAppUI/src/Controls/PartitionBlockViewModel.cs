@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.Shared.Lib.UI.Converter;
-using MelsaRa.Shared.Lib.UI.MVVM;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Controls
 {

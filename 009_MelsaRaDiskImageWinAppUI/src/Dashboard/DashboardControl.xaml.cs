@@ -115,7 +115,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
             this.InitializeComponent();
 
             // The page hosts its own scroll viewer.
-            MelsaRa.Shared.Lib.UI.Controls.TabItemContentControl
+            MelsaRa.DiskImage.Shared.Controls.TabItemContentControl
                 .SetHostsOwnScrollViewer(this, true);
         }
 
@@ -408,7 +408,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
                     ManageBackupSetControl.SetSelected(false);
                     // The detail tab's navigation bar becomes the active wizard navigation while
                     // this stage is shown.
-                    MelsaRa.Shared.Lib.UI.Controls.WizardNavigation.ActiveInstance = WizardNavigation;
+                    MelsaRa.DiskImage.WinApp.UI.Shared.WizardNavigation.ActiveInstance = WizardNavigation;
                     break;
             }
         }
@@ -483,8 +483,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
                 hasFortressMode,
                 hasStartupMedia,
                 destinationUnreachable,
-                gatheringSafeUtcNow: null,
-                systemRated: systemRated);
+                now: null,
+                rateSystem: systemRated);
         }
 
         /// <summary>
@@ -1243,7 +1243,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
             secondaryCards.Clear();
             _dashboardViewModel.HomeFooterLinks.Clear();
 
-            quickCards.Add(new MelsaRa.Shared.Lib.UI.Controls.ActionCardViewModel
+            quickCards.Add(new ActionCardViewModel
             {
                 Icon = ActionIcon("pc-56.png"),
                 Title = Properties.Resources.ActionsControl_BackupPC,
@@ -1252,7 +1252,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
                 Command = new RelayCommand(_ => DashboardEventCallback?.Invoke(ActionEventEnum.CreatePCBackup))
             });
 
-            quickCards.Add(new MelsaRa.Shared.Lib.UI.Controls.ActionCardViewModel
+            quickCards.Add(new ActionCardViewModel
             {
                 Icon = ActionIcon("drive-56.png"),
                 Title = Properties.Resources.ActionsControl_BackupDrives,
@@ -1261,7 +1261,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
                 Command = new RelayCommand(_ => DashboardEventCallback?.Invoke(ActionEventEnum.CreateDrivesBackup))
             });
 
-            quickCards.Add(new MelsaRa.Shared.Lib.UI.Controls.ActionCardViewModel
+            quickCards.Add(new ActionCardViewModel
             {
                 Icon = ActionIcon("files-56.png"),
                 Title = Properties.Resources.ActionsControl_BackupFiles,
@@ -1270,7 +1270,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
                 Command = new RelayCommand(_ => DashboardEventCallback?.Invoke(ActionEventEnum.CreateFilesBackup))
             });
 
-            secondaryCards.Add(new MelsaRa.Shared.Lib.UI.Controls.ActionCardViewModel
+            secondaryCards.Add(new ActionCardViewModel
             {
                 Icon = ActionIcon("clone-56.png"),
                 Title = Properties.Resources.Nav_CloneMigrate,
@@ -1289,7 +1289,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
 
             if (MainWindow.RecoveryPreparationAvailable)
             {
-                secondaryCards.Add(new MelsaRa.Shared.Lib.UI.Controls.ActionCardViewModel
+                secondaryCards.Add(new ActionCardViewModel
                 {
                     Icon = ActionIcon("boot-medium-56.png"),
                     Title = Properties.Resources.ActionCard_PrepareRecovery_Title,
@@ -1306,7 +1306,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
                 });
             }
 
-            secondaryCards.Add(new MelsaRa.Shared.Lib.UI.Controls.ActionCardViewModel
+            secondaryCards.Add(new ActionCardViewModel
             {
                 Icon = ActionIcon("restore-56.png"),
                 Title = Properties.Resources.QuickAction_StartRecovery,
@@ -1429,7 +1429,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
         {
             backupSetViewModel.BackupSet.RunImmediately = true;
             ActionClickEventCallback?.Invoke(
-                viaPlanPage ? BackupSetEventEnum.BackupFullViaManagePage : BackupSetEventEnum.BackupFullNow,
+                viaPlanPage ? BackupSetEventEnum.FullBackup : BackupSetEventEnum.FullBackupNow,
                 backupSetViewModel.BackupSet);
         }
 

@@ -9,6 +9,8 @@ using MelsaRa.DiskImage.WinApp.UI.Recovery.Services;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Dashboard;
 
+using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
+
 /// <summary>
 /// The contextual descriptions for each page, derived from the facts that
 /// <see cref="ProtectionFactsEvaluator"/> evaluates.

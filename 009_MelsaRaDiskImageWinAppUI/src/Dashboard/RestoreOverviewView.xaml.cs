@@ -19,6 +19,9 @@ using Tools = global::MelsaRa.DiskImage.Resources.Properties.Tools;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
 {
+    using Tools = MelsaRa.DiskImage.Resources.Properties.Tools;
+    using TabItemContentControl = MelsaRa.DiskImage.Shared.Controls.TabItemContentControl;
+
     /// <summary>
     /// The Restore page: a hero card that states how ready the computer is to be restored,
     /// the recovery state below it, and the newest backup sources.

@@ -7,10 +7,12 @@ using MelsaRa.DiskImage.Contracts;
 using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.Shared.Lib.UI.Controls;
-using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.DiskImage.WinApp.UI.Main.Support;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Dashboard;
+
+using Tools = MelsaRa.DiskImage.Resources.Properties.Tools;
+using TabItemContentControl = MelsaRa.DiskImage.Shared.Controls.TabItemContentControl;
 
 public partial class UtilitiesView : UserControl
 {

@@ -14,6 +14,7 @@ using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Contracts.Retention;
 using Properties = MelsaRa.DiskImage.Resources.Properties;
+using TabItemContentControl = MelsaRa.DiskImage.Shared.Controls.TabItemContentControl;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Backup.History;
 using MelsaRa.DiskImage.Shared.Logic.Scheduling;
@@ -125,7 +126,7 @@ public partial class BackupsOverviewView : UserControl
             SymbolToolTip = Properties.Resources.Home_Hero_Grade_ToolTip,
             Headline = ProtectionGradePresenter.Headline(facts),
             BodyText = DashboardControl.BuildBody(facts),
-            Rows = DashboardControl.BuildLevelRows(facts, includeMicrocopy: true),
+            Rows = DashboardControl.BuildLevelRows(facts, true),
             Facts = facts.HasAnyBackupDefinition
                 ? BuildHeroFacts(facts, plans, destination)
                 : Array.Empty<StatusCardFactViewModel>()
@@ -445,7 +446,7 @@ public partial class BackupsOverviewView : UserControl
         {
             parts.Add(string.Format(CultureInfo.CurrentCulture,
                 Properties.Resources.BackupOverview_Task_History,
-                HistoryOptions.Describe(representative.BackupSettings).Summary));
+                HistoryOptions.Describe(representative.BackupSettings).Description));
         }
 
         if (automatic)
@@ -539,14 +540,14 @@ public partial class BackupsOverviewView : UserControl
         if (!automatic)
             // A set with a schedule that is switched off says "schedule off";
             // sets without a schedule say "" here.
-            return schedule is not null && schedule.Recurrence != Schedule.RecurrencePattern.Never
+            return schedule is not null && schedule.Recurrence != Schedule.RecurrencePattern.None
                 ? Properties.Resources.BackupOverview_Task_ScheduleOff
                 : string.Empty;
 
         // A recurrence not listed here, or no schedule at all, leaves the tag empty.
         return schedule?.Recurrence switch
         {
-            Schedule.RecurrencePattern.RunOnce => Properties.Scheduling.Schedule_Run_Once,
+            Schedule.RecurrencePattern.Once => Properties.Scheduling.Schedule_Run_Once,
             Schedule.RecurrencePattern.Daily => Properties.Scheduling.Schedule_Run_Daily,
             Schedule.RecurrencePattern.Weekly => Properties.Scheduling.Schedule_Run_Weekly,
             Schedule.RecurrencePattern.Monthly => Properties.Scheduling.Schedule_Run_Monthly,

@@ -5,6 +5,7 @@ using MelsaRa.DiskImage.Shared.Support;
 using MelsaRa.DiskImage.WinApp.UI.Settings;
 using MelsaRa.DiskImage.WinApp.UI.Settings.Controls;
 using MelsaRa.Shared.Lib.Base.Settings;
+using MelsaRa.Shared.Lib.Native;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Settings;
 

@@ -177,7 +177,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dialogs
         /// </summary>
         private void OpenRecoveryButton_Click(object sender, RoutedEventArgs e)
         {
-            SystemRestoreRequest = _canRestartIntoRecovery ? SystemRestoreHintAction.RestartIntoRecovery : SystemRestoreHintAction.ShowInstructions;
+            SystemRestoreRequest = _canRestartIntoRecovery ? SystemRestoreHintAction.RestartAndRestore : SystemRestoreHintAction.OpenRecovery;
             DialogResult = false;
             Close();
         }

@@ -12,7 +12,6 @@ using MelsaRa.DiskImage.WinApp.Main;
 using MelsaRa.DiskImage.WinApp.UI.Restore.Controls.BackupSets;
 using MelsaRa.DiskImage.WinApp.UI.Dashboard;
 using MelsaRa.DiskImage.WinApp.UI.Main.Support;
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Controls;
 
 namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups

@@ -2,7 +2,7 @@ using MelsaRa.DiskImage.Shared;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.WinApp.UI.Restore.Support;
-using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

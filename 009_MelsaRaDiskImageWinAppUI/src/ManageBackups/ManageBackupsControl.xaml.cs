@@ -1,4 +1,4 @@
-using MelsaRa.DiskImage.Resources.Properties;
+using DiskImageResources = MelsaRa.DiskImage.Resources.Properties.Resources;
 using MelsaRa.DiskImage.Shared.Base;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.ViewModel;
@@ -6,7 +6,7 @@ using MelsaRa.DiskImage.Shared.ViewModel.BackupHeatmap;
 using MelsaRa.DiskImage.Shared.ViewModel.RestoreBackupSets;
 using MelsaRa.DiskImage.WinApp.UI.ManageBackups;
 using MelsaRa.DiskImage.WinApp.UI.Backup.Controls;
-using MelsaRa.Shared.Lib.Base.Logging;
+using MelsaRa.DiskImage.WinApp.UI.Shared;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -91,15 +91,15 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups
         {
             if (ViewMode is BackupTabViewMode.Tasks)
             {
-                Title = Resources.TasksTabControl_Title;
+                Title = DiskImageResources.TasksTabControl_Title;
                 // With no backups the explanation is left empty.
                 Explanation = BackupSetCollectionControl.AreBackupsAvailable
-                    ? Resources.TasksTabControl_Explanation
+                    ? DiskImageResources.TasksTabControl_Explanation
                     : string.Empty;
             }
             else
             {
-                Title = Resources.RestoreTabControl_Title;
+                Title = DiskImageResources.RestoreTabControl_Title;
                 Explanation = BackupSetCollectionControl.AreBackupsAvailable
                     ? RestoreExplanation()
                     : string.Empty;
@@ -111,9 +111,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups
         {
             RestoreNavigationContext.FullSystem =>
                 UI.Dashboard.PageDescriptions.ForFullSystemRestore(),
-            RestoreNavigationContext.SelectedDrives => Resources.PageDesc_RestoreDrives,
-            RestoreNavigationContext.FileRestore => Resources.RestoreFiles_Explanation,
-            _ => Resources.RestoreTabControl_Explanation,
+            RestoreNavigationContext.SelectedDrives => DiskImageResources.PageDesc_RestoreDrives,
+            RestoreNavigationContext.FileRestore => DiskImageResources.RestoreFiles_Explanation,
+            _ => DiskImageResources.RestoreTabControl_Explanation,
         };
 
         public void BackupSetSelectedCallback(BackupSetEventEnum backupSetEventEnum, object obj)
@@ -178,7 +178,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups
         {
             // Thickness is a struct. The margin is copied, changed and assigned back because
             // setting button.Margin.Right directly does not compile.
-            var button = AppToolbarActions.CreateIconButton("Backup.Add16", Resources.BackupPlans_NewPlan);
+            var button = AppToolbarActions.CreateIconButton("Backup.Add16", DiskImageResources.BackupPlans_NewPlan);
             // A little more room between this and the Task filter.
             var margin = button.Margin;
             margin.Right = 20;
@@ -200,10 +200,10 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups
                 Margin = new Thickness(0)
             };
             // Items must stay in the same order as TaskFilterOrder; the handler maps by index.
-            combo.Items.Add(Resources.TaskFilter_All);
-            combo.Items.Add(Resources.TaskFilter_Scheduled);
-            combo.Items.Add(Resources.TaskFilter_Manual);
-            combo.Items.Add(Resources.TaskFilter_Automatic);
+            combo.Items.Add(DiskImageResources.TaskFilter_All);
+            combo.Items.Add(DiskImageResources.TaskFilter_Scheduled);
+            combo.Items.Add(DiskImageResources.TaskFilter_Manual);
+            combo.Items.Add(DiskImageResources.TaskFilter_Automatic);
             // Set before subscribing, so building the combo does not apply a filter.
             combo.SelectedIndex = 0;
             combo.SelectionChanged += TaskFilter_SelectionChanged;
@@ -224,7 +224,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups
 
         private Button BuildRefreshAction()
         {
-            var button = AppToolbarActions.CreateIconButton("Backup.Refresh", Resources.RestoreBackupSet_Refresh);
+            var button = AppToolbarActions.CreateIconButton("Backup.Refresh", DiskImageResources.RestoreBackupSet_Refresh);
             button.Click += (_, _) => BackupSetCollectionControl.Refresh();
             return button;
         }

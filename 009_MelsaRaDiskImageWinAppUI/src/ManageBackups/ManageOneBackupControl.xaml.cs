@@ -590,7 +590,7 @@ public partial class ManageOneBackupControl : BaseControl
         catch(Exception ex)
         {
             Logging.Internals.Log?.Error($"Failed to estimate the history of '{set.Description}': {ex}");
-            inputs = HistoryInputs.For(set, null);
+            inputs = HistoryInputs.For(set, null, null);
         }
 
         var dialog = new HistoryDialog(set.BackupSettings, inputs)
@@ -835,13 +835,13 @@ public partial class ManageOneBackupControl : BaseControl
                                               // here. The file took the password, only its content
                                               // could not be read. For re-entering the task's
                                               // password that is enough.
-                                              if(check is PasswordCheckResult.PasswordOkay
-                                                          or PasswordCheckResult.ContentNotAccessible)
+                                              if(check is PasswordCheckResult.Valid
+                                                          or PasswordCheckResult.ValidButUnreadable)
                                               {
                                                   // The first file that gives a verdict decides.
                                                   // Missing files and files that throw are skipped,
                                                   // and the next candidate is tried.
-                                                  return (PasswordCheckResult?)PasswordCheckResult.PasswordOkay;
+                                                  return (PasswordCheckResult?)PasswordCheckResult.Valid;
                                               }
                                               if(check == PasswordCheckResult.WrongPassword)
                                               {
@@ -1080,7 +1080,7 @@ public partial class ManageOneBackupControl : BaseControl
         }
 
         vm.BackupSet.Rename(name);
-        vm.BackupSet.Save();
+        vm.BackupSet.Save(false);
         SetTitleCallback?.Invoke(name, null, false);
         WinApp.Main.MainWindow.Instance?.BackupsChanged();
     }
@@ -1175,7 +1175,7 @@ public partial class ManageOneBackupControl : BaseControl
                                                    new Action(async () => await OpenPropertiesAsync(fileVm)),
                                                    new Action(() => ValidateVersion(fileVm)),
                                                    runStatus: run?.ReportStatus,
-                                                   onOpenRunReport: run != null
+                                                   viewReport: run != null
                                                        ? new Action(() => OpenRunReport(run, fileVm))
                                                        : null));
         }
@@ -2037,7 +2037,7 @@ public partial class ManageOneBackupControl : BaseControl
         // the prompt.
         if(stored is { Length: > 0 })
         {
-            bool okay = await ValidatePasswordAsync(backupFile.Filename, stored) == PasswordCheckResult.PasswordOkay;
+            bool okay = await ValidatePasswordAsync(backupFile.Filename, stored) == PasswordCheckResult.Valid;
             if(okay)
             {
                 _contentUnlockedFileId = backupFile.ID;
@@ -2245,7 +2245,7 @@ public partial class ManageOneBackupControl : BaseControl
                                                  MelsaRa.DiskImage.Resources.Properties.Resources.BackupMaintenance_Move_Title,
                                                  (progress, token) => backupSet.MoveAllBackupFiles(newFolder,
                                                                                                    progress: progress,
-                                                                                                   cancellationToken: token));
+                                                                                                   token: token));
         switch(result)
         {
             case BackupSet.MoveResult.Cancelled:
@@ -2660,7 +2660,7 @@ public partial class ManageOneBackupControl : BaseControl
         // The restored version is remembered so that it is selected again when the page returns.
         SelectedBackupFileID = file.ID;
         var restoreEvent = NavigationContext == RestoreNavigationContext.Computer
-                               ? BackupSetEventEnum.RestoreComputer
+                               ? BackupSetEventEnum.RestorePC
                                : BackupSetEventEnum.RestoreDrives;
         ActionClickEventCallback?.Invoke(restoreEvent, new Tuple<BackupSet?, BackupFile?>(BackupSet, file));
     }
@@ -2901,14 +2901,14 @@ public partial class ManageOneBackupControl : BaseControl
 
         // The password must open this file's own container.
         var okay = await ValidatePasswordAsync(backupFile.Filename, BackupSet.RestoreSecurePassword);
-        if(okay == PasswordCheckResult.PasswordOkay)
+        if(okay == PasswordCheckResult.Valid)
         {
             _lastPasswordFailure = PasswordFailure.None;
             return true;
         }
         // Info and Properties dialogs only need the password to be accepted. Restore and the file
         // picker also need readable content, so for them ContentNotAccessible is a failure.
-        if(okay == PasswordCheckResult.ContentNotAccessible && !requireReadableContent)
+        if(okay == PasswordCheckResult.ValidButUnreadable && !requireReadableContent)
         {
             _lastPasswordFailure = PasswordFailure.None;
             return true;

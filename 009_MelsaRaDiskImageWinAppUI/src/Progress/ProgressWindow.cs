@@ -8,6 +8,8 @@ using MelsaRa.DiskImage.WinApp.Main;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Progress
 {
+    using Tools = MelsaRa.DiskImage.Resources.Properties.Tools;
+
     /// <summary>
     /// Hosts the shared <see cref="OperationProgressView"/> in a top-level progress window. When the
     /// main window is shown, that window becomes the owner so this one stays above it. Once this

@@ -71,7 +71,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
         public Action<bool> FinishedCallback { get; set; }
 
         private bool IsRestorePC => BackupSetEventEnum == MelsaRa.DiskImage.WinApp.UI.ManageBackups.BackupSetEventEnum.RestorePC;
-        private bool IsRestoreDrives => BackupSetEventEnum is MelsaRa.DiskImage.WinApp.UI.ManageBackups.BackupSetEventEnum.RestoreDrive or MelsaRa.DiskImage.WinApp.UI.ManageBackups.BackupSetEventEnum.RestoreAllDrives;
+        private bool IsRestoreDrives => BackupSetEventEnum is MelsaRa.DiskImage.WinApp.UI.ManageBackups.BackupSetEventEnum.RestoreDrives or MelsaRa.DiskImage.WinApp.UI.ManageBackups.BackupSetEventEnum.RestorePC;
         private bool IsRestoreFiles => BackupSetEventEnum == MelsaRa.DiskImage.WinApp.UI.ManageBackups.BackupSetEventEnum.RestoreFiles;
 
         /// <summary>Constructor.</summary>
@@ -173,8 +173,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
                     if (missingSources.Count > 0)
                     {
                         string missingList = string.Join(Environment.NewLine, missingSources.Select(name => "• " + name));
-                        if (!DestructiveConfirmation.Confirm(string.Format(Resources.Properties.Resources.RestoreWizard_PartialRestore_Msg, missingList),
-                            Resources.Properties.Resources.RestoreWizard_PartialRestore_Title, MessageBoxImage.Warning))
+                        if (!DestructiveConfirmation.Confirm(string.Format(DiskImage.Resources.Properties.Resources.RestoreWizard_PartialRestore_Msg, missingList),
+                            DiskImage.Resources.Properties.Resources.RestoreWizard_PartialRestore_Title, MessageBoxImage.Warning))
                         {
                             return;
                         }
@@ -207,8 +207,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
                             if (restoreTargetPath == null)
                             {
                                 MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Warning($"VHD/VHDX restore refused by the wizard: {verdict}");
-                                MessageBoxEx.Show(Resources.Properties.Errors.ENGINE_ERROR_VHD_VOLUME_RESTORE_UNSUPPORTED,
-                                    Resources.Properties.Resources.RestoreWizard_VirtualDiskWholeDiskOnly_Title,
+                                MessageBoxEx.Show(DiskImage.Resources.Properties.Errors.ENGINE_ERROR_VHD_VOLUME_RESTORE_UNSUPPORTED,
+                                    DiskImage.Resources.Properties.Resources.RestoreWizard_VirtualDiskWholeDiskOnly_Title,
                                     MessageBoxButton.OK, MessageBoxImage.Warning);
                                 return;
                             }
@@ -220,7 +220,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
                             {
                                 MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Warning("VHD/VHDX restore refused by the wizard: " + sectorSizeMismatch.Message);
                                 MessageBoxEx.Show(UserFacingError.Summary(sectorSizeMismatch),
-                                    Resources.Properties.Resources.RestoreWizard_VirtualDiskWholeDiskOnly_Title,
+                                    DiskImage.Resources.Properties.Resources.RestoreWizard_VirtualDiskWholeDiskOnly_Title,
                                     MessageBoxButton.OK, MessageBoxImage.Warning);
                                 return;
                             }
@@ -243,8 +243,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
                                 // A selectable drive that can't build a pair must never be silently dropped — restore
                                 // would then run as a partial restore.
                                 MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Warning($"Restore refused by the wizard: {linkage.Count} of {expectedLinkageCount} assigned pairs could be built.");
-                                MessageBoxEx.Show(string.Format(Resources.Properties.Resources.ServiceRestore_TargetsMismatch_Error, linkage.Count, expectedLinkageCount),
-                                    Resources.Properties.Resources.RestoreListControl_TargetsChanged_Title,
+                                MessageBoxEx.Show(string.Format(DiskImage.Resources.Properties.Resources.ServiceRestore_TargetsMismatch_Error, linkage.Count, expectedLinkageCount),
+                                    DiskImage.Resources.Properties.Resources.RestoreListControl_TargetsChanged_Title,
                                     MessageBoxButton.OK, MessageBoxImage.Warning);
                                 // Leaves the switch, not the method; nothing after the switch
                                 // runs, so this has the same effect as return.

@@ -3,7 +3,6 @@ using MelsaRa.DiskImage.Shared.Base;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.FileObjects;
 using MelsaRa.DiskImage.WinApp.UI.Restore.Support;
-using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.DiskControls.RestoreFiles;
 using System.Security;
 using System.Windows.Controls;

@@ -9,7 +9,6 @@ using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.WinApp.Main;
 using MelsaRa.DiskImage.WinApp.UI.Main.Support;
 using MelsaRa.DiskImage.WinApp.UI.Restore.Controls;
-using MelsaRa.Shared.Lib.UI.Controls;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 
@@ -51,10 +50,10 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
             // volumes while attached; every other case falls through to the generic no-volumes
             // text.
             string msg = backupFile.IsVirtualDisk && VirtualDiskMounter.IsAttached(backupFile.Filename, null)
-                ? Resources.Properties.Resources.SelectImagesToTargetsControl_VirtualDiskAttached_Msg
-                : Resources.Properties.Resources.SelectImagesToTargetsControl_NoVolumesInBackup_Msg;
+                ? DiskImage.Resources.Properties.Resources.SelectImagesToTargetsControl_VirtualDiskAttached_Msg
+                : DiskImage.Resources.Properties.Resources.SelectImagesToTargetsControl_NoVolumesInBackup_Msg;
 
-            MessageBoxEx.Show(msg, Resources.Properties.Resources.SelectImagesToTargetsControl_NoVolumesInBackup_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBoxEx.Show(msg, DiskImage.Resources.Properties.Resources.SelectImagesToTargetsControl_NoVolumesInBackup_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         /// <summary>
@@ -83,7 +82,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
             // Backups read from a second copy name the file inside a formatted note, so the source
             // of the data stays visible.
             SourceText.Text = BackupFile.IsFromSecondCopy
-                ? string.Format(Resources.Properties.Resources.Restore_Source_FromSecondCopy, BackupFile.Filename)
+                ? string.Format(DiskImage.Resources.Properties.Resources.Restore_Source_FromSecondCopy, BackupFile.Filename)
                 : BackupFile.Filename;
 
             RestoreListControl.UpdateCallback = UpdateButtons;
@@ -126,7 +125,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
         private void InitTargets(DiskImagePartitionCollection backedUpVolumes)
         {
             // Not resizable, so the source side always mirrors the image's volumes exactly.
-            var diskImagePartitions = new DiskImagePartitionCollectionViewModel(backedUpVolumes, resizable: false);
+            var diskImagePartitions = new DiskImagePartitionCollectionViewModel(backedUpVolumes);
             RestoreListControl.Init(diskImagePartitions, true, BackupFile.Filename);
 
             // Recomputed on every init so that a refresh can hide the panel once the system drive
@@ -170,8 +169,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
             var openRecovery = new Button
             {
                 Content = canRestart
-                    ? Resources.Properties.Resources.RestartAndRestore_Button
-                    : Resources.Properties.Resources.SelectTargetPartitionDialog_OpenRecovery
+                    ? DiskImage.Resources.Properties.Resources.RestartAndRestore_Button
+                    : DiskImage.Resources.Properties.Resources.SelectTargetPartitionDialog_OpenRecovery
             };
             // Only a full system restore that can restart gets the primary style, marking it as
             // the expected next step.

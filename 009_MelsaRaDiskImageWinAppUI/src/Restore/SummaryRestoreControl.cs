@@ -55,7 +55,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
         private BackupFile     SelectedBackupFile   { get; set; }
 
         private bool IsRestoreDrives => BackupSetEventEnum == ManageBackups.BackupSetEventEnum.RestoreDrives ||
-                                        BackupSetEventEnum == ManageBackups.BackupSetEventEnum.RestorePartition;
+                                        BackupSetEventEnum == ManageBackups.BackupSetEventEnum.RestorePC;
         private bool IsRestoreFiles  => BackupSetEventEnum == ManageBackups.BackupSetEventEnum.RestoreFiles;
 
         public SummaryRestoreControl()
@@ -249,20 +249,20 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore
                 {
                     case ManageBackups.BackupSetEventEnum.RestorePC:
                         {
-                            Title       = Resources.Properties.Resources.SummaryRestoreControl_Computer_Title;
-                            Explanation = Resources.Properties.Resources.SummaryRestoreControl_Computer_Explanation;
+                            Title       = DiskImage.Resources.Properties.Resources.SummaryRestoreControl_Computer_Title;
+                            Explanation = DiskImage.Resources.Properties.Resources.SummaryRestoreControl_Computer_Explanation;
                             break;
                         }
                     case ManageBackups.BackupSetEventEnum.RestoreDrives:
                         {
-                            Title       = Resources.Properties.Resources.SummaryRestoreControl_Drives_Title;
-                            Explanation = Resources.Properties.Resources.SummaryRestoreControl_Drives_Explanation;
+                            Title       = DiskImage.Resources.Properties.Resources.SummaryRestoreControl_Drives_Title;
+                            Explanation = DiskImage.Resources.Properties.Resources.SummaryRestoreControl_Drives_Explanation;
                             break;
                         }
                     case ManageBackups.BackupSetEventEnum.RestoreFiles:
                         {
-                            Title       = Resources.Properties.Resources.SummaryRestoreControl_Files_Title;
-                            Explanation = Resources.Properties.Resources.SummaryRestoreControl_Files_Explanation;
+                            Title       = DiskImage.Resources.Properties.Resources.SummaryRestoreControl_Files_Title;
+                            Explanation = DiskImage.Resources.Properties.Resources.SummaryRestoreControl_Files_Explanation;
                             break;
                         }
                 }

@@ -331,7 +331,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Shared
             BackupSet = backupSet;
             BackupFile = backupFileToRestore;
 
-            if (backupSetEventEnum is BackupSetEventEnum.RestoreImageToDrive or BackupSetEventEnum.RestoreImageToDisk)
+            if (backupSetEventEnum is BackupSetEventEnum.RestoreDrives or BackupSetEventEnum.RestorePC)
             {
                 ProgressStatus = new StatusImageRestore(BackupSet.ID, estimatedSizeToProcess)
                 {
@@ -470,8 +470,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Shared
                 return;
 
             _serviceVerification = new Operation(ProgressStatus is StatusFileBackup
-                ? Operation.OperationEnum.ValidateBackupFile
-                : Operation.OperationEnum.ValidateImageFile);
+                ? Operation.OperationEnum.ValidateBackup
+                : Operation.OperationEnum.ValidateImage);
 
             ProgressStatus.StartOperation(_serviceVerification);
         }

@@ -1,9 +1,9 @@
 using System.Windows;
 
-using MelsaRa.Shared.Lib.UI.Dialogs;
-using MelsaRa.Shared.Lib.UI.Properties;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Shared;
+
+using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
 
 /// <summary>
 /// Destructive action confirmation. Makes the "No" button both the default

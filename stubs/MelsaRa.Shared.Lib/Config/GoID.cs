@@ -29,8 +29,8 @@ namespace MelsaRa.Shared.Lib.Base.Config
         public static bool OpenHelpID(int helpId, string filter)
             => Browser.OpenURI(GetUri(Page.Help, "help=" + helpId + (string.IsNullOrEmpty(filter) ? string.Empty : "&filter=" + Uri.EscapeDataString(filter))));
 
-        public static bool OpenLiveUpdateMoreInfoID(string newVersion)
-            => Browser.OpenURI(GetUri(Page.LiveUpdateMoreInfo, "version=" + Uri.EscapeDataString(newVersion ?? string.Empty)));
+        public static bool OpenLiveUpdateMoreInfoID(Version newVersion)
+            => Browser.OpenURI(GetUri(Page.LiveUpdateMoreInfo, "version=" + Uri.EscapeDataString(newVersion?.ToString() ?? string.Empty)));
     }
 
     /// <summary>How a job the service ran ended, as the desktop sees it.</summary>

@@ -131,9 +131,16 @@ namespace MelsaRa.Shared.Lib.Base.Settings
             _savedState = Serialize();
         }
 
-        /// <summary>Writes the settings to their file (via a temporary file), unless nothing changed and force is off.</summary>
+        private Exception _lastSaveError;
+
+        /// <summary>The error of the last Save, null when it succeeded.</summary>
+        public Exception GetLastSaveError() => _lastSaveError;
+
+        /// <summary>Writes the settings to their file (via a temporary file), unless nothing changed and force is off.
+        /// A failure is logged and kept for <see cref="GetLastSaveError"/>.</summary>
         public void Save(bool force)
         {
+            _lastSaveError = null;
             string filename = GetConfigFilename();
             string xml = Serialize();
             if (!force && xml == _savedState && File.Exists(filename))
@@ -146,7 +153,7 @@ namespace MelsaRa.Shared.Lib.Base.Settings
             catch (Exception ex)
             {
                 Internals.Log?.Error("Settings could not be saved to " + filename, ex);
-                throw;
+                _lastSaveError = ex;
             }
         }
 

@@ -8,7 +8,7 @@ namespace MelsaRa.Shared.Lib.Base.Settings
 {
     public static class SettingsEx
     {
-        public static T Clone<T>(T source)
+        public static T Clone<T>(this T source)
         {
             if (source == null)
                 return default;
@@ -17,7 +17,7 @@ namespace MelsaRa.Shared.Lib.Base.Settings
             return (T)serializer.Deserialize(reader);
         }
 
-        public static bool IsIdentical<T>(T a, T b)
+        public static bool IsIdentical<T>(this T a, T b)
         {
             if (a == null || b == null)
                 return a == null && b == null;

@@ -49,7 +49,16 @@ namespace MelsaRa.Shared.Lib.Support
 
         public bool IsNetwork => IsUnc || Drive?.DriveType == DriveType.Network;
 
-        public bool IsRemovable => Drive?.DriveType == DriveType.Removable;
+        public bool IsRemovable => DriveType == DriveType.Removable;
+
+        private DriveType? _driveType;
+
+        /// <summary>The drive's type; a caller that finds out more (an external disk) may set it.</summary>
+        public DriveType DriveType
+        {
+            get => _driveType ?? Drive?.DriveType ?? DriveType.Unknown;
+            set => _driveType = value;
+        }
 
         public string VolumeLabel
         {
@@ -80,7 +89,7 @@ namespace MelsaRa.Shared.Lib.Support
         }
 
         /// <summary>Free bytes for the caller at the path (0 when it cannot be read).</summary>
-        public long AvailableFreeSpace => FSProperties?.FreeBytes ?? 0;
+        public ulong AvailableFreeSpace => (ulong)(FSProperties?.FreeBytes ?? 0);
 
         /// <summary>Size and free space of the file system the path is on; null when it cannot be read.</summary>
         public FileSystemSpace? FSProperties => FileSystemProperties.GetProperties(Path, 5000);

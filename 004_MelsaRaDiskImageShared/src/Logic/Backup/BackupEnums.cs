@@ -2,7 +2,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
 {
     public enum BackupScope { Computer, Drives, Files, WholePc = Computer, EntirePC = Computer, FullSystem = Computer, Drive = Drives, DrivesPartitions = Drives, DrivePartition = Drives, FileFolder = Files, File = Files }
 
-    public enum BackupStrategy { Incremental, Differential, Full, FullOnly }
+    public enum BackupStrategy { Full, Incremental, Differential, FullOnly }
 
     public enum BackupMaintenanceResult
     {

@@ -1745,7 +1745,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
                             try
                             {
                                 ParentList = ImageInformation.GetParentList().ToList();
-                                SetParentIDList(ImageInformation.GetParentListIDs().ToList());
+                                SetParentIDList(ImageInformation.GetParentListIDs().Select(id => id.ToString()).ToList());
                             }
                             catch (Exception ex)
                             {
@@ -2004,6 +2004,16 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
             }
 
             return bfc;
+        }
+
+        /// <summary>Points the record at an existing backup file and reads its metadata.</summary>
+        public void SetFromExistingFile(string filename)
+        {
+            Filename = filename;
+            if (!string.IsNullOrEmpty(filename))
+            {
+                Update(true, false);
+            }
         }
 
         public void SetBaseFilename(BackupSet backupSet, bool isScheduled)

@@ -27,7 +27,7 @@ public static class HeldBackPlanSchedule
 
         Internals.Log?.Info($"HeldBackPlanSchedule: plan {plan.ID} was committed but never saved; removing its service schedule");
         // The service is not woken for the removal.
-        plan.Schedule.DeleteTask(wakeService: false);
+        plan.Schedule.DeleteTask(false);
         return true;
     }
 }

@@ -3,8 +3,16 @@ using System.Runtime.InteropServices;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Communication
 {
-    class NativeMethods
+    public static class NativeMethods
     {
+		public const int WM_ENDSESSION = 0x0016;
+		public const int WM_KEYDOWN = 0x0100;
+		public const int VK_F1 = 0x70;
+
+		[DllImport("user32")]
+		[return: MarshalAs(UnmanagedType.Bool)]
+		public static extern bool IsWindowEnabled(IntPtr hwnd);
+
 		/// <summary>
 		/// Same value as the broadcast handle cast inline by the message senders.
 		/// </summary>

@@ -5,7 +5,6 @@ using System;
 using System.Text.RegularExpressions;
 using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.FileEx;
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Support;
 using MelsaRa.Shared.Lib.Support;
 using MelsaRa.DiskImage.Resources.Properties;
@@ -273,7 +272,7 @@ public class TargetPath : DriveInfoEx
 
         try
         {
-            var root = Path.GetPathRoot(path);
+            var root = System.IO.Path.GetPathRoot(path);
             // DriveInfo can throw for odd roots; the catch lets such paths still go through the
             // portable-device and disk checks.
             if (!string.IsNullOrEmpty(root) && new DriveInfo(root).DriveType == DriveType.Network)
@@ -473,7 +472,7 @@ public class TargetPath : DriveInfoEx
 
         try
         {
-            return Path.GetDirectoryName(targetPath);
+            return System.IO.Path.GetDirectoryName(targetPath);
         }
         catch
         {
@@ -488,8 +487,8 @@ public class TargetPath : DriveInfoEx
             return false;
         }
 
-        var root1 = Path.GetPathRoot(path1).RemoveLastDirectorySeparator();
-        var root2 = Path.GetPathRoot(path2).RemoveLastDirectorySeparator();
+        var root1 = System.IO.Path.GetPathRoot(path1).RemoveLastDirectorySeparator();
+        var root2 = System.IO.Path.GetPathRoot(path2).RemoveLastDirectorySeparator();
 
         // Roots are compared case-sensitively, so "c:" and "C:" count as different disks.
         return root1 != null && root2 != null && root1 == root2;
@@ -587,7 +586,7 @@ public class TargetPath : DriveInfoEx
 
         try
         {
-            var root = Path.GetPathRoot(path);
+            var root = System.IO.Path.GetPathRoot(path);
             // Only the drive letter is checked, so both "X:" and "X:\Images" match; in recovery
             // mode this is treated as the volatile RAM drive.
             return !string.IsNullOrEmpty(root) && string.Equals(root.TrimEnd('\\', '/'), "X:", StringComparison.OrdinalIgnoreCase);

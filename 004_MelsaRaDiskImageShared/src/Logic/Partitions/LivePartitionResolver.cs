@@ -103,7 +103,7 @@ public static class LivePartitionResolver
 /// <param name="signature">The signature a master boot record disk carries.</param>
 /// <param name="serialNumber">The disk's serial number.</param>
 /// <param name="model">The disk's model.</param>
-public sealed class PhysicalDiskIdentity(string diskGuid, ulong signature, string serialNumber, string model)
+public sealed class PhysicalDiskIdentity(string diskGuid, ulong signature, string serialNumber = null, string model = null)
 {
     /// <summary>The disk's ID as GPT keeps it over its partition table.
     /// Normalised to the "D" form (lowercase, braces stripped) so the string comparison after a

@@ -16,12 +16,12 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
             // Index 0 means no strategy; 1 to 3 are Full, Incremental and Differential.
             get
             {
-                if (BackupStrategy == BackupStrategy.Full)
+                if (BackupStrategy == Backup.BackupStrategy.Full)
                 {
                     return 1;
                 }
 
-                return BackupStrategy == BackupStrategy.Incremental ? 2 : BackupStrategy == BackupStrategy.Differential ? 3 : 0;
+                return BackupStrategy == Backup.BackupStrategy.Incremental ? 2 : BackupStrategy == Backup.BackupStrategy.Differential ? 3 : 0;
             }
             // Setting subtracts 1, so index 1 becomes enum value 0; this relies on the enum order
             // being Full, Incremental, Differential. Values outside 1 to 3 clear the strategy.

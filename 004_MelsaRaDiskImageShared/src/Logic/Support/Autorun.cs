@@ -73,7 +73,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Support
 				if (value)
 				{
 					// A null executable path still writes an entry, with an empty quoted path.
-					var commandLine = CanonicalCommandLine(Config.Product.ExecutablePath ?? string.Empty);
+					var commandLine = CanonicalCommandLine(MelsaRa.Shared.Lib.Base.Config.Product.ExecutablePath ?? string.Empty);
 					// only rewritten when it actually differs
 					if (!string.Equals(run.GetValue(REGISTRY_AUTORUN_VALUE) as string, commandLine,
 					                   StringComparison.OrdinalIgnoreCase))

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
-using MelsaRa.Shared.Lib.Base.Logging;
 using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using MelsaRa.DiskImage.Shared.Native.VirtDisk;
 

@@ -141,10 +141,10 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls
             };
             size.SetResourceReference(FrameworkElement.StyleProperty, styles.DescriptionStyle);
             // Sizes that will not fit, or take about half the space or more, are emphasised.
-            if(option.Fit == HistoryFit.WillNotFit || option.Fit == HistoryFit.ExceedsAboutHalf)
+            if(option.Fit == HistoryFit.DoesNotFit || option.Fit == HistoryFit.Tight)
             {
                 size.FontWeight = FontWeights.SemiBold;
-                size.SetResourceReference(TextBlock.ForegroundProperty, option.Fit == HistoryFit.WillNotFit
+                size.SetResourceReference(TextBlock.ForegroundProperty, option.Fit == HistoryFit.DoesNotFit
                     ? "StatusErrorBrush" : "StatusWarningBrush");
             }
 
@@ -199,12 +199,12 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls
             detail.SetResourceReference(FrameworkElement.StyleProperty, styles.DescriptionStyle);
             // A problem is tinted by its severity.
             detail.SetResourceReference(TextBlock.ForegroundProperty,
-                option.IsProblem ? (option.Fit == HistoryFit.WillNotFit ? "StatusErrorBrush" : "StatusWarningBrush")
+                option.IsProblem ? (option.Fit == HistoryFit.DoesNotFit ? "StatusErrorBrush" : "StatusWarningBrush")
                                  : "TextSecondaryBrush");
             stack.Children.Add(detail);
 
             // Recovery buttons appear only when the option will not fit.
-            if(option.Fit != HistoryFit.WillNotFit) return stack;
+            if(option.Fit != HistoryFit.DoesNotFit) return stack;
 
             var actions = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
             // Keeping fewer months is offered only when at least one month fits and a handler was

@@ -1,4 +1,3 @@
-using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using System.Windows;
 using System.Windows.Controls;
@@ -6,6 +5,8 @@ using System.Windows.Controls.Primitives;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls
 {
+    using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
+
     /// <summary>
     /// <see cref="ContextMenu"/> that drops below the New Backup Plan button so the
     /// user picks the new plan's scope (Entire PC / Drives & Partitions / Files). The selected

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Scheduling;
@@ -9,6 +8,8 @@ using MelsaRa.Shared.Lib.UI.Dialogs;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls
 {
+    using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
+
     /// <summary>
     /// Writes a backup set's schedule via <see cref="Schedule.WriteTask"/>, logs failures and
     /// tells the user about them. Callers get a single <c>bool</c> back.

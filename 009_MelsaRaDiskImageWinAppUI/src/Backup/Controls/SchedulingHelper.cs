@@ -1,6 +1,5 @@
 using System;
 using System.Security.Principal;
-using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Scheduling;
@@ -12,6 +11,8 @@ using MelsaRa.Shared.Lib.Base.Settings;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls
 {
+    using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
+
     /// <summary>
     /// Centralized helper class for handling scheduling operations.
     /// </summary>

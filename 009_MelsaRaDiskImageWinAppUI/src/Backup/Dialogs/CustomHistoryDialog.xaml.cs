@@ -231,7 +231,7 @@ public partial class CustomHistoryDialog : Window
 		SummaryDetail.Text = chosen?.DetailText ?? string.Empty;
 		SummaryMethod.Text = options.MethodText;
 
-		if (chosen is { Fit: HistoryFit.NoFit })
+		if (chosen is { Fit: HistoryFit.DoesNotFit })
 			SummarySize.SetResourceReference(TextBlock.ForegroundProperty, "StatusErrorBrush");
 		else if (chosen is { Fit: HistoryFit.Tight })
 			SummarySize.SetResourceReference(TextBlock.ForegroundProperty, "StatusWarningBrush");

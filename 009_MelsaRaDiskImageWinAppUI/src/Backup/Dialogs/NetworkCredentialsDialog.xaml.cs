@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using MelsaRa.DiskImage.Shared.Logic.Network;
-using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Support;
 using AppResources = MelsaRa.DiskImage.Resources.Properties.Resources;
 

@@ -1,11 +1,12 @@
-using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Logic.Network;
-using MelsaRa.Shared.Lib.Base.Logging;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 using System.Windows;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Backup.Dialogs;
+
+using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
 
 /// <summary>
 /// Prompts for UNC share credentials when a path is not reachable, so the user can interactively

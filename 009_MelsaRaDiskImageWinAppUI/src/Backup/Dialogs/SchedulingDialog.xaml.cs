@@ -483,7 +483,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Dialogs
                     return Schedule.RecurrencePattern.None;
 
                 if (RunOnTarget.IsChecked == true)
-                    return Schedule.RecurrencePattern.Target;
+                    return Schedule.RecurrencePattern.Hotplug;
 
                 if (RunOnSchedule.IsChecked == true)
                     return SchedulingTabControl.ScheduleRecurrencePattern;
@@ -495,12 +495,12 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Dialogs
             {   // Selecting Run on Schedule shows the Schedule tab, Run on Target the Target tab
                 switch (value)
                 {
-                    case Schedule.RecurrencePattern.Target:
+                    case Schedule.RecurrencePattern.Hotplug:
                         RunOnTarget.IsChecked = true;
                         break;
 
                     case Schedule.RecurrencePattern.Once:
-                    case Schedule.RecurrencePattern.Minutes:
+                    case Schedule.RecurrencePattern.Continuous:
                     case Schedule.RecurrencePattern.Hourly:
                     case Schedule.RecurrencePattern.Daily:
                     case Schedule.RecurrencePattern.Weekly:

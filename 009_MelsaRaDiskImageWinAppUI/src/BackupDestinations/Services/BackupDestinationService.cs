@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Info;
 using MelsaRa.DiskImage.Shared.Logic.Network;
@@ -11,6 +10,8 @@ using MelsaRa.Shared.Lib.Support;
 
 namespace MelsaRa.DiskImage.WinApp.UI.BackupDestinations.Services
 {
+    using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
+
     /// <summary>
     /// Backend for the destinations page, backed by the UserSettings target folders.
     /// Kept separate from the page so the page/VM can be reused with another service.

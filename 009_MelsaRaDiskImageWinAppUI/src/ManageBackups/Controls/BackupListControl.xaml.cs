@@ -1,4 +1,4 @@
-using MelsaRa.DiskImage.Resources.Properties;
+using DiskImageResources = MelsaRa.DiskImage.Resources.Properties.Resources;
 using MelsaRa.DiskImage.Shared.Base;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic;
@@ -25,8 +25,6 @@ using System.Windows;
 
 namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
 {
-    using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
-
     public partial class BackupListControl : BaseFilesControl
     {
         Action UpdateButtonsCallback2 { get; set; }
@@ -210,7 +208,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
             }
             else
             {
-                MessageBoxEx.Show(Resources.Error_ScheduleServiceSyncFailed, Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(DiskImageResources.Error_ScheduleServiceSyncFailed, DiskImageResources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -238,8 +236,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
             }
 
             if (!DestructiveConfirmation.Confirm(
-                    Resources.BackupSetCard_DeleteTask_Msg,
-                    Resources.BackupSetCard_DeleteTask_Title,
+                    DiskImageResources.BackupSetCard_DeleteTask_Msg,
+                    DiskImageResources.BackupSetCard_DeleteTask_Title,
                     MessageBoxImage.Warning))
             {
                 return false;
@@ -368,8 +366,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
             }
             else if (deleteBackupDialog.WhatShallBeDeleted.DeleteBackups
                 && !DestructiveConfirmation.Confirm(
-                    Resources.BackupSetManageControl_DeleteExistingBackups_Msg,
-                    Resources.BackupSetManageControl_DeleteExistingBackups_Title,
+                    DiskImageResources.BackupSetManageControl_DeleteExistingBackups_Msg,
+                    DiskImageResources.BackupSetManageControl_DeleteExistingBackups_Title,
                     MessageBoxImage.Warning))
             {
                 return false;
@@ -379,7 +377,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
             // the missing-folder retry flag is set.
             BackupMaintenanceResult RunDelete() => BackupMaintenanceDialog.Run(
                 Window.GetWindow(this),
-                Resources.BackupMaintenance_Delete_Title,
+                DiskImageResources.BackupMaintenance_Delete_Title,
                 (progress, token) => BackupSetDeletion.Delete(
                     deleteBackupDialog.WhatShallBeDeleted,
                     backupSetVm.BackupSet,
@@ -393,8 +391,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
             if (result == BackupMaintenanceResult.FolderStatusFailed)
             {
                 MessageBoxResult choice = MessageBoxEx.Show(
-                    backupSetVm.BackupSet.LastDeletionFailure ?? Resources.ManageOneBackup_Version_Offline,
-                    Resources.ManageOneBackup_DeleteFiles_FolderMissing_Title,
+                    backupSetVm.BackupSet.LastDeletionFailure ?? DiskImageResources.ManageOneBackup_Version_Offline,
+                    DiskImageResources.ManageOneBackup_DeleteFiles_FolderMissing_Title,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question);
 
@@ -415,21 +413,21 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
                 // have changed, so the caller still refreshes the list. Failed returns false and
                 // skips the refresh.
                 case BackupMaintenanceResult.Aborted:
-                    MessageBoxEx.Show(Resources.BackupMaintenance_Delete_Cancelled_Text, Resources.BackupMaintenance_Delete_Cancelled_Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBoxEx.Show(DiskImageResources.BackupMaintenance_Delete_Cancelled_Text, DiskImageResources.BackupMaintenance_Delete_Cancelled_Title, MessageBoxButton.OK, MessageBoxImage.Information);
                     UpdateButtons();
                     return true;
 
                 case BackupMaintenanceResult.VersionNotReachable:
-                    MessageBoxEx.Show(Resources.ManageOneBackup_Version_Offline, Resources.ManageOneBackup_Version_NotReachable_Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBoxEx.Show(DiskImageResources.ManageOneBackup_Version_Offline, DiskImageResources.ManageOneBackup_Version_NotReachable_Title, MessageBoxButton.OK, MessageBoxImage.Information);
                     UpdateButtons();
                     return true;
 
                 case BackupMaintenanceResult.Failed:
-                    MessageBoxEx.Show(backupSetVm.BackupSet.LastDeletionFailure ?? Resources.BackupSetManageControl_DeleteBackup_Error_Text, Resources.BackupSetManageControl_DeleteBackup_Error_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBoxEx.Show(backupSetVm.BackupSet.LastDeletionFailure ?? DiskImageResources.BackupSetManageControl_DeleteBackup_Error_Text, DiskImageResources.BackupSetManageControl_DeleteBackup_Error_Title, MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
 
                 default:
-                    MessageBoxEx.Show(Resources.BackupSetManageControl_DeleteBackup_Success_Text, Resources.BackupSetManageControl_DeleteBackup_Success_Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBoxEx.Show(DiskImageResources.BackupSetManageControl_DeleteBackup_Success_Text, DiskImageResources.BackupSetManageControl_DeleteBackup_Success_Title, MessageBoxButton.OK, MessageBoxImage.Information);
                     UpdateButtons();
                     return true;
             }
@@ -453,13 +451,13 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
 
             BackupSet.MoveResult moveResult = BackupMaintenanceDialog.Run(
                 Window.GetWindow(this),
-                Resources.BackupMaintenance_Move_Title,
+                DiskImageResources.BackupMaintenance_Move_Title,
                 (progress, token) => backupSetVm.BackupSet.MoveAllBackupFiles(folder, progress: progress, token: token));
 
             switch (moveResult)
             {
                 case BackupSet.MoveResult.Cancelled:
-                    MessageBoxEx.Show(Resources.BackupMaintenance_Move_Cancelled_Text, Resources.BackupMaintenance_Move_Cancelled_Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBoxEx.Show(DiskImageResources.BackupMaintenance_Move_Cancelled_Text, DiskImageResources.BackupMaintenance_Move_Cancelled_Title, MessageBoxButton.OK, MessageBoxImage.Information);
                     return false;
 
                 case BackupSet.MoveResult.NotEnoughSpace:
@@ -467,18 +465,18 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
                     return false;
 
                 case BackupSet.MoveResult.FileNameAlreadyExists:
-                    MessageBoxEx.Show(Resources.BackupSetManageControl_Move_FilenameAlreadyExists_Text, Resources.BackupSetManageControl_Move_FilenameAlreadyExists_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBoxEx.Show(DiskImageResources.BackupSetManageControl_Move_FilenameAlreadyExists_Text, DiskImageResources.BackupSetManageControl_Move_FilenameAlreadyExists_Title, MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
 
                 case BackupSet.MoveResult.SourceIsDestination:
-                    MessageBoxEx.Show(Resources.SecondCopy_SameAsTarget_Text, Resources.SecondCopy_SameAsTarget_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    MessageBoxEx.Show(DiskImageResources.SecondCopy_SameAsTarget_Text, DiskImageResources.SecondCopy_SameAsTarget_Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                     return false;
 
                 case BackupSet.MoveResult.Failed:
                 // Failed and Aborted share the same error message, which differs from the
                 // Cancelled message above.
                 case BackupSet.MoveResult.Aborted:
-                    MessageBoxEx.Show(Resources.BackupSetManageControl_Move_OperationCancelled_Text, Resources.BackupSetManageControl_Move_OperationCancelled_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBoxEx.Show(DiskImageResources.BackupSetManageControl_Move_OperationCancelled_Text, DiskImageResources.BackupSetManageControl_Move_OperationCancelled_Title, MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
 
                 // Any result not listed above counts as success. The configuration is saved before
@@ -488,7 +486,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
                     // rewrite the scheduled task.
                     SharedConfig.GlobalSettings.Save(false);
                     ScheduleWriteTaskHelper.TryWriteTask(backupSetVm.BackupSet, App.RunInBackground, nameof(BackupListControl));
-                    MessageBoxEx.Show(Resources.BackupSetManageControl_Move_OperationSucceeded_Text, Resources.BackupSetManageControl_Move_OperationSucceeded_Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBoxEx.Show(DiskImageResources.BackupSetManageControl_Move_OperationSucceeded_Text, DiskImageResources.BackupSetManageControl_Move_OperationSucceeded_Title, MessageBoxButton.OK, MessageBoxImage.Information);
                     UpdateButtons();
                     return true;
             }
@@ -502,8 +500,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
                 // that case the invalid-path message is shown in place of the space figures.
                 ulong requiredSpace = backupSet.GetSpaceRequiredToMove(folder);
                 DriveInfoEx driveInfo = new DriveInfoEx(folder);
-                string message = Resources.BackupSetManageControl_Move_NotEnoughSpaceAvailable_Text;
-                string title = Resources.BackupSetManageControl_Move_NotEnoughSpaceAvailable_Title;
+                string message = DiskImageResources.BackupSetManageControl_Move_NotEnoughSpaceAvailable_Text;
+                string title = DiskImageResources.BackupSetManageControl_Move_NotEnoughSpaceAvailable_Title;
                 // The format takes four arguments in this order: free space formatted, free space
                 // plain, required space formatted, required space plain.
                 MessageBoxEx.Show(
@@ -514,7 +512,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
             }
             catch (Exception)
             {
-                MessageBoxEx.Show(Resources.Error_InvalidDrivePath_Text, Resources.Error_InvalidDrivePath_Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(DiskImageResources.Error_InvalidDrivePath_Text, DiskImageResources.Error_InvalidDrivePath_Title, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

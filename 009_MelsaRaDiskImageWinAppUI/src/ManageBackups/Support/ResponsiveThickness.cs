@@ -80,16 +80,12 @@ namespace MelsaRa.DiskImage.WinApp.UI.Support
     public static class Margin
     {
         public static readonly DependencyProperty HugeProperty =
-            DependencyProperty.RegisterAttached("Huge", typeof(ThicknessList), typeof(Margin), new PropertyMetadata(null));
+            DependencyProperty.RegisterAttached("Huge", typeof(ThicknessList), typeof(Margin),
+                new PropertyMetadata(null, (o, _) => { if (o is FrameworkElement e) WidthClass.Track(e); }));
 
         public static ThicknessList GetHuge(DependencyObject o) => (ThicknessList)o.GetValue(HugeProperty);
 
-        public static void SetHuge(DependencyObject o, ThicknessList value)
-        {
-            o.SetValue(HugeProperty, value);
-            if (o is FrameworkElement e)
-                WidthClass.Track(e);
-        }
+        public static void SetHuge(DependencyObject o, ThicknessList value) => o.SetValue(HugeProperty, value);
 
         internal static void Apply(FrameworkElement element, double width)
         {

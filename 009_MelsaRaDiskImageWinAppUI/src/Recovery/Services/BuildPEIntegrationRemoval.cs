@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.WinRE;
 
 namespace MelsaRa.DiskImage.WinApp.UI.Recovery.Services

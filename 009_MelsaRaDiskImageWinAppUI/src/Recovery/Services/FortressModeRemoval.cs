@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Recovery;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.WinRE;
 

@@ -257,7 +257,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Controls
             var selected = GetSelected();
             // Selection counts are passed as null when nothing is selected. The cast assumes a
             // BackupFileCollectionViewModel DataContext.
-            MainWindow.Instance?.UpdateBackupStats(((BackupFileCollectionViewModel)DataContext).DisplayCount, selected.Count > 0 ? selected.DisplayCount : (ulong?)null);
+            MainWindow.Instance?.UpdateBackupStats(((BackupFileCollectionViewModel)DataContext).DisplayCount, selected.Count > 0 ? selected.DisplayCount : null);
         }
 
         public BackupFileCollectionViewModel GetSelected()

@@ -5,18 +5,17 @@ using System.Windows;
 using System.Windows.Controls;
 using MelsaRa.DiskImage.Contracts.DTOs;
 using MelsaRa.DiskImage.Contracts.Engine;
-using MelsaRa.DiskImage.Contracts.Enums;
 using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.EngineAdapter;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Imaging;
 using MelsaRa.DiskImage.Shared.Logic.Partitions;
-using MelsaRa.DiskImage.Shared.Logic.VirtualDisk;
 using MelsaRa.DiskImage.Shared.ViewModel;
 using MelsaRa.DiskImage.WinApp.Main;
 using MelsaRa.DiskImage.WinApp.UI.Dialogs;
 using MelsaRa.DiskImage.WinApp.UI.Main.Support;
+using MelsaRa.DiskImage.WinApp.UI.Restore.Support;
 using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using DiskImageResources = MelsaRa.DiskImage.Resources.Properties.Resources;
@@ -121,7 +120,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Controls
             PartitionControl.RefreshDrivesCallback = RefreshDrivesCallback;
             PartitionControl.OpenTargetDialogCallback = OpenTargetDialog;
             PartitionControl.TargetSelectionChangedCallback = () => UpdateCallback?.Invoke();
-            PartitionControl.Init(_sources, !isRestore);
+            PartitionControl.Init(_sources);
 
             UpdateCallback?.Invoke();
         }
@@ -180,81 +179,19 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Controls
         public TargetSourceLinkageList GetImageSourceToTargetLinkageList() => BuildLinkage(true);
 
         /// <summary>The restore pairs as the service takes them: image disk/offset/size onto a target token.</summary>
-        public List<RestoreVolumeMappingDto> GetRestoreMappings()
-        {
-            var imageDisks = _sources?.OfType<DiskImagePartitionViewModel>()
-                .Where(s => s.IsDrive).Select(s => s.DiskImagePartition).ToList() ?? new List<DiskImagePartition>();
-
-            return AssignedPartitionPairs.Select(pair =>
-            {
-                RestoreMappingKind kind = KindOf(pair.Source);
-                PhysicalDiskIdentity targetDisk = LivePartitionResolver.DiskIdentityOf(pair.Target);
-                return new RestoreVolumeMappingDto
-                {
-                    ImageDiskIndex = imageDisks.IndexOf(TargetPartitionRules.DiskOf(pair.Source)),
-                    Kind = kind,
-                    TargetToken = TokenOf(pair.Target),
-                    ImageOffset = kind == RestoreMappingKind.Disk ? 0 : pair.Source.Offset,
-                    ImageSize = pair.Source.Size,
-                    TargetDiskSignature = targetDisk?.Signature is > 0 ? targetDisk.Signature : null,
-                    TargetDiskSerial = string.IsNullOrEmpty(targetDisk?.SerialNumber) ? null : targetDisk.SerialNumber
-                };
-            }).ToList();
-        }
+        public List<RestoreVolumeMappingDto> GetRestoreMappings() =>
+            RestoreTargetMappings.ForRestore(
+                _sources?.OfType<DiskImagePartitionViewModel>().Where(s => s.IsDrive).Select(s => s.DiskImagePartition).ToList()
+                    ?? new List<DiskImagePartition>(),
+                AssignedPartitionPairs);
 
         /// <summary>The clone pairs as the service takes them: source and target tokens with their disks' identity.</summary>
-        public List<EngineCloneMapping> GetCloneMappings() =>
-            AssignedPartitionPairs.Select(pair =>
-            {
-                PhysicalDiskIdentity sourceDisk = LivePartitionResolver.DiskIdentityOf(pair.Source);
-                PhysicalDiskIdentity targetDisk = LivePartitionResolver.DiskIdentityOf(pair.Target);
-                return new EngineCloneMapping
-                {
-                    SourceId = TokenOf(pair.Source),
-                    TargetId = TokenOf(pair.Target),
-                    SourceDiskSignature = sourceDisk?.Signature is > 0 ? sourceDisk.Signature : null,
-                    SourceDiskSerial = string.IsNullOrEmpty(sourceDisk?.SerialNumber) ? null : sourceDisk.SerialNumber,
-                    TargetDiskSignature = targetDisk?.Signature is > 0 ? targetDisk.Signature : null,
-                    TargetDiskSerial = string.IsNullOrEmpty(targetDisk?.SerialNumber) ? null : targetDisk.SerialNumber
-                };
-            }).ToList();
-
-        private static RestoreMappingKind KindOf(DiskImagePartition partition) =>
-            partition.IsDrive ? RestoreMappingKind.Disk : partition.IsVolume ? RestoreMappingKind.Volume : RestoreMappingKind.Region;
-
-        /// <summary>
-        /// `disk:{guid};size:N`, `volume:{guid};offset:O;size:N` or `region:{guid};offset:O;size:N`
-        /// with the guid the engine reports for the partition's disk.
-        /// </summary>
-        private static string TokenOf(DiskImagePartition partition)
-        {
-            string guid = string.Empty;
-            try { guid = TargetPartitionRules.DiskOf(partition)?.StorageObjectDrive?.GetGuid() ?? string.Empty; }
-            catch (Exception ex) { Internals.Log?.Debug($"RestoreListControl: GetGuid failed ({ex.Message})"); }
-
-            return KindOf(partition) switch
-            {
-                RestoreMappingKind.Disk => $"disk:{guid};size:{partition.Size}",
-                RestoreMappingKind.Volume => $"volume:{guid};offset:{partition.Offset};size:{partition.Size}",
-                _ => $"region:{guid};offset:{partition.Offset};size:{partition.Size}"
-            };
-        }
+        public List<EngineCloneMapping> GetCloneMappings() => RestoreTargetMappings.ForClone(AssignedPartitionPairs);
 
         public ulong GetSizeOfSourceDisks() => (ulong)AssignedPartitionPairs.Sum(p => (decimal)p.Source.Size);
 
         /// <summary>The areas the assigned targets take: whole disks or single partitions.</summary>
-        public List<DiskWriteTarget> GetAssignedWriteTargets()
-        {
-            var writes = new List<DiskWriteTarget>();
-            foreach (var (_, target) in AssignedPartitionPairs)
-            {
-                int diskNumber = DriveLayoutOps.ParsePhysicalDriveNumber(TargetPartitionRules.DiskOf(target)?.PhysicalDrivePath ?? string.Empty);
-                if (diskNumber < 0)
-                    continue;
-                writes.Add(target.IsDrive ? DiskWriteTarget.WholeDisk(diskNumber) : DiskWriteTarget.Area(diskNumber, target.Offset, target.Size));
-            }
-            return writes;
-        }
+        public List<DiskWriteTarget> GetAssignedWriteTargets() => RestoreTargetMappings.WriteTargets(AssignedPartitionPairs.Select(p => p.Target));
 
         /// <summary>
         /// Snapshot of the disks behind the assigned targets (and, for a clone, the sources), to be
@@ -279,7 +216,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Controls
         /// <summary>False, with the message shown, when a confirmed disk is gone or another one.</summary>
         public static bool ConfirmAssignedDisksUnchanged(ConfirmedDiskTargets confirmed)
         {
-            if (confirmed?.FindChanged(out _) == null)
+            if (confirmed != null && confirmed.FindChanged(out _) == null)
                 return true;
 
             ShowTargetsChanged();

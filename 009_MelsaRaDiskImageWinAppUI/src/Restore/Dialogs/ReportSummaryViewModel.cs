@@ -558,9 +558,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Dialogs
             try
             {
                 // A throwaway model built only to list the volumes inside the image; creation time
-                // is not refreshed.
+                // is read but the configuration is not saved.
                 var backupFile = new BackupFile { Filename = imagePath };
-                backupFile.Update(readIncrementalInfo: true, refreshFileCreationTime: false);
+                backupFile.Update(forceUpdate: true, saveConfig: false);
                 return backupFile;
             }
             catch
@@ -595,7 +595,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Dialogs
                     items.Add(new ProtectedItem(name, subtitle));
                 }
             }
-            else if (backupSet?.FileType == BackupFile.FileTypeEnum.SingleFileBackup)
+            else if (backupSet?.FileType == BackupFile.FileTypeEnum.FileBackup)
             {
                 var description = !string.IsNullOrEmpty(backupSet.Description) ? backupSet.Description : Resources.ReportDialog_ProtectedItems_FileBackup;
                 items.Add(new ProtectedItem(description, Resources.ReportDialog_ProtectedItems_FileBackup));

@@ -161,7 +161,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Support
             foreach (AbstractVolume volume in _validDrives)
             {
                 // Containers are never shown as nodes, in any backup kind.
-                if (volume.AbstractType == AbstractType.Container) continue;
+                if (volume.AbstractType is AbstractType.ImageContainer or AbstractType.BackupContainer) continue;
 
                 if (!_backupFile.IsFileBackup)
                 {

@@ -2,6 +2,7 @@ using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.EAL.Lib.Support;
 using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Logic.Network;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 using System;

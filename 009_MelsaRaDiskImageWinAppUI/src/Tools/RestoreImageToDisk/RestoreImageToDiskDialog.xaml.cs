@@ -6,6 +6,7 @@ using MelsaRa.DiskImage.Shared.Logic.VirtualDisk;
 using MelsaRa.DiskImage.Shared.Logic.Support;
 using MelsaRa.DiskImage.Shared.UI.Support;
 using MelsaRa.DiskImage.WinApp.UI.Shared;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;
 using System.Globalization;

@@ -3,6 +3,7 @@ using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Network;
 using MelsaRa.DiskImage.Shared.Logic.Support;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.DiskImage.Shared.UI.Support;
 using MelsaRa.Shared.Lib.DiskControls.Dialogs;
 using MelsaRa.Shared.Lib.UI.Support;

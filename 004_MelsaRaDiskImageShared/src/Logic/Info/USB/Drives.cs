@@ -3,6 +3,7 @@ using MelsaRa.Shared.Lib.Base.Logging;
 using System;
 using System.Collections.Generic;
 using System.Management;
+using EnumerationOptions = System.Management.EnumerationOptions;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Info.USB
 {

@@ -43,6 +43,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using LogicPartitions = MelsaRa.DiskImage.Shared.Logic.Partitions;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using DiskControlsBackup = MelsaRa.Shared.Lib.DiskControls.BackupDestination;
 
 namespace MelsaRa.DiskImage.WinApp
@@ -518,7 +519,7 @@ namespace MelsaRa.DiskImage.WinApp
                         dto.LastRunResult,
                         dto.LastRunError,
                         dto.RetentionRemovals?.Select(r => r.FileName).ToList(),
-                        SecondCopyResult.FromOutcome(dto.LastSecondCopy, jobId: dto.LastJobId),
+                        SecondCopyResult.FromOutcome(dto.LastSecondCopy, backupFilename: null, backupJobId: dto.LastJobId),
                         dto.LastRunInProgress,
                         dto.LastRunScheduledForUtc,
                         dto.LastRunCompletedAtUtc,

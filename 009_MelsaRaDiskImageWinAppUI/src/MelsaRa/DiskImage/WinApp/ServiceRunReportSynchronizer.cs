@@ -1,5 +1,6 @@
 namespace MelsaRa.DiskImage.WinApp;
 
+using System.IO;
 using MelsaRa.DiskImage.Client;
 using MelsaRa.DiskImage.Contracts.DTOs;
 using MelsaRa.DiskImage.Contracts.Enums;
@@ -401,7 +402,7 @@ internal sealed class ServiceRunReportSynchronizer
     {
         try
         {
-            JobLogListDto logs = await _client.GetJobLogsAsync(jobId, cancellationToken).ConfigureAwait(false);
+            JobLogsDto logs = await _client.GetJobLogsAsync(jobId, cancellationToken).ConfigureAwait(false);
             return logs.Entries ?? [];
         }
         catch (Exception ex)
@@ -468,8 +469,8 @@ internal sealed class ServiceRunReportSynchronizer
         {
             // The operation follows the set's backup scope.
             Operation operation = new(backupSet.IsBackupScopeFiles
-                ? Operation.OperationEnum.BackupFilesScope
-                : Operation.OperationEnum.BackupDiskScope);
+                ? Operation.OperationEnum.FileBackup
+                : Operation.OperationEnum.ImageBackup);
 
             TaskResult backupResult = ToTaskResult(job);
 
@@ -584,7 +585,7 @@ internal sealed class ServiceRunReportSynchronizer
         {
             JobLogLevel.Warning => ReportItem.ReportItemType.Warning,
             JobLogLevel.Error => ReportItem.ReportItemType.Error,
-            _ => ReportItem.ReportItemType.ProcessDetail
+            _ => ReportItem.ReportItemType.Info
         };
     }
 

@@ -213,7 +213,7 @@ namespace MelsaRa.DiskImage.WinApp
                     ImageFormat = MapImageFormat(backupSet),
                     VerifyAfterBackup = backupSet.BackupSettings.ValidateBackups,
                     Schedule = dto,
-                    Password = backupSet.IsEncrypted ? backupSet.SecurePassword.ConvertToString() : null,
+                    Password = backupSet.IsEncrypted ? SecureStringEx.ConvertToString(backupSet.SecurePassword) : null,
                     // A non-encrypted set clears any password the service still holds.
                     ClearPassword = !backupSet.IsEncrypted && !needsPasswordReentry,
                     // True for an encrypted set, also when its password cannot be read under this account.
@@ -461,11 +461,10 @@ namespace MelsaRa.DiskImage.WinApp
         /// </summary>
         private static MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat MapImageFormat(BackupSet backupSet)
         {
-            // Among virtual disk formats only VDI is mapped to its own value; every other format
-            // goes as VHD.
+            // A VHDX plan goes as VHDX; every other virtual disk format goes as VHD.
             if (backupSet.IsVirtualDiskImage)
-                return backupSet.BackupSettings.ImageFormat == DiskImageEAL.ImageFormat.VDI
-                    ? MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat.VirtualDiskVdi
+                return backupSet.BackupSettings.ImageFormat == DiskImageEAL.ImageFormat.VHDXImage
+                    ? MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat.Vhdx
                     : MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat.Vhd;
             return MelsaRa.DiskImage.Contracts.DTOs.BackupImageFormat.Omg;
         }
@@ -473,8 +472,7 @@ namespace MelsaRa.DiskImage.WinApp
         private static BackupImageType MapImageType(DiskImageEAL.ImageTypes imageType)
             => imageType switch
             {
-                DiskImageEAL.ImageTypes.DirectFile => BackupImageType.DirectFile,
-                DiskImageEAL.ImageTypes.DirectFileFat => BackupImageType.DirectFileFat,
+                DiskImageEAL.ImageTypes.UsedSectors => BackupImageType.UsedSectors,
                 // Every other image type travels as Sector.
                 _ => BackupImageType.Sector,
             };
@@ -492,14 +490,12 @@ namespace MelsaRa.DiskImage.WinApp
         private static CompressionLevel MapCompression(DiskImageEAL.CompressionTypes compression)
             => compression switch
             {
-                DiskImageEAL.CompressionTypes.None => CompressionLevel.None,
-                DiskImageEAL.CompressionTypes.Deflate or
-                DiskImageEAL.CompressionTypes.Cloud => CompressionLevel.Fast,
-                DiskImageEAL.CompressionTypes.Bzip2 or
-                DiskImageEAL.CompressionTypes.BestArchiver => CompressionLevel.Maximum,
-                DiskImageEAL.CompressionTypes.LZMA or
-                DiskImageEAL.CompressionTypes.Brotli or
-                DiskImageEAL.CompressionTypes.Snappy => CompressionLevel.High,
+                DiskImageEAL.CompressionTypes.NonCompression => CompressionLevel.None,
+                DiskImageEAL.CompressionTypes.ZIPDeflateCompression => CompressionLevel.Fast,
+                DiskImageEAL.CompressionTypes.BZIP2BlockSize1K or
+                DiskImageEAL.CompressionTypes.BZIP2BlockSize4K or
+                DiskImageEAL.CompressionTypes.BZIP2BlockSize9K => CompressionLevel.Maximum,
+                DiskImageEAL.CompressionTypes.LZNT1Maximum => CompressionLevel.High,
                 _ => CompressionLevel.Fast,
             };
     }

@@ -1,4 +1,5 @@
 using MelsaRa.DiskImage.Shared.Configuration;
+using MelsaRa.DiskImage.Shared.Licensing;
 using MelsaRa.License.LiveUpdateLib.Logic;
 using System.Windows;
 
@@ -6,6 +7,10 @@ namespace MelsaRa.DiskImage.WinApp.Licensing;
 
 internal partial class AppLiveUpdate : LiveUpdate
 {
+
+	internal AppLiveUpdate(AppClientLicense license) : base(license, DownloadRequestCallback)
+	{
+	}
 
 	#region internal methods
 

@@ -12,7 +12,7 @@ internal sealed class BackupWorkflowAdapter(CreateBackupControl control) : IMain
   // A workflow started on the plan page counts as being at its initial step there
   private bool IsAtDefaultPlan
     => control.CurrentStageValue == CreateBackupControl.CreateBackupStage.Plan
-      && control.RunType == BackupRunTypeEnum.AfterSelect
+      && control.RunType == CreateBackupControl.RunTypeEnum.CreateBackup
       && control.StartedOnPlan;
 
   /// <summary>

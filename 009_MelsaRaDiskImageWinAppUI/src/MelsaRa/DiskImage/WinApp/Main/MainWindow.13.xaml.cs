@@ -11,6 +11,7 @@ using MelsaRa.DiskImage.Shared.Logic.Backup;
 using MelsaRa.DiskImage.Shared.Logic.Network;
 using MelsaRa.DiskImage.Shared.Logic.Status;
 using MelsaRa.Shared.Lib.Base;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.DiskImage.WinApp.Main
 {

@@ -32,6 +32,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using BreadcrumbItem = MelsaRa.DiskImage.WinApp.UI.Controls.BreadcrumbItem;
 using TabItemContentControl = MelsaRa.DiskImage.Shared.Controls.TabItemContentControl;
+using WizardNavigation = MelsaRa.DiskImage.WinApp.UI.Shared.WizardNavigation;
 
 namespace MelsaRa.DiskImage.WinApp.Main;
 
@@ -218,7 +219,7 @@ public partial class MainWindow : Window
 
     private void ReturnTasksToList()
     {
-        TasksControl?.Refresh(force: false, deferrable: true);
+        TasksControl?.Refresh(false, true);
         RefreshToolbarForSelectedTab();
         UpdateBreadcrumb();
     }
@@ -241,7 +242,7 @@ public partial class MainWindow : Window
     {
         if (GetActiveTabItemContentControl()?.Content is ManageBackupsControl restoreList)
         {
-            restoreList.Refresh(force: false, deferrable: true);
+            restoreList.Refresh(false, true);
         }
 
         RefreshToolbarForSelectedTab();
@@ -438,13 +439,13 @@ public partial class MainWindow : Window
 
         if (ReferenceEquals(tab, TabItem_Tasks))
         {
-            TasksControl?.Refresh(force: false, deferrable: true);
+            TasksControl?.Refresh(false, true);
             return;
         }
 
         if (ResolveBackupListPage(tab) is ManageBackupsControl list)
         {
-            list.Refresh(force: false, deferrable: true);
+            list.Refresh(false, true);
             return;
         }
 
@@ -588,7 +589,7 @@ public partial class MainWindow : Window
             UpdateOperationBand(status);
             progressWindow.UpdateTaskbarProgress(status);
         };
-        OpenProgress(progressWindow, usesChrome: true);
+        OpenProgress(progressWindow, bringToForeground: true);
         ShowOperationBand(titleText);
 
         // Called with false before the engine starts, so the wizard control is released and the
@@ -694,7 +695,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            ResetMainContent(selectStartTab: false);
+            ResetMainContent(returnToStart: false);
         }
     }
 
@@ -720,19 +721,19 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Shuts down the computer after applying any pending update.
+    /// Shuts down the computer.
     /// </summary>
     public static void Shutdown()
     {
-        App.RequestPowerAction(restart: false, applyUpdateFirst: true);
+        App.RequestPowerAction(restart: false);
     }
 
     /// <summary>
-    /// Restarts the computer after applying any pending update.
+    /// Restarts the computer.
     /// </summary>
     public static void Restart()
     {
-        App.RequestPowerAction(restart: true, applyUpdateFirst: true);
+        App.RequestPowerAction(restart: true);
     }
 
     /// <param name="cancelEventArgs">
@@ -1019,7 +1020,7 @@ public partial class MainWindow : Window
         Dispatcher.Invoke(delegate
         {
             CompleteCurrentWorkflow(AppSection.Dashboard);
-            ResetMainContent(selectStartTab: true);
+            ResetMainContent(returnToStart: true);
             TabItem_Start.IsSelected = true;
         });
     }

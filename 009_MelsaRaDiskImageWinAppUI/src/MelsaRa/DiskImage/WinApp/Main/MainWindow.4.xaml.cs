@@ -260,7 +260,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
         private void InitBackupEntirePcTab()
         {
             // An existing wizard is kept, so returning to the tab does not discard its selections.
-            if (EntirePcBackupContentControl.Content is CreateBackupControl)
+            if (EntirePcBackupContentControl.Content is UI.Backup.CreateBackupControl)
                 return;
 
             // A whole-PC backup needs the full drive list, so creating the wizard waits until the
@@ -278,7 +278,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
                     // Runs later, once the drives have been read, so it checks again that the tab
                     // is still selected and has no wizard yet. This keeps a late callback from
                     // replacing a wizard or starting a backup the user navigated away from.
-                    if (TabItem_BackupEntirePC.IsSelected && EntirePcBackupContentControl.Content is not CreateBackupControl)
+                    if (TabItem_BackupEntirePC.IsSelected && EntirePcBackupContentControl.Content is not UI.Backup.CreateBackupControl)
                         StartBackupInTab(BackupScope.WholePc, EntirePcBackupContentControl);
                 }
 
@@ -293,7 +293,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
         private void InitBackupDrivesPartitionsTab()
         {
-            if (DrivePartitionBackupContentControl.Content is not CreateBackupControl)
+            if (DrivePartitionBackupContentControl.Content is not UI.Backup.CreateBackupControl)
             {
                 StartBackupInTab(BackupScope.Drive, DrivePartitionBackupContentControl);
             }
@@ -301,7 +301,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
         private void InitBackupFilesTab()
         {
-            if (FileBackupContentControl.Content is not CreateBackupControl)
+            if (FileBackupContentControl.Content is not UI.Backup.CreateBackupControl)
             {
                 StartBackupInTab(BackupScope.FileFolder, FileBackupContentControl);
             }

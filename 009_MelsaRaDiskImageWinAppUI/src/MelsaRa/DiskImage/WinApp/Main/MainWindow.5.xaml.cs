@@ -426,8 +426,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
                     FinishProcess = FinishProcess
                 };
 
-                // ReSharper disable once UnusedVariable
-                var success = SharedGlobals.DiskImageControl.RestoreBackup(diskImageControlParameters, backupSet, backupFileToRestore,
+                SharedGlobals.DiskImageControl.RestoreBackup(diskImageControlParameters, backupSet, backupFileToRestore,
                     diskBackupDrives, selectedPath, restoreAllFiles);
             }
         }
@@ -504,8 +503,6 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 FinishProcess = FinishProcess
             };
 
-            // ReSharper disable once UnusedVariable
-            var success =
                 SharedGlobals.DiskImageControl.RestoreImage(diskImageControlParameters, backupSet, backupFileToRestore, linkageList);
         }
 

@@ -35,6 +35,7 @@ using MelsaRa.DiskImage.Contracts.Engine;
 using MelsaRa.DiskImage.Shared.Logic.Scheduling;
 using MelsaRa.DiskImage.WinApp.UI.Dashboard;
 using System.Windows.Controls.Primitives;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.DiskImage.WinApp.Main
 {
@@ -458,8 +459,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
             // The new page becomes the current page and control before it opens, so the status and
             // close callbacks it raises match ReferenceEquals.
-            OperationProgressView view = new OperationProgressView();
-            view.PlanId = backupSet.ID;
+            OperationProgressView view = new OperationProgressView { PlanId = backupSet.ID };
             view.InitBackup(backupSet, newBackupFile);
             _progress = view;
             _progressControl = view.ProgressControl;

@@ -16,8 +16,8 @@ using MelsaRa.DiskImage.Shared.Logic.Status;
 using MelsaRa.DiskImage.Shared.Logic.Support;
 using MelsaRa.DiskImage.WinApp.UI.Progress;
 using MelsaRa.DiskImage.WinApp.UI.Shared;
-using MelsaRa.Shared.Lib.Base;
 using AppResources = MelsaRa.DiskImage.Resources.Properties.Resources;
+using Logging = MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.DiskImage.WinApp.Main;
 

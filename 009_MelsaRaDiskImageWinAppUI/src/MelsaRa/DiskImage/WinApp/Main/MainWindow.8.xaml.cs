@@ -29,6 +29,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Logging = MelsaRa.Shared.Lib.Base.Logging;
 using TabItemContentControl = MelsaRa.DiskImage.Shared.Controls.TabItemContentControl;
+using AppToolbarControl = MelsaRa.DiskImage.Shared.Controls.AppToolbarControl;
 namespace MelsaRa.DiskImage.WinApp.Main;
 public partial class MainWindow : Window
 {

@@ -54,7 +54,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
             if (SharedConfig.IsFortressMode)
             {
                 // There is no normal exec process that has to be terminated.
-                this.Title = App.Title;
+                this.Title = _appLicensing.ApplicationTitle;
                 this.ResizeMode = ResizeMode.NoResize;
                 this.ShowInTaskbar = false;
 
@@ -98,7 +98,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
             string? frameworkWarning = MelsaRa.DiskImage.Shared.Logic.Util.DotNetFrameworkChecker.GetLatestVersionWarningMessage();
             if (!string.IsNullOrEmpty(frameworkWarning))
             {
-                MessageBoxEx.Show(frameworkWarning, Strings.Dashboard_Message_UpdateAvailable, icon: MessageBoxImage.Warning);
+                MessageBoxEx.Show(frameworkWarning, MelsaRa.DiskImage.Resources.Properties.Resources.ApplicationName, icon: MessageBoxImage.Warning);
             }
         }
 
@@ -121,7 +121,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
             }
             else
             {
-                DashboardControl.Refresh(false, resetThumbPanel: returnToStart);
+                DashboardControl.Refresh(false, returnToStart: returnToStart);
             }
 
             SetMainContent(DashboardControl);
@@ -268,7 +268,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
         private void SendStatusUpdate(ActionStatus status)
         {
-            StatusMessage msg = new(StatusMessage.ActionEnum.SetProgressStatus, status.Status);
+            StatusMessage msg = new(StatusMessage.ActionEnum.UpdateStatus, status.Status);
             PipeClient.SendMessage(msg);
         }
 
@@ -294,7 +294,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 value = ProgressEnum.Aborted;
             }
 
-            StatusMessage msg = new(StatusMessage.ActionEnum.SetProgressStatus, value);
+            StatusMessage msg = new(StatusMessage.ActionEnum.UpdateStatus, value);
             PipeClient.SendMessage(msg);
         }
 
@@ -308,7 +308,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
         public void SendStatusText(string text)
         {
-            StatusMessage msg = new(StatusMessage.ActionEnum.SetTextMessage, text);
+            StatusMessage msg = new(StatusMessage.ActionEnum.UpdateText, text);
             PipeClient.SendMessage(msg);
         }
 
@@ -317,7 +317,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
         {
             // Ready puts the waiting status display back to its idle state; ResetMainContent sends
             // this each time the dashboard is shown.
-            StatusMessage msg = new(StatusMessage.ActionEnum.SetProgressStatus, ProgressEnum.Ready);
+            StatusMessage msg = new(StatusMessage.ActionEnum.UpdateStatus, ProgressEnum.Ready);
             PipeClient.SendMessage(msg);
         }
 
@@ -530,7 +530,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
             DashboardControl? d = MainContentControl.Content as DashboardControl;
             if (d is not null)
             {
-                d.Refresh(false);
+                d.Refresh(false, false);
                 return;
             }
 

@@ -550,7 +550,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
 		private void ShowAllDrives()
 		{
-			DashboardControl?.Refresh(refreshAllDrives: !TabItem_Start.IsSelected);
+			DashboardControl?.Refresh(!TabItem_Start.IsSelected, false);
 			_backupsOverviewView?.RefreshCards();
 			_restoreSectionOverview?.RefreshCards();
 			CreateBackupControl?.ShowAllDrives();

@@ -3,6 +3,8 @@ using MelsaRa.DiskImage.WinApp.UI.Main.Support;
 using MelsaRa.DiskImage.Resources.Properties;
 namespace MelsaRa.DiskImage.WinApp.Main;
 
+using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
+
 /// <summary>
 /// Adapts the existing restore workflow control for the main Task area.
 /// </summary>

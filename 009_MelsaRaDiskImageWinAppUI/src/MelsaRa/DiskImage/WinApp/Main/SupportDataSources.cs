@@ -6,12 +6,13 @@ using System.Linq;
 using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
-using MelsaRa.Shared.Lib.Base.Logging;
 using MelsaRa.Shared.Lib.Base.Support;
 using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 
 
 namespace MelsaRa.DiskImage.WinApp.Main;
+
+using Resources = MelsaRa.DiskImage.Resources.Properties.Resources;
 
 /// <summary>
 /// The support-data sources of Disk Image Premium: the application tree and the local Service tree.
