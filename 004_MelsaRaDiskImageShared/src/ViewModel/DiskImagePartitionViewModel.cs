@@ -442,6 +442,10 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
         public MelsaRa.Shared.Lib.UI.Controls.PillTone StatusTone => default;
         public string ToolTip => null; // always null for now
         public bool HasValidTarget => SelectedTargetItem?.IsAssigned ?? false;
+        /// <summary>The chosen target as the target columns show it; empty when none.</summary>
+        public string TargetDisplayName => SelectedTargetItem?.ToString() ?? string.Empty;
+        /// <summary>The full text of an assigned target (the column may cut it short).</summary>
+        public string TargetToolTip => HasValidTarget ? TargetDisplayName : null;
         
         // ui properties
 
@@ -560,6 +564,8 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
         {
             RaisePropertyChanged(nameof(SelectedTargetItem));
             RaisePropertyChanged(nameof(HasValidTarget));
+            RaisePropertyChanged(nameof(TargetDisplayName));
+            RaisePropertyChanged(nameof(TargetToolTip));
             RaisePropertyChanged(nameof(IsTargetAvailable));
             RaisePropertyChanged(nameof(IsTargetListVisible));
             RaisePropertyChanged(nameof(IsOnlyAsInformation));

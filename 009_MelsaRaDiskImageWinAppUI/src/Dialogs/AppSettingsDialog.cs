@@ -5,7 +5,6 @@ using MelsaRa.DiskImage.Shared.Support;
 using MelsaRa.DiskImage.WinApp.UI.Settings;
 using MelsaRa.DiskImage.WinApp.UI.Settings.Controls;
 using MelsaRa.Shared.Lib.Base.Settings;
-using MelsaRa.Shared.Lib.Native;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 using MelsaRa.Shared.Lib.UI.Settings;
 

@@ -10,9 +10,9 @@ namespace MelsaRa.Shared.Lib.UI.Controls
 {
     public class SortKeepingDataGrid : DataGrid
     {
-        private Predicate<object> _filterItemCallback;
+        private Func<object, bool> _filterItemCallback;
 
-        public Predicate<object> FilterItemCallback
+        public Func<object, bool> FilterItemCallback
         {
             get => _filterItemCallback;
             set
@@ -27,7 +27,7 @@ namespace MelsaRa.Shared.Lib.UI.Controls
             ICollectionView view = ItemsSource == null ? null : CollectionViewSource.GetDefaultView(ItemsSource);
             if (view == null)
                 return;
-            view.Filter = _filterItemCallback;
+            view.Filter = _filterItemCallback == null ? null : new Predicate<object>(_filterItemCallback);
             view.Refresh();
         }
 

@@ -7,7 +7,7 @@ namespace MelsaRa.Shared.Lib.UI.Support
     public static class WindowEx
     {
         /// <summary>Centres the window on its owner, or on the active window of the application, else on the screen.</summary>
-        public static void CenterWindow(Window window)
+        public static void CenterWindow(this Window window)
         {
             if (window == null)
                 return;
@@ -23,7 +23,7 @@ namespace MelsaRa.Shared.Lib.UI.Support
             window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
         }
 
-        public static void CenterScreen(Window window)
+        public static void CenterScreen(this Window window)
         {
             if (window != null)
                 window.WindowStartupLocation = WindowStartupLocation.CenterScreen;

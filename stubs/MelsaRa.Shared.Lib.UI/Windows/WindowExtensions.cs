@@ -95,12 +95,6 @@ namespace MelsaRa.Shared.Lib.Controls.MetroWindow.Extensions
         public static void ShowRunningInstance() => PostMessage(HWND_BROADCAST, ShowMeMessage, IntPtr.Zero, IntPtr.Zero);
     }
 
-    public static class WindowCentering
-    {
-        /// <summary>Centres the window on its owner or the active window, else on the screen.</summary>
-        public static void CenterWindow(this Window window) => MelsaRa.Shared.Lib.UI.Support.WindowEx.CenterWindow(window);
-    }
-
     /// <summary>Snap layouts come from the native caption buttons, which these windows keep; nothing is to be hooked.</summary>
     public static class SnapLayoutEx
     {

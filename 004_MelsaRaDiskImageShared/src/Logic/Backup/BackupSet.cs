@@ -598,11 +598,16 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
         }
 
         /// <summary>The file name for a new version in <paramref name="folder"/>, from the plan's templates.</summary>
-        public string CreateNewFilenameInFolder(string folder)
+        public string CreateNewFilenameInFolder(string folder) => ComposeFilename(folder, BackupSettings.TemplatePath, BackupSettings.TemplateFileName, FileExtension);
+
+        /// <summary>The file name the templates give in the first of <paramref name="targetFolders"/> (settings preview).</summary>
+        public static string CreateNewFilename(TargetPathCollection targetFolders, string templatePath, string templateFileName, string extension)
+            => ComposeFilename(targetFolders?.FirstOrDefault()?.Path, templatePath, templateFileName, extension);
+
+        private static string ComposeFilename(string folder, string templatePath, string templateFileName, string extension)
         {
-            string extension = FileExtension;
-            string path = TargetPath.ReplacePlaceholders(BackupSettings.TemplatePath, folder, extension);
-            string name = TargetPath.ReplacePlaceholders(BackupSettings.TemplateFileName, folder, extension);
+            string path = TargetPath.ReplacePlaceholders(templatePath, folder, extension);
+            string name = TargetPath.ReplacePlaceholders(templateFileName, folder, extension);
             if (!name.EndsWith(extension, StringComparison.OrdinalIgnoreCase))
                 name += extension;
             return Path.Combine(string.IsNullOrEmpty(path) ? folder ?? string.Empty : path, name);
@@ -976,7 +981,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
         }
 
         /// <summary>The folder is on a removable or external drive.</summary>
-        public bool IsFolderOnDisconnectableDrive(string folder)
+        public static bool IsFolderOnDisconnectableDrive(string folder)
         {
             return !string.IsNullOrEmpty(folder) && new TargetPath(folder).IsRemovable;
         }

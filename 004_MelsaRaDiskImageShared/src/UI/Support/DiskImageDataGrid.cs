@@ -1,9 +1,10 @@
+using MelsaRa.DiskImage.Shared.Logic.Storage;
 using MelsaRa.Shared.Lib.UI.Controls;
 
 namespace MelsaRa.DiskImage.Shared.UI.Support
 {
     /// <summary>
-    /// The product's list grid: keeps its sorting across item changes and filters by callback.
+    /// The product's list grid: keeps its sorting across item changes, filters by callback and keeps its column layout.
     /// </summary>
     public class DiskImageDataGrid : SortKeepingDataGrid
     {
@@ -11,6 +12,7 @@ namespace MelsaRa.DiskImage.Shared.UI.Support
         {
             CanUserAddRows = false;
             CanUserDeleteRows = false;
+            GridColumnLayoutTracker.Attach(this);
         }
     }
 }

@@ -297,6 +297,17 @@ namespace MelsaRa.DiskImage.Shared.ViewModel.RestoreBackupSets
         }
 
         /// <summary>
+        /// The state a list built by <see cref="InitializeFiltered"/> depends on: the sets and their versions, the context,
+        /// the task type filter, the mode and the group key. Equal signatures give the same list.
+        /// </summary>
+        public static string BuildStateSignature(BackupSetCollectionViewModel backupSets, RestoreNavigationContext context, TaskTypeFilter taskTypeFilter, bool tasksMode, string groupListKey)
+        {
+            var sets = backupSets?.Select(bs => bs.BackupSet).Where(set => set != null)
+                .Select(set => $"{set.ID}:{set.BackupFiles?.Count ?? 0}:{set.LastBackupDate?.Ticks}") ?? Enumerable.Empty<string>();
+            return string.Join("|", new[] { context.ToString(), taskTypeFilter.ToString(), tasksMode.ToString(), groupListKey ?? string.Empty }.Concat(sets));
+        }
+
+        /// <summary>
         /// Restores from the latest available restore point.
         /// </summary>
         public void RestoreLatest(RestoreBackupSetViewModel backupSetVm)

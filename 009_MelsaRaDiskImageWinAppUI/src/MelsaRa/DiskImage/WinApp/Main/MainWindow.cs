@@ -194,7 +194,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 				if (sdlg.HaveSettingsChanged)
 				{
 					SharedConfig.UserSettings = sdlg.NewUserSettings.Clone();
-					SharedConfig.UserSettings.Save(managePost: false);
+					SharedConfig.UserSettings.Save(false);
 				}
 
 				// Click-through setting dialogs (banner, backup sets, WinRE launcher) must continue the
@@ -259,7 +259,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 			if (SharedConfig.UserSettings.DoNotCheckForProfessionalEdition != bannerDialog.DoNotAskAgain)
 			{
 				SharedConfig.UserSettings.DoNotCheckForProfessionalEdition = bannerDialog.DoNotAskAgain;
-				SharedConfig.UserSettings.Save(managePost: false);
+				SharedConfig.UserSettings.Save(false);
 			}
 		}
 

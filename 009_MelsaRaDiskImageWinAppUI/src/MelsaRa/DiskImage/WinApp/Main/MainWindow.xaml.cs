@@ -11,7 +11,6 @@ using MelsaRa.DiskImage.Shared.Logic.Support;
 using MelsaRa.DiskImage.WinApp.Licensing;
 using MelsaRa.DiskImage.WinApp.UI;
 using MelsaRa.DiskImage.WinApp.UI.Backup;
-using MelsaRa.DiskImage.WinApp.UI.BackupDestinations;
 using MelsaRa.DiskImage.WinApp.UI.Clone;
 using MelsaRa.DiskImage.WinApp.UI.Dashboard;
 using MelsaRa.DiskImage.WinApp.UI.ManageBackups;
