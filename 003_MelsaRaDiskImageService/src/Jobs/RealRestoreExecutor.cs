@@ -233,7 +233,7 @@ public sealed class RealRestoreExecutor : IRestoreExecutor
     /// <summary>
     /// Converts a password into a read-only <see cref="SecureString"/> for the engine call.
     /// </summary>
-    private static SecureString ToSecureString(string value)
+    internal static SecureString ToSecureString(string value)
     {
         SecureString secure = new();
         foreach (char c in value)
@@ -292,7 +292,7 @@ public sealed class RealRestoreExecutor : IRestoreExecutor
     /// <remarks>
     /// The same implementation as the clone executor's private <c>ThrottledProgressSink</c>.
     /// </remarks>
-    private sealed class ThrottledProgressSink : MelsaRa.DiskImage.EngineAdapter.IEngineProgressSink
+    internal sealed class ThrottledProgressSink : MelsaRa.DiskImage.EngineAdapter.IEngineProgressSink
     {
         private readonly string _jobId;
         private readonly IJobManager _jobManager;

@@ -46,7 +46,7 @@ public sealed class RealValidateExecutor : IValidateExecutor
         if (!File.Exists(path))
             throw new InvalidOperationException($"The image file '{path}' was not found.");
 
-        using SecureString? password = string.IsNullOrEmpty(request.Password) ? null : ToSecureString(request.Password);
+        using SecureString? password = string.IsNullOrEmpty(request.Password) ? null : RealRestoreExecutor.ToSecureString(request.Password);
         var router = new EalCallbackRouter(new RealEalEngine(_ealHost.Engine), new RealEalCallbackRegistrar());
         var result = new ValidationResultDto();
         try
@@ -56,7 +56,7 @@ public sealed class RealValidateExecutor : IValidateExecutor
                 BackupPath = path,
                 Password = password,
                 IsFileBackup = string.Equals(Path.GetExtension(path), ImageHeaderReader.FileBackupExtension, StringComparison.OrdinalIgnoreCase)
-            }, new ProgressSink(jobId, _jobManager), cancellationToken);
+            }, new RealRestoreExecutor.ThrottledProgressSink(jobId, _jobManager, ProgressThrottle), cancellationToken);
             result.IsValid = true;
         }
         catch (EalRunException ex)
@@ -66,44 +66,5 @@ public sealed class RealValidateExecutor : IValidateExecutor
             result.Errors.Add(ex.Message);
         }
         return result;
-    }
-
-    private static SecureString ToSecureString(string value)
-    {
-        var secure = new SecureString();
-        foreach (char c in value)
-            secure.AppendChar(c);
-        secure.MakeReadOnly();
-        return secure;
-    }
-
-    private sealed class ProgressSink : IEngineProgressSink
-    {
-        private readonly string _jobId;
-        private readonly IJobManager _jobManager;
-        private DateTime _lastReport = DateTime.MinValue;
-
-        public ProgressSink(string jobId, IJobManager jobManager)
-        {
-            _jobId = jobId;
-            _jobManager = jobManager;
-        }
-
-        public void Report(EalProgress progress)
-        {
-            DateTime now = DateTime.UtcNow;
-            if (progress.PercentComplete < 100.0 && now - _lastReport < ProgressThrottle)
-                return;
-            _lastReport = now;
-            _jobManager.UpdateProgressAsync(_jobId, new OperationProgressDto
-            {
-                PercentComplete = progress.PercentComplete,
-                CurrentPhase = progress.Phase,
-                BytesProcessed = progress.BytesProcessed,
-                CurrentFile = progress.CurrentItem,
-                EstimatedRemainingSeconds = progress.EstimatedRemainingSeconds,
-                SpeedBytesPerSecond = progress.SpeedBytesPerSecond > 0 ? progress.SpeedBytesPerSecond : null,
-            });
-        }
     }
 }

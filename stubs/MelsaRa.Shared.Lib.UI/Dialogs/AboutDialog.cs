@@ -1,6 +1,9 @@
 // Stand-in for the maker's MelsaRa.Shared.Lib.UI (not available): product, licence and update information with support text.
 using System;
-using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MelsaRa.Shared.Lib.Base.Support;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -42,7 +45,7 @@ namespace MelsaRa.Shared.Lib.UI.Dialogs
             public Action RevokeLicenseCallback { get; set; }
             public Action<bool> DoUpdateCheckCallback { get; set; }
             public Func<Parameters, string> GetSupportTextCallback { get; set; }
-            public Func<IEnumerable> SupportDataSourcesProvider { get; set; }
+            public Func<IEnumerable<SupportDataSource>> SupportDataSourcesProvider { get; set; }
             public string SupportDataTargetFolder { get; set; }
 
             public string AppStatusText => AppStatus.ToString();
@@ -87,6 +90,7 @@ namespace MelsaRa.Shared.Lib.UI.Dialogs
             AddButton(buttons, "Home page", parameters.OpenHomePageCallback != null, () => parameters.OpenHomePageCallback());
             AddButton(buttons, "Licence agreement", parameters.ShowEULALink, () => new EULADialog.EULADialog(new EULADialog.EULADialog.EULAOptions { AppName = parameters.ApplicationName, ShowEULAOnly = true, CallingAssembly = System.Reflection.Assembly.GetEntryAssembly() }).ShowDialog());
             AddButton(buttons, "Copy support information", parameters.GetSupportTextCallback != null, () => ClipboardEx.CopyTo(parameters.GetSupportTextCallback(parameters), true));
+            AddButton(buttons, "Save support data", parameters.SupportDataSourcesProvider != null, SaveSupportData);
             AddButton(buttons, "Close", true, Close);
             panel.Children.Add(buttons);
             Content = panel;
@@ -94,6 +98,42 @@ namespace MelsaRa.Shared.Lib.UI.Dialogs
 
         /// <summary>Set when the user asked to register; the caller opens the registration wizard after the dialog closed.</summary>
         public bool ShowRegWizard { get; private set; }
+
+        /// <summary>Zips the sources (opt-in groups only when the user agrees) into the target folder, or where the user picks.</summary>
+        private void SaveSupportData()
+        {
+            string name = $"{_parameters.AppBaseName ?? "Support"}_SupportData_{DateTime.Now:yyyyMMdd_HHmmss}.zip";
+            string zipFile;
+            if (!string.IsNullOrEmpty(_parameters.SupportDataTargetFolder))
+                zipFile = Path.Combine(_parameters.SupportDataTargetFolder, name);
+            else
+            {
+                var save = new Microsoft.Win32.SaveFileDialog { FileName = name, DefaultExt = ".zip", Filter = "Zip (*.zip)|*.zip", InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) };
+                if (save.ShowDialog(this) != true)
+                    return;
+                zipFile = save.FileName;
+            }
+            try
+            {
+                List<SupportDataSource> sources;
+                using (new WaitCursor())
+                    sources = _parameters.SupportDataSourcesProvider().ToList();
+                var optIn = sources.Where(s => !s.IncludedByDefault).Select(s => s.Group ?? s.Category).Distinct()
+                    .Where(group => MessageBoxEx.Show($"Include \"{group}\" in the support data?", Title, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                    .ToList();
+                int count;
+                using (new WaitCursor())
+                {
+                    File.Delete(zipFile);
+                    count = SupportDataPackage.Write(sources.Where(s => s.IncludedByDefault || optIn.Contains(s.Group ?? s.Category)), zipFile);
+                }
+                MessageBoxEx.Show($"{count} files were saved to {zipFile}", Title, MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                MessageBoxEx.Show("The support data could not be saved: " + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
 
         private static void AddButton(Panel panel, string text, bool visible, Action action)
         {

@@ -24,18 +24,18 @@ public class UncShareRootTests
     {
         var lookup = Dns(new()
         {
-            ["nas.corp.example.org"] = ("nas.corp.example.org", ["10.0.0.5", "::ffff:10.0.0.5"], ["nas.other.org"]),
-            ["nas"] = ("nas.corp.example.org", ["10.0.0.5"], []),
-            ["srv.corp.org"] = ("srv.corp.org", ["10.0.0.7", "10.0.0.8"], []),
-            ["srv"] = ("srv", ["10.0.0.9"], []),
-            ["10.0.0.7"] = ("srv.corp.org", ["10.0.0.7"], []),
-            ["10.0.0.8"] = ("lb.corp.org", ["10.0.0.8"], []),
+            ["nas.corp.example.org"] = ("nas.corp.example.org", ["127.0.0.1", "::ffff:127.0.0.1"], ["nas.other.org"]),
+            ["nas"] = ("nas.corp.example.org", ["127.0.0.1"], []),
+            ["srv.corp.org"] = ("srv.corp.org", ["127.0.0.7", "127.0.0.8"], []),
+            ["srv"] = ("srv", ["127.0.0.9"], []),
+            ["127.0.0.7"] = ("srv.corp.org", ["127.0.0.7"], []),
+            ["127.0.0.8"] = ("lb.corp.org", ["127.0.0.8"], []),
         });
 
         // "nas.other.org" leaves the domain; the single (mapped) address stands for itself.
-        Assert.Equal(["nas", "10.0.0.5"], UncShareRoot.ResolveHostAliases("NAS.corp.example.org.", lookup));
+        Assert.Equal(["nas", "127.0.0.1"], UncShareRoot.ResolveHostAliases("NAS.corp.example.org.", lookup));
         // "srv" is another machine; of two addresses only the one whose reverse name is the server counts.
-        Assert.Equal(["10.0.0.7"], UncShareRoot.ResolveHostAliases("srv.corp.org", lookup));
+        Assert.Equal(["127.0.0.7"], UncShareRoot.ResolveHostAliases("srv.corp.org", lookup));
         Assert.Empty(UncShareRoot.ResolveHostAliases("unknown", lookup));
     }
 
@@ -45,8 +45,8 @@ public class UncShareRootTests
         var saved = UncShareRoot.HostAliasResolver;
         try
         {
-            UncShareRoot.HostAliasResolver = _ => ["NAS.lan.", "10.0.0.5"];
-            Assert.Equal([@"\\nas\backups", @"\\NAS.\Backups", @"\\nas.lan\backups", @"\\10.0.0.5\backups"],
+            UncShareRoot.HostAliasResolver = _ => ["NAS.lan.", "127.0.0.1"];
+            Assert.Equal([@"\\nas\backups", @"\\NAS.\Backups", @"\\nas.lan\backups", @"\\127.0.0.1\backups"],
                 UncShareRoot.EquivalentForms(@"\\NAS.\Backups"));
 
             UncShareRoot.HostAliasResolver = _ => throw new InvalidOperationException();

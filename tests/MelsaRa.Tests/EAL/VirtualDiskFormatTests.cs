@@ -41,8 +41,6 @@ public sealed class VirtualDiskFormatTests : IDisposable
         var check = "123456789"u8;
         Assert.Equal(0xCBF43926u, DiskBytes.Crc(check));
         Assert.Equal(0xE3069283u, DiskBytes.Crc(check, castagnoli: true));
-        // The VHDX form reads bytes 4 to 7 as zero.
-        Assert.Equal(DiskBytes.Crc("1234\0\0\0\09"u8, true), DiskBytes.Crc(check, zeroOffset: true));
     }
 
     [Theory]

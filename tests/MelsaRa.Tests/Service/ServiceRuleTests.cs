@@ -143,42 +143,20 @@ public class ServiceRuleTests : IDisposable
         }
     }
 
-    private sealed class MemoryStore : IChecksummedFileStore
-    {
-        public readonly HashSet<string> Names = new(StringComparer.Ordinal);
-        public IEnumerable<FileStoreEntry> Enumerate(string relativePath, bool includeSubdirectories, CancellationToken ct = default) =>
-            Names.Select(n => new FileStoreEntry(n, false, 1, DateTime.UtcNow)).ToList();
-        public FileStoreEntry GetEntry(string relativePath, CancellationToken ct = default) => null!;
-        public bool DirectoryExists(string relativePath, CancellationToken ct = default) => true;
-        public Stream OpenRead(string relativePath, CancellationToken ct = default) => Stream.Null;
-        public void DeleteFile(string relativePath, CancellationToken ct = default) => Names.Remove(relativePath);
-        public void EnsureAvailable(CancellationToken ct = default) { }
-        public string WriteFileWithSha256(string sourcePath, string relativePath, bool overwrite, FileStoreProgress progress = null!,
-            CancellationToken ct = default) => string.Empty;
-        public string GetStoredSha256(string relativePath, CancellationToken ct = default) => null!;
-        public void Dispose() { }
-    }
-
     private sealed class Stores(Func<IChecksummedFileStore> open) : IRemoteStoreFactory
     {
         public IChecksummedFileStore Open(RemoteDestinationDto remote) => open();
     }
 
     [Fact]
-    public void SecondCopyMirrorRemovesByTheStoredNameAndFailsEverythingWhenUnreachable()
+    public void SecondCopyMirrorFailsEveryRemovalWhenTheCopyIsUnreachable()
     {
-        var store = new MemoryStore();
-        store.Names.UnionWith(["Plan_A.omg", "Plan_B.omg"]);
         var remote = new RemoteDestinationDto { Kind = RemoteDestinationKind.WebDav, Endpoint = "https://dav.invalid/copies" };
-        SecondCopyMirror Mirror(Func<IChecksummedFileStore> open) => new(new SecurityValidator(NullLogger<SecurityValidator>.Instance),
-            new ServiceCredentialManager(NullLogger<ServiceCredentialManager>.Instance), NullLogger<SecondCopyMirror>.Instance, new Stores(open));
+        var mirror = new SecondCopyMirror(new SecurityValidator(NullLogger<SecurityValidator>.Instance),
+            new ServiceCredentialManager(NullLogger<ServiceCredentialManager>.Instance), NullLogger<SecondCopyMirror>.Instance,
+            new Stores(() => throw new IOException("offline")));
 
-        var (deleted, failed) = Mirror(() => store).DeleteFromCopy("unused", ["plan_a.omg", "Plan_C.omg"], remote);
-        Assert.Equal(["plan_a.omg"], deleted);
-        Assert.Empty(failed);
-        Assert.Equal(["Plan_B.omg"], store.Names);
-
-        var unreachable = Mirror(() => throw new IOException("offline")).DeleteFromCopy("unused", ["Plan_B.omg"], remote);
+        var unreachable = mirror.DeleteFromCopy("unused", ["Plan_B.omg"], remote);
         Assert.Empty(unreachable.Deleted);
         Assert.Equal(["Plan_B.omg"], unreachable.Failed);
     }

@@ -1,24 +1,13 @@
 // Stand-in for the maker's MelsaRa.Shared.Lib.UI (not available): application icon and tray status overlays.
 using System;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 
 namespace MelsaRa.Shared.Lib.UI.Support.Icons
 {
     public static class AppIcon
     {
         /// <summary>Loads the icon at the pack or file URI; null when it cannot be read.</summary>
-        public static ImageSource GetIcon(string uri)
-        {
-            try
-            {
-                return BitmapFrame.Create(new Uri(uri, UriKind.RelativeOrAbsolute));
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
+        public static ImageSource GetIcon(string uri) => MelsaRa.Shared.Lib.Base.Config.ImageConvert.PathToBitmapFrame(uri);
     }
 
     public static class StatusOverlays

@@ -1,0 +1,140 @@
+using System.Reflection;
+using MelsaRa.DiskImage.Client;
+using MelsaRa.DiskImage.Contracts.DTOs;
+using MelsaRa.DiskImage.Contracts.Enums;
+using MelsaRa.DiskImage.Resources.Properties;
+using MelsaRa.DiskImage.Shared.Configuration;
+using MelsaRa.DiskImage.Shared.Logic.Backup;
+using MelsaRa.DiskImage.WinApp;
+
+namespace MelsaRa.Tests.WinApp;
+
+public class ServiceRunReportSynchronizerTests
+{
+    /// <summary>Answers the two service calls of a synchronizer pass.</summary>
+    public class FakeServiceClient : DispatchProxy
+    {
+        public JobListDto Jobs = new();
+
+        protected override object Invoke(MethodInfo method, object[] args) => method.Name switch
+        {
+            nameof(IDiskImageServiceClient.GetJobsAsync) => Task.FromResult(Jobs),
+            _ => throw new NotSupportedException(method.Name)
+        };
+    }
+
+    [Fact]
+    public async Task ServiceRunOfAKnownPlan_IsTakenInOnce_WithItsRetention_AndOtherPlansRunsAreLeftAlone()
+    {
+        string destination = Path.Combine(Path.GetTempPath(), "scheduled-run.omg");
+        var set = new BackupSet { Description = "Scheduled", TargetFolder = Path.GetTempPath() };
+        set.BackupSettings.ReportEnabled = false;
+        set.BackupFiles.Add(new BackupFile { Filename = destination });
+        GlobalSettings savedSettings = SharedConfig.GlobalSettings;
+        SharedConfig.GlobalSettings = new GlobalSettings();
+        SharedConfig.GlobalSettings.BackupSets.Add(set);
+
+        DateTime completed = DateTime.UtcNow.AddMinutes(-5);
+        var client = DispatchProxy.Create<IDiskImageServiceClient, FakeServiceClient>();
+        var fake = (FakeServiceClient)(object)client;
+        fake.Jobs.Jobs.Add(new JobDto
+        {
+            Id = "run-1", Type = JobType.Backup, DefinitionId = set.ID.ToString(), State = JobState.CompletedWithWarnings,
+            DestinationPath = destination, CreatedAtUtc = completed.AddMinutes(-10), StartedAtUtc = completed.AddMinutes(-9), CompletedAtUtc = completed
+        });
+        fake.Jobs.Jobs.Add(new JobDto
+        {
+            Id = "run-2", Type = JobType.Backup, DefinitionId = Guid.NewGuid().ToString(), State = JobState.Completed,
+            CreatedAtUtc = completed, CompletedAtUtc = completed
+        });
+
+        var retained = new List<(BackupSet Set, bool Success)>();
+        try
+        {
+            var synchronizer = new ServiceRunReportSynchronizer(client)
+            {
+                ApplyRetention = (backupSet, result) => retained.Add((backupSet, result.Success))
+            };
+
+            await synchronizer.SynchronizeAsync();
+            Assert.True(set.HasReportedServiceRun("run-1", completed));
+            Assert.Equal((set, true), Assert.Single(retained));
+
+            // The run is handled: a second pass takes nothing in again.
+            await synchronizer.SynchronizeAsync();
+            Assert.Single(retained);
+        }
+        finally
+        {
+            SharedConfig.GlobalSettings = savedSettings;
+            if (Directory.Exists(set.BackupSetFolder))
+                Directory.Delete(set.BackupSetFolder, true);
+        }
+    }
+
+    [Fact]
+    public void ServiceErrors_AreLocalized_AndOnlyWarningLinesAreListed()
+    {
+        Assert.Equal(Errors.ENGINE_ERROR_IMAGING_INTERLOCK_BUSY,
+            ServiceRunReportSynchronizer.LocalizeServiceError("Another imaging operation is already in progress on this machine."));
+
+        var lines = ServiceRunReportSynchronizer.WarningLines(new[]
+        {
+            new JobLogEntryDto { Level = JobLogLevel.Warning, Message = "Skipped", Details = "D:" },
+            new JobLogEntryDto { Level = JobLogLevel.Information, Message = "Started" },
+            new JobLogEntryDto { Level = JobLogLevel.Warning, Message = " " }
+        });
+        Assert.Equal(new[] { "Skipped — D:" }, lines);
+    }
+}
+
+// One collection with the other service hosts: ServiceIdentity.DataDirectory is static.
+[Collection("stores")]
+public class ServiceRunReportSynchronizerServiceTests : IClassFixture<MelsaRa.Tests.Service.ServiceHostFixture>
+{
+    private readonly MelsaRa.Tests.Service.ServiceHostFixture _service;
+
+    public ServiceRunReportSynchronizerServiceTests(MelsaRa.Tests.Service.ServiceHostFixture service) => _service = service;
+
+    [Fact]
+    public async Task RunOfAPlanScheduledOnTheService_IsRecordedOnThePlan()
+    {
+        var set = new BackupSet { Description = "Nightly", TargetFolder = _service.DataDirectory };
+        set.BackupSettings.ReportEnabled = false;
+        GlobalSettings savedSettings = SharedConfig.GlobalSettings;
+        SharedConfig.GlobalSettings = new GlobalSettings();
+        SharedConfig.GlobalSettings.BackupSets.Add(set);
+        try
+        {
+            await using var client = _service.NewClient();
+            await client.CreateScheduleAsync(new CreateScheduleRequestDto
+            {
+                Id = set.ID.ToString(),
+                Name = "Nightly",
+                DestinationPath = Path.Combine(_service.DataDirectory, "nightly.omg"),
+                SourceVolumes = ["disk:;size:1000"],
+                Schedule = new ScheduleDto { Type = ScheduleType.DailyRecurring, Hour = 2 }
+            });
+            _service.Services.GetService(typeof(MelsaRa.DiskImage.Service.Jobs.JobOrchestrator)) switch
+            {
+                MelsaRa.DiskImage.Service.Jobs.JobOrchestrator orchestrator => orchestrator.IsInterlockAvailable = () => true,
+                _ => throw new InvalidOperationException("no orchestrator")
+            };
+            var run = await client.RunScheduleAsync(set.ID.ToString());
+            JobDto ended;
+            for (var deadline = DateTime.UtcNow.AddSeconds(30);
+                 (ended = (await client.GetJobAsync(run!.Id))!).CompletedAtUtc == null && DateTime.UtcNow < deadline;)
+                await Task.Delay(100);
+
+            await new ServiceRunReportSynchronizer(client).SynchronizeAsync();
+
+            Assert.True(set.HasReportedServiceRun(run.Id, ended.CompletedAtUtc!.Value));
+        }
+        finally
+        {
+            SharedConfig.GlobalSettings = savedSettings;
+            if (Directory.Exists(set.BackupSetFolder))
+                Directory.Delete(set.BackupSetFolder, true);
+        }
+    }
+}
