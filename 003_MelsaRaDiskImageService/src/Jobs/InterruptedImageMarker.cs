@@ -1,5 +1,4 @@
 using System.Text;
-using Microsoft.Extensions.Logging;
 
 namespace MelsaRa.DiskImage.Service.Jobs;
 

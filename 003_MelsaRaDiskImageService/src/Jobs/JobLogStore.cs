@@ -1,4 +1,3 @@
-using MelsaRa.Shared.Lib.Storage;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using MelsaRa.DiskImage.Contracts.DTOs;

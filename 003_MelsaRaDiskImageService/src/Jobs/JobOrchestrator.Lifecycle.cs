@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
-using Microsoft.Extensions.Logging;
 using MelsaRa.DiskImage.Contracts.DTOs;
-using MelsaRa.DiskImage.Contracts.Enums;
 using MelsaRa.DiskImage.EngineAdapter;
 
 namespace MelsaRa.DiskImage.Service.Jobs;

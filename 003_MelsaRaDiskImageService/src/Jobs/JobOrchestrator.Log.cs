@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Microsoft.Extensions.Logging;
 using MelsaRa.DiskImage.Contracts.DTOs;
 using MelsaRa.DiskImage.EngineAdapter;
 

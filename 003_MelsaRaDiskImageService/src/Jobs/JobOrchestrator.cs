@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using MelsaRa.DiskImage.EngineAdapter;
 using MelsaRa.DiskImage.Service.Hosting;
 using MelsaRa.DiskImage.Contracts.DTOs;
-using MelsaRa.DiskImage.Contracts.Enums;
 using System.Threading;
 using System.Linq;
 using System.Threading.Tasks;

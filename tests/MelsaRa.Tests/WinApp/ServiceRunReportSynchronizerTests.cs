@@ -5,13 +5,16 @@ using MelsaRa.DiskImage.Contracts.Enums;
 using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
+using MelsaRa.DiskImage.Service.Jobs;
 using MelsaRa.DiskImage.WinApp;
+using MelsaRa.Tests.Service;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace MelsaRa.Tests.WinApp;
 
 public class ServiceRunReportSynchronizerTests
 {
-    /// <summary>Answers the two service calls of a synchronizer pass.</summary>
+    /// <summary>Answers the job list a synchronizer pass asks for.</summary>
     public class FakeServiceClient : DispatchProxy
     {
         public JobListDto Jobs = new();
@@ -90,11 +93,11 @@ public class ServiceRunReportSynchronizerTests
 
 // One collection with the other service hosts: ServiceIdentity.DataDirectory is static.
 [Collection("stores")]
-public class ServiceRunReportSynchronizerServiceTests : IClassFixture<MelsaRa.Tests.Service.ServiceHostFixture>
+public class ServiceRunReportSynchronizerServiceTests : IClassFixture<ServiceHostFixture>
 {
-    private readonly MelsaRa.Tests.Service.ServiceHostFixture _service;
+    private readonly ServiceHostFixture _service;
 
-    public ServiceRunReportSynchronizerServiceTests(MelsaRa.Tests.Service.ServiceHostFixture service) => _service = service;
+    public ServiceRunReportSynchronizerServiceTests(ServiceHostFixture service) => _service = service;
 
     [Fact]
     public async Task RunOfAPlanScheduledOnTheService_IsRecordedOnThePlan()
@@ -115,11 +118,8 @@ public class ServiceRunReportSynchronizerServiceTests : IClassFixture<MelsaRa.Te
                 SourceVolumes = ["disk:;size:1000"],
                 Schedule = new ScheduleDto { Type = ScheduleType.DailyRecurring, Hour = 2 }
             });
-            _service.Services.GetService(typeof(MelsaRa.DiskImage.Service.Jobs.JobOrchestrator)) switch
-            {
-                MelsaRa.DiskImage.Service.Jobs.JobOrchestrator orchestrator => orchestrator.IsInterlockAvailable = () => true,
-                _ => throw new InvalidOperationException("no orchestrator")
-            };
+            // The machine-wide mutex check is Windows'.
+            _service.Services.GetRequiredService<JobOrchestrator>().IsInterlockAvailable = () => true;
             var run = await client.RunScheduleAsync(set.ID.ToString());
             JobDto ended;
             for (var deadline = DateTime.UtcNow.AddSeconds(30);

@@ -859,6 +859,20 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 backupFileRegistered = await RegisterCompletedBackupAsync(backupSet, newBackupFile, taskResult, registerBackupFile);
             }
 
+            // A registered run is acknowledged, so the next start does not take it in again; an
+            // unregistered one stays pending and is reconciled then.
+            if (backupFileRegistered && registerBackupFile && jobId != null)
+            {
+                try
+                {
+                    await App.Engine.AcknowledgeJobAsync(jobId);
+                }
+                catch (Exception ex)
+                {
+                    Logging.Internals.Log?.Warning("AcknowledgeJob (backup) failed: " + ex.Message);
+                }
+            }
+
             CurrentProgressControl?.ReportServiceVerification(taskResult);
 
             // Warnings are reported only for a successful run. A failed or cancelled run's
