@@ -182,7 +182,7 @@ namespace MelsaRa.DiskImage.Shared.Configuration
 
 		public bool ValidateBackups { get; set; }
 
-		public bool IsForensic => ImageType == DiskImageEAL.ImageTypes.Forensic || ImageType == DiskImageEAL.ImageTypes.Forensic;
+		public bool IsForensic => ImageType == DiskImageEAL.ImageTypes.Forensic || ImageType == DiskImageEAL.ImageTypes.DirectForensic;
 
 		public bool IsCompressed => Compression != DiskImageEAL.CompressionTypes.NonCompression;
 
@@ -348,7 +348,7 @@ namespace MelsaRa.DiskImage.Shared.Configuration
 			}
 		}
 
-		public bool AreEmptyRegionsAllowed => ImageType == DiskImageEAL.ImageTypes.Forensic || ImageType == DiskImageEAL.ImageTypes.Forensic;
+		public bool AreEmptyRegionsAllowed => ImageType == DiskImageEAL.ImageTypes.Forensic || ImageType == DiskImageEAL.ImageTypes.DirectForensic;
 
 		public static FileFolderObjectCollection DefaultExcludedFolders
 		{

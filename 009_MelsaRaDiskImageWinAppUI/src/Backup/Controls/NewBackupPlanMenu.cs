@@ -24,9 +24,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls
             // The menu is built fresh on every call, so each open gets its own rows and click
             // handlers and nothing is shared between openings.
             ContextMenu menu = new ContextMenu();
-            menu.Items.Add(Item(Resources.Nav_EntirePC, BackupScope.EntirePC, choose));
-            menu.Items.Add(Item(Resources.Nav_DrivesPartitions, BackupScope.DrivePartition, choose));
-            menu.Items.Add(Item(Resources.Nav_Files, BackupScope.File, choose));
+            menu.Items.Add(Item(Resources.Nav_EntirePC, BackupScope.Computer, choose));
+            menu.Items.Add(Item(Resources.Nav_DrivesPartitions, BackupScope.Drives, choose));
+            menu.Items.Add(Item(Resources.Nav_Files, BackupScope.Files, choose));
             // With no anchor the placement is left at its default, and the menu opens wherever the
             // context menu would normally appear.
             if (anchor != null) { menu.PlacementTarget = anchor; menu.Placement = PlacementMode.Bottom; }

@@ -1,7 +1,6 @@
 using MelsaRa.Shared.Lib.Base.Config;
 using MelsaRa.Shared.Lib.Base.Online;
 using MelsaRa.Shared.Lib.Base.SystemInfo;
-using MelsaRa.Shared.Lib.Controls.MetroWindow.Extensions;
 using MelsaRa.Shared.Lib.UI.Support;
 using System.Windows;
 using System.Windows.Navigation;

@@ -166,22 +166,8 @@ namespace MelsaRa.DiskImage.WinApp.Main
             BackupTabContentControl.Description = PageDescriptions.ForBackup();
         }
 
-        /// <summary>A new plan is set up on the tab of its scope.</summary>
-        private void CreateNewBackup(BackupScope backupScope)
-        {
-            switch (backupScope)
-            {
-                case BackupScope.Drives:
-                    TabItem_BackupDrivesPartitions.IsSelected = true;
-                    break;
-                case BackupScope.Files:
-                    TabItem_BackupFiles.IsSelected = true;
-                    break;
-                default:
-                    TabItem_BackupEntirePC.IsSelected = true;
-                    break;
-            }
-        }
+        /// <summary>A new plan is set up on the tab of its scope, as the tasks page's "new plan" menu does.</summary>
+        private void CreateNewBackup(BackupScope backupScope) => TasksTabClickEventCallback(BackupSetEventEnum.CreatePlan, backupScope);
 
         /// <summary>The wizard's start: the run waits for a free engine.</summary>
         private void StartBackup(BackupSet backupSet, BackupFile newBackupFile)

@@ -182,8 +182,8 @@ public partial class MainWindow : Window
         {
             return _activeBackupScope switch
             {
-                BackupScope.FullSystem => TabItem_BackupEntirePC,
-                BackupScope.DrivesPartitions => TabItem_BackupDrivesPartitions,
+                BackupScope.Computer => TabItem_BackupEntirePC,
+                BackupScope.Drives => TabItem_BackupDrivesPartitions,
                 BackupScope.Files => TabItem_BackupFiles,
                 _ => null
             };

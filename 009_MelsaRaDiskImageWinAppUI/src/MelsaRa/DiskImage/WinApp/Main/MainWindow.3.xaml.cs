@@ -539,7 +539,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 case BackupSetEventEnum.CreatePlan:
                     if (obj is BackupScope backupScope) {
                         switch (backupScope) {
-                            case BackupScope.DrivesPartitions:
+                            case BackupScope.Drives:
                                 TabItem_BackupDrivesPartitions.IsSelected = true;
                                 break;
                             case BackupScope.Files:

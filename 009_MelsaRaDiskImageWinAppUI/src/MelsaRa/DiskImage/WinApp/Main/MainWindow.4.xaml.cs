@@ -70,15 +70,15 @@ namespace MelsaRa.DiskImage.WinApp.Main
                     break;
 
                 case ActionEventEnum.CreatePCBackup:
-                    CreateNewBackup(BackupScope.WholePc);
+                    CreateNewBackup(BackupScope.Computer);
                     break;
 
                 case ActionEventEnum.CreateDrivesBackup:
-                    CreateNewBackup(BackupScope.Drive);
+                    CreateNewBackup(BackupScope.Drives);
                     break;
 
                 case ActionEventEnum.CreateFilesBackup:
-                    CreateNewBackup(BackupScope.FileFolder);
+                    CreateNewBackup(BackupScope.Files);
                     break;
 
                 case ActionEventEnum.CloneDisks:
@@ -267,7 +267,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
             // list is complete.
             if (App.IsDriveListComplete)
             {
-                StartBackupInTab(BackupScope.WholePc, EntirePcBackupContentControl);
+                StartBackupInTab(BackupScope.Computer, EntirePcBackupContentControl);
             }
             else
             {
@@ -279,7 +279,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
                     // is still selected and has no wizard yet. This keeps a late callback from
                     // replacing a wizard or starting a backup the user navigated away from.
                     if (TabItem_BackupEntirePC.IsSelected && EntirePcBackupContentControl.Content is not UI.Backup.CreateBackupControl)
-                        StartBackupInTab(BackupScope.WholePc, EntirePcBackupContentControl);
+                        StartBackupInTab(BackupScope.Computer, EntirePcBackupContentControl);
                 }
 
                 void OnDrivesNotAppropriate()
@@ -295,7 +295,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
         {
             if (DrivePartitionBackupContentControl.Content is not UI.Backup.CreateBackupControl)
             {
-                StartBackupInTab(BackupScope.Drive, DrivePartitionBackupContentControl);
+                StartBackupInTab(BackupScope.Drives, DrivePartitionBackupContentControl);
             }
         }
 
@@ -303,7 +303,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
         {
             if (FileBackupContentControl.Content is not UI.Backup.CreateBackupControl)
             {
-                StartBackupInTab(BackupScope.FileFolder, FileBackupContentControl);
+                StartBackupInTab(BackupScope.Files, FileBackupContentControl);
             }
         }
 

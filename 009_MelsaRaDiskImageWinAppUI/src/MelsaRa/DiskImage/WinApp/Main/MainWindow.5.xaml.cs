@@ -96,12 +96,17 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
             // The rollback is passed only with an image path, paired with the marker write. A
             // plain re-entry has nothing to clean up.
-            return FortressModeLifecycle.ActivateFortressMode(fortressParams, totalBlastWarning, totalBlastPreparation,
+            bool restarting = FortressModeLifecycle.ActivateFortressMode(fortressParams, totalBlastWarning, totalBlastPreparation,
                 imagePath == null ? null! : PendingRestore.Clear, fortressMessages,
 
                 // Confirmed once more before the restart; the busy check runs again right before it.
                 information => DestructiveConfirmation.Confirm(information, "O&O DiskImage", MessageBoxImage.Question) &&
                                MayRestartIntoRecoveryNow(out _));
+
+            // A restart called off at session end drops the pending restore again.
+            if (restarting && imagePath != null)
+                Shared.Base.RestartWatchdog.Arm(PendingRestore.Clear);
+            return restarting;
         }
 
         /// <summary>

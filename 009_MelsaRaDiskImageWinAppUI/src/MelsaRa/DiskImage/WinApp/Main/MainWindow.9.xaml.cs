@@ -456,6 +456,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 // to the UI dispatcher before it touches any window.
                 p.Exited += (_, _) =>
                 {
+                    StartupMediaCreationResult? recorded = StartupMediaResultReader.TryRead(settingsDir);
                     // The staging folder is removed as soon as the builder has exited, before the
                     // result is reported, whatever the exit code.
                     TryDeleteBootMediumStaging(settingsDir);
@@ -467,7 +468,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
                     Dispatcher.BeginInvoke(() => onCompleted?.Invoke(status switch
                     {
-                        ProcessExitCodes.SUCCESS => StartupMediaCreationResult.Succeeded,
+                        ProcessExitCodes.SUCCESS => recorded ?? StartupMediaCreationResult.Succeeded,
                         ProcessExitCodes.CANCELLED => StartupMediaCreationResult.Aborted,
                         _ => StartupMediaCreationResult.Failed
                     }));
