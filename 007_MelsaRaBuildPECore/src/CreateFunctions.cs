@@ -1209,42 +1209,6 @@ namespace MelsaRa.BuildPE.Core
         }
 
         /// <summary>
-        /// The system's Windows RE image becomes the base image, as in PREPARE_IMAGE.
-        /// </summary>
-        public static int USE_WINRE()
-        {
-            return PrepareImage();
-        }
-
-        /// <summary>
-        /// The Windows PE image of the installed ADK (amd64, x86, arm64) becomes the base image.
-        /// </summary>
-        public static int CREATE_WINPE_WIM(string architecture)
-        {
-            try
-            {
-                var kitsRoot = WinPeLanguage.FindKitsRoot();
-                var source = kitsRoot is null ? null : Path.Combine(kitsRoot, "Assessment and Deployment Kit",
-                    "Windows Preinstallation Environment", architecture, "en-us", "winpe.wim");
-                if (source is null || !File.Exists(source))
-                {
-                    LogClass.WriteToLog("CREATE_WINPE_WIM: no Windows PE image of the ADK for " + architecture);
-                    return 1;
-                }
-
-                Directory.CreateDirectory(PEHelper.Vars["WIM_DIR_ABS"]);
-                File.Copy(source, PEHelper.Vars["WIM_FILE"], true);
-                File.SetAttributes(PEHelper.Vars["WIM_FILE"], FileAttributes.Normal);
-                return 0;
-            }
-            catch (Exception ex)
-            {
-                LogClass.LogException(ex);
-                return 1;
-            }
-        }
-
-        /// <summary>
         /// Adds one package (.cab) to the mounted image.
         /// </summary>
         public static int ADD_WINPE_PCKG(string mountDir, string packagePath)

@@ -116,9 +116,6 @@ namespace MelsaRa.DiskImage.Shared.Configuration
         [System.Xml.Serialization.XmlIgnore]
         public static string ExecuteBackupAfterStartup { get; set; }
 
-        /// <summary>The backup mode (<see cref="BackupSet.BackupMode"/>) of plans that write full backups.</summary>
-        public const BackupStrategy BackupModeFull = BackupStrategy.Full;
-
         /// <summary>
         /// Override of Load method so that it also takes care of entities that are not part of 
         /// the saved file

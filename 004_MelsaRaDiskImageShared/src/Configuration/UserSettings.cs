@@ -6,7 +6,6 @@ namespace MelsaRa.DiskImage.Shared.Configuration
     using DiskImage.Shared.Logic.Info;
     using DiskImage.Shared.Logic.Storage;
     using DiskImage.Shared.Logic.Support;
-    using Settings;
     using Log = MelsaRa.Shared.Lib.Base.Logging;
     using MelsaRa.Shared.Lib.Base.Settings;
     using MelsaRa.Shared.Lib.UI.Controls;

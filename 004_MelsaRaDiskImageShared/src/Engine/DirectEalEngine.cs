@@ -4,7 +4,6 @@ using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.EngineAdapter;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Network;
-using MelsaRa.Shared.Lib.Base.Logging;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using MelsaRa.DiskImage.EAL.Lib;
 using MelsaRa.DiskImage.EngineAdapter;
 
-using MelsaRa.Shared.Lib.Base.Logging;
 
 using System.Collections.Generic;
 using System.ComponentModel;

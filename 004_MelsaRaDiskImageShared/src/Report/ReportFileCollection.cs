@@ -1,4 +1,3 @@
-using MelsaRa.Shared.Lib.Base;
 using MelsaRa.Shared.Lib.Base.FileEx;
 using static MelsaRa.Shared.Lib.Base.Logging.Internals;
 using System;

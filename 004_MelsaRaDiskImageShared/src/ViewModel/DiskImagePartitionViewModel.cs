@@ -245,16 +245,18 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
                 // One-based position among the disk's children sorted by offset, ignoring empty
                 // and always-ignored regions; without a parent disk or a match it uses the plain
                 // partition text.
-                var index = DiskImagePartition.ParentDisk?.Children
-                    ?.Where(p => !p.IsRegionAlwaysToIgnore && !p.IsEmptyRegion)
-                    .OrderBy(p => p.Offset)
-                    .ToList()
-                    .FindIndex(p => p == DiskImagePartition) ?? -1;
+                var index = PartitionIndex;
                 return index < 0
                     ? Resources.DiskImagePartition_Partition
                     : string.Format(Resources.DiskImagePartition_Partition_Number, index + 1);
             }
         }
+
+        private int PartitionIndex => DiskImagePartition.ParentDisk?.Children
+                    ?.Where(p => !p.IsRegionAlwaysToIgnore && !p.IsEmptyRegion)
+                    .OrderBy(p => p.Offset)
+                    .ToList()
+                    .FindIndex(p => p == DiskImagePartition) ?? -1;
 
         public string DriveTypeText
         {
@@ -297,7 +299,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
                 
                 if (IsVolume)
                 {
-                    return string.Format(Resources.DiskImagePartition_Partition_Template, FileSystem);
+                    return string.Format(Resources.DiskImagePartition_Partition_Template, PartitionIndex + 1, FileSystem);
                 }
 
                 return "-";
@@ -315,7 +317,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
                     {
                         return Resources.DiskImagePartition_Partition;
                     }
-                    return string.Format(Resources.DiskImagePartition_Partition_Template, diskInfo);
+                    return string.Format(Resources.DiskImagePartition_Partition_Template, PartitionIndex + 1, diskInfo);
                 }
 
                 return DisplayType;

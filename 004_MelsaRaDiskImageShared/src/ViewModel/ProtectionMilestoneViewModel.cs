@@ -1,4 +1,3 @@
-using MelsaRa.DiskImage.Contracts.Enums;
 using MelsaRa.Shared.Lib.UI.MVVM;
 using MelsaRa.DiskImage.Resources.Properties;
 

@@ -23,14 +23,7 @@ namespace MelsaRa.License.ClientLib
 
         protected ClientLicense(Guid productId, bool isFortressMode, bool isBlueCon)
         {
-            ProductId = productId;
-            IsFortressMode = isFortressMode;
-            IsBlueCon = isBlueCon;
         }
-
-        public Guid ProductId { get; }
-        protected bool IsFortressMode { get; }
-        protected bool IsBlueCon { get; }
 
         public bool LicenseExists { get; private set; }
         public bool HasLicense { get; private set; }

@@ -64,7 +64,6 @@ namespace MelsaRa.License.SharedLib.Data
     /// <summary>Result of the last update check, kept in the settings. The stand-in's live update finds no update.</summary>
     public class UpdateCheck
     {
-        public DateTime LastCheckUtc { get; set; }
         public bool IsUpdateAvailable { get; set; }
         public bool IsProductCurrent { get; set; } = true;
         public string NewVersionAvailable { get; set; }

@@ -32,13 +32,4 @@ namespace MelsaRa.Shared.Lib.Base.Config
         public static bool OpenLiveUpdateMoreInfoID(Version newVersion)
             => Browser.OpenURI(GetUri(Page.LiveUpdateMoreInfo, "version=" + Uri.EscapeDataString(newVersion?.ToString() ?? string.Empty)));
     }
-
-    /// <summary>How a job the service ran ended, as the desktop sees it.</summary>
-    public enum OperationResult
-    {
-        Completed,
-        Failed,
-        Cancelled,
-        Deregistered
-    }
 }

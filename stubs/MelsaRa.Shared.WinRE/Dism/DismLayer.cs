@@ -32,8 +32,6 @@ namespace MelsaRa.Shared.WinRE.Dism
             return ReadArray<MountedImageInfo, DismMountedImage>(info, count, i => new DismMountedImage
             {
                 MountPath = i.MountPath,
-                ImageFilePath = i.ImageFilePath,
-                ImageIndex = i.ImageIndex,
             });
         }
 
@@ -43,7 +41,6 @@ namespace MelsaRa.Shared.WinRE.Dism
             return ReadArray<ImageInfo, DismImageInfo>(info, count, i => new DismImageInfo
             {
                 ImageIndex = i.ImageIndex,
-                ImageName = i.ImageName,
                 Architecture = (DismProcessorArchitecture)i.Architecture,
                 Languages = Enumerable.Range(0, (int)i.LanguageCount)
                     .Select(n => Marshal.PtrToStringUni(Marshal.ReadIntPtr(i.Language, n * IntPtr.Size)))

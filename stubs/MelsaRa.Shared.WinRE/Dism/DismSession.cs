@@ -31,9 +31,6 @@ namespace MelsaRa.Shared.WinRE.Dism
             {
                 PublishedName = d.PublishedName,
                 OriginalFileName = d.OriginalFileName,
-                InBox = d.InBox != 0,
-                ClassName = d.ClassName,
-                ProviderName = d.ProviderName,
                 Version = new Version((int)d.MajorVersion, (int)d.MinorVersion, (int)d.Build, (int)d.Revision),
             });
         }

@@ -56,17 +56,12 @@ namespace MelsaRa.Shared.WinRE.Dism
     public sealed class DismMountedImage
     {
         public string MountPath { get; init; }
-        public string ImageFilePath { get; init; }
-        public uint ImageIndex { get; init; }
     }
 
     public sealed class DismDriverPackage
     {
         public string PublishedName { get; init; }
         public string OriginalFileName { get; init; }
-        public bool InBox { get; init; }
-        public string ClassName { get; init; }
-        public string ProviderName { get; init; }
         public Version Version { get; init; }
     }
 
@@ -84,7 +79,6 @@ namespace MelsaRa.Shared.WinRE.Dism
     public sealed class DismImageInfo
     {
         public uint ImageIndex { get; init; }
-        public string ImageName { get; init; }
         public DismProcessorArchitecture Architecture { get; init; }
         public IReadOnlyList<string> Languages { get; init; } = [];
         public int DefaultLanguageIndex { get; init; }

@@ -24,7 +24,7 @@ public class WinReProfileTests
         PEHelper.ClearAll();
         PEHelper.FillConfigVars(AppContext.BaseDirectory, null);
         PEHelper.FillAll(profile);
-        Assert.Equal(new[] { "CLEANUP_BUILD", "USE_WINRE" }, PEHelper.Steps.Take(2).Select(s => s.Name));
+        Assert.Equal(new[] { "CLEANUP_BUILD", "PREPARE_IMAGE" }, PEHelper.Steps.Take(2).Select(s => s.Name));
         Assert.Equal("CREATE_WINPE_MEDIA", PEHelper.Steps.Last().Name);
         Assert.DoesNotContain(PEHelper.Steps, s => s.Parameter.Contains('{'));
         PEHelper.ClearAll();

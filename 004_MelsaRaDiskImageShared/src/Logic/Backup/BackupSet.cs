@@ -25,8 +25,6 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
     [Serializable]
     public class BackupSet : SettingsBase
     {
-        public const BackupScope BackupScopeFiles = BackupScope.Files;
-
         private const int MaxReportedServiceRuns = 100;
 
         public enum MoveResult
@@ -171,8 +169,6 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
         [XmlIgnore] public bool IsBackupScopeDrives => BackupScope == BackupScope.Drives;
         [XmlIgnore] public bool IsBackupScopeComputer => BackupScope == BackupScope.Computer;
         [XmlIgnore] public bool IsBackupScopeDrivesOrComputer => !IsBackupScopeFiles;
-
-        [XmlIgnore] public BackupStrategy BackupMode => BackupSettings.BackupStrategy;
 
         [XmlIgnore] public bool HasBackupPlan => !TaskDeleted && !IsImported;
 

@@ -1,4 +1,3 @@
-using MelsaRa.DiskImage.Contracts.Enums;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Backup;
 

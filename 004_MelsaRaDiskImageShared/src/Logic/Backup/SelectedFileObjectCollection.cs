@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using MelsaRa.Shared.Lib.DiskControls;
 using MelsaRa.Shared.Lib.UI;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Backup;

@@ -1,4 +1,3 @@
-using MelsaRa.Shared.Lib.Base.Logging;
 using System;
 using System.IO;
 using System.Text;

@@ -1,6 +1,4 @@
-using MelsaRa.Shared.Lib.Base.Support;
 using MelsaRa.Shared.Lib.UI.MVVM;
-using MelsaRa.Shared.Lib.UI.Support.Icons;
 using System;
 using System.IO;
 using System.Windows.Media;

@@ -1,5 +1,4 @@
 using MelsaRa.DiskImage.EAL.Lib;
-using MelsaRa.Shared.Lib.Base.FileEx;
 using System;
 using System.Xml.Serialization;
 using Directory = System.IO.Directory;

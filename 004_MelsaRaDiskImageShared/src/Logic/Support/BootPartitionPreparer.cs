@@ -1,5 +1,4 @@
 using System.Globalization;
-using MelsaRa.Shared.Lib.Base;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Support;
 

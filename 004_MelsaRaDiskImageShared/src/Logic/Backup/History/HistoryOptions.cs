@@ -1,7 +1,6 @@
 using System.Globalization;
 using MelsaRa.DiskImage.Contracts.Retention;
 using MelsaRa.DiskImage.Shared.Configuration;
-using MelsaRa.DiskImage.Shared.Configuration.Settings;
 using MelsaRa.Shared.Lib.UI.Converter;
 
 namespace MelsaRa.DiskImage.Shared.Logic.Backup.History;
