@@ -27,9 +27,7 @@ namespace MelsaRa.ShellConfig.WinApp
         /// <summary>True when running in the rescue image, which carries its programs under "Program Files\OOBC".</summary>
         public static bool IsBlueConImage { get; } = Directory.Exists(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory) ?? string.Empty, "Program Files", "OOBC"));
 
-        /// <summary>An unattended run that has not handed over within this time is ended.</summary>
-        private static readonly TimeSpan WatchdogTimeout = TimeSpan.FromMinutes(10);
-
+        /// <summary>Ends an unattended run that has not handed over within ten minutes.</summary>
         private static Timer watchdog;
 
         private void Application_Startup(object sender, StartupEventArgs e)
@@ -37,24 +35,11 @@ namespace MelsaRa.ShellConfig.WinApp
             Internals.Log = new Log();
             Internals.Log.Initialize(Path.Combine(Path.GetTempPath(), "ShellConfig.log"), "ShellConfig", Log.LevelInfo, true, false, true);
 
-            watchdog = new Timer(_ => Dispatcher.BeginInvoke(WatchdogExpired), null, WatchdogTimeout, Timeout.InfiniteTimeSpan);
+            watchdog = new Timer(_ => { if (AutomaticMode) Dispatcher.BeginInvoke(() => Shutdown(1)); }, null, TimeSpan.FromMinutes(10), Timeout.InfiniteTimeSpan);
 
             new MainWindow(true).Show();
         }
 
-        private void WatchdogExpired()
-        {
-            if (watchdog is null || !AutomaticMode)
-                return;
-            Internals.Log?.Error($"The configuration did not hand over within {WatchdogTimeout.TotalMinutes:0} minutes; ending.");
-            Shutdown(1);
-        }
-
-        /// <summary>Stops the watchdog once the settings are applied and the desktop or shell has taken over.</summary>
-        public static void DisarmWatchdog()
-        {
-            watchdog?.Dispose();
-            watchdog = null;
-        }
+        public static void DisarmWatchdog() => watchdog?.Dispose();
     }
 }

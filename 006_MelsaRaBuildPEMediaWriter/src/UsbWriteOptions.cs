@@ -37,13 +37,7 @@ public sealed class UsbWriteOptions
     {
         if (NeedsBiosBootCode && PartitionScheme != PartitionScheme.Mbr)
             throw new ArgumentException($"{Firmware} boot needs an MBR partition table, not {PartitionScheme}.");
-        if (WimSplitChunkSizeMiB is < 1 or >= 4096)
-            throw new ArgumentException($"A split part of {WimSplitChunkSizeMiB} MiB does not fit FAT32 (1 to 4095 MiB).");
-        if (MaxPartitionSizeBytes == 0)
-            throw new ArgumentException("The partition size cap must be larger than zero.");
         if (FileSystem == TargetFileSystem.Fat32)
             Fat32Formatter.LabelBytes(VolumeLabel);
-        else if (VolumeLabel?.Length > 32)
-            throw new ArgumentException($"'{VolumeLabel}' is longer than the 32 characters of an NTFS label.");
     }
 }

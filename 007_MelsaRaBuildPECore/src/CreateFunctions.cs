@@ -1209,25 +1209,6 @@ namespace MelsaRa.BuildPE.Core
         }
 
         /// <summary>
-        /// Adds one package (.cab) to the mounted image.
-        /// </summary>
-        public static int ADD_WINPE_PCKG(string mountDir, string packagePath)
-        {
-            try
-            {
-                LogClass.WriteToLog("ADD_WINPE_PCKG: " + packagePath);
-                using var session = PEDismHost.Current.OpenOfflineSession(mountDir);
-                session.AddPackage(packagePath, progress: DismProgress, cancellationToken: BuildCancellation.Token);
-                return 0;
-            }
-            catch (Exception ex)
-            {
-                LogClass.LogException(ex);
-                return 1;
-            }
-        }
-
-        /// <summary>
         /// Gives the mounted image the builder's UI language. An image that keeps its language (no ADK
         /// language pack) is no failure.
         /// </summary>

@@ -140,9 +140,7 @@ namespace MelsaRa.Shared.WinRE
             return true;
         }
 
-        /// <summary>
-        /// The Windows RE configuration as reagentc reports it; returns whether Windows RE is enabled.
-        /// </summary>
+        /// <summary>The Windows RE configuration as reagentc reports it; returns whether Windows RE is enabled.</summary>
         public static bool GetReParameter(out bool enabled, out string bcdIdentifier, out string recoveryImageLocation, out string winReLocation)
         {
             string output = Run(Path.Combine(Environment.SystemDirectory, "reagentc.exe"), "/info", out int exitCode);

@@ -1,6 +1,5 @@
 // Stand-in for the maker's MelsaRa.ShellConfig.Lib (not available): the BitLocker state of this system's volumes (WMI Win32_EncryptableVolume).
 using System.Collections.Generic;
-using System.Management;
 
 namespace MelsaRa.ShellConfig.Lib
 {

@@ -12,8 +12,6 @@ namespace MelsaRa.ShellConfig.Lib
     {
         public class Device
         {
-            public string Name { get; init; }
-            public string DeviceId { get; init; }
             /// <summary>The service that drives the device, null when none is installed.</summary>
             public string Driver { get; init; }
         }
@@ -30,12 +28,12 @@ namespace MelsaRa.ShellConfig.Lib
         protected override void Read()
         {
             PnPClassNames_Device.Clear();
-            foreach (var entity in Wmi(@"root\CIMV2", "SELECT Name, DeviceID, PNPClass, Service FROM Win32_PnPEntity"))
+            foreach (var entity in Wmi(@"root\CIMV2", "SELECT PNPClass, Service FROM Win32_PnPEntity"))
             {
                 string className = entity["PNPClass"] as string ?? string.Empty;
                 if (!PnPClassNames_Device.TryGetValue(className, out var devices))
                     PnPClassNames_Device[className] = devices = new List<Device>();
-                devices.Add(new Device { Name = entity["Name"] as string, DeviceId = entity["DeviceID"] as string, Driver = entity["Service"] as string });
+                devices.Add(new Device { Driver = entity["Service"] as string });
             }
         }
 

@@ -11,9 +11,6 @@ namespace MelsaRa.ShellConfig.Lib
     {
         private readonly List<ManagementObject> withoutLetter = new List<ManagementObject>();
 
-        /// <summary>The volumes ("\\?\Volume{...}\") that have no drive letter.</summary>
-        public List<string> VolumesWithoutLetter => withoutLetter.Select(v => v["DeviceID"] as string).ToList();
-
         protected override void Read()
         {
             withoutLetter.Clear();

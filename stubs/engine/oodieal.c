@@ -450,10 +450,13 @@ EXPORT int CreateImage(void *iface, uint16_t baseFactory, uint16_t deviceFactory
     return rc;
 }
 
-EXPORT int CreateIncrementalImage(void *iface, uint16_t deviceFactory, uint16_t compression, uint16_t encryption, const wchar *baseFilename,
-                                  const wchar *newFilename, const wchar *comment, const wchar *password, callback_fn status, callback_fn callback)
+static int backup(obj *criteria, obj *excludes, const wchar *filename, uint16_t compression, uint16_t encryption, const wchar *password,
+                  const wchar *comment, const char *parent, callback_fn status, callback_fn callback);
+
+/* Writes a container that names its base as parent: the base's objects again (image) or its criteria (file backup). */
+static int incremental(int is_backup, const wchar *baseFilename, const wchar *newFilename, uint16_t compression, uint16_t encryption,
+                       const wchar *comment, const wchar *password, callback_fn status, callback_fn callback)
 {
-    (void)iface; (void)deviceFactory;
     clear_error();
     header_t h;
     int rc;
@@ -461,11 +464,19 @@ EXPORT int CreateIncrementalImage(void *iface, uint16_t deviceFactory, uint16_t 
     if (f) {
         fclose(f);
         char *base = u8(baseFilename);
-        rc = write_container(newFilename, "image", h.objects, h.type, compression, encryption, comment, password, base, NULL, status, callback, 7001);
+        rc = is_backup ? backup(h.criteria, NULL, newFilename, compression, encryption, password, comment, base, status, callback)
+                       : write_container(newFilename, "image", h.objects, h.type, compression, encryption, comment, password, base, NULL, status, callback, 7001);
         free(base);
     }
     free_header(&h);
     return rc;
+}
+
+EXPORT int CreateIncrementalImage(void *iface, uint16_t deviceFactory, uint16_t compression, uint16_t encryption, const wchar *baseFilename,
+                                  const wchar *newFilename, const wchar *comment, const wchar *password, callback_fn status, callback_fn callback)
+{
+    (void)iface; (void)deviceFactory;
+    return incremental(0, baseFilename, newFilename, compression, encryption, comment, password, status, callback);
 }
 
 EXPORT int ValidateImage(void *iface, uint16_t deviceFactory, const wchar *filename, const wchar *password, callback_fn status, callback_fn callback)
@@ -607,18 +618,7 @@ EXPORT int CreateIncrementalBackup(void *iface, const wchar *baseFilename, const
                                    const wchar *password, const wchar *comment, uint16_t forceDismount, callback_fn status, callback_fn callback)
 {
     (void)iface; (void)forceDismount;
-    clear_error();
-    header_t h;
-    int rc;
-    FILE *f = open_container(baseFilename, password, &h, &rc);
-    if (f) {
-        fclose(f);
-        char *base = u8(baseFilename);
-        rc = backup(h.criteria, NULL, newFilename, compression, encryption, password, comment, base, status, callback);
-        free(base);
-    }
-    free_header(&h);
-    return rc;
+    return incremental(1, baseFilename, newFilename, compression, encryption, comment, password, status, callback);
 }
 
 EXPORT int ValidateBackup(void *iface, const wchar *filename, const wchar *password, callback_fn status, callback_fn callback)

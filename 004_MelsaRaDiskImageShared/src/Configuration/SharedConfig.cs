@@ -24,7 +24,7 @@ namespace MelsaRa.DiskImage.Shared.Configuration
         public static bool IsValnoLio { get; set; }
 
         /// <summary>Shows the dashboard as without any backup (support and screenshots).</summary>
-        public static bool SimulateNoBackups { get; set; } = Environment.GetEnvironmentVariable("OODI_SIMULATE_NO_BACKUPS") == "1";
+        public static bool SimulateNoBackups { get; set; }
 
         /// <summary>Whether unallocated regions of the drives are shown and can be selected.</summary>
         public static bool AreEmptyRegionsAllowed { get; set; }

@@ -52,7 +52,7 @@ public static class TrialBarHost
     }
 
     // Can be hit repeatedly for the same header; it is only added once.
-    private static void Register(AppToolbarControl header)
+    internal static void Register(AppToolbarControl header)
     {
         var found = false;
         // Walks backwards so that RemoveAt does not skip entries. Dead weak references are pruned

@@ -11,7 +11,7 @@ namespace MelsaRa.DiskImage.Shared.Support
         private static extern short GetKeyState(int nVirtKey);
 
         /// <summary>Whether a Shift key is held down right now.</summary>
-        public static bool IsShiftKeyPressed => OperatingSystem.IsWindows() && GetKeyState(VK_SHIFT) < 0;
+        public static bool IsShiftKeyPressed => GetKeyState(VK_SHIFT) < 0;
 
         [DllImport("shell32.dll")]
         internal static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid rfid, uint dwFlags, IntPtr hToken, out IntPtr pszPath);

@@ -10,8 +10,6 @@ namespace MelsaRa.DiskImage.Shared.Support
         {
             get
             {
-                if (!OperatingSystem.IsWindows())
-                    return false;
                 try
                 {
                     using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");

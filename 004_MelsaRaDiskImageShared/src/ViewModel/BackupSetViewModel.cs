@@ -500,7 +500,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
 
         #region Methods
 
-        public BackupSet.DeletionRequest GetDeletionRequest()
+        public DeletionRequest GetDeletionRequest()
         {
             return BackupSet.CreateDeletionRequest();
         }

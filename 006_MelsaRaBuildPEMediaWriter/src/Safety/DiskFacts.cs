@@ -32,7 +32,7 @@ public sealed record DiskFacts
     /// <summary>Holds the boot volume.</summary>
     public bool IsBoot { get; init; }
 
-    /// <summary>Offline or read-only.</summary>
+    /// <summary>Offline.</summary>
     public bool IsOffline { get; init; }
 
     /// <summary>Read-only.</summary>

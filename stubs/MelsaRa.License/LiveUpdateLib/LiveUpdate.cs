@@ -13,18 +13,10 @@ namespace MelsaRa.License.LiveUpdateLib.Logic
 
     public class LiveUpdate
     {
-        protected LiveUpdate()
-        {
-        }
-
+        /// <summary>Nothing is ever downloaded, so neither the licence nor the callback is needed.</summary>
         public LiveUpdate(ClientLicense license, Action<LiveUpdateInfo.DownloadRequestEnum> downloadRequestCallback = null)
         {
-            License = license;
-            DownloadRequestCallback = downloadRequestCallback;
         }
-
-        protected ClientLicense License { get; }
-        protected Action<LiveUpdateInfo.DownloadRequestEnum> DownloadRequestCallback { get; }
 
         /// <summary>Finds no update; returns whether one is available.</summary>
         public bool DoUpdateCheck(bool force)

@@ -41,6 +41,11 @@ namespace MelsaRa.License.RegWizardLib.Properties
 
 namespace MelsaRa.License.RegWizardLib.Logic
 {
+    /// <summary>Licence result type under the name the registration logic uses.</summary>
+    public class DraroRio : OOLicenseResult
+    {
+    }
+
     public static class InternetConnection
     {
         public static bool IsConnected => NetworkInterface.GetIsNetworkAvailable();

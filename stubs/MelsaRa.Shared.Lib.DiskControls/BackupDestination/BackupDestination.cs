@@ -1,7 +1,6 @@
 // Stand-in for the maker's MelsaRa.Shared.Lib.DiskControls (not available): backup destinations, their addresses and the services a host provides.
 using System;
 using System.Collections.Generic;
-using System.IO;
 
 namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
 {
@@ -160,18 +159,10 @@ namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
         }
     }
 
+    /// <summary>A removable drive the host lists; the stand-in's dialogs do not ask for them.</summary>
     public class RemovableDrive
     {
-        public RemovableDrive(string displayName, string rootPath)
-        {
-            DisplayName = displayName;
-            RootPath = rootPath;
-        }
-
-        public string DisplayName { get; }
-        public string RootPath { get; }
-
-        public override string ToString() => DisplayName;
+        public RemovableDrive(string displayName, string rootPath) { }
     }
 
     /// <summary>What the destination dialogs need from the program: folder browsing, credentials and shares.</summary>
@@ -181,9 +172,7 @@ namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
         bool TryGetCredential(string credentialKey, out string username, out string password);
         void SaveCredential(string credentialKey, string username, string password);
         bool ConnectNetworkShare(string uncShareRoot, string username, string password);
-        bool IsNetworkShareAccessible(string uncShareRoot);
         int HelpID { get; }
-        IReadOnlyList<RemovableDrive> GetRemovableDrives();
     }
 
     /// <summary>The stored list of destinations.</summary>

@@ -22,18 +22,12 @@ namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
                 Path = path;
                 TotalSpace = totalSpace;
                 FreeSpace = freeSpace;
-                IsAvailable = isAvailable;
-                IsSaved = isSaved;
-                Suitability = suitability;
             }
 
             public string Name { get; }
             public string Path { get; }
             public long TotalSpace { get; }
             public long FreeSpace { get; }
-            public bool IsAvailable { get; }
-            public bool IsSaved { get; }
-            public BackupDestinationSuitability Suitability { get; }
             public string Display => Name;
 
             public override string ToString() => TotalSpace > 0

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
-using System.Windows.Input;
 using System.Windows.Media;
 using MelsaRa.Shared.Lib.UI.Controls;
 
@@ -19,22 +18,12 @@ namespace MelsaRa.Shared.Lib.DiskControls.Drives
         string DisplayName { get; }
         IDriveRow ParentDrive { get; }
         bool IsHidden { get; }
-        bool IsIndented { get; }
-        long SortIndex { get; }
-        ImageSource Icon { get; }
-        ulong? UsedSpace { get; }
         long FillGrade { get; }
         bool IsEmptyRegion { get; }
-        bool IsSystem { get; }
         string InfoTag { get; }
-        string DriveModel { get; }
-        string PartitionStyleText { get; }
         bool HasCheckBox { get; }
         bool IsSelectable { get; }
         string StatusText { get; }
-        PillTone StatusTone { get; }
-        string ToolTip { get; }
-        bool HasValidTarget { get; }
     }
 
     /// <summary>Bar of the rows' fill grades; the highlighted row is drawn stronger.</summary>

@@ -4,23 +4,14 @@ using System.Collections;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace MelsaRa.Shared.Lib.DiskControls.FileBackup
 {
     /// <summary>A folder, file or library chosen as the source of a file backup.</summary>
     public interface IBackupSource
     {
-        string SourcePath { get; }
         string DisplayPath { get; }
-        ImageSource Icon { get; }
-        bool IsCommon { get; }
         bool CanRemove { get; }
-        bool IsControlActive { get; }
-        bool IsExclusiveChoice { get; }
-        long? FilesCount { get; }
-        long? CloudFilesCount { get; }
-        long? CloudFilesLength { get; }
     }
 
     public class BackupSourceEventArgs : EventArgs

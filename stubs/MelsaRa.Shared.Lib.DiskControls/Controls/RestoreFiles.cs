@@ -15,13 +15,10 @@ namespace MelsaRa.Shared.Lib.DiskControls.RestoreFiles
     public interface IRestoreFileNode
     {
         string Name { get; }
-        string Path { get; }
         bool IsFolder { get; }
         bool IsFile { get; }
         long Length { get; }
-        DateTime? CreationTime { get; }
         bool? IsSelected { get; set; }
-        bool HasChildren { get; }
         IEnumerable<IRestoreFileNode> Children { get; }
         IReadOnlyList<IRestoreFileNode> AllSelectedChildren { get; }
     }

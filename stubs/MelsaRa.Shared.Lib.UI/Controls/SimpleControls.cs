@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
-using System.Windows.Input;
 using System.Windows.Documents;
 using System.Windows.Media;
 using Image = System.Windows.Controls.Image;
@@ -112,19 +111,11 @@ namespace MelsaRa.Shared.Lib.UI.Controls
     /// <summary>Items laid out as equal tiles that wrap to the available width.</summary>
     public class AdaptiveTileGrid : ItemsControl
     {
-        public static readonly DependencyProperty TileWidthProperty = DependencyProperty.Register(nameof(TileWidth), typeof(double), typeof(AdaptiveTileGrid), new PropertyMetadata(260.0));
-
         public AdaptiveTileGrid()
         {
             var wrap = new FrameworkElementFactory(typeof(WrapPanel));
-            wrap.SetBinding(WrapPanel.ItemWidthProperty, new Binding(nameof(TileWidth)) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(AdaptiveTileGrid), 1) });
+            wrap.SetValue(WrapPanel.ItemWidthProperty, 260.0);
             ItemsPanel = new ItemsPanelTemplate(wrap);
-        }
-
-        public double TileWidth
-        {
-            get => (double)GetValue(TileWidthProperty);
-            set => SetValue(TileWidthProperty, value);
         }
     }
 

@@ -96,14 +96,18 @@ namespace MelsaRa.Shared.Lib.UI.Controls
             var primary = CommandButton(nameof(StatusCardViewModel.PrimaryActionText), nameof(StatusCardViewModel.PrimaryCommand));
             primary.SetBinding(FontWeightProperty, new Binding(nameof(StatusCardViewModel.IsPrimaryActionQuiet)) { Converter = new QuietToWeight() });
             actions.Children.Add(primary);
-            var alternatives = new ItemsControl { ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))) };
-            alternatives.SetBinding(ItemsControl.ItemsSourceProperty, nameof(StatusCardViewModel.Alternatives));
             var button = new FrameworkElementFactory(typeof(Button));
             button.SetBinding(ContentProperty, new Binding(nameof(StatusCardActionViewModel.Text)));
             button.SetBinding(Button.CommandProperty, new Binding(nameof(StatusCardActionViewModel.Command)));
+            button.SetBinding(ToolTipProperty, new Binding(nameof(StatusCardMenuItemViewModel.ToolTip)));
             button.SetValue(MarginProperty, new Thickness(8, 0, 0, 0));
-            alternatives.ItemTemplate = new DataTemplate { VisualTree = button };
-            actions.Children.Add(alternatives);
+            var template = new DataTemplate { VisualTree = button };
+            foreach (string list in new[] { nameof(StatusCardViewModel.Alternatives), nameof(StatusCardViewModel.MoreActions) })
+            {
+                var items = new ItemsControl { ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel))), ItemTemplate = template };
+                items.SetBinding(ItemsControl.ItemsSourceProperty, list);
+                actions.Children.Add(items);
+            }
             panel.Children.Add(actions);
             var meta = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
             meta.Children.Add(Text(nameof(StatusCardViewModel.MetaText), 12, FontWeights.Normal));

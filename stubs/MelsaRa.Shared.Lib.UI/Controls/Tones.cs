@@ -48,14 +48,5 @@ namespace MelsaRa.Shared.Lib.UI.Controls
             InfoPanelStatus.Green => Green,
             _ => Blue
         };
-
-        public static Brush For(StatusCardSymbol symbol) => symbol switch
-        {
-            StatusCardSymbol.Ok or StatusCardSymbol.Good or StatusCardSymbol.VeryGood or StatusCardSymbol.Shield => Green,
-            StatusCardSymbol.Partial or StatusCardSymbol.Warning or StatusCardSymbol.Alert => Orange,
-            StatusCardSymbol.Error => Red,
-            StatusCardSymbol.Info or StatusCardSymbol.Information => Blue,
-            _ => Gray
-        };
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the maker's MelsaRa.Shared.Lib.UI (not available): message box with logging and relabelled buttons.
-using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -7,7 +6,7 @@ using MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.Shared.Lib.UI.Dialogs
 {
-    public class MessageBoxEx
+    public static class MessageBoxEx
     {
         /// <summary>Up to three buttons with own texts; Button1 answers OK, Button2 Yes, Button3 No.</summary>
         public class MessageBoxButtonOverride

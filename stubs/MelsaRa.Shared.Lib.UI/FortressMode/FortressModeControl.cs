@@ -60,13 +60,11 @@ namespace MelsaRa.Shared.FortressMode.Dialogs
 
     public abstract class FortressModeWindow : Window
     {
-        protected readonly FortressModeParameters Parameters;
         protected readonly TextBlock Status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0) };
         protected readonly StackPanel Buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
 
         protected FortressModeWindow(FortressModeParameters parameters, string text)
         {
-            Parameters = parameters;
             Title = $"{parameters.ProductName} {parameters.FortressMode}";
             Width = 520;
             SizeToContent = SizeToContent.Height;

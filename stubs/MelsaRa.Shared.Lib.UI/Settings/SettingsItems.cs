@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using Brushes = System.Windows.Media.Brushes;
 using MelsaRa.Shared.Lib.UI.Dialogs;
 

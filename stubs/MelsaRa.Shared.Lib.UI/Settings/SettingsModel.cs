@@ -17,12 +17,10 @@ namespace MelsaRa.Shared.Lib.UI.Settings
         {
             Key = key;
             Header = header;
-            Glyph = glyph;
         }
 
         public string Key { get; }
         public string Header { get; }
-        public string Glyph { get; }
         public string Section { get; set; }
         public int HelpID { get; set; } = -1;
         public Func<bool> VisibleWhen { get; set; }

@@ -3,8 +3,6 @@ namespace MelsaRa.Shared.Lib.UI.Windows
 {
     public static class NativeWindowFrame
     {
-        public static bool IsEnabled { get; private set; }
-
-        public static void Enable() => IsEnabled = true;
+        public static void Enable() { }
     }
 }

@@ -9,7 +9,6 @@ namespace MelsaRa.Shared.Lib.Base.Drives
     public class ExternalDriveInfo
     {
         public string DeviceID { get; set; }
-        public string Model { get; set; }
         public string SerialNumber { get; set; }
         public string InterfaceType { get; set; }
         public string MediaType { get; set; }
@@ -44,7 +43,6 @@ namespace MelsaRa.Shared.Lib.Base.Drives
                     var info = new ExternalDriveInfo
                     {
                         DeviceID = disk["DeviceID"] as string,
-                        Model = disk["Model"] as string,
                         SerialNumber = (disk["SerialNumber"] as string)?.Trim(),
                         InterfaceType = disk["InterfaceType"] as string,
                         MediaType = disk["MediaType"] as string,

@@ -13,11 +13,7 @@ namespace MelsaRa.Shared.FortressMode.Logic
         /// <summary>Folder and image name of the environment (\Recovery\OODI\OODI.wim), where the product looks for it.</summary>
         private const string PayloadName = "OODI";
 
-        /// <summary>
-        /// Copies the Windows RE image, puts the program and the additional files into the folder of REProductStartPath,
-        /// starts the program instead of the recovery menu, registers the boot entry and sets its identifier and the
-        /// version into the parameters. Windows only (dism.exe, bcdedit.exe).
-        /// </summary>
+        /// <summary>Copies winre.wim, adds the program as its shell, registers the boot entry and records it in the parameters.</summary>
         public static bool Build(FortressModeParameters parameters, Action<string> report)
         {
             string payload = RecoveryEnvironment.GetProductPayloadDirectory(PayloadName);

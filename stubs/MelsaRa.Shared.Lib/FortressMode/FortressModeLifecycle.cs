@@ -36,10 +36,7 @@ namespace MelsaRa.Shared.FortressMode.Logic
             public string RestartFailed { get; set; }
         }
 
-        /// <summary>
-        /// Asks the user, arms the one-time boot into the recovery environment, runs the preparation and restarts the machine.
-        /// A failing step undoes what was done before it (rollback, boot sequence) and ends in false.
-        /// </summary>
+        /// <summary>Asks, arms the one-time boot, prepares and restarts; a failing step undoes the ones before.</summary>
         public static bool ActivateFortressMode(FortressModeParameters parameters, string warning, Func<bool> preparation,
             Action rollback, Messages messages, Func<string, bool> confirm)
         {

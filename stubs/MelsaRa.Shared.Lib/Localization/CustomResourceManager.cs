@@ -12,10 +12,7 @@ namespace MelsaRa.Shared.Lib.Base.Localization
         public static void Install(Assembly assembly)
             => Install<PlaceholderResourceManager>(assembly, (baseName, owner) => new PlaceholderResourceManager(baseName, owner));
 
-        /// <summary>
-        /// Replaces the cached manager ("resourceMan") of each strongly typed resource class in the assembly with one the factory
-        /// creates for the same base name.
-        /// </summary>
+        /// <summary>Replaces the cached "resourceMan" of each strongly typed resource class with the factory's.</summary>
         public static void Install<T>(Assembly assembly, Func<string, Assembly, T> factory) where T : ResourceManager
         {
             const BindingFlags Static = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;

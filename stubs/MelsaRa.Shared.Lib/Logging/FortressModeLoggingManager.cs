@@ -5,10 +5,7 @@ using System.IO;
 
 namespace MelsaRa.Shared.Lib.Base.Logging
 {
-    /// <summary>
-    /// In FortressMode the program starts from a medium that may be read-only or gone by the end of the run, so the logs are
-    /// written to a writable folder (the RAM drive's temp folder) and copied back to the start folder on exit.
-    /// </summary>
+    /// <summary>Logs go to a writable temp folder and are copied back to the (maybe read-only) start folder on exit.</summary>
     public static class FortressModeLoggingManager
     {
         public sealed class InitializationResult

@@ -18,8 +18,6 @@ namespace MelsaRa.Shared.Lib.Base.Logging
         private readonly object _lock = new object();
         private StreamWriter _writer;
 
-        public string Filename { get; private set; }
-        public string Source { get; private set; }
         public int Level { get; set; } = LevelDebug;
         public bool EchoToConsole { get; set; }
 
@@ -29,8 +27,6 @@ namespace MelsaRa.Shared.Lib.Base.Logging
             lock (_lock)
             {
                 DeInitialize();
-                Filename = filename;
-                Source = source;
                 Level = level;
                 EchoToConsole = echoToConsole;
                 try
@@ -63,18 +59,14 @@ namespace MelsaRa.Shared.Lib.Base.Logging
         }
 
         public void Debug(string format, params object[] args) => Add(LevelDebug, "DEBUG", Format(format, args));
-        public void Debug(string message, Exception ex) => Add(LevelDebug, "DEBUG", Join(message, ex));
         public void Debug(Exception ex) => Add(LevelDebug, "DEBUG", Join(null, ex));
         public void Info(string format, params object[] args) => Add(LevelInfo, "INFO", Format(format, args));
         public void Info(string message, Exception ex) => Add(LevelInfo, "INFO", Join(message, ex));
-        public void Info(Exception ex) => Add(LevelInfo, "INFO", Join(null, ex));
         public void Warning(string format, params object[] args) => Add(LevelWarning, "WARNING", Format(format, args));
         public void Warning(string message, Exception ex) => Add(LevelWarning, "WARNING", Join(message, ex));
         public void Warning(Exception ex, string message) => Add(LevelWarning, "WARNING", Join(message, ex));
-        public void Warning(Exception ex) => Add(LevelWarning, "WARNING", Join(null, ex));
         public void Error(string format, params object[] args) => Add(LevelError, "ERROR", Format(format, args));
         public void Error(string message, Exception ex) => Add(LevelError, "ERROR", Join(message, ex));
-        public void Error(Exception ex, string message) => Add(LevelError, "ERROR", Join(message, ex));
         public void Error(Exception ex) => Add(LevelError, "ERROR", Join(null, ex));
 
         private static string Format(string format, object[] args)

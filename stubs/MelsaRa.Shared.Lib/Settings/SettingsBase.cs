@@ -61,10 +61,7 @@ namespace MelsaRa.Shared.Lib.Base.Settings
                 baseName + (SettingsType == SettingsTypeEnum.Global ? "_global" : string.Empty) + ".cfg");
         }
 
-        /// <summary>
-        /// Reads a settings object of the given type from its XML file. A missing file gives the defaults,
-        /// a file that cannot be read gives null, and content that is no valid settings XML gives the defaults.
-        /// </summary>
+        /// <summary>Defaults for a missing or damaged file; null when the file cannot be read.</summary>
         public static SettingsBase Load(Type type, string filename)
         {
             if (string.IsNullOrEmpty(filename) || !File.Exists(filename))

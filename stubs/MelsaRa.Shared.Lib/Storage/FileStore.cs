@@ -51,8 +51,6 @@ namespace MelsaRa.Shared.Lib.Base.Storage
 
     public class FileStoreEntry
     {
-        public FileStoreEntry() { }
-
         public FileStoreEntry(string relativePath, bool isDirectory, long length, DateTime lastWriteTimeUtc)
         {
             RelativePath = relativePath;
@@ -147,6 +145,42 @@ namespace MelsaRa.Shared.Lib.Base.Storage
         public string Region { get; set; } = string.Empty;
         public string Prefix { get; set; } = string.Empty;
         public bool UseSsl { get; set; } = true;
+    }
+
+    /// <summary>A response body to read once; closing it closes the response.</summary>
+    internal sealed class ResponseStream : Stream
+    {
+        private readonly IDisposable _response;
+        private readonly Stream _content;
+        private readonly long? _length;
+
+        public ResponseStream(IDisposable response, Stream content, long? length)
+        {
+            _response = response;
+            _content = content;
+            _length = length;
+        }
+
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => _length ?? throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override int Read(byte[] buffer, int offset, int count) => _content.Read(buffer, offset, count);
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _content.Dispose();
+                _response.Dispose();
+            }
+            base.Dispose(disposing);
+        }
     }
 
     public static class StorageClasses

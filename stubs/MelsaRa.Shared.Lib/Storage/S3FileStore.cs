@@ -16,10 +16,7 @@ using Amazon.S3.Model;
 
 namespace MelsaRa.Shared.Lib.Base.Storage
 {
-    /// <summary>
-    /// Files are objects under the endpoint's prefix. The SHA-256 of an upload is kept as the object's
-    /// "sha256" metadata; large files go up as multipart uploads, which can be resumed.
-    /// </summary>
+    /// <summary>The SHA-256 is kept as "sha256" metadata; large files go up as resumable multipart uploads.</summary>
     public sealed class S3FileStore : IResumableFileStore
     {
         private const string Sha256Metadata = "sha256";
@@ -147,7 +144,7 @@ namespace MelsaRa.Shared.Lib.Base.Storage
         public Stream OpenRead(string relativePath, CancellationToken cancellationToken = default)
         {
             GetObjectResponse response = Run(() => _client.GetObjectAsync(new GetObjectRequest { BucketName = _bucket, Key = Key(relativePath) }, cancellationToken), cancellationToken);
-            return new ResponseStream(response);
+            return new ResponseStream(response, response.ResponseStream, response.ContentLength);
         }
 
         public void DeleteFile(string relativePath, CancellationToken cancellationToken = default)
@@ -172,11 +169,7 @@ namespace MelsaRa.Shared.Lib.Base.Storage
         public string WriteFileWithSha256(string sourcePath, string relativePath, bool overwrite, FileStoreProgress progress = null, CancellationToken cancellationToken = default)
             => WriteFileResumable(sourcePath, relativePath, overwrite, new UploadResume(null, null), progress, cancellationToken);
 
-        /// <summary>
-        /// Uploads the file; one larger than a part goes up in parts, each recorded in the resume state as it completes. A state
-        /// recorded for the same file (same key, size and time) goes on with the parts the server still holds. The state is
-        /// forgotten once the upload is complete, and kept when it stops early.
-        /// </summary>
+        /// <summary>A state recorded for the same file (key, size, time) goes on with the parts the server still holds.</summary>
         public string WriteFileResumable(string sourcePath, string relativePath, bool overwrite, UploadResume resume, FileStoreProgress progress = null, CancellationToken cancellationToken = default)
         {
             string key = Key(relativePath);
@@ -343,7 +336,7 @@ namespace MelsaRa.Shared.Lib.Base.Storage
                 throw new IOException($"'{source.FullName}' changed while it was uploaded.");
         }
 
-        private static void Report(FileStoreProgress progress, long sent, long total, CancellationTokenSource stop)
+        internal static void Report(FileStoreProgress progress, long sent, long total, CancellationTokenSource stop)
         {
             if (progress != null && !progress(sent, total) && !stop.IsCancellationRequested)
                 stop.Cancel();
@@ -387,32 +380,6 @@ namespace MelsaRa.Shared.Lib.Base.Storage
                 return new FileStoreException("The S3 destination did not answer in time.", null, true, ex);
             ExceptionDispatchInfo.Capture(ex).Throw();
             return ex;
-        }
-
-        /// <summary>The object's content; closing it closes the response.</summary>
-        private sealed class ResponseStream : Stream
-        {
-            private readonly GetObjectResponse _response;
-
-            public ResponseStream(GetObjectResponse response) => _response = response;
-
-            public override bool CanRead => true;
-            public override bool CanSeek => false;
-            public override bool CanWrite => false;
-            public override long Length => _response.ContentLength;
-            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-            public override int Read(byte[] buffer, int offset, int count) => _response.ResponseStream.Read(buffer, offset, count);
-            public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => throw new NotSupportedException();
-            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-
-            protected override void Dispose(bool disposing)
-            {
-                if (disposing)
-                    _response.Dispose();
-                base.Dispose(disposing);
-            }
         }
     }
 }

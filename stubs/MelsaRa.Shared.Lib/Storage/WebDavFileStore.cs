@@ -15,11 +15,7 @@ using System.Xml.Linq;
 
 namespace MelsaRa.Shared.Lib.Base.Storage
 {
-    /// <summary>
-    /// Files live below the endpoint's address and prefix. The SHA-256 of an upload is kept as a dead property of the file
-    /// (PROPPATCH); a server without dead properties keeps none. A resumable upload is written in pieces (PUT with
-    /// Content-Range) to "name.upload-partial" and moved onto the name once complete.
-    /// </summary>
+    /// <summary>The SHA-256 is kept as a dead property (PROPPATCH); resumable uploads go in pieces to "name.upload-partial", then MOVE.</summary>
     public sealed class WebDavFileStore : IResumableFileStore
     {
         internal const string PartialSuffix = ".upload-partial";
@@ -94,7 +90,7 @@ namespace MelsaRa.Shared.Lib.Base.Storage
         {
             var request = new HttpRequestMessage(HttpMethod.Get, FileUri(relativePath));
             HttpResponseMessage response = Send(request, cancellationToken, HttpCompletionOption.ResponseHeadersRead);
-            return new ResponseStream(response, response.Content.ReadAsStream(cancellationToken));
+            return new ResponseStream(response, response.Content.ReadAsStream(cancellationToken), response.Content.Headers.ContentLength);
         }
 
         public void DeleteFile(string relativePath, CancellationToken cancellationToken = default)
@@ -145,10 +141,7 @@ namespace MelsaRa.Shared.Lib.Base.Storage
             return sha256;
         }
 
-        /// <summary>
-        /// Writes the file in pieces to the partial file; a state recorded for the same file goes on after the bytes the
-        /// partial file holds. A server that takes no Content-Range gets the whole file in one PUT instead.
-        /// </summary>
+        /// <summary>Goes on after the bytes the partial file holds; a server without Content-Range gets one whole PUT.</summary>
         public string WriteFileResumable(string sourcePath, string relativePath, bool overwrite, UploadResume resume, FileStoreProgress progress = null, CancellationToken cancellationToken = default)
         {
             string path = Normalize(relativePath);
@@ -176,7 +169,7 @@ namespace MelsaRa.Shared.Lib.Base.Storage
             {
                 HashPrefix(stream, done, hash, cancellationToken);
                 resume?.Save(state);
-                Report(progress, done, length, stop);
+                S3FileStore.Report(progress, done, length, stop);
                 while (done < length || length == 0)
                 {
                     long count = Math.Min(ChunkSize, length - done);
@@ -284,7 +277,7 @@ namespace MelsaRa.Shared.Lib.Base.Storage
             CancellationTokenSource stop, CancellationToken cancellationToken)
         {
             stream.Position = offset;
-            var content = new ProgressContent(stream, count, hash, sent => Report(progress, offset + sent, total, stop));
+            var content = new ProgressContent(stream, count, hash, sent => S3FileStore.Report(progress, offset + sent, total, stop));
             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             if (offset > 0)
                 content.Headers.ContentRange = new ContentRangeHeaderValue(offset, offset + count - 1, total);
@@ -296,7 +289,7 @@ namespace MelsaRa.Shared.Lib.Base.Storage
             {
                 throw new OperationCanceledException("The upload was stopped.", cancellationToken);
             }
-            Report(progress, offset + count, total, stop);
+            S3FileStore.Report(progress, offset + count, total, stop);
             if (stop.IsCancellationRequested)
                 throw new OperationCanceledException("The upload was stopped.", cancellationToken);
         }
@@ -325,12 +318,6 @@ namespace MelsaRa.Shared.Lib.Base.Storage
             catch (Exception)
             {
             }
-        }
-
-        private static void Report(FileStoreProgress progress, long sent, long total, CancellationTokenSource stop)
-        {
-            if (progress != null && !progress(sent, total) && !stop.IsCancellationRequested)
-                stop.Cancel();
         }
 
         /// <summary>The entries PROPFIND lists at the address; null when there is nothing there.</summary>
@@ -451,39 +438,6 @@ namespace MelsaRa.Shared.Lib.Base.Storage
             {
                 length = _count;
                 return true;
-            }
-        }
-
-        private sealed class ResponseStream : Stream
-        {
-            private readonly HttpResponseMessage _response;
-            private readonly Stream _content;
-
-            public ResponseStream(HttpResponseMessage response, Stream content)
-            {
-                _response = response;
-                _content = content;
-            }
-
-            public override bool CanRead => true;
-            public override bool CanSeek => false;
-            public override bool CanWrite => false;
-            public override long Length => _response.Content.Headers.ContentLength ?? throw new NotSupportedException();
-            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-            public override int Read(byte[] buffer, int offset, int count) => _content.Read(buffer, offset, count);
-            public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => throw new NotSupportedException();
-            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-
-            protected override void Dispose(bool disposing)
-            {
-                if (disposing)
-                {
-                    _content.Dispose();
-                    _response.Dispose();
-                }
-                base.Dispose(disposing);
             }
         }
     }

@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Management;
-using System.Runtime.InteropServices;
 using MelsaRa.Shared.Lib.Fortress;
 
 namespace MelsaRa.Shared.Lib.Support

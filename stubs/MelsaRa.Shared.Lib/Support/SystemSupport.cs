@@ -61,10 +61,7 @@ namespace MelsaRa.Shared.Lib.Base.Support
 
     public static class NativeConsoleProcessExitCode
     {
-        /// <summary>
-        /// The exit status as a POSIX shell sees it (0..255): a Windows code that is an NTSTATUS or another value outside
-        /// that range keeps only its low byte, as the process exit code is truncated there.
-        /// </summary>
+        /// <summary>The exit status as a POSIX shell sees it: the low byte of the code.</summary>
         public static int ToPosixStatus(int exitCode) => exitCode & 0xFF;
     }
 }

@@ -5,8 +5,6 @@ namespace MelsaRa.Shared.WinRE.Dism
     public enum DismLogLevel
     {
         Errors = 0,
-        ErrorsWarnings = 1,
-        ErrorsWarningsInfo = 2,
     }
 
     /// <summary>Mount flags of the DISM API (read-only is a separate argument).</summary>
@@ -14,18 +12,13 @@ namespace MelsaRa.Shared.WinRE.Dism
     public enum DismMountImageOptions : uint
     {
         None = 0,
-        Optimize = 0x2,
-        CheckIntegrity = 0x4,
     }
 
     /// <summary>Processor architecture values of the DISM API.</summary>
     public enum DismProcessorArchitecture
     {
         X86 = 0,
-        Arm = 5,
-        IA64 = 6,
         Amd64 = 9,
-        Neutral = 11,
         Arm64 = 12,
     }
 

@@ -67,9 +67,6 @@ namespace MelsaRa.ShellConfig.Lib.TargetSystem
     {
         public List<WindowsSystem> WindowsList { get; } = new List<WindowsSystem>();
 
-        /// <summary>The Windows folder the rescue tools work on.</summary>
-        public string TargetRoot { get; private set; }
-
         protected override void Read()
         {
             WindowsList.Clear();
@@ -87,10 +84,6 @@ namespace MelsaRa.ShellConfig.Lib.TargetSystem
         public override bool Automate() => false;
 
         /// <summary>Sets the target; programs started from here find it in %TARGETROOT%.</summary>
-        public void SetTargetRoot(string fullpath)
-        {
-            TargetRoot = fullpath;
-            Environment.SetEnvironmentVariable("TARGETROOT", fullpath);
-        }
+        public void SetTargetRoot(string fullpath) => Environment.SetEnvironmentVariable("TARGETROOT", fullpath);
     }
 }

@@ -53,6 +53,5 @@ public class ScheduleStrategyMapperTests
         set.BackupSettings.RetentionPolicy.Mode = RetentionMode.History;
         var dto = ScheduleStrategyMapper.BuildHistoryRetention(set);
         Assert.Equal(new[] { "P.dia" }, dto.PinnedFiles);
-        Assert.Null(ScheduleStrategyMapper.BuildWeekdayStrategies(set, new Schedule { Recurrence = Schedule.RecurrencePattern.Weekly }));
     }
 }

@@ -1,6 +1,6 @@
 namespace MelsaRa.DiskImage.Shared.Logic.Backup
 {
-    public enum BackupScope { Computer, Drives, Files, WholePc = Computer, EntirePC = Computer, FullSystem = Computer, Drive = Drives, DrivesPartitions = Drives, DrivePartition = Drives, FileFolder = Files, File = Files }
+    public enum BackupScope { Computer, Drives, Files }
 
     public enum BackupStrategy { Full, Incremental, Differential, FullOnly }
 

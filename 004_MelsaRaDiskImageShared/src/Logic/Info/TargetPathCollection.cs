@@ -190,10 +190,6 @@ public class TargetPathCollection : List<TargetPath>
     {
         // Mapped network drives persisted for the current user; RemotePath holds the UNC target,
         // which Add skips when already present.
-        if (!OperatingSystem.IsWindows())
-        {
-            return;
-        }
         using var networkKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Network");
         if (networkKey == null)
         {

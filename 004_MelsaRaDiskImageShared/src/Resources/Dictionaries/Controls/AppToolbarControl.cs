@@ -2,6 +2,7 @@ using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using MelsaRa.DiskImage.Shared.Licensing;
 using MelsaRa.License.RegWizardLib.UI.Controls;
 
 namespace MelsaRa.DiskImage.Shared.Controls
@@ -158,6 +159,7 @@ namespace MelsaRa.DiskImage.Shared.Controls
             }
             // Registration happens on every template application, so TrialBarHost receives the
             // same toolbar again whenever the template is re-applied.
+            TrialBarHost.Register(this);
             TemplateApplied?.Invoke(this, EventArgs.Empty);
         }
 
