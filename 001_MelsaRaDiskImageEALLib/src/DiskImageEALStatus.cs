@@ -18,6 +18,10 @@ namespace MelsaRa.DiskImage.EAL.Lib
             Error = 3
         }
 
+        public DiskImageEALStatus()
+        {
+        }
+
         public DiskImageEALStatus(ulong message, ulong status, ulong largeValue, string variable, bool globalScope)
         {
             Message = message;
@@ -27,22 +31,22 @@ namespace MelsaRa.DiskImage.EAL.Lib
             GlobalScope = globalScope;
         }
 
-        public ulong Message { get; }
-        public ulong Status { get; }
-        public ulong LargeValue { get; }
-        public string Variable { get; }
+        public ulong Message { get; set; }
+        public ulong Status { get; set; }
+        public ulong LargeValue { get; set; }
+        public string Variable { get; set; }
 
         /// <summary>
         /// True for the main message of a status call, false for its part message.
         /// </summary>
-        public bool GlobalScope { get; }
+        public bool GlobalScope { get; set; }
 
         public ulong ModuleID => Message - Message % 1000;
 
         /// <summary>
         /// Throughput messages carry the bytes per second in the large value.
         /// </summary>
-        public long ThroughputBytesPerSecond => LargeValue > long.MaxValue ? long.MaxValue : (long)LargeValue;
+        public ulong ThroughputBytesPerSecond => LargeValue;
 
         /// <summary>
         /// Only the main message carries the overall progress; a part message carries the device's.

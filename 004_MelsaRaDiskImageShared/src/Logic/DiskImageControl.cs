@@ -1513,7 +1513,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
                         }
 
                         // Signal the start of processing to the EAL listeners.
-                        DiskImageEAL.OnStartEALGlobalProcessing?.Invoke(new DiskImageEALStatus(0, 0, 0, null, false));
+                        DiskImageEAL.OnStartEALGlobalProcessing?.Invoke(new DiskImageEALStatus());
 
                         if (allFiles.Count > 0)
                         {
@@ -1650,7 +1650,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 
                     // This end event pairs with OnStartEALGlobalProcessing above. The catch block
                     // raises it too, so listeners are not left in a processing state.
-                    DiskImageEAL.OnEndEALGlobalProcessing?.Invoke(new DiskImageEALStatus(0, 0, 0, null, false));
+                    DiskImageEAL.OnEndEALGlobalProcessing?.Invoke(new DiskImageEALStatus());
 
                     controlSurfaceInformed = true;
                     diskImageControlParameters.FinishProcess?.Invoke(taskResult);
@@ -1662,7 +1662,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
                     {
                         try
                         {
-                            DiskImageEAL.OnEndEALGlobalProcessing?.Invoke(new DiskImageEALStatus(0, 0, 0, null, false));
+                            DiskImageEAL.OnEndEALGlobalProcessing?.Invoke(new DiskImageEALStatus());
                             diskImageControlParameters.FinishProcess?.Invoke(new TaskResult { Result = -1, Cancelled = false, Filename = backupFileToRestore.Filename, ErrorInformation = ex.Message });
                         }
                         catch (Exception tailEx) { Internals.Log?.Error("RestoreBackup: error tail failed too", tailEx); }

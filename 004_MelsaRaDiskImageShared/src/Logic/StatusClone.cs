@@ -54,7 +54,7 @@ public class StatusClone : StatusBase
         // differs, so repeated equal readings cause no UI update.
         EAL.Lib.DiskImageEAL.OnDataThroughputWriting = diskImageEALStatus =>
                 {
-                    ThroughputWritingInBytesPerSecond = (ulong)diskImageEALStatus.ThroughputBytesPerSecond;
+                    ThroughputWritingInBytesPerSecond = diskImageEALStatus.ThroughputBytesPerSecond;
                     return EAL.Lib.DiskImageEALStatus.ResultEnum.Success;
                 };
     }

@@ -122,7 +122,7 @@ public class StatusFileRestore : StatusBase
                 };
         DiskImageEAL.OnDataThroughputReading = diskImageEALStatus =>
                 {
-                    ThroughputReadingInBytesPerSecond = (ulong)diskImageEALStatus.ThroughputBytesPerSecond;
+                    ThroughputReadingInBytesPerSecond = diskImageEALStatus.ThroughputBytesPerSecond;
                     return DiskImageEALStatus.ResultEnum.Success;
                 };
         DiskImageEAL.OnCreateTargetDriveIdenticalWithSource = (string bufferToShow, ref string bufferToFill) =>

@@ -65,7 +65,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 			{
 				// Only stores the reading; the property raises a change notification solely when
 				// the value differs, so repeated equal readings cause no UI traffic.
-				ThroughputReadingInBytesPerSecond = (ulong)diskImageEALStatus.ThroughputBytesPerSecond;
+				ThroughputReadingInBytesPerSecond = diskImageEALStatus.ThroughputBytesPerSecond;
 				return DiskImageEALStatus.ResultEnum.Success;
 			};
 

@@ -65,7 +65,7 @@ public class ScheduleViewModel
       // immediate-plus-planned template or the immediate-only message.
       if (runImmediately)
       {
-         return !string.IsNullOrEmpty(recurrence) ? string.Format(Resources.Properties.Scheduling.ReccurencePattern_RunImmediatelyAndPlanned_Template, recurrence, schedule.StartBoundary.ToString("g"), schedule.RecurEvery, schedule.EndBoundary?.ToString("g")) : Resources.Properties.Scheduling.ReccurencePattern_RunImmediatelyOnly;
+         return !string.IsNullOrEmpty(recurrence) ? string.Format(Resources.Properties.Scheduling.ReccurencePattern_RunImmediatelyAndPlanned_Template, recurrence, schedule.StartBoundary.ToString("g"), schedule.RecurEvery, schedule.EndBoundary?.ToString("g")) : string.Format(Resources.Properties.Scheduling.ReccurencePattern_RunImmediatelyOnly, Resources.Properties.Scheduling.RunImmediately, schedule?.EndBoundary?.ToString("g"));
       }
 
       // An empty pattern, including a disabled task or an unmatched recurrence value, falls back

@@ -8,7 +8,10 @@ public enum FullBackupCadence
     EveryMonth,
     EveryWeek,
     EveryNIncrementals,
-    Never
+    Never,
+    Daily,
+    Yearly,
+    Changing
 }
 
 public enum RetentionMode

@@ -122,12 +122,12 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
         public static (FullBackupCadence? Cadence, int? Count) BuildFullBackupPolicy(BackupSettings settings)
         {
             ExecutionPolicy policy = settings.ExecutionPolicy;
-            // EveryMonth and EveryWeek carry fixed counts of 6 and 30; EveryNIncrementals is sent only for N of 1 or
+            // EveryMonth and Yearly carry fixed counts of 6 and 30; EveryNIncrementals is sent only for N of 1 or
             // more, otherwise nothing is sent.
             return policy.GetEffectiveCadence(settings.RetentionPolicy) switch
             {
                 FullBackupCadence.EveryMonth => (FullBackupCadence.EveryMonth, 6),
-                FullBackupCadence.EveryWeek => (FullBackupCadence.EveryWeek, 30),
+                FullBackupCadence.Yearly => (FullBackupCadence.Yearly, 30),
                 FullBackupCadence.EveryNIncrementals
                     when policy.FullEveryNIncrementalCount >= 1
                     => (null, policy.FullEveryNIncrementalCount),

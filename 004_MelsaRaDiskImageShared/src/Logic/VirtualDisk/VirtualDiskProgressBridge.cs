@@ -91,7 +91,13 @@ namespace MelsaRa.DiskImage.Shared.Logic.VirtualDisk
 			try
 			{
 				// GlobalScope = true: these are per-phase/run callbacks, not per-engine object ones
-				callback(new DiskImageEALStatus(0, (ulong)Math.Clamp(percent, 0, 100), bytes, variable, true));
+				callback(new DiskImageEALStatus
+				{
+					Status = (ulong)Math.Clamp(percent, 0, 100),
+					LargeValue = bytes,
+					Variable = variable,
+					GlobalScope = true,
+				});
 			}
 			catch (Exception exception)
 			{

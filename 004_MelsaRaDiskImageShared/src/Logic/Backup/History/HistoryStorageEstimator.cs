@@ -78,8 +78,8 @@ public static class HistoryStorageEstimator
         // Each tier is turned into days (a week as 7, a month as 31, a year as 366) plus 62 days
         // of margin; 7 daily, 4 weekly and 12 monthly give 7 + 28 + 372 + 62 = 469 days.
         var daily = rules.KeepDaily + 7 * rules.KeepWeekly + 31 * rules.KeepMonthly + 366 * rules.KeepYearly + 62;
-        var horizon = cadence == FullBackupCadence.EveryWeek ? 400 : 3700;
-        // Never less than 90 days, and at most 400 with a weekly full or 3700 otherwise, so a long
+        var horizon = cadence == FullBackupCadence.Daily ? 400 : 3700;
+        // Never less than 90 days, and at most 400 with a daily full or 3700 otherwise, so a long
         // yearly tier cannot make the simulation unbounded.
         return Math.Clamp(daily, 90, horizon);
     }
@@ -207,9 +207,9 @@ public static class HistoryStorageEstimator
     {
         bool Fits (int months)
         {
-            // Every probe simulates a monthly full cadence with incrementals and no yearly tier,
+            // Every probe simulates a changing cadence with incrementals and no yearly tier,
             // whatever cadence and strategy the caller uses.
-            var estimate = Estimate(rules with { KeepMonthly = months, KeepYearly = 0 }, FullBackupCadence.EveryMonth, BackupStrategy.Incremental, fullBytes, changeBytes, today);
+            var estimate = Estimate(rules with { KeepMonthly = months, KeepYearly = 0 }, FullBackupCadence.Changing, BackupStrategy.Incremental, fullBytes, changeBytes, today);
             return estimate.PeakBytes <= availableBytes;
         }
 
