@@ -2245,7 +2245,8 @@ public partial class ManageOneBackupControl : BaseControl
                                                  MelsaRa.DiskImage.Resources.Properties.Resources.BackupMaintenance_Move_Title,
                                                  (progress, token) => backupSet.MoveAllBackupFiles(newFolder,
                                                                                                    progress: progress,
-                                                                                                   token: token));
+                                                                                                   token: token),
+                                                 folder: backupSet.TargetFolder);
         switch(result)
         {
             case BackupSet.MoveResult.Cancelled:
@@ -2527,7 +2528,8 @@ public partial class ManageOneBackupControl : BaseControl
         var setBeingDeleted = BackupSet;
         var result = BackupMaintenanceDialog.Run(Window.GetWindow(this),
                                                  Res.BackupMaintenance_Delete_Title,
-                                                 (progress, token) => BackupSetDeletion.Delete(deletionRequestForTask, setBeingDeleted, progress, token));
+                                                 (progress, token) => BackupSetDeletion.Delete(deletionRequestForTask, setBeingDeleted, progress, token),
+                                                 folder: setBeingDeleted.TargetFolder);
         if(result == BackupMaintenanceResult.FolderMissing)
         {
             if(MessageBoxEx.Show(setBeingDeleted.LastDeletionFailure ?? Res.ManageOneBackup_Version_Offline,
@@ -2541,7 +2543,8 @@ public partial class ManageOneBackupControl : BaseControl
             deletionRequestForTask.ForgetVersionsInMissingFolders = true;
             result = BackupMaintenanceDialog.Run(Window.GetWindow(this),
                                                  Res.BackupMaintenance_Delete_Title,
-                                                 (progress, token) => BackupSetDeletion.Delete(deletionRequestForTask, setBeingDeleted, progress, token));
+                                                 (progress, token) => BackupSetDeletion.Delete(deletionRequestForTask, setBeingDeleted, progress, token),
+                                                 folder: setBeingDeleted.TargetFolder);
         }
         // A stopped deletion may have removed part of the files, so the page reloads.
         if(result == BackupMaintenanceResult.Cancelled)

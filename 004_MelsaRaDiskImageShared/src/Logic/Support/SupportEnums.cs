@@ -40,7 +40,7 @@ namespace MelsaRa.DiskImage.Shared.Recovery
 
     public enum FortressModeUpdateReason { None, LicenseChanged, Content, Upgrade, VersionUnknown, License = LicenseChanged, VersionNotKnownToHelper = VersionUnknown }
 
-    public enum StartupMediaType { Unknown, Usb, Iso, USB = Usb, ISO = Iso }
+    public enum StartupMediaType { Unknown, Usb, Iso }
 }
 
 namespace MelsaRa.DiskImage.Shared.Report

@@ -2,6 +2,7 @@ using System.Runtime.ExceptionServices;
 using System.Windows;
 using System.Windows.Controls;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
+using MelsaRa.Shared.Lib.Base.Support;
 using SharedResources = MelsaRa.Shared.Lib.UI.Properties.Resources;
 
 namespace MelsaRa.DiskImage.Shared.ViewModel.BackupHeatmap
@@ -13,7 +14,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel.BackupHeatmap
     public static class BackupMaintenanceDialog
     {
         public static T Run<T>(Window owner, string title, Func<IProgress<BackupMaintenanceProgress>, CancellationToken, T> work,
-            bool showExplorerButtonOnFailure = true)
+            bool showExplorerButtonOnFailure = true, string folder = null)
         {
             using var cts = new CancellationTokenSource();
             var text = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
@@ -38,6 +39,11 @@ namespace MelsaRa.DiskImage.Shared.ViewModel.BackupHeatmap
             bool finished = false;
             void RequestCancel()
             {
+                if (finished)
+                {
+                    window.Close();
+                    return;
+                }
                 cts.Cancel();
                 cancel.IsEnabled = false;
                 text.Text = Properties.Resources.BackupMaintenance_Cancelling;
@@ -73,7 +79,18 @@ namespace MelsaRa.DiskImage.Shared.ViewModel.BackupHeatmap
                     error = ExceptionDispatchInfo.Capture(ex);
                 }
                 finished = true;
-                window.Close();
+                if (error == null || !showExplorerButtonOnFailure || string.IsNullOrEmpty(folder))
+                {
+                    window.Close();
+                    return;
+                }
+                // On failure the window stays open with the error and a button that shows the folder in Explorer.
+                text.Text = error.SourceException.Message;
+                cancel.Content = SharedResources.Button_Close;
+                cancel.IsEnabled = true;
+                var explorer = new Button { Content = Properties.Resources.ReportDialog_Action_OpenBackupLocation, Padding = new Thickness(8, 0, 8, 0), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0) };
+                explorer.Click += (_, _) => BrowseFolder.Open(folder);
+                panel.Children.Insert(2, explorer);
             };
             window.ShowDialog();
 

@@ -382,7 +382,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
                     deleteBackupDialog.WhatShallBeDeleted,
                     backupSetVm.BackupSet,
                     progress,
-                    token));
+                    token),
+                folder: backupSetVm.BackupSet.TargetFolder);
 
             BackupMaintenanceResult result = RunDelete();
 
@@ -452,7 +453,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups.Controls
             BackupSet.MoveResult moveResult = BackupMaintenanceDialog.Run(
                 Window.GetWindow(this),
                 DiskImageResources.BackupMaintenance_Move_Title,
-                (progress, token) => backupSetVm.BackupSet.MoveAllBackupFiles(folder, progress: progress, token: token));
+                (progress, token) => backupSetVm.BackupSet.MoveAllBackupFiles(folder, progress: progress, token: token),
+                folder: backupSetVm.BackupSet.TargetFolder);
 
             switch (moveResult)
             {

@@ -94,7 +94,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery.Services
         private static bool IsRecordedIsoMissing(StartupMediaState state)
         {
             // USB and Unknown targets are never reported missing.
-            if (state.MediaType != StartupMediaType.ISO)
+            if (state.MediaType != StartupMediaType.Iso)
             {
                 return false;
             }

@@ -99,8 +99,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Recovery.Services
             // Media type matching is case-sensitive; any other value, or none, maps to Unknown.
             return raw switch
             {
-                "USB" => StartupMediaType.USB,
-                "ISO" => StartupMediaType.ISO,
+                "USB" => StartupMediaType.Usb,
+                "ISO" => StartupMediaType.Iso,
                 _ => StartupMediaType.Unknown,
             };
         }
