@@ -9,8 +9,7 @@ namespace MelsaRa.DiskImage.EAL.Lib
     {
         internal enum NETRESOURCEType : uint
         {
-            RESOURCETYPE_ANY = 0x0,
-            RESOURCETYPE_DISK = 0x1
+            RESOURCETYPE_ANY = 0x0
         }
 
         internal enum CONNECT : uint

@@ -37,12 +37,8 @@ public sealed class VirtualDiskTargetOnSourceDiskException : IOException
         : base($"'{targetPath}' lies on PhysicalDrive{sourceDriveNumber}, the disk being imaged.")
     {
         TargetPath = targetPath;
-        SourceDriveNumber = sourceDriveNumber;
     }
 
     /// <summary>The refused target file.</summary>
     public string TargetPath { get; }
-
-    /// <summary>Number of the source disk.</summary>
-    public int SourceDriveNumber { get; }
 }

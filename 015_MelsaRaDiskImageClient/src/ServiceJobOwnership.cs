@@ -36,7 +36,7 @@ public static class ServiceJobOwnership
 
     /// <summary>
     /// Whether this is a backup started by the service for a definition, with
-    /// no application context here, that is still queued, running, or
+    /// no application context here, that is still preparing, running, or
     /// copying its second copy (<see cref="IsCopying"/>).
     /// </summary>
     public static bool IsServiceInitiatedRunInProgress(EngineJob job)
@@ -51,7 +51,7 @@ public static class ServiceJobOwnership
 
     /// <summary>
     /// Whether the snapshot is a backup, restore, or clone of any provenance
-    /// that is still queued or running.
+    /// that is still preparing or running.
     /// </summary>
     public static bool IsImagingJobInProgress(EngineJob job)
     {
@@ -70,7 +70,7 @@ public static class ServiceJobOwnership
     /// </summary>
     public static EngineJob? FindBlockingImagingJob(IEnumerable<EngineJob> jobs)
     {
-        // Example: a queued job started at 10:00 loses to a running one started at 10:05.
+        // Example: a preparing job started at 10:00 loses to a running one started at 10:05.
         // Returns null when nothing is in progress.
         return jobs.Where(IsImagingJobInProgress)
             .OrderBy(j => j.State == EngineJobState.Running ? 0 : 1)

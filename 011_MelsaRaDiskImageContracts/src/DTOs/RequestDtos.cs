@@ -8,8 +8,7 @@ public enum BackupImageFormat
     /// <summary>The engine's own image file (.omg).</summary>
     Omg,
     Vhd,
-    Vhdx,
-    VirtualDiskVdi
+    Vhdx
 }
 
 public enum CloneImageType

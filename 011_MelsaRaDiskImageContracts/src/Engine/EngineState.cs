@@ -58,10 +58,6 @@ public sealed class EngineJob
     public FullBackupReason? FullBackupReason { get; set; }
     public bool CompletedWithWarnings { get; set; }
     public IReadOnlyList<string>? Warnings { get; set; }
-    /// <summary>
-    /// The job's end waits for a restart of the machine; the UI reads it as not finished by the job itself.
-    /// </summary>
-    public bool RestartDeferred { get; set; }
 }
 
 /// <summary>

@@ -54,9 +54,7 @@ public enum BackupImageType
     Sector,
     UsedSectors,
     DifferentialUsedSectors,
-    DifferentialAllSectors,
-    DirectFile,
-    DirectFileFat
+    DifferentialAllSectors
 }
 
 public enum BackupStrategyKind

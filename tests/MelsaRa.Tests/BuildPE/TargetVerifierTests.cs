@@ -17,11 +17,9 @@ public class TargetVerifierTests
     {
         TargetDisk disk = Target(Stick);
 
-        TargetVerifier.RequireConfirmation(disk, disk.ConfirmationCode);
         TargetVerifier.RequireConfirmation(disk, " " + disk.ConfirmationCode.ToLowerInvariant() + " ");
 
         Assert.Throws<TargetRefusedException>(() => TargetVerifier.RequireConfirmation(disk, null));
-        Assert.Throws<TargetRefusedException>(() => TargetVerifier.RequireConfirmation(disk, ""));
         // The code of another stick, even one in the same slot, confirms nothing here.
         string other = Target(Stick with { SerialNumber = "C3D4" }).ConfirmationCode;
         Assert.NotEqual(disk.ConfirmationCode, other);

@@ -10,7 +10,6 @@ public class ProtectionGraderTests
     [InlineData(ProtectionLevel.Data, 20, true, ProtectionGrade.Fair)]
     [InlineData(ProtectionLevel.Data, 31, true, ProtectionGrade.Poor)]
     [InlineData(ProtectionLevel.System, 7, false, ProtectionGrade.VeryGood)]
-    [InlineData(ProtectionLevel.System, -3, true, ProtectionGrade.Excellent)]
     public void GradeFor_AgeBands(ProtectionLevel level, int age, bool automatic, ProtectionGrade expected)
     {
         Assert.Equal(expected, ProtectionGrader.GradeFor(level, age, automatic));

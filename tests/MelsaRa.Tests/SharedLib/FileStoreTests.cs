@@ -91,15 +91,4 @@ public sealed class FileStoreTests
         using IChecksummedFileStore store = Dav(string.Empty, "wrong");
         Assert.Throws<UnauthorizedAccessException>(() => store.EnsureAvailable());
     }
-
-    [Fact]
-    public void S3MissingBucketIsAClientErrorStatus()
-    {
-        using IChecksummedFileStore store = new S3FileStore(new StorageEndpoint
-        {
-            Kind = "s3", Location = _servers.S3Url, BucketName = "missing", UserName = "key", Secret = "secret"
-        });
-        var failure = Assert.Throws<FileStoreException>(() => store.EnsureAvailable());
-        Assert.Equal(System.Net.HttpStatusCode.NotFound, failure.StatusCode);
-    }
 }

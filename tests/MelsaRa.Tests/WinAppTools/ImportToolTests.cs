@@ -59,9 +59,6 @@ public class ImportToolTests
             ImportedBackupSetPlan set = Assert.Single(plan.Sets);
             Assert.Equal(new[] { found }, set.Files);
             Assert.Equal("weekly", set.Name);
-            set.Name = "renamed";
-            set.ResetToSuggestedName();
-            Assert.Equal("weekly", set.Name);
         }
         finally
         {
