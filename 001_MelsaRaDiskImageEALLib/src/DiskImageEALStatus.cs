@@ -140,7 +140,6 @@ namespace MelsaRa.DiskImage.EAL.Lib
         /// </summary>
         public enum ExitCodes : uint
         {
-            Success = 0,
             AccessDenied = 5,
             BadNetName = 67,
             InvalidPassword = 86,

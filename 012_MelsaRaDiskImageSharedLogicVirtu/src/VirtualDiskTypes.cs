@@ -88,7 +88,6 @@ internal sealed class Win32InternalAttachment : IDisposable
     {
         FilePath = filePath;
         PhysicalPath = physicalPath;
-        ReadOnly = readOnly;
         _handle = handle;
     }
 
@@ -97,9 +96,6 @@ internal sealed class Win32InternalAttachment : IDisposable
 
     /// <summary>\\.\PhysicalDriveN path of the attached disk.</summary>
     public string PhysicalPath { get; }
-
-    /// <summary>True when attached without write access.</summary>
-    public bool ReadOnly { get; }
 
     /// <summary>Detaches the disk and closes the handle; a failed detach throws after the handle is closed.</summary>
     public void Dispose()
