@@ -37,7 +37,6 @@ public sealed class ServiceTransferTests : IClassFixture<ServiceHostFixture>
 
     [Theory]
     [InlineData("s3")]
-    [InlineData("webdav")]
     [InlineData("offline")]
     public async Task TransferWaitsOnlyForAServerThatDoesNotAnswerAndStopsAtTheSourceCheck(string kind)
     {

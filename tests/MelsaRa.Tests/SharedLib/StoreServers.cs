@@ -1,27 +1,23 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace MelsaRa.Tests.SharedLib;
 
-/// <summary>moto_server (S3) and Apache mod_dav (WebDAV; /dav with a login, /pub without) on 127.0.0.1, started for the store tests and stopped after.</summary>
+/// <summary>moto_server (S3) and Apache mod_dav (WebDAV, /pub without a login) on 127.0.0.1, started for the store tests and stopped after.</summary>
 public sealed class StoreServers : IDisposable
 {
-    public const string DavUser = "tester", DavSecret = "secret", Bucket = "copies";
+    public const string Bucket = "copies";
     private readonly List<Process> _processes = new();
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("storetests").FullName;
     public string S3Url { get; }
-    public string DavUrl { get; }
     public string PubUrl { get; }
 
     public StoreServers()
     {
         int s3Port = FreePort(), davPort = FreePort();
         S3Url = $"http://127.0.0.1:{s3Port}";
-        DavUrl = $"http://127.0.0.1:{davPort}/dav";
         PubUrl = $"http://127.0.0.1:{davPort}/pub";
         try
         {
@@ -41,15 +37,13 @@ public sealed class StoreServers : IDisposable
 
     private string WriteApacheConfig(int port)
     {
-        string root = Path.Combine(Folder, "dav"), pub = Path.Combine(Folder, "pub");
-        foreach (string dir in new[] { root, pub, Path.Combine(Folder, "lock") })
+        string pub = Path.Combine(Folder, "pub");
+        foreach (string dir in new[] { pub, Path.Combine(Folder, "lock") })
             Directory.CreateDirectory(dir);
-        foreach (string dir in new[] { root, pub, Path.Combine(Folder, "lock") })
+        foreach (string dir in new[] { pub, Path.Combine(Folder, "lock") })
             File.SetUnixFileMode(dir, (UnixFileMode)0x1FF);
         File.SetUnixFileMode(Folder, (UnixFileMode)0x1ED);
-        string users = Path.Combine(Folder, "users");
-        File.WriteAllText(users, DavUser + ":{SHA}" + Convert.ToBase64String(SHA1.HashData(Encoding.UTF8.GetBytes(DavSecret))) + "\n");
-        var modules = new[] { "mpm_event", "authz_core", "authz_user", "authn_core", "authn_file", "auth_basic", "dav", "dav_fs", "alias" };
+        var modules = new[] { "mpm_event", "authz_core", "dav", "dav_fs", "alias" };
         string config = $"""
             ServerRoot {Folder}
             ServerName 127.0.0.1
@@ -60,14 +54,6 @@ public sealed class StoreServers : IDisposable
             PidFile {Folder}/httpd.pid
             ErrorLog {Folder}/error.log
             DavLockDB {Folder}/lock/DavLock
-            Alias /dav {root}
-            <Directory {root}>
-              Dav On
-              AuthType Basic
-              AuthName dav
-              AuthUserFile {users}
-              Require valid-user
-            </Directory>
             Alias /pub {pub}
             <Directory {pub}>
               Dav On

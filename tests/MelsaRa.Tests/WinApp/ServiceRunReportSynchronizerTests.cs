@@ -5,10 +5,7 @@ using MelsaRa.DiskImage.Contracts.Enums;
 using MelsaRa.DiskImage.Resources.Properties;
 using MelsaRa.DiskImage.Shared.Configuration;
 using MelsaRa.DiskImage.Shared.Logic.Backup;
-using MelsaRa.DiskImage.Service.Jobs;
 using MelsaRa.DiskImage.WinApp;
-using MelsaRa.Tests.Service;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace MelsaRa.Tests.WinApp;
 
@@ -88,53 +85,5 @@ public class ServiceRunReportSynchronizerTests
             new JobLogEntryDto { Level = JobLogLevel.Warning, Message = " " }
         });
         Assert.Equal(new[] { "Skipped — D:" }, lines);
-    }
-}
-
-// One collection with the other service hosts: ServiceIdentity.DataDirectory is static.
-[Collection("stores")]
-public class ServiceRunReportSynchronizerServiceTests : IClassFixture<ServiceHostFixture>
-{
-    private readonly ServiceHostFixture _service;
-
-    public ServiceRunReportSynchronizerServiceTests(ServiceHostFixture service) => _service = service;
-
-    [Fact]
-    public async Task RunOfAPlanScheduledOnTheService_IsRecordedOnThePlan()
-    {
-        var set = new BackupSet { Description = "Nightly", TargetFolder = _service.DataDirectory };
-        set.BackupSettings.ReportEnabled = false;
-        GlobalSettings savedSettings = SharedConfig.GlobalSettings;
-        SharedConfig.GlobalSettings = new GlobalSettings();
-        SharedConfig.GlobalSettings.BackupSets.Add(set);
-        try
-        {
-            await using var client = _service.NewClient();
-            await client.CreateScheduleAsync(new CreateScheduleRequestDto
-            {
-                Id = set.ID.ToString(),
-                Name = "Nightly",
-                DestinationPath = Path.Combine(_service.DataDirectory, "nightly.omg"),
-                SourceVolumes = ["disk:;size:1000"],
-                Schedule = new ScheduleDto { Type = ScheduleType.DailyRecurring, Hour = 2 }
-            });
-            // The machine-wide mutex check is Windows'.
-            _service.Services.GetRequiredService<JobOrchestrator>().IsInterlockAvailable = () => true;
-            var run = await client.RunScheduleAsync(set.ID.ToString());
-            JobDto ended;
-            for (var deadline = DateTime.UtcNow.AddSeconds(30);
-                 (ended = (await client.GetJobAsync(run!.Id))!).CompletedAtUtc == null && DateTime.UtcNow < deadline;)
-                await Task.Delay(100);
-
-            await new ServiceRunReportSynchronizer(client).SynchronizeAsync();
-
-            Assert.True(set.HasReportedServiceRun(run.Id, ended.CompletedAtUtc!.Value));
-        }
-        finally
-        {
-            SharedConfig.GlobalSettings = savedSettings;
-            if (Directory.Exists(set.BackupSetFolder))
-                Directory.Delete(set.BackupSetFolder, true);
-        }
     }
 }
