@@ -8,7 +8,7 @@ namespace MelsaRa.DiskImage.Shared.Configuration
 {
     /// <summary>
     /// The loaded settings of the running application and where it keeps them: installed, portable
-    /// (settings next to the program), or in the recovery environment (Fortress Mode, BlueCon), where
+    /// (settings next to the program), or in the recovery environment (Fortress Mode or a rescue environment), where
     /// the settings of the offline Windows system are used.
     /// </summary>
     public static class SharedConfig

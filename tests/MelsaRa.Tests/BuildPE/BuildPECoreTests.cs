@@ -13,7 +13,7 @@ public class BuildPECoreTests
         var licences = new List<OOLicense>
         {
             new() { Product = "DiskImage", Version = "20", SubKey = @"Licence\Data", User = "ANNA", Company = "ACME & CO", SerialNo = "ABCX-1234" },
-            new() { Product = "BlueCon", Version = "21", User = "BEN", Company = "", SerialNo = "XYZ" },
+            new() { Product = "Salvo", Version = "21", User = "BEN", Company = "", SerialNo = "XYZ" },
         };
 
         RegMan.WriteCFG(cfg, licences);
