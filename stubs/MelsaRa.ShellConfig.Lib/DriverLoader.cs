@@ -1,4 +1,4 @@
-// Stand-in for the maker's MelsaRa.ShellConfig.Lib (not available): the devices of this system by class, and loading drivers with drvload/pnputil.
+// Stand-in for the maker's MelsaRa.ShellConfig.Lib (not available): the devices of this system by class, and loading drivers with drvload.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -46,14 +46,14 @@ namespace MelsaRa.ShellConfig.Lib
             return LoadDriversFrom(DriverStore, true, false).Installed > 0;
         }
 
-        /// <summary>Loads every INF in the folder with drvload, or installs them with pnputil.</summary>
+        /// <summary>Loads every INF in the folder with drvload; no caller asks for pnputil.</summary>
         public static Result LoadDriversFrom(string folder, bool recursive, bool usePnpUtil)
         {
             var infs = Directory.GetFiles(folder, "*.inf", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             int installed = 0;
             foreach (string inf in infs)
             {
-                int exitCode = usePnpUtil ? Run("pnputil.exe", $"/add-driver \"{inf}\" /install") : Run("drvload.exe", $"\"{inf}\"");
+                int exitCode = Run("drvload.exe", $"\"{inf}\"");
                 Internals.Log?.Info($"Driver {inf}: exit code {exitCode}");
                 if (exitCode == 0)
                     installed++;

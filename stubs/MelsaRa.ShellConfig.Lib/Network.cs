@@ -22,17 +22,18 @@ namespace MelsaRa.ShellConfig.Lib
             public Configuration Configuration { get; init; }
         }
 
-        public List<NetworkDevice> NetworkDevices { get; } = new List<NetworkDevice>();
+        public List<NetworkDevice> NetworkDevices { get; private set; } = new List<NetworkDevice>();
 
+        /// <summary>Fills a new list and swaps it in, so the UI thread never reads a list being filled.</summary>
         protected override void Read()
         {
-            NetworkDevices.Clear();
+            var list = new List<NetworkDevice>();
             var configurations = Wmi(@"root\CIMV2", "SELECT Index, IPAddress, DHCPEnabled FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = TRUE")
                 .ToDictionary(c => (uint)c["Index"]);
             foreach (var adapter in Wmi(@"root\CIMV2", "SELECT Index, Name, MACAddress FROM Win32_NetworkAdapter WHERE PhysicalAdapter = TRUE"))
             {
                 configurations.TryGetValue((uint)adapter["Index"], out var config);
-                NetworkDevices.Add(new NetworkDevice
+                list.Add(new NetworkDevice
                 {
                     Name = adapter["Name"] as string,
                     MACAddress = adapter["MACAddress"] as string,
@@ -44,6 +45,7 @@ namespace MelsaRa.ShellConfig.Lib
                     }
                 });
             }
+            NetworkDevices = list;
         }
 
         /// <summary>Switches adapters without an address and without DHCP to DHCP.</summary>

@@ -18,9 +18,6 @@ namespace MelsaRa.License.ClientLib
     /// <summary>Loads the stored licence and validates it. No licence is ever accepted: there is no trial and no registration.</summary>
     public abstract class ClientLicense
     {
-        public const int ResultNoLicense = 0;
-        public const int ResultRejected = 1;
-
         protected ClientLicense(Guid productId, bool isFortressMode, bool isBlueCon)
         {
         }
@@ -46,7 +43,7 @@ namespace MelsaRa.License.ClientLib
             HasLicense = result != null;
             IsLicenseValid = result?.IsLicenseValid == true;
             IsTrial = result?.IsTrial == true;
-            LicenseResult = LicenseExists ? ResultRejected : ResultNoLicense;
+            LicenseResult = LicenseExists ? 1 : 0;
             Internals.Log?.Info($"License: stored={LicenseExists}, accepted={HasLicense}");
         }
 
@@ -64,7 +61,7 @@ namespace MelsaRa.License.ClientLib
         {
             SaveEncryptedLicense(string.Empty);
             LicenseExists = HasLicense = IsLicenseValid = IsTrial = false;
-            LicenseResult = ResultNoLicense;
+            LicenseResult = 0;
         }
 
         /// <summary>Activation needs the maker's licence server; the stand-in refuses every serial number.</summary>

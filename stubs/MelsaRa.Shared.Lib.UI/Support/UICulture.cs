@@ -9,7 +9,6 @@ namespace MelsaRa.Shared.Lib.UI.Support
         public sealed class LangCode
         {
             public CultureInfo CurrentUICulture { get; internal set; } = CultureInfo.CurrentUICulture;
-            public CultureInfo CurrentCulture { get; internal set; } = CultureInfo.CurrentCulture;
         }
 
         public static LangCode CurrentLangCode { get; } = new LangCode();
@@ -25,7 +24,6 @@ namespace MelsaRa.Shared.Lib.UI.Support
             CultureInfo.DefaultThreadCurrentUICulture = info;
             CultureInfo.DefaultThreadCurrentCulture = info;
             CurrentLangCode.CurrentUICulture = info;
-            CurrentLangCode.CurrentCulture = info;
         }
 
         private static CultureInfo TryGet(string name)

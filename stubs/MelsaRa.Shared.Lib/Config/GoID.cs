@@ -16,12 +16,12 @@ namespace MelsaRa.Shared.Lib.Base.Config
 
         private const string RedirectUri = "https://www.melsara.com/goid/";
 
-        public static int BaseID { get; private set; }
+        private static int _baseId;
 
-        public static void SetBaseID(int baseId) => BaseID = baseId;
+        public static void SetBaseID(int baseId) => _baseId = baseId;
 
-        public static string GetUri(Page page, string query = null)
-            => $"{RedirectUri}?id={BaseID + (int)page}" + (string.IsNullOrEmpty(query) ? string.Empty : "&" + query);
+        private static string GetUri(Page page, string query = null)
+            => $"{RedirectUri}?id={_baseId + (int)page}" + (string.IsNullOrEmpty(query) ? string.Empty : "&" + query);
 
         public static bool Open(Page page) => Browser.OpenURI(GetUri(page));
 

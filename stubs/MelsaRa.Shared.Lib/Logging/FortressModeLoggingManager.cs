@@ -12,7 +12,6 @@ namespace MelsaRa.Shared.Lib.Base.Logging
         {
             /// <summary>The folder the logs are written to; null when no writable folder was found.</summary>
             public string ValidatedPath { get; init; }
-            public string OriginalPath { get; init; }
         }
 
         private static string _originalPath;
@@ -33,7 +32,7 @@ namespace MelsaRa.Shared.Lib.Base.Logging
                     break;
                 }
             }
-            return new InitializationResult { ValidatedPath = _loggingPath, OriginalPath = startupPath };
+            return new InitializationResult { ValidatedPath = _loggingPath };
         }
 
         public static void LogInitialization()

@@ -40,25 +40,19 @@ namespace MelsaRa.Shared.Lib.Base.Settings
         [XmlIgnore]
         public SettingsTypeEnum SettingsType { get; private set; }
 
-        /// <summary>The folder a settings file of the given kind lives in: per user or for all users, under company and product.</summary>
-        public static string GetSettingsFolder(SettingsTypeEnum settingsType)
+        /// <summary>The file this settings object is loaded from and saved to: per user or for all users, under company and product.</summary>
+        public virtual string GetConfigFilename()
         {
             Assembly entry = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
             string company = entry.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company;
             string product = entry.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? entry.GetName().Name;
-            string root = Environment.GetFolderPath(settingsType == SettingsTypeEnum.User
+            string root = Environment.GetFolderPath(SettingsType == SettingsTypeEnum.User
                 ? Environment.SpecialFolder.ApplicationData
                 : Environment.SpecialFolder.CommonApplicationData);
             string folder = string.IsNullOrEmpty(company) ? Path.Combine(root, product) : Path.Combine(root, company, product);
-            return settingsType == SettingsTypeEnum.Data ? Path.Combine(folder, "Data") : folder;
-        }
-
-        /// <summary>The file this settings object is loaded from and saved to.</summary>
-        public virtual string GetConfigFilename()
-        {
-            string baseName = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Name;
-            return Path.Combine(GetSettingsFolder(SettingsType),
-                baseName + (SettingsType == SettingsTypeEnum.Global ? "_global" : string.Empty) + ".cfg");
+            if (SettingsType == SettingsTypeEnum.Data)
+                folder = Path.Combine(folder, "Data");
+            return Path.Combine(folder, entry.GetName().Name + (SettingsType == SettingsTypeEnum.Global ? "_global" : string.Empty) + ".cfg");
         }
 
         /// <summary>Defaults for a missing or damaged file; null when the file cannot be read.</summary>

@@ -28,7 +28,7 @@ namespace MelsaRa.ShellConfig.Lib.TargetSystem
         private const int KEY_READ = 0x20019;
 
         /// <summary>The installation in the Windows folder, null when the folder holds none.</summary>
-        public static WindowsSystem FromFolder(string windowsFolder)
+        internal static WindowsSystem FromFolder(string windowsFolder)
         {
             string config = Path.Combine(windowsFolder, "System32", "config");
             if (!File.Exists(Path.Combine(config, "SYSTEM")) || !File.Exists(Path.Combine(config, "SOFTWARE")))
@@ -65,11 +65,12 @@ namespace MelsaRa.ShellConfig.Lib.TargetSystem
     /// <summary>Finds the Windows installations on the fixed drives other than the running system's.</summary>
     public class WindowsInstallations : Base
     {
-        public List<WindowsSystem> WindowsList { get; } = new List<WindowsSystem>();
+        public List<WindowsSystem> WindowsList { get; private set; } = new List<WindowsSystem>();
 
+        /// <summary>Fills a new list and swaps it in, so the UI thread never reads a list being filled.</summary>
         protected override void Read()
         {
-            WindowsList.Clear();
+            var list = new List<WindowsSystem>();
             string running = Path.GetPathRoot(Environment.SystemDirectory);
             foreach (var drive in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady))
             {
@@ -77,8 +78,9 @@ namespace MelsaRa.ShellConfig.Lib.TargetSystem
                     continue;
                 var windows = WindowsSystem.FromFolder(Path.Combine(drive.Name, "Windows"));
                 if (windows != null)
-                    WindowsList.Add(windows);
+                    list.Add(windows);
             }
+            WindowsList = list;
         }
 
         public override bool Automate() => false;
