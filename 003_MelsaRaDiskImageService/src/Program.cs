@@ -64,13 +64,20 @@ public static class Program
         services.AddSingleton<IDestinationMonitor>(sp => new DestinationMonitor(sp.GetRequiredService<ILogger<DestinationMonitor>>(),
             sp.GetRequiredService<IRemoteStoreFactory>(),
             sp.GetRequiredService<ServiceCredentialManager>().TryConnectWithStoredCredentials));
-        services.AddSingleton(sp => new JobOrchestrator(
-            sp.GetRequiredService<IJobManager>(), sp.GetRequiredService<IBackupExecutor>(),
-            sp.GetRequiredService<IRestoreExecutor>(), sp.GetRequiredService<ICloneExecutor>(),
-            sp.GetRequiredService<IValidateExecutor>(), sp.GetRequiredService<ITransferExecutor>(),
-            sp.GetRequiredService<IDestinationMonitor>(), sp.GetRequiredService<IJobLogStore>(),
-            sp.GetRequiredService<ILogger<JobOrchestrator>>(), sp.GetRequiredService<IRetentionJournal>(),
-            sp.GetRequiredService<ISecondCopyMirror>(), sp.GetRequiredService<IScheduleStore>()));
+        services.AddSingleton(sp =>
+        {
+            var orchestrator = new JobOrchestrator(
+                sp.GetRequiredService<IJobManager>(), sp.GetRequiredService<IBackupExecutor>(),
+                sp.GetRequiredService<IRestoreExecutor>(), sp.GetRequiredService<ICloneExecutor>(),
+                sp.GetRequiredService<IValidateExecutor>(), sp.GetRequiredService<ITransferExecutor>(),
+                sp.GetRequiredService<IDestinationMonitor>(), sp.GetRequiredService<IJobLogStore>(),
+                sp.GetRequiredService<ILogger<JobOrchestrator>>(), sp.GetRequiredService<IRetentionJournal>(),
+                sp.GetRequiredService<ISecondCopyMirror>(), sp.GetRequiredService<IScheduleStore>());
+            // Running jobs are marked stopped by the service once the service starts stopping, before the
+            // hosted services stop and cancel the tokens the runs are linked to.
+            sp.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(orchestrator.Dispose);
+            return orchestrator;
+        });
         services.AddSingleton<EmailNotifier>();
         services.AddSingleton<IRequestDispatcher, RequestDispatcher>();
 

@@ -13,6 +13,7 @@
 #include <time.h>
 #include <dirent.h>
 #include <sys/stat.h>
+#include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
 #define FAIL ((int)0xC0000001u)
@@ -274,7 +275,7 @@ EXPORT int CompareImageDriveWithDrive(obj *image, obj *drive) { return strcmp(im
 /* ---------------------------------------------------------------- container files */
 
 typedef struct {
-    char kind[16], comment[1024], parent[1024], id[64], date[64], password[32];
+    char kind[16], comment[1024], parent[1024], id[64], date[64], password[32], user[256], computer[256];
     int type, encryption, compression, count;
     obj *objects, *ignored, *criteria;
     long data; /* file offset of the first object's bytes */
@@ -300,7 +301,7 @@ static int read_header(FILE *f, header_t *h)
         if (!value) return 0;
         *value++ = 0;
 #define TEXT(key) if (!strcmp(line, #key)) snprintf(h->key, sizeof h->key, "%s", value);
-        TEXT(kind) TEXT(comment) TEXT(parent) TEXT(id) TEXT(date) TEXT(password)
+        TEXT(kind) TEXT(comment) TEXT(parent) TEXT(id) TEXT(date) TEXT(password) TEXT(user) TEXT(computer)
         if (!strcmp(line, "type")) h->type = atoi(value);
         if (!strcmp(line, "encryption")) h->encryption = atoi(value);
         if (!strcmp(line, "compression")) h->compression = atoi(value);
@@ -350,17 +351,19 @@ static int write_container(const wchar *filename, const char *kind, obj *sources
     char *path = u8(filename), *text = u8(comment), *user = getenv("USER");
     struct stat st;
     int rc = 0;
-    if (stat(path, &st) == 0 && !ask(callback, part == 7001 ? 7251 : 25251, path)) rc = set_error(0xC, "the target file exists", path);
+    if (!sources->count) rc = set_error(0x1, "no source objects were given", path);
+    else if (stat(path, &st) == 0 && !ask(callback, part == 7001 ? 7251 : 25251, path)) rc = set_error(0xC, "the target file exists", path);
     FILE *out = rc ? NULL : fopen(path, "wb");
     if (!rc && !out) rc = set_error(0xC, "cannot create the target file", path);
     if (!rc) {
         time_t t = time(NULL);
-        char date[64];
+        char date[64], host[256] = "";
         strftime(date, sizeof date, "%Y-%m-%dT%H:%M:%S", localtime(&t));
-        fprintf(out, "OODIEAL-STAND-IN 1\nkind=%s\ncomment=%s\nparent=%s\nid={%08X-0000-4000-8000-%012llX}\ndate=%s\nuser=%s\n"
+        gethostname(host, sizeof host - 1);
+        fprintf(out, "OODIEAL-STAND-IN 1\nkind=%s\ncomment=%s\nparent=%s\nid={%08X-0000-4000-8000-%012llX}\ndate=%s\nuser=%s\ncomputer=%s\n"
                      "type=%d\ncompression=%d\nencryption=%d\npassword=%llx\n",
                 kind, text, parent ? parent : "", (unsigned)t, (unsigned long long)(fnv(t, path, strlen(path)) & 0xFFFFFFFFFFFFull), date,
-                user ? user : "", type, compression, encryption, (unsigned long long)password_hash(password));
+                user ? user : "", host, type, compression, encryption, (unsigned long long)password_hash(password));
         for (size_t i = 0; g_ignored && i < g_ignored->count; i++) fprintf(out, "ignored=%s\n", g_ignored->strings[i]);
         for (size_t i = 0; criteria && i < criteria->count; i++) fprintf(out, "criteria=%s\n", criteria->strings[i]);
         for (size_t i = 0; i < sources->count; i++)
@@ -379,7 +382,6 @@ static int write_container(const wchar *filename, const char *kind, obj *sources
         fprintf(out, "\ncheck=%016llx\n", (unsigned long long)hash);
         if (fclose(out) && !rc) rc = set_error(0xC, "cannot write the target file", path);
         report(status, 1004, 100, done, 0, 0, path);
-        if (!rc && !sources->count) set_error(0x1, "no source objects were given; the container is empty", path); /* reported silently */
     }
     free(path);
     free(text);
@@ -552,8 +554,8 @@ EXPORT obj *GetImageInformation(void *iface, const wchar *filename)
 
 #define HEADER(info) ((header_t *)((info) + 1))
 EXPORT int GetImageCreationDate(obj *i, wchar *b) { put16(b, 2048, HEADER(i)->date); return 0; }
-EXPORT int GetImageCreationUser(obj *i, wchar *b) { (void)i; put16(b, 2048, getenv("USER") ? getenv("USER") : ""); return 0; }
-EXPORT int GetImageCreationComputer(obj *i, wchar *b) { (void)i; char host[256] = ""; FILE *f = fopen("/etc/hostname", "r"); if (f) { if (fgets(host, sizeof host, f)) host[strcspn(host, "\n")] = 0; fclose(f); } put16(b, 2048, host); return 0; }
+EXPORT int GetImageCreationUser(obj *i, wchar *b) { put16(b, 2048, HEADER(i)->user); return 0; }
+EXPORT int GetImageCreationComputer(obj *i, wchar *b) { put16(b, 2048, HEADER(i)->computer); return 0; }
 EXPORT int GetImageComments(obj *i, wchar *b) { put16(b, 2048, HEADER(i)->comment); return 0; }
 EXPORT int GetImageID(obj *i, wchar *b) { put16(b, 2048, HEADER(i)->id); return 0; }
 EXPORT int IsIncrementalImage(obj *i) { return HEADER(i)->parent[0] != 0; }
@@ -565,6 +567,12 @@ EXPORT void *GetParentImageList(obj *i) { obj *l = new_strings(); if (HEADER(i)-
 EXPORT void *GetImageExcludedEntries(obj *i) { obj *l = new_strings(); for (size_t k = 0; k < HEADER(i)->ignored->count; k++) push_string(l, HEADER(i)->ignored->strings[k]); return l; }
 
 /* ---------------------------------------------------------------- file backup engine */
+
+/* A file backup's information is read from its container header, as an image's is. */
+EXPORT obj *GetBackupInformation(void *iface, const wchar *filename) { return GetImageInformation(iface, filename); }
+EXPORT int GetBackupCreationDate(obj *i, wchar *b) { return GetImageCreationDate(i, b); }
+EXPORT int IsIncrementalBackup(obj *i) { return IsIncrementalImage(i); }
+EXPORT void *GetParentBackupList(obj *i) { return GetParentImageList(i); }
 
 EXPORT obj *CreateBackupSet(const wchar *name) { (void)name; obj *set = new_list(); set->kind = LIST; set->volumes = new_strings(); set->regions = new_strings(); return set; }
 EXPORT void AddCriteriaToBackupSet(obj *set, obj *criteria) { for (size_t i = 0; i < criteria->count; i++) push_string(set->volumes, criteria->strings[i]); }

@@ -15,6 +15,9 @@ public sealed class EalHost : IHostedService
     private readonly ILogger<EalHost> _logger;
     private DiskImageEAL? _engine;
 
+    /// <summary>The registry key the engine reads its log settings from (SharedConfig.EngineLoggingRegKey in the app).</summary>
+    private const string EngineLoggingRegKey = @"SOFTWARE\ALRITRA\ALRITRA DiskImage Premium";
+
     public EalHost(ServiceState state, IEngineSettingsProvider settings, ILogger<EalHost> logger)
     {
         _state = state;
@@ -36,7 +39,7 @@ public sealed class EalHost : IHostedService
             string? logFile = _settings.IsEngineLoggingEnabled
                 ? Path.Combine(_settings.GlobalSettingsPath, "Logs", "engine.log")
                 : null;
-            _engine = new DiskImageEAL(logFile);
+            _engine = new DiskImageEAL(logFile, EngineLoggingRegKey);
             _state.EngineLoaded = _engine.IsInitialized;
             _logger.LogInformation("Imaging engine initialised");
         }

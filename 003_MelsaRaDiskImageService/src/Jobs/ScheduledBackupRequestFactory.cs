@@ -124,7 +124,7 @@ public static class ScheduledBackupRequestFactory
 
       // forceFull is always false here because a forced Full is never left undecided, so
       // re-resolving applies the weekday rules and the chain on the connected share.
-      var chain = ResolveChain(definition, runUtc, forceFull: false, failedRunFileNames, logger);
+      var chain = ResolveChain(definition, runUtc, forceFull: false, failedRunFileNames, logger, connected: true);
       // Only the three chain fields change; DestinationPath keeps the value from Create, which the
       // folder check above ties to this definition.
       request.Incremental = chain.Chained;
@@ -141,7 +141,8 @@ public static class ScheduledBackupRequestFactory
       DateTime runUtc,
       bool forceFull,
       IReadOnlyCollection<string>? failedRunFileNames,
-      ILogger? logger)
+      ILogger? logger,
+      bool connected = false)
    {
       var isVirtualDisk = IsVirtualDisk(definition);
       // A virtual-disk backup skips the weekday table entirely and is always Full, whatever the
@@ -169,7 +170,13 @@ public static class ScheduledBackupRequestFactory
       var chained = strategy != BackupStrategyKind.Full && resolved.BaseImagePath is not null;
       // The reason is null exactly when the run is chained. Otherwise virtual-disk takes
       // precedence over forceFull, and only when neither applies is the resolver's own reason
-      // used.
+      // used - except that a UNC folder not seen before the share is connected leaves the chain
+      // to be decided after connecting.
+      var reason = !connected && !chained && strategy != BackupStrategyKind.Full
+         && resolved.FullBackupReason == FullBackupReason.DestinationUnreachable
+         && UncShareRoot.Of(definition.DestinationPath) is not null
+            ? FullBackupReason.DecidedAfterConnecting
+            : resolved.FullBackupReason;
       return new RunChain(
          DestinationPath: resolved.DestinationPath,
          BaseImagePath: resolved.BaseImagePath,
@@ -180,7 +187,7 @@ public static class ScheduledBackupRequestFactory
                ? FullBackupReason.VirtualDiskNonIncremental
                : forceFull
                   ? FullBackupReason.ForcedByUser
-                  : resolved.FullBackupReason);
+                  : reason);
    }
 
    /// <summary>

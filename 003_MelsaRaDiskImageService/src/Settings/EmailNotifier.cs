@@ -84,7 +84,7 @@ public sealed class EmailNotifier : IHostedService
     {
         _jobManager.JobReachedTerminalState += OnJobEnded;
         foreach (JobDto job in _jobManager.TakePendingResultMails())
-            OnJobEnded(job);
+            _ = Task.Run(() => NotifyAsync(job, stoppedByService: true));
         return Task.CompletedTask;
     }
 
@@ -96,14 +96,16 @@ public sealed class EmailNotifier : IHostedService
 
     private void OnJobEnded(JobDto job) => _ = Task.Run(() => NotifyAsync(job));
 
-    private async Task NotifyAsync(JobDto job)
+    /// <param name="stoppedByService">A run the service's stop cut off: its mail is sent as a failure, also when it ended
+    /// as cancelled.</param>
+    private async Task NotifyAsync(JobDto job, bool stoppedByService = false)
     {
         EmailNotificationSettingsDto settings;
         lock (_lock)
             settings = _stored.Settings;
-        bool failed = job.State == JobState.Failed;
+        bool failed = job.State == JobState.Failed || stoppedByService && job.State == JobState.Cancelled;
         if (!settings.Enabled || job.Type is not (JobType.Backup or JobType.Restore or JobType.Clone or JobType.Transfer)
-            || job.State == JobState.Cancelled || !failed && !settings.SendOnSuccess)
+            || !failed && (job.State == JobState.Cancelled || !settings.SendOnSuccess))
             return;
         BackupDefinitionDto? definition = job.DefinitionId is { } id
             ? await _scheduleStore.GetAsync(id).ConfigureAwait(false) : null;

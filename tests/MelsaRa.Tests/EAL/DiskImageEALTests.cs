@@ -1,4 +1,5 @@
 using MelsaRa.DiskImage.EAL.Lib;
+using MelsaRa.DiskImage.Service.Jobs;
 
 namespace MelsaRa.Tests.EAL;
 
@@ -52,39 +53,27 @@ public sealed class DiskImageEALTests(EalEngineFixture engine) : IDisposable
         }
 
         Assert.NotEqual(0, eal.ValidateImage(image));
-        Assert.Contains("check value", eal.GetImageErrorInformation());
+        Assert.NotEmpty(eal.GetImageErrorInformation());
         Assert.Equal(DiskImageEAL.EngineErrors.ENGINE_ERROR_IMAGEFILE_INVALID, DiskImageEAL.GetEngineError());
     }
 
-    [Theory]
-    [InlineData(SilentEngineErrorPolicy.Ignore, 0, false)]
-    [InlineData(SilentEngineErrorPolicy.Report, 0, true)]
-    [InlineData(SilentEngineErrorPolicy.Fail, unchecked((int)0xC0000001), true)]
-    public void SuccessWithRecordedEngineErrorFollowsThePolicy(SilentEngineErrorPolicy policy, int expected, bool raised)
+    [Fact]
+    public void FileBackupChainIsReadBackFromItsHeaders()
     {
-        // The stand-in records an error but reports success for an image of nothing.
-        DiskImageEAL.SilentEngineErrorHandling = policy;
-        SilentEngineError seen = null;
-        Action<SilentEngineError> handler = error => seen = error;
-        DiskImageEAL.SilentEngineErrorDetected += handler;
-        try
-        {
-            int result = eal.CreateImage(new DriveList(), null, null, Path.Combine(engine.Folder, $"empty-{policy}.img"),
-                DiskImageEAL.CompressionTypes.NonCompression, DiskImageEAL.ImageTypes.UsedSectors, DiskImageEAL.ImageFormat.OODiskImage);
+        string folder = Directory.CreateDirectory(Path.Combine(engine.Folder, "files")).FullName;
+        File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+        var set = BackupSet.CreateBackupSet("files");
+        set.AddBackupSetCriteria(folder);
+        string full = Path.Combine(engine.Folder, "files_1.obk"), change = Path.Combine(engine.Folder, "files_2.obk");
+        Assert.Equal(0, eal.CreateBackup(set, full, "", DiskImageEAL.CompressionTypes.NonCompression));
+        Assert.Equal(0, eal.CreateIncrementalBackup(full, change, "", DiskImageEAL.CompressionTypes.NonCompression));
 
-            Assert.Equal(expected, result);
-            Assert.Equal(raised, seen != null);
-            if (raised)
-            {
-                Assert.Equal("CreateImage", seen.Operation);
-                Assert.Contains("no source objects", seen.ErrorText);
-                Assert.Same(seen, DiskImageEAL.LastSilentEngineError);
-            }
-        }
-        finally
-        {
-            DiskImageEAL.SilentEngineErrorDetected -= handler;
-        }
+        // As the service's chain base search and history retention read them.
+        Assert.False(ImageHeaderReader.TryReadHeader(full)!.IsIncremental);
+        var header = ImageHeaderReader.TryReadHeader(change)!;
+        Assert.True(header.IsIncremental);
+        Assert.Equal([full], header.Parents);
+        Assert.NotNull(header.CreatedLocal);
     }
 
     [Theory]

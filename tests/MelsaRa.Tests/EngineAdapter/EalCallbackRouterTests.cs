@@ -61,7 +61,9 @@ public sealed class EalCallbackRouterTests(EalEngineFixture engine)
         var failure = Assert.Throws<EalRunException>(() => Router().RunBackup(Backup(destination), new Sink(), CancellationToken.None));
 
         Assert.NotEqual(0, failure.ResultCode);
-        Assert.Contains("cannot create the target file", failure.Message);
+        string engineText = engine.Eal.GetImageErrorInformation();
+        Assert.NotEmpty(engineText);
+        Assert.Contains(engineText, failure.Message);
     }
 
     [Fact]

@@ -15,6 +15,8 @@ public sealed class ServiceHostFixture : IAsyncLifetime
     public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "melsara-service-" + Guid.NewGuid().ToString("N"));
     private IHost? _host;
     public IServiceProvider Services => _host!.Services;
+    /// <summary>Registrations made after Program's own, e.g. an executor that stands in for Windows disks.</summary>
+    public Action<IServiceCollection>? Configure { get; init; }
 
     public DiskImageServiceClient NewClient() =>
         new(new NamedPipeTransport(PipeName, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(20)));
@@ -24,7 +26,7 @@ public sealed class ServiceHostFixture : IAsyncLifetime
         _host = DiskImage.Service.Program.CreateHostBuilder(
         [
             "--DataDirectory=" + DataDirectory, "--PipeName=" + PipeName, "--Logging:LogLevel:Default=Warning"
-        ]).Build();
+        ]).ConfigureServices(services => Configure?.Invoke(services)).Build();
         await _host.StartAsync();
     }
 
@@ -136,5 +138,38 @@ public class ServicePipeTests : IClassFixture<ServiceHostFixture>
         Assert.Contains(job.Id, (await client.GetJobsAsync()).Jobs.Select(j => j.Id));
         Assert.Equal("JobNotCancellable", (await Assert.ThrowsAsync<DiskImageServiceException>(
             () => client.CancelJobAsync(job.Id))).ErrorCode);
+    }
+
+    private sealed class RunsUntilStopped : IBackupExecutor
+    {
+        public async Task<BackupExecutionOutcome> ExecuteAsync(string jobId, StartBackupRequestDto request, CancellationToken ct)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            return BackupExecutionOutcome.Completed;
+        }
+    }
+
+    [Fact]
+    public async Task ARunningBackupEndsStoppedByTheServiceWhenTheHostStops()
+    {
+        var service = new ServiceHostFixture { Configure = s => s.AddSingleton<IBackupExecutor, RunsUntilStopped>() };
+        await service.InitializeAsync();
+        var jobs = service.Services.GetRequiredService<IJobManager>();
+        JobDto job;
+        await using (var client = service.NewClient())
+        {
+            job = await client.StartBackupAsync(new StartBackupRequestDto
+            {
+                SourceVolumes = ["disk:;size:1000"], DestinationPath = Path.Combine(service.DataDirectory, "stopped.omg")
+            });
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); (await jobs.GetJobAsync(job.Id))!.State != JobState.Running && DateTime.UtcNow < deadline;)
+                await Task.Delay(50);
+        }
+
+        await service.DisposeAsync();
+
+        var stopped = (await jobs.GetJobAsync(job.Id))!;
+        Assert.Equal(JobState.Cancelled, stopped.State);
+        Assert.True(stopped.ResultMailPending);
     }
 }

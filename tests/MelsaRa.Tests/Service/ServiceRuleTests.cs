@@ -76,6 +76,25 @@ public class ServiceRuleTests : IDisposable
     }
 
     [Fact]
+    public void ScheduledRunToANetworkFolderNotSeenYetIsDecidedAfterConnecting()
+    {
+        BackupDefinitionDto Plan(string destination) => new()
+        {
+            Id = "plan", Name = "Nas", DestinationPath = destination, SourceVolumes = ["disk:;size:1"], Strategy = BackupStrategyKind.Incremental
+        };
+        var nas = Plan(@"\\nas\share\Backups");
+        var request = ScheduledBackupRequestFactory.Create(nas, null, null, false, [], [], NullLogger.Instance);
+        Assert.Equal(FullBackupReason.DecidedAfterConnecting, request.FullBackupReason);
+        Assert.True(ScheduledBackupRequestFactory.IsDecidedAfterConnecting(request));
+        Assert.Equal(FullBackupReason.DestinationUnreachable, ScheduledBackupRequestFactory.Create(
+            Plan(Path.Combine(_dir, "missing")), null, null, false, [], [], NullLogger.Instance).FullBackupReason);
+
+        // Still not seen once connected: the run is a full backup because the folder cannot be reached.
+        Assert.True(ScheduledBackupRequestFactory.DecideAgainAfterConnecting(request, nas, DateTime.UtcNow));
+        Assert.Equal(FullBackupReason.DestinationUnreachable, request.FullBackupReason);
+    }
+
+    [Fact]
     public void ScheduledBackupPathStartsAFullOnceTheIncrementalCountIsReached()
     {
         DateTime t = new(2024, 3, 1, 1, 0, 0, DateTimeKind.Utc);
