@@ -31,7 +31,7 @@ public sealed class EmailNotifier : IHostedService
         _jobManager = jobManager;
         _scheduleStore = scheduleStore;
         _logger = logger;
-        _path = Path.Combine(ServiceIdentity.DataDirectory, "email-notification.json");
+        _path = Path.Combine(ServiceIdentity.DataDirectory, "email-notifications.json");
         _stored = Load();
     }
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
 {
-    public enum BackupDestinationType { LocalPath, LocalDrive, NetworkShare, RealNetwork, Unc, SmbShare, FtpServer, CloudSyncFolder, S3, CloudS3, WebDav, GoogleDrive, IpsFtp }
+    public enum BackupDestinationType { LocalPath, LocalDrive, NetworkShare, RealNetwork, Unc, SmbShare, FtpServer, CloudSyncFolder, S3, CloudS3 = S3, WebDav, GoogleDrive, IpsFtp = WebDav }
 
     public enum BackupDestinationStatus { Available, Unavailable }
 
@@ -48,7 +48,7 @@ namespace MelsaRa.Shared.Lib.DiskControls.BackupDestination
         /// <summary>The name under which this destination's secret is kept in the credential store.</summary>
         public string GetCredentialKey() => Type switch
         {
-            BackupDestinationType.S3 or BackupDestinationType.CloudS3 => $"MelsaRa:s3:{S3Endpoint.Trim().TrimEnd('/')}/{S3BucketName.Trim()}",
+            BackupDestinationType.S3 => $"MelsaRa:s3:{S3Endpoint.Trim().TrimEnd('/')}/{S3BucketName.Trim()}",
             BackupDestinationType.WebDav => $"MelsaRa:webdav:{WebDavServerUrl.Trim().TrimEnd('/')}:{WebDavPort}:{WebDavUsername.Trim()}",
             _ => $"MelsaRa:share:{PathOrUri.Trim().TrimEnd('\\', '/')}"
         };

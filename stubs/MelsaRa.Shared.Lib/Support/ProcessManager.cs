@@ -21,16 +21,15 @@ namespace MelsaRa.Shared.Lib.Base.Support
             var info = new ProcessStartInfo(fileName)
             {
                 UseShellExecute = parameters.RunAsAdmin || OperatingSystem.IsWindows(),
-                WorkingDirectory = parameters.WorkingDirectory ?? string.Empty
+                WorkingDirectory = parameters.WorkingDirectory ?? string.Empty,
+                // The callers quote each argument as for one command line.
+                Arguments = string.Join(" ", parameters.Args ?? Array.Empty<string>())
             };
             if (parameters.RunAsAdmin)
                 info.Verb = "runas";
-            if (parameters.Args != null)
-                foreach (string arg in parameters.Args)
-                    info.ArgumentList.Add(arg);
             try
             {
-                Internals.Log?.Info($"Starting {fileName} {string.Join(" ", parameters.Args ?? Array.Empty<string>())}");
+                Internals.Log?.Info($"Starting {fileName} {info.Arguments}");
                 return Process.Start(info);
             }
             catch (Exception ex)

@@ -24,7 +24,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
 {
     public enum ScheduledBackupStrategy { UsePredefined, Full, Differential, Incremental, ForcedDifferential }
 
-    public enum ScheduleSyncFailure { Unspecified, None, Other, NoLocalSource, PipeOpenFailed, ServiceRejected, ServiceRejectedTask, ServiceUnreachable, SourcesNotFound }
+    public enum ScheduleSyncFailure { Unspecified, None, Other, NoLocalSource, ServiceRejected, ServiceUnreachable, PipeOpenFailed = ServiceUnreachable, ServiceRejectedTask = ServiceRejected, SourcesNotFound = NoLocalSource }
 
     public enum WhenAnswer { OnlyWhenStarted, Automatically, Automatic = Automatically, Manual = OnlyWhenStarted }
 }

@@ -396,55 +396,14 @@ public partial class MainWindow : Window
             // Only the current session may touch the window. A session replaced by a newer start
             // or reattach falls out here, so its late events never overwrite the newer run's band.
             if (_currentSession != session) return;
-            UpdateOperationBand(status);
+            UpdateProgressControl(status);
         };
-        session.Completed += (_, outcome) =>
+        session.Completed += async (_, outcome) =>
         {
             if (_currentSession != session) return;
             _serviceBackupJobId = null;
-            // Completed may be raised off the UI thread, so the window state is cleared and
-            // finished on the dispatcher. The job id is cleared first so a new start is not
-            // refused as a double operation.
-            _ = Dispatcher.InvokeAsync(() =>
-            {
-                // The control is captured before FinishRun, so the finally releases the control
-                // this run used even if the finish path replaces _progressControl.
-                var control = _progressControl;
-                _reconcilingPlanId = null;
-                try
-                {
-                    _currentSession = null;
-                    _currentSessionCts?.Dispose();
-                    _currentSessionCts = null;
-                    _observedServiceRunJobId = null;
-                    var result = ToTaskResult(outcome, null);
-                    _userCancelledRun = false;
-                    var progress = _progress;
-                    // A window that already reached a terminal state is not finished twice; only
-                    // the bare control is told the result then.
-                    if (progress is { IsTerminal: false })
-                    {
-                        progress.FinishRun(result);
-                    }
-                    else
-                    {
-                        _progressControl?.FinishRun(result);
-                    }
-                    // The clone's TaskResult carries no filename, so the
-                    // concluded band has nothing to link to.
-                    ShowCompletedOperationBand(result);
-                    Logging.Internals.Log?.Info(
-                        $"Service clone ended: {outcome.FinalStatus.State}{(outcome.Confirmed ? string.Empty : " (unconfirmed)")}.");
-                }
-                catch (Exception ex)
-                {
-                    Logging.Internals.Log?.Error("Failed to finish clone after monitored run", ex);
-                }
-                finally
-                {
-                    ReleaseProgressControl(control);
-                }
-            });
+            // The completion clears the session, reports the outcome and acknowledges the job.
+            await await Dispatcher.InvokeAsync(() => CompleteServiceCloneAsync(session, outcome));
         };
         // The session is stored before RunAsync starts, so the identity checks in the handlers
         // already match on the first event.

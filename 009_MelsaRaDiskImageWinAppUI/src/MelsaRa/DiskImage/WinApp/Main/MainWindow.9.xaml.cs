@@ -466,9 +466,10 @@ namespace MelsaRa.DiskImage.WinApp.Main
                     // than success or cancel counts as a failure.
                     int status = MelsaRa.Shared.Lib.Base.Support.NativeConsoleProcessExitCode.ToPosixStatus(exitCode);
 
+                    // Only the builder's record tells that a medium was written; without one it created nothing.
                     Dispatcher.BeginInvoke(() => onCompleted?.Invoke(status switch
                     {
-                        ProcessExitCodes.SUCCESS => recorded ?? StartupMediaCreationResult.Succeeded,
+                        ProcessExitCodes.SUCCESS => recorded ?? StartupMediaCreationResult.Aborted,
                         ProcessExitCodes.CANCELLED => StartupMediaCreationResult.Aborted,
                         _ => StartupMediaCreationResult.Failed
                     }));
