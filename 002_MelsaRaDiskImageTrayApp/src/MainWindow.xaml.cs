@@ -242,6 +242,9 @@ public partial class MainWindow : Window
         // Show how runs ended that finished while the service could not be asked.
         if (available)
             _monitor?.RequestCatchUp();
+        // Without the service its run can't be followed: it ends as not confirmed.
+        else if (TrayStatusModel.EndsWithService(_activity, _appOperation))
+            Finish(TrayStatusModel.OutcomeOf(EngineJobState.Unknown, false, false), true);
         UpdateTrayIcon();
     }
 
@@ -269,7 +272,7 @@ public partial class MainWindow : Window
     public void OnServiceStatusProgress(OperationStatus status)
     {
         _lastStatus = status;
-        _activity = TrayStatusModel.ActivityOf(status.State);
+        _activity = TrayStatusModel.ActivityOf(status.State, status.IsRunning);
         _progress = status.PercentComplete;
         _detail = status.ItemName ?? status.Phase ?? string.Empty;
         if (_backupSetId != Guid.Empty && status.StartedAtUtc is DateTime started)
@@ -289,15 +292,17 @@ public partial class MainWindow : Window
 
     private void OnStatusMessage(StatusMessage message)
     {
-        if (message.IsStart)
+        // While the monitor follows a session, the service reports that run; the main app's first report of a run begins it.
+        if (!TrayStatusModel.TakesReport(message.IsUpdateStatus ? message.Status : null, _appOperation, _monitor?.HasActiveOperation == true))
+            return;
+        if (message.IsStart || !_appOperation)
         {
             BeginRun(PlanName(message.BackupID), message.BackupID);
             _appOperation = true;
             _cancelText = TrayAppResources.Menu_CancelBackup;
         }
-        else if (message.IsUpdateProgress)
+        if (message.IsUpdateProgress)
         {
-            _appOperation = true;
             _activity = TrayActivity.Running;
             _progress = message.Progress;
         }
@@ -309,12 +314,9 @@ public partial class MainWindow : Window
         {
             switch (message.Status)
             {
-                case ProgressEnum.Ready:
-                    if (_appOperation)
-                    {
-                        _appOperation = false;
-                        _activity = TrayActivity.None;
-                    }
+                case ProgressEnum.Ready or ProgressEnum.Initializing:
+                    _appOperation = false;
+                    _activity = TrayActivity.None;
                     break;
                 case ProgressEnum.Succeeded or ProgressEnum.Finished:
                     Finish(TrayOutcome.Success, false);

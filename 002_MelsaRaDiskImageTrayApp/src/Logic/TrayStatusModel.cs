@@ -1,4 +1,5 @@
 using MelsaRa.DiskImage.Contracts.Engine;
+using MelsaRa.DiskImage.Shared.Logic.Status;
 
 namespace MelsaRa.DiskImage.TrayApp.Logic
 {
@@ -28,14 +29,34 @@ namespace MelsaRa.DiskImage.TrayApp.Logic
             },
         };
 
-        /// <summary>The live activity of a job in the given state; None once it has ended.</summary>
-        public static TrayActivity ActivityOf(EngineJobState state) => state switch
+        /// <summary>
+        /// The live activity of a job in the given state; None once it has ended and its session no longer runs
+        /// (the session keeps following a backup's second copy).
+        /// </summary>
+        public static TrayActivity ActivityOf(EngineJobState state, bool running) => state switch
         {
             EngineJobState.Queued => TrayActivity.Starting,
             EngineJobState.Running or EngineJobState.Cancelling => TrayActivity.Running,
             EngineJobState.Waiting => TrayActivity.Waiting,
-            _ => TrayActivity.None,
+            _ => running ? TrayActivity.Running : TrayActivity.None,
         };
+
+        /// <summary>
+        /// Whether the window takes a report of the main app over the tray pipe: its status, or null for a progress
+        /// or a text. While the monitor follows a session, the service reports that run itself. A report of work is
+        /// taken and begins a run of the main app when none shows (the main app sends no start); Ready, Initializing
+        /// (sent whenever its backup list changes) and an end only while one shows.
+        /// </summary>
+        public static bool TakesReport(ProgressEnum? status, bool appRun, bool sessionFollowed) => !sessionFollowed
+            && (appRun || status is not (ProgressEnum.Ready or ProgressEnum.Initializing or ProgressEnum.Finished
+                or ProgressEnum.FinishedWithErrors or ProgressEnum.Cancelled or ProgressEnum.Aborted or ProgressEnum.Failed
+                or ProgressEnum.Succeeded));
+
+        /// <summary>
+        /// Whether losing the service ends the shown run: a run of the service can no longer be followed, while one
+        /// the main app reports over the tray pipe keeps showing.
+        /// </summary>
+        public static bool EndsWithService(TrayActivity activity, bool appRun) => activity != TrayActivity.None && !appRun;
 
         /// <summary>
         /// The outcome of an ended job. A run whose end could not be read, or that was cancelled, did not

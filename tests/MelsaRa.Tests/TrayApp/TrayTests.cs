@@ -2,6 +2,7 @@ using MelsaRa.DiskImage.Contracts.DTOs;
 using MelsaRa.DiskImage.Contracts.Engine;
 using MelsaRa.DiskImage.Contracts.Enums;
 using MelsaRa.DiskImage.Contracts.Protocol;
+using MelsaRa.DiskImage.Shared.Logic.Status;
 using MelsaRa.DiskImage.Service.Jobs;
 using MelsaRa.DiskImage.TrayApp.Logic;
 using MelsaRa.Tests.Service;
@@ -27,10 +28,10 @@ public class TrayStatusModelTests
     [Fact]
     public void AJobsStateGivesItsActivityAndItsEndTheOutcome()
     {
-        Assert.Equal(TrayActivity.Starting, TrayStatusModel.ActivityOf(EngineJobState.Queued));
-        Assert.Equal(TrayActivity.Running, TrayStatusModel.ActivityOf(EngineJobState.Cancelling));
-        Assert.Equal(TrayActivity.Waiting, TrayStatusModel.ActivityOf(EngineJobState.Waiting));
-        Assert.Equal(TrayActivity.None, TrayStatusModel.ActivityOf(EngineJobState.Completed));
+        Assert.Equal(TrayActivity.Starting, TrayStatusModel.ActivityOf(EngineJobState.Queued, true));
+        Assert.Equal(TrayActivity.Running, TrayStatusModel.ActivityOf(EngineJobState.Cancelling, true));
+        Assert.Equal(TrayActivity.Waiting, TrayStatusModel.ActivityOf(EngineJobState.Waiting, true));
+        Assert.Equal(TrayActivity.None, TrayStatusModel.ActivityOf(EngineJobState.Completed, false));
 
         Assert.Equal(TrayOutcome.Success, TrayStatusModel.OutcomeOf(EngineJobState.Completed, false, true));
         Assert.Equal(TrayOutcome.Warning, TrayStatusModel.OutcomeOf(EngineJobState.Completed, true, true));
@@ -38,6 +39,22 @@ public class TrayStatusModelTests
         Assert.Equal(TrayOutcome.Warning, TrayStatusModel.OutcomeOf(EngineJobState.Cancelled, false, true));
         // An end the session could not read is no failure it can report.
         Assert.Equal(TrayOutcome.Warning, TrayStatusModel.OutcomeOf(EngineJobState.Failed, false, false));
+    }
+
+    [Fact]
+    public void EachRunShowsOnceFromWhatFollowsIt()
+    {
+        // The main app's first progress or text begins its run; Initializing, like Ready, begins none and ends its run.
+        Assert.True(TrayStatusModel.TakesReport(null, false, false));
+        Assert.False(TrayStatusModel.TakesReport(ProgressEnum.Initializing, false, false));
+        Assert.True(TrayStatusModel.TakesReport(ProgressEnum.Initializing, true, false));
+        // A run the monitor follows shows from its session only.
+        Assert.False(TrayStatusModel.TakesReport(null, true, true));
+        // A backup whose second copy still runs keeps running.
+        Assert.Equal(TrayActivity.Running, TrayStatusModel.ActivityOf(EngineJobState.Completed, true));
+        // Losing the service ends its run, not one the main app reports.
+        Assert.True(TrayStatusModel.EndsWithService(TrayActivity.Running, false));
+        Assert.False(TrayStatusModel.EndsWithService(TrayActivity.Running, true));
     }
 }
 
