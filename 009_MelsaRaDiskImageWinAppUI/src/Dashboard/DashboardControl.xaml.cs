@@ -148,6 +148,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
             PopulateActionCards();
             PopulateNextScheduledBackups();
             PopulateRestoreBackupSets();
+            PopulateSystemTools();
 
             _dashboardViewModel.ViewAllBackupsCommand = new RelayCommand(_ =>
                 DashboardEventCallback?.Invoke(ActionEventEnum.ViewAllBackupsDrivesPartitions));
@@ -1390,6 +1391,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dashboard
                 var commands = new MelsaRa.DiskImage.Shared.ViewModel.BackupSetCards.BackupSetCardCommands
                 {
                     ViewDetailsCommand = new RelayCommand(_ => RequestManageBackupSet(vm, isTaskView: true)),
+                    RunTaskNowCommand = new RelayCommand(_ => RunBackupAgain(vm)),
                     RunBackupNowCommand = new RelayCommand(_ => RunBackupAgain(vm))
                 };
                 _dashboardViewModel.RecentBackupCards.Add(
