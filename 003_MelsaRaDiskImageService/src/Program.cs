@@ -73,8 +73,7 @@ public static class Program
                 sp.GetRequiredService<IDestinationMonitor>(), sp.GetRequiredService<IJobLogStore>(),
                 sp.GetRequiredService<ILogger<JobOrchestrator>>(), sp.GetRequiredService<IRetentionJournal>(),
                 sp.GetRequiredService<ISecondCopyMirror>(), sp.GetRequiredService<IScheduleStore>());
-            // Running jobs are marked stopped by the service once the service starts stopping, before the
-            // hosted services stop and cancel the tokens the runs are linked to.
+            // Running jobs are marked stopped by the service before the hosted services stop and cancel their tokens.
             sp.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(orchestrator.Dispose);
             return orchestrator;
         });

@@ -29,10 +29,7 @@ namespace MelsaRa.DiskImage.TrayApp.Logic
             },
         };
 
-        /// <summary>
-        /// The live activity of a job in the given state; None once it has ended and its session no longer runs
-        /// (the session keeps following a backup's second copy).
-        /// </summary>
+        /// <summary>The live activity of a job in the given state; None once it has ended and its session (which follows a second copy) no longer runs.</summary>
         public static TrayActivity ActivityOf(EngineJobState state, bool running) => state switch
         {
             EngineJobState.Queued => TrayActivity.Starting,
@@ -42,10 +39,8 @@ namespace MelsaRa.DiskImage.TrayApp.Logic
         };
 
         /// <summary>
-        /// Whether the window takes a report of the main app over the tray pipe: its status, or null for a progress
-        /// or a text. While the monitor follows a session, the service reports that run itself. A report of work is
-        /// taken and begins a run of the main app when none shows (the main app sends no start); Ready, Initializing
-        /// (sent whenever its backup list changes) and an end only while one shows.
+        /// Whether the window takes a report of the main app (its status, or null for a progress or a text): none while
+        /// the monitor follows a session; Ready, Initializing and an end only while a main-app run shows.
         /// </summary>
         public static bool TakesReport(ProgressEnum? status, bool appRun, bool sessionFollowed) => !sessionFollowed
             && (appRun || status is not (ProgressEnum.Ready or ProgressEnum.Initializing or ProgressEnum.Finished

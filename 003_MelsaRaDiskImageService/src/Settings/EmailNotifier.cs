@@ -96,8 +96,7 @@ public sealed class EmailNotifier : IHostedService
 
     private void OnJobEnded(JobDto job) => _ = Task.Run(() => NotifyAsync(job));
 
-    /// <param name="stoppedByService">A run the service's stop cut off: its mail is sent as a failure, also when it ended
-    /// as cancelled.</param>
+    /// <param name="stoppedByService">A run the service's stop cut off: mailed as a failure.</param>
     private async Task NotifyAsync(JobDto job, bool stoppedByService = false)
     {
         EmailNotificationSettingsDto settings;

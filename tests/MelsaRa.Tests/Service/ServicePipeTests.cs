@@ -15,7 +15,6 @@ public sealed class ServiceHostFixture : IAsyncLifetime
     public string DataDirectory { get; } = Path.Combine(Path.GetTempPath(), "melsara-service-" + Guid.NewGuid().ToString("N"));
     private IHost? _host;
     public IServiceProvider Services => _host!.Services;
-    /// <summary>Registrations made after Program's own, e.g. an executor that stands in for Windows disks.</summary>
     public Action<IServiceCollection>? Configure { get; init; }
 
     public DiskImageServiceClient NewClient() =>
