@@ -394,6 +394,7 @@ static FILE *open_container(const wchar *filename, const wchar *password, header
     char *path = u8(filename);
     FILE *f = fopen(path, "rb");
     *rc = 0;
+    memset(h, 0, sizeof *h);
     if (!f) *rc = set_error(0xB, "cannot open the image file", path);
     else if (!read_header(f, h)) *rc = set_error(0x8, "the image file is not valid", path);
     else if (strtoull(h->password, NULL, 16) != password_hash(password)) *rc = set_error(0xA, "the password is not valid", path);
@@ -542,7 +543,7 @@ EXPORT obj *GetImageInformation(void *iface, const wchar *filename)
     int rc;
     clear_error();
     FILE *f = open_container(filename, NULL, &h, &rc);
-    if (!f && g_engine_error == 0xA) { char *p = u8(filename); f = fopen(p, "rb"); free(p); free_header(&h); if (f) read_header(f, &h); }
+    if (!f && g_engine_error == 0xA) { char *p = u8(filename); f = fopen(p, "rb"); free(p); if (f) { free_header(&h); read_header(f, &h); } }
     if (!f) { free_header(&h); return NULL; }
     fclose(f);
     clear_error();

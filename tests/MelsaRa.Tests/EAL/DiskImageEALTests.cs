@@ -58,6 +58,19 @@ public sealed class DiskImageEALTests(EalEngineFixture engine) : IDisposable
     }
 
     [Fact]
+    public void MissingImageFileGivesTheEngineErrorToEachCaller()
+    {
+        string missing = Path.Combine(engine.Folder, "missing.img");
+
+        Assert.NotEqual(0, eal.ValidateImage(missing));
+        Assert.Equal(DiskImageEAL.EngineErrors.ENGINE_ERROR_IMAGEFILE_SOURCE, DiskImageEAL.GetEngineError());
+        Assert.NotEqual(0, eal.CreateIncrementalImage(missing, Path.Combine(engine.Folder, "missing_2.img"), DiskImageEAL.CompressionTypes.NonCompression));
+        Assert.NotEqual(0, eal.RestoreImage(new TargetSourceLinkageList(), missing));
+        Assert.Null(ImageInformation.Create(missing));
+        Assert.Null(BackupInformation.Create(missing));
+    }
+
+    [Fact]
     public void FileBackupChainIsReadBackFromItsHeaders()
     {
         string folder = Directory.CreateDirectory(Path.Combine(engine.Folder, "files")).FullName;
