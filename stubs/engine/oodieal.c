@@ -275,7 +275,7 @@ EXPORT int CompareImageDriveWithDrive(obj *image, obj *drive) { return strcmp(im
 /* ---------------------------------------------------------------- container files */
 
 typedef struct {
-    char kind[16], comment[1024], parent[1024], id[64], date[64], password[32], user[256], computer[256];
+    char kind[16], comment[1024], parent[1024], parentid[64], id[64], date[64], password[32], user[256], computer[256];
     int type, encryption, compression, count;
     obj *objects, *ignored, *criteria;
     long data; /* file offset of the first object's bytes */
@@ -301,7 +301,7 @@ static int read_header(FILE *f, header_t *h)
         if (!value) return 0;
         *value++ = 0;
 #define TEXT(key) if (!strcmp(line, #key)) snprintf(h->key, sizeof h->key, "%s", value);
-        TEXT(kind) TEXT(comment) TEXT(parent) TEXT(id) TEXT(date) TEXT(password) TEXT(user) TEXT(computer)
+        TEXT(kind) TEXT(comment) TEXT(parent) TEXT(parentid) TEXT(id) TEXT(date) TEXT(password) TEXT(user) TEXT(computer)
         if (!strcmp(line, "type")) h->type = atoi(value);
         if (!strcmp(line, "encryption")) h->encryption = atoi(value);
         if (!strcmp(line, "compression")) h->compression = atoi(value);
@@ -345,7 +345,7 @@ static uint64_t total_of(obj *list) { uint64_t t = 0; for (size_t i = 0; list &&
 
 /* Writes a container holding the given objects (drives, volumes, regions or files). */
 static int write_container(const wchar *filename, const char *kind, obj *sources, int type, int compression, int encryption,
-                           const wchar *comment, const wchar *password, const char *parent, obj *criteria,
+                           const wchar *comment, const wchar *password, const char *parent, const char *parentid, obj *criteria,
                            callback_fn status, callback_fn callback, uint64_t part)
 {
     char *path = u8(filename), *text = u8(comment), *user = getenv("USER");
@@ -360,9 +360,9 @@ static int write_container(const wchar *filename, const char *kind, obj *sources
         char date[64], host[256] = "";
         strftime(date, sizeof date, "%Y-%m-%dT%H:%M:%S", localtime(&t));
         gethostname(host, sizeof host - 1);
-        fprintf(out, "OODIEAL-STAND-IN 1\nkind=%s\ncomment=%s\nparent=%s\nid={%08X-0000-4000-8000-%012llX}\ndate=%s\nuser=%s\ncomputer=%s\n"
+        fprintf(out, "OODIEAL-STAND-IN 1\nkind=%s\ncomment=%s\nparent=%s\nparentid=%s\nid={%08X-0000-4000-8000-%012llX}\ndate=%s\nuser=%s\ncomputer=%s\n"
                      "type=%d\ncompression=%d\nencryption=%d\npassword=%llx\n",
-                kind, text, parent ? parent : "", (unsigned)t, (unsigned long long)(fnv(t, path, strlen(path)) & 0xFFFFFFFFFFFFull), date,
+                kind, text, parent ? parent : "", parent ? parentid : "", (unsigned)t, (unsigned long long)(fnv(t, path, strlen(path)) & 0xFFFFFFFFFFFFull), date,
                 user ? user : "", host, type, compression, encryption, (unsigned long long)password_hash(password));
         for (size_t i = 0; g_ignored && i < g_ignored->count; i++) fprintf(out, "ignored=%s\n", g_ignored->strings[i]);
         for (size_t i = 0; criteria && i < criteria->count; i++) fprintf(out, "criteria=%s\n", criteria->strings[i]);
@@ -447,13 +447,13 @@ EXPORT int CreateImage(void *iface, uint16_t baseFactory, uint16_t deviceFactory
     obj *lists[] = { drives, volumes, regions };
     for (int l = 0; l < 3; l++)
         for (size_t i = 0; lists[l] && i < lists[l]->count; i++) push(sources, lists[l]->items[i]);
-    int rc = write_container(filename, "image", sources, baseFactory, compression, encryption, comment, password, NULL, NULL, status, callback, 7001);
+    int rc = write_container(filename, "image", sources, baseFactory, compression, encryption, comment, password, NULL, NULL, NULL, status, callback, 7001);
     FreeList(sources);
     return rc;
 }
 
 static int backup(obj *criteria, obj *excludes, const wchar *filename, uint16_t compression, uint16_t encryption, const wchar *password,
-                  const wchar *comment, const char *parent, callback_fn status, callback_fn callback);
+                  const wchar *comment, const char *parent, const char *parentid, callback_fn status, callback_fn callback);
 
 /* Writes a container that names its base as parent: the base's objects again (image) or its criteria (file backup). */
 static int incremental(int is_backup, const wchar *baseFilename, const wchar *newFilename, uint16_t compression, uint16_t encryption,
@@ -465,9 +465,9 @@ static int incremental(int is_backup, const wchar *baseFilename, const wchar *ne
     FILE *f = open_container(baseFilename, password, &h, &rc);
     if (f) {
         fclose(f);
-        char *base = u8(baseFilename);
-        rc = is_backup ? backup(h.criteria, NULL, newFilename, compression, encryption, password, comment, base, status, callback)
-                       : write_container(newFilename, "image", h.objects, h.type, compression, encryption, comment, password, base, NULL, status, callback, 7001);
+        char *base = u8(baseFilename), *name = strrchr(base, '/') ? strrchr(base, '/') + 1 : base;
+        rc = is_backup ? backup(h.criteria, NULL, newFilename, compression, encryption, password, comment, name, h.id, status, callback)
+                       : write_container(newFilename, "image", h.objects, h.type, compression, encryption, comment, password, name, h.id, NULL, status, callback, 7001);
         free(base);
     }
     free_header(&h);
@@ -564,6 +564,7 @@ EXPORT uint16_t GetImageEncryptionType(obj *i) { return (uint16_t)HEADER(i)->enc
 EXPORT uint64_t GetImageDiskCount(obj *i) { return HEADER(i)->objects->count; }
 EXPORT void *GetImageDriveList(obj *i) { return HEADER(i)->objects; }
 EXPORT void *GetParentImageList(obj *i) { obj *l = new_strings(); if (HEADER(i)->parent[0]) push_string(l, HEADER(i)->parent); return l; }
+EXPORT void *GetParentImageIDList(obj *i) { obj *l = new_strings(); if (HEADER(i)->parentid[0]) push_string(l, HEADER(i)->parentid); return l; }
 EXPORT void *GetImageExcludedEntries(obj *i) { obj *l = new_strings(); for (size_t k = 0; k < HEADER(i)->ignored->count; k++) push_string(l, HEADER(i)->ignored->strings[k]); return l; }
 
 /* ---------------------------------------------------------------- file backup engine */
@@ -604,11 +605,11 @@ static void collect(obj *files, const char *path, obj *excludes)
 }
 
 static int backup(obj *criteria, obj *excludes, const wchar *filename, uint16_t compression, uint16_t encryption, const wchar *password,
-                  const wchar *comment, const char *parent, callback_fn status, callback_fn callback)
+                  const wchar *comment, const char *parent, const char *parentid, callback_fn status, callback_fn callback)
 {
     obj *files = new_list();
     for (size_t i = 0; i < criteria->count; i++) collect(files, criteria->strings[i], excludes);
-    int rc = write_container(filename, "backup", files, 0, compression, encryption, comment, password, parent, criteria, status, callback, 25003);
+    int rc = write_container(filename, "backup", files, 0, compression, encryption, comment, password, parent, parentid, criteria, status, callback, 25003);
     for (size_t i = 0; i < files->count; i++) free(files->items[i]);
     FreeList(files);
     return rc;
@@ -619,7 +620,7 @@ EXPORT int CreateBackup(void *iface, obj *set, const wchar *filename, uint16_t t
 {
     (void)iface; (void)type; (void)forceDismount;
     clear_error();
-    return backup(set->volumes, set->regions, filename, compression, encryption, password, comment, NULL, status, callback);
+    return backup(set->volumes, set->regions, filename, compression, encryption, password, comment, NULL, NULL, status, callback);
 }
 
 EXPORT int CreateIncrementalBackup(void *iface, const wchar *baseFilename, const wchar *newFilename, uint16_t compression, uint16_t encryption,

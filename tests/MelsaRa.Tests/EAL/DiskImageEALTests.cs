@@ -72,8 +72,25 @@ public sealed class DiskImageEALTests(EalEngineFixture engine) : IDisposable
         Assert.False(ImageHeaderReader.TryReadHeader(full)!.IsIncremental);
         var header = ImageHeaderReader.TryReadHeader(change)!;
         Assert.True(header.IsIncremental);
-        Assert.Equal([full], header.Parents);
+        Assert.Equal(["files_1.obk"], header.Parents);
         Assert.NotNull(header.CreatedLocal);
+    }
+
+    [Fact]
+    public void IncrementalImageNamesItsBaseByFileNameAndId()
+    {
+        string full = Path.Combine(engine.Folder, "chain_1.omg"), change = Path.Combine(engine.Folder, "chain_2.omg");
+        var drives = new DriveList();
+        drives.Add(engine.LocalDrive(engine.SourceDisk));
+        Assert.Equal(0, eal.CreateImage(drives, null, null, full, DiskImageEAL.CompressionTypes.NonCompression,
+            DiskImageEAL.ImageTypes.UsedSectors, DiskImageEAL.ImageFormat.OODiskImage));
+        Assert.Equal(0, eal.CreateIncrementalImage(full, change, DiskImageEAL.CompressionTypes.NonCompression));
+
+        // As BackupFile.Update reads an incremental image's parents.
+        using var baseInfo = ImageInformation.Create(full);
+        using var info = ImageInformation.Create(change);
+        Assert.Equal(["chain_1.omg"], info.GetParentList());
+        Assert.Equal([Guid.Parse(baseInfo.GetID())], info.GetParentListIDs());
     }
 
     [Theory]
