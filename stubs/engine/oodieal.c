@@ -574,6 +574,17 @@ EXPORT int GetBackupCreationDate(obj *i, wchar *b) { return GetImageCreationDate
 EXPORT int IsIncrementalBackup(obj *i) { return IsIncrementalImage(i); }
 EXPORT void *GetParentBackupList(obj *i) { return GetParentImageList(i); }
 
+EXPORT uint16_t GetBackupEncryptionType(obj *i) { return GetImageEncryptionType(i); }
+EXPORT int GetBackupCreationComputer(obj *i, wchar *b) { return GetImageCreationComputer(i, b); }
+EXPORT int GetBackupCreationUser(obj *i, wchar *b) { return GetImageCreationUser(i, b); }
+EXPORT int GetBackupComments(obj *i, wchar *b) { return GetImageComments(i, b); }
+EXPORT void *GetBackupContentFileTree(void *iface, const wchar *filename, const wchar *password)
+{
+    (void)iface; (void)filename; (void)password;
+    set_error(0xD, "reading content trees is not done by this stand-in", NULL);
+    return NULL;
+}
+
 EXPORT obj *CreateBackupSet(const wchar *name) { (void)name; obj *set = new_list(); set->kind = LIST; set->volumes = new_strings(); set->regions = new_strings(); return set; }
 EXPORT void AddCriteriaToBackupSet(obj *set, obj *criteria) { for (size_t i = 0; i < criteria->count; i++) push_string(set->volumes, criteria->strings[i]); }
 EXPORT void SetBackupSetIncludedObjects(obj *set, obj *included) { for (size_t i = 0; i < included->count; i++) push_string(set->volumes, included->strings[i]); }
