@@ -46,6 +46,9 @@ namespace MelsaRa.Shared.FileSystem
                         // and returns it as null.
                         if (openImage != null)
                             openFiles?.Add(openImage);
+                        // Each VHD/VHDX volume holds the file open by itself, so it is closed with the image.
+                        foreach (var vhdFileSystem in DiskImageDriveListTemp.Select(d => d.VolumeFilesystem).OfType<VhdImageFileSystem>())
+                            openFiles?.Add(vhdFileSystem);
 
                         if (DiskImageDriveListTemp?.Count > 0)
                         {
