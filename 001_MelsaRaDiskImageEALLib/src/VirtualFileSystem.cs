@@ -78,9 +78,9 @@ internal sealed class VirtualFileSystem : IDisposable {
  private void Fixup(byte[] record,ReadOnlySpan<byte> signature){
   if(!record.AsSpan(0,4).SequenceEqual(signature))throw new InvalidDataException("Invalid NTFS record signature.");
   int usaOffset=DiskBytes.U16(record,4),usaCount=DiskBytes.U16(record,6);
-  if(usaCount!=record.Length/_sectorSize+1 || usaOffset<8 || usaOffset>record.Length-usaCount*2)throw new InvalidDataException("Invalid NTFS update sequence array.");
+  if(usaCount!=record.Length/512+1 || usaOffset<8 || usaOffset>record.Length-usaCount*2)throw new InvalidDataException("Invalid NTFS update sequence array.");
   ushort check=DiskBytes.U16(record,usaOffset);
-  for(int sector=1;sector<usaCount;sector++){int tail=sector*_sectorSize-2;if(DiskBytes.U16(record,tail)!=check)throw new InvalidDataException("An NTFS record failed its sector integrity check.");record[tail]=record[usaOffset+sector*2];record[tail+1]=record[usaOffset+sector*2+1];}
+  for(int sector=1;sector<usaCount;sector++){int tail=sector*512-2;if(DiskBytes.U16(record,tail)!=check)throw new InvalidDataException("An NTFS record failed its sector integrity check.");record[tail]=record[usaOffset+sector*2];record[tail+1]=record[usaOffset+sector*2+1];}
  }
  private byte[] Record(long id){
   ObjectDisposedException.ThrowIf(_disposed,this);
