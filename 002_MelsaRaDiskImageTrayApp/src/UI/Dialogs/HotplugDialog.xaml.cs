@@ -22,10 +22,10 @@ namespace MelsaRa.DiskImage.TrayApp.UI.Dialogs
 		public bool RunBackup { get; set; }
 		#endregion
 
-		#region static Properties
-		private static Task? CountdownTask { get; set; }
-		private static IProgress<(int, bool?)>? Progress { get; set; }
-		private static CancellationTokenSource? CancellationToken { get; set; }
+		#region countdown Properties
+		private Task? CountdownTask { get; set; }
+		private IProgress<(int, bool?)>? Progress { get; set; }
+		private CancellationTokenSource? CancellationToken { get; set; }
 		#endregion
 
 		public HotplugDialog(BackupSet? backupSet)
