@@ -227,10 +227,8 @@ public sealed class JobManager : IJobManager, IDisposable
             return Task.FromResult(false);
         }
 
-        job.State = JobState.Cancelled;
-        job.CompletedAtUtc = DateTime.UtcNow;
         _logger.LogInformation("Cancelled job {JobId}", jobId);
-        _ = PersistAsync();
+        _ = TransitionStateAsync(jobId, JobState.Cancelled, null, cancellationToken);
         return Task.FromResult(true);
     }
 
