@@ -287,7 +287,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
                 : $"Resolved sources for imaging: {resolved.Drives.GetCount()} whole disk(s), {resolved.Volumes.GetCount()} volume(s) [used sectors], {resolved.Regions.GetCount()} region(s) [raw/forensic].",
             resolved.ResolvedSources?.Count > 0
                 ? string.Join(" | ", resolved.ResolvedSources)
-                : string.Join(" | ", request.SourceVolumes));
+                : string.Join(" | ", (IEnumerable<string>?)request.SourceVolumes ?? Array.Empty<string>()));
     }
 
     /// <summary>Whether the engine refused the base because it no longer matches this computer's disks.</summary>
