@@ -469,7 +469,7 @@ public static class ScheduledBackupPath
 
     /// <summary>
     /// The backups in the folder whose file name ends with the configured <paramref name="extension"/>
-    /// and either starts with <paramref name="stem"/> followed by an underscore (the definition's run
+    /// and either is <paramref name="stem"/>, an underscore and a run stamp (the definition's run
     /// chain) or is one of <paramref name="chainFileNames"/>. <c>Nightly_20251216_000000.omg</c> is the
     /// run of the definition <c>Nightly</c>; another definition <c>Nightly_2</c> has a run file name
     /// starting with <c>Nightly_2_</c>.
@@ -504,7 +504,11 @@ public static class ScheduledBackupPath
                 var fileName = Path.GetFileName(file);
                 // A chain or run-record name gives a file membership even without the stem, which
                 // lets a renamed or moved run stay in the chain.
-                if (!fileName.StartsWith(fileNamePrefix, StringComparison.OrdinalIgnoreCase) && !chainNames.Contains(fileName))
+                var nameWithoutExtension = Path.GetFileNameWithoutExtension(fileName);
+                var isOwnRun = fileName.StartsWith(fileNamePrefix, StringComparison.OrdinalIgnoreCase)
+                    && nameWithoutExtension.Length >= fileNamePrefix.Length
+                    && DateTime.TryParseExact(nameWithoutExtension[fileNamePrefix.Length..], RunStampFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
+                if (!isOwnRun && !chainNames.Contains(fileName))
                     continue;
 
                 // Only a file with a readable backup header can be a base; any other chain file is
@@ -571,7 +575,7 @@ public static class ScheduledBackupPath
 
     /// <summary>Lists a destination folder's existing backups as <see cref="ExistingBackup"/>s.</summary>
     /// <param name="folder">The destination folder (empty when the destination names no folder).</param>
-    /// <param name="stem">The definition's file-name stem; only files that start with it are run backups.</param>
+    /// <param name="stem">The definition's file-name stem; only files named with it, an underscore and a run stamp are run backups.</param>
     /// <param name="extension">The backup file extension for the run; only files with this extension are backups.</param>
     public delegate IReadOnlyList<ExistingBackup> BackupLister(string folder, string stem, string extension);
 
