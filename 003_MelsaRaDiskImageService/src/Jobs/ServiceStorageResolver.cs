@@ -226,6 +226,12 @@ public sealed class ServiceStorageResolver
                         unresolved.Add(raw);
                         break;
                     }
+                    if (diskCovered.Contains(rootVolume.Guid))
+                    {
+                        _logger.LogDebug("Volume {Raw} already covered by a whole-disk selection; skipping.",
+                            raw);
+                        break;
+                    }
 
                     volumes.AddVolume(rootVolume.Volume);
                     resolvedSources.Add(
