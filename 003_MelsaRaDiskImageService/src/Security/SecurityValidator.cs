@@ -55,7 +55,7 @@ public sealed class SecurityValidator
 
             // Rooting is checked before GetFullPath, because GetFullPath would otherwise resolve a
             // relative path against the service's current directory.
-            if (!Path.IsPathRooted( input ))
+            if (!Path.IsPathFullyQualified( input ))
             {
                 _logger.LogWarning( "Rejected relative path: {Path}", path );
                 return null;
