@@ -295,7 +295,7 @@ public sealed class ServiceCredentialManager
             return -1;
         }
 
-        return Connect(uncShareRoot, username!, password);
+        return Connect(uncShareRoot, username!, password ?? string.Empty);
     }
 
     /// <summary>
