@@ -69,10 +69,13 @@ public sealed class ServiceSettingsProvider : IEngineSettingsProvider
             };
             using var xmlReader = XmlReader.Create(fs, readerSettings);
 
-            while (xmlReader.Read())
+            while (!xmlReader.EOF)
             {
                 if (xmlReader.NodeType != XmlNodeType.Element)
+                {
+                    xmlReader.Read();
                     continue;
+                }
 
                 switch (xmlReader.Name)
                 {
@@ -83,6 +86,9 @@ public sealed class ServiceSettingsProvider : IEngineSettingsProvider
                         break;
                     case "DefaultBackupDestination":
                         _defaultBackupDestination = xmlReader.ReadElementContentAsString();
+                        break;
+                    default:
+                        xmlReader.Read();
                         break;
                 }
             }
