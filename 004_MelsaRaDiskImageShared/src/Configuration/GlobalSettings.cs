@@ -345,7 +345,7 @@ namespace MelsaRa.DiskImage.Shared.Configuration
         /// <summary>
         /// Indicates no backup has never been created.
         /// </summary>
-        public bool BackupWasNeverCreated => BackupSets == null;
+        public bool BackupWasNeverCreated => !AtLeastOneBackup;
 
         /// <summary>
         /// Indicates that at least one backup set exists.
