@@ -151,9 +151,10 @@ public class DiskImagePartitionCollection : List<DiskImagePartition>
         {
             DiskImagePartition diskImagePartition = this[nIndex];
 
-            // Only an explicit false is skipped; a partition whose Selected is null still counts
-            // as selected here.
-            if (selectedOnly && diskImagePartition.Selected == false)
+            // An explicit false is skipped; a partition whose Selected is null still counts
+            // as selected here, while a drive whose Selected is null is counted through its selected partitions.
+            if (selectedOnly && (diskImagePartition.Selected == false ||
+                (diskImagePartition.IsDrive && diskImagePartition.Selected == null)))
                 continue;
 
             if (!diskImagePartition.IsDrive)
