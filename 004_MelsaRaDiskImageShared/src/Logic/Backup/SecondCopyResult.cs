@@ -11,7 +11,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup;
 public class SecondCopyResult
 {
     /// <summary>
-    /// Read by IsProblem; Failed and Completed both raise the banner.
+    /// Read by IsProblem; Failed and Cancelled both raise the banner.
     /// </summary>
     public SecondCopyState State { get; set; }
 
@@ -37,7 +37,7 @@ public class SecondCopyResult
     /// True when the banner should be shown.
     /// </summary>
     [XmlIgnore]
-    public bool IsProblem => State is SecondCopyState.Failed or SecondCopyState.Completed;
+    public bool IsProblem => State is SecondCopyState.Failed or SecondCopyState.Cancelled;
 
     /// <summary>Rebuilds the persisted form from what the worker reported.</summary>
     public static SecondCopyResult? FromOutcome(SecondCopyOutcomeDto? outcome, string? backupFilename, string? backupJobId)
