@@ -47,9 +47,18 @@ namespace MelsaRa.DiskImage.Shared.Logic.Communication
 				}
 
 				byte[] inBuffer = new byte[len];
-				// One Read call may return fewer bytes than asked for on a pipe; that case is
-				// reported as an error rather than read again.
-				int bytesRead = ioStream.Read(inBuffer, 0, len);
+				// One Read call may return fewer bytes than asked for on a pipe; reading continues
+				// until the whole body has arrived or the stream ends.
+				int bytesRead = 0;
+				while (bytesRead < len)
+				{
+					int chunk = ioStream.Read(inBuffer, bytesRead, len - bytesRead);
+					if (chunk == 0)
+					{
+						break;
+					}
+					bytesRead += chunk;
+				}
 
 				if (bytesRead != len)
 				{
