@@ -66,15 +66,17 @@ namespace MelsaRa.DiskImage.Shared.Logic.FileObjects
                 // stored flags.
                 ApplySelection(value);
                 Parent?.UpdateSelectionFromChildren();
+
+                for (BackupFileObject ancestor = Parent; ancestor is not null; ancestor = ancestor.Parent)
+                    ancestor.RaisePropertyChanged(nameof(IsSelected));
             }
         }
 
         private void ApplySelection(bool? value)
         {
-            // Volumes count as folders. A node that is neither, such as one without an
-            // AbstractObject, only sets its own flag. Reading Children loads unopened folders so
-            // their files receive the value too.
-            if (IsFolder && Children != null && Children.Count > 0)
+            // Volumes and the root count as folders. Any other node only sets its own flag.
+            // Reading Children loads unopened folders so their files receive the value too.
+            if (IsFolderOrRoot && Children != null && Children.Count > 0)
             {
                 // Iterates over a copy so the loop does not run over the live observable
                 // collection.
@@ -85,6 +87,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.FileObjects
             }
 
             _IsSelected = value; // ← Только после всех дочерних!
+            RaisePropertyChanged(nameof(IsSelected));
         }
 
         private void UpdateSelectionFromChildren()
