@@ -223,7 +223,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.FileObjects
 
             foreach (string currentFolderPath in folder.Folders)
             {
-                AddFolderToBackup(currentFolderPath, isUserDefined: false, isSelected: folder.IncludeSubfolders);
+                AddFolderToBackup(currentFolderPath, isUserDefined: false, isSelected: false, includeSubfolders: folder.IncludeSubfolders);
             }
 
             return true;
