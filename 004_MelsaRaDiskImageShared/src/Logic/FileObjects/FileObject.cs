@@ -83,6 +83,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.FileObjects
 				if(_LastParent != Parent)
 				{
 					_LastParent = Parent;
+					_Path = "";
 					FileObject? p = Parent;
 					while (p != null)
 					{
