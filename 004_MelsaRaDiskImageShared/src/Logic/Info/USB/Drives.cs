@@ -235,7 +235,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Info.USB
                                     // Get logical disk information (drive letters)
                                     partitionQuery = new RelatedObjectQuery(
                                         $"Associators of {{Win32_DiskPartition.DeviceID='{partitionObject.Properties["DeviceID"].Value}'}} " +
-                                        $"WHERE AssocClass = CIM_LogicalDiskBasedOnPartition");
+                                        $"WHERE AssocClass = Win32_LogicalDiskToPartition");
 
                                     // partitionQuery was reassigned above, but the outer searcher
                                     // keeps its own query, so its enumeration is unaffected.
