@@ -29,7 +29,14 @@ public static class NetworkAwareFile
         {
             try
             {
-                if (File.Exists(path))
+                var local = Task.Run(() => File.Exists(path));
+                if (!local.Wait(NetworkTimeout))
+                {
+                    Internals.Log?.Warning($"NetworkAwareFile: Timeout ({NetworkTimeout.TotalSeconds}s) checking '{path}' — treating as unavailable");
+                    return false;
+                }
+
+                if (local.Result)
                 {
                     return true;
                 }
