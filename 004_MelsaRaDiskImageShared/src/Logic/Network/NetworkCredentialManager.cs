@@ -41,7 +41,7 @@ public static class NetworkCredentialManager
     [DllImport("advapi32.dll", EntryPoint = "CredEnumerate", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool CredEnumerate(string filter, uint flags, out int count, out IntPtr credentials);
 
-    [DllImport("advapi32.dll", EntryPoint = "CredDelete", SetLastError = true)]
+    [DllImport("advapi32.dll", EntryPoint = "CredDelete", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool CredDelete(string targetName, uint type, uint flags);
 
     [DllImport("advapi32.dll", EntryPoint = "CredFree")]
