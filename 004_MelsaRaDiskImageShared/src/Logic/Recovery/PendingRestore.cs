@@ -52,7 +52,7 @@ public sealed class PendingRestore
 	public DateTime ArmedUtc { get; init; }
 
 	/// <summary>
-	/// Writes the record to the root of the Windows volume, best effort.
+	/// Writes the record to the first place readers look for it, best effort.
 	/// </summary>
 	/// <returns>Whether the record was written.</returns>
 	public static bool TryWrite(string imagePath, string environmentId)
@@ -61,9 +61,9 @@ public sealed class PendingRestore
 		// exception to the restore.
 		try
 		{
-			// Always written to the Windows volume root, even in Fortress or BlueCon mode, where
-			// readers search every fixed volume instead.
-			var primary = DesktopPath();
+			// Written to the first place readers look: the Windows volume root, or in Fortress or
+			// BlueCon mode the first ready fixed volume other than the RAM disk.
+			var primary = CandidatePaths().FirstOrDefault() ?? DesktopPath();
 			File.WriteAllLines(primary, [
 				$"{KeyVersion}={CurrentVersion}",
 				$"{KeyEnvironment}={environmentId}",
