@@ -70,9 +70,9 @@ namespace MelsaRa.DiskImage.Shared.UI.Support
             Microsoft.Win32.OpenFileDialog lDlg = new Microsoft.Win32.OpenFileDialog();
             lDlg.Title = Resources.BrowseForFile_Title;
             lDlg.InitialDirectory = initialPath;
-            // Several files can be chosen only when no start folder is given, yet the result is
-            // always a list, possibly of one entry.
-            lDlg.Multiselect = (initialPath == null);
+            // Several files can be chosen, and the result is always a list, possibly of one
+            // entry.
+            lDlg.Multiselect = true;
 
             try
             {
