@@ -590,7 +590,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
         public void UpdateTarget()
         {
             // A target left over from before the parent was mapped is dropped back to unassigned.
-            if (HasValidTarget && IsParentAsTargetSelected)
+            if ((_SelectedTargetItem?.IsAssigned ?? false) && IsParentAsTargetSelected)
             {
                 ResetTarget();
             }
