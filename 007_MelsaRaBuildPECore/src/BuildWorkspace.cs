@@ -119,13 +119,19 @@ public static class BuildWorkspace
    }
 
    /// <summary>
-   /// Run after a build finishes, whatever the outcome: unloads a leftover hive, discards the tree's
+   /// Run after a build finishes, whatever the outcome: unloads a leftover hive when no other build is
+   /// running, discards the tree's
    /// mounts and removes the tree when they are gone, drops this instance's claim, and removes the
    /// driver cache once no other build is running.
    /// </summary>
    public static void CleanUpAfterBuild(string buildTree)
    {
-      PEHelper.UnloadTempHive();
+      string workspaceRoot = GetWorkspaceRoot();
+      // A loaded image hive may belong to another running build.
+      if( !OtherBuildRunning(workspaceRoot, buildTree) )
+      {
+         PEHelper.UnloadTempHive();
+      }
       bool mountsReleased = ReleaseMounts(buildTree);
       // The claim must go before deletion, since its open lock file would block the delete.
       Release();
@@ -133,15 +139,17 @@ public static class BuildWorkspace
       {
          DeleteDirectory(buildTree);
       }
-      string workspaceRoot = GetWorkspaceRoot();
-      if( workspaceRoot != null &&
-          !Directory.GetDirectories(workspaceRoot).Any(tree =>
-             BuildTreeName.IsMatch(Path.GetFileName(tree)) && !SamePath(tree, buildTree) &&
-             IsHeldByRunningBuild(tree)) )
+      if( workspaceRoot != null && !OtherBuildRunning(workspaceRoot, buildTree) )
       {
          DeleteDirectory(DriverCacheDirectory);
       }
    }
+
+   private static bool OtherBuildRunning(string workspaceRoot, string buildTree) =>
+      workspaceRoot != null &&
+      Directory.GetDirectories(workspaceRoot).Any(tree =>
+         BuildTreeName.IsMatch(Path.GetFileName(tree)) && !SamePath(tree, buildTree) &&
+         IsHeldByRunningBuild(tree));
 
    /// <summary>
    /// <see cref="LogClass.ProgramDataFolder"/>, but only when it exists and its parent folder is
