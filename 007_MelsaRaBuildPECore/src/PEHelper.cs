@@ -744,7 +744,7 @@ namespace MelsaRa.BuildPE.Core
 
                 // The subkey is relative to the mounted hive's root. Registry.SetValue creates
                 // missing keys along the path.
-                Registry.SetValue(@"HKEY_LOCAL_MACHINE\TempHive\" + subkey, valuename, valuecontent);
+                Registry.SetValue(@"HKEY_LOCAL_MACHINE\TempHive\" + subkey, valuename, valuecontent, valuekind);
             }
             catch (Exception ex)
             {
