@@ -343,8 +343,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls.SchedulingControl
 
         private void InitRecurComboBox(Schedule schedule)
         {
-            // Items are appended without clearing, so calling Initialize twice doubles the list to
-            // 62 entries; the selected index still maps to the same number.
+            // The list is cleared first, so calling Initialize again keeps 31 entries.
+            RecurComboBox.Items.Clear();
             for (var i = 0; i < 31; i++)
             {
                 RecurComboBox.Items.Add(string.Format("{0}", i + 1));
@@ -492,6 +492,10 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls.SchedulingControl
             // the end date picker cannot go before the start day. The time of day is still checked
             // only by ValidateEndDate.
             var maxBlackoutDate = StartDate.SelectedDate ?? DateTime.Now.Date;
+            if (EndDate.SelectedDate.HasValue && EndDate.SelectedDate.Value < maxBlackoutDate)
+            {
+                EndDate.SelectedDate = maxBlackoutDate;
+            }
             EndDate.BlackoutDates.Add(new CalendarDateRange(DateTime.MinValue, maxBlackoutDate.AddDays(-1)));
         }
 
