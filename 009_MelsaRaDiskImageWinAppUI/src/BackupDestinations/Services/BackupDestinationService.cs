@@ -225,8 +225,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.BackupDestinations.Services
                 }
 
                 var driveRoot = Path.GetPathRoot(dest.PathOrUri);
-                // If the root is missing or not found, nothing is changed, so the entry keeps the
-                // Available status set by Load.
+                // If the root is not found, the entry is marked unavailable. A location without a
+                // root, such as an FTP address, keeps the Available status set by Load.
                 if (!string.IsNullOrEmpty(driveRoot) && Directory.Exists(driveRoot))
                 {
                     var driveInfo = new DriveInfo(driveRoot);
@@ -241,6 +241,11 @@ namespace MelsaRa.DiskImage.WinApp.UI.BackupDestinations.Services
                         dest.IsAvailable = false;
                         dest.Status = BackupDestinationStatus.Unavailable;
                     }
+                }
+                else if (!string.IsNullOrEmpty(driveRoot))
+                {
+                    dest.IsAvailable = false;
+                    dest.Status = BackupDestinationStatus.Unavailable;
                 }
             }
             catch
