@@ -77,8 +77,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Controls
         {
             InitializeComponent();
             // The hint's own XAML binds Title, Text and IconPath against this control; bindings
-            // set on this control without an explicit source also resolve against it.
-            DataContext = this;
+            // set on this control itself keep the inherited data context.
+            if (Content is FrameworkElement root)
+                root.DataContext = this;
             if (addclick_subscribed) //small trick if event used
             {
                 GridToClick.Cursor = System.Windows.Input.Cursors.Hand;
