@@ -70,8 +70,10 @@ namespace MelsaRa.DiskImage.WinApp.UI.Controls
         private void Collection_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
         {
             // Any change, including a single add or remove, rebuilds every row. Block IsSelected
-            // flags start false on the new rows until highlights are synced again.
+            // flags start false on the new rows and are then synced from Selected.
             RebuildDiskRows();
+            if (!IsSelectionOnly)
+                SyncAllHighlights();
         }
 
         public void Refresh()
