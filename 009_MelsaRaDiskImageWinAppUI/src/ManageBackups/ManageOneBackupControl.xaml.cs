@@ -381,6 +381,7 @@ public partial class ManageOneBackupControl : BaseControl
         TaskScroller.Visibility = ShowTaskManagement ? Visibility.Visible : Visibility.Collapsed;
         if(!ShowTaskManagement)
         {
+            UpdateHistoryRows();
             return;
         }
 
@@ -1252,6 +1253,9 @@ public partial class ManageOneBackupControl : BaseControl
             // The wanted version is selected without raising the selection event.
             if(match != null && Timeline.SelectPointByTag(match, raiseEvent: false))
             {
+                _selectedRow = match;
+                UpdateVersionStrip();
+                _ = EnsureSourceAsync(_selectedRow);
                 return;
             }
         }
