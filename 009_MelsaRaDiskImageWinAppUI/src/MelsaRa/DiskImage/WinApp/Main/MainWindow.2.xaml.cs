@@ -795,7 +795,8 @@ public partial class MainWindow : Window
     /// <summary>True when a section that shows the backup-information status bar is active.</summary>
     private bool IsBackupInfoTabActive()
     {
-        return TabItem_RestoreBackups.IsSelected || TabItem_RestoreDrivesPartitions.IsSelected
+        return TabItem_RestoreBackups.IsSelected || TabItem_RestoreFullSystem.IsSelected
+            || TabItem_RestoreDrivesPartitions.IsSelected
             || TabItem_RestoreFiles.IsSelected || TabItem_Tasks.IsSelected;
     }
 
