@@ -113,7 +113,20 @@ namespace MelsaRa.DiskImage.WinApp.Main
                     }
                 });
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logging.Internals.Log?.Error($"Error while finishing the process: {ex}");
+                if (StartParameters.RunBackupInBackground) {
+                    try
+                    {
+                        this.Dispatcher.Invoke(() => CloseMainWindow(true));
+                    }
+                    catch (Exception closeEx)
+                    {
+                        Logging.Internals.Log?.Error($"Error while closing the main window: {closeEx}");
+                    }
+                }
+            }
         }
 
         public void ApplyRetentionPolicy(TaskResult taskResult, BackupSet backupSet) {
