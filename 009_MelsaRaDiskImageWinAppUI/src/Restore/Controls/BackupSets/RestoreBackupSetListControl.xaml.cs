@@ -124,9 +124,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Controls.BackupSets
             // would keep firing this control's events after it has been discarded.
             DetachViewModel();
 
-            // Both settings are applied before InitializeFiltered so the first fill already
-            // honours Tasks-mode exclusion and the list key.
-            _viewModel = new RestoreBackupSetListViewModel { ExcludeSetsWithoutPlan = IsTasksMode, GroupListKey = GroupListKey };
+            // These settings are applied before InitializeFiltered so the first fill already
+            // honours Tasks-mode exclusion, the list key and the current task type filter.
+            _viewModel = new RestoreBackupSetListViewModel { ExcludeSetsWithoutPlan = IsTasksMode, GroupListKey = GroupListKey, TaskTypeFilter = _viewModel?.TaskTypeFilter ?? default };
 
             AttachViewModel(_viewModel);
             _viewModel.InitializeFiltered(backupSets, context);
