@@ -106,10 +106,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Shared
                 var partitions = new ObservableCollection<DiskImagePartitionViewModel>(children);
                 Drives.Add(new SimplifiedDriveItem(drive, partitions) { IsExpanded = priorExpanded.TryGetValue(drive, out var expanded) && expanded });
             }
-            // Keeps the earlier selection even if that drive is no longer listed; then no card is
-            // marked selected and the count falls to 0. With nothing selected, the first drive is
-            // chosen, or null when the list is empty.
-            var target = selectedPartial ?? Drives.FirstOrDefault()?.Drive;
+            // Keeps the earlier selection only while that drive is still listed. Otherwise the
+            // first drive is chosen, or null when the list is empty.
+            var target = Drives.Any(item => ReferenceEquals(item.Drive, selectedPartial)) ? selectedPartial : Drives.FirstOrDefault()?.Drive;
             SelectDrive(target);
         }
 
