@@ -39,6 +39,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 
 		private Thread                  WorkerThread            = null;
 
+		private VirtualDiskConvertRoute _currentRoute;
+
 		// Set by the conversion thread, read by the progress callback once the conversion is over.
 		private volatile bool           _failedOnPassword       = false;
 
@@ -301,7 +303,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 
 				// The engine route does not watch the token, so it is stopped through the engine
 				// itself. The token still makes the outcome read as cancelled.
-				DiskImageEAL.AbortCurrentProcessing();
+				if(_currentRoute != VirtualDiskConvertRoute.Win32)
+					DiskImageEAL.AbortCurrentProcessing();
 			}
 		}
 
@@ -314,6 +317,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ConvertToVirtualDisk
 			// A non-null token source marks a run in progress. UpdateButtons relies on it to
 			// disable Convert and to label the button Cancel; UpdateButtons(true) clears it again.
 			CancellationToken = new CancellationTokenSource();
+			_currentRoute = route;
 
 			// Keyed on a tuple rather than on a bool so a 100 percent report can carry the conversion's
 			// outcome. ProgressBar and ProgressBarText live on the UI thread and the callback runs there too.
