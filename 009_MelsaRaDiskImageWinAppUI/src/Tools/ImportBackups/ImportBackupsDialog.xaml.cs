@@ -671,7 +671,12 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ImportBackups
             catch (Exception ex)
             {
                 Internals.Log?.Error("ImportBackupsDialog: import failed: " + ex.Message);
-                plan = new BackupImportPlan();
+                if (!_isClosed)
+                {
+                    MessageBoxEx.Show(ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error, false);
+                    GoToStage(Stage.Select);
+                }
+                return;
             }
             finally
             {
