@@ -638,6 +638,8 @@ public partial class MountImageDialog : Window
         }
 
         CancelButton.IsEnabled = true;
+        // The attempt is over, so the Cancel button closes the dialog again.
+        _cancellationTokenSource = null;
         // This is the same resource the XAML uses, which undoes the "cancelling" text set in
         // CancelButton_Click.
         CancelButton.Content = MelsaRa.Shared.Lib.UI.Properties.Resources.Button_Cancel;
@@ -903,10 +905,9 @@ public partial class MountImageDialog : Window
                 if (cancellationToken.IsCancellationRequested)
                 {
                     Logging.Internals.Log?.Info($"Mount operation cancelled before mounting volume {volumesMountedSoFar}/{volumesToMount.Count}");
-                    // A report with a null result after cancellation lets the progress handler
-                    // show the cancelled message and close the dialog.
-                    progress.Report((100, null, null));
-                    return;
+                    // Thrown so that MountImageAsync can tell a user cancel from the timeout and
+                    // show the matching message.
+                    cancellationToken.ThrowIfCancellationRequested();
                 }
 
                 bool result = false;
