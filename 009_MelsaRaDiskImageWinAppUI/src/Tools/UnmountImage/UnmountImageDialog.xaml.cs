@@ -26,6 +26,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.UnmountImage
 	public partial class UnmountImageDialog : Window
     {
         private Thread WorkerThread;
+        private bool IsDialogClosed;
 
         // --------------------------------------------------------------------
         // construction / destruction
@@ -105,6 +106,12 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.UnmountImage
             }
         }
 
+        protected override void OnClosed(EventArgs e)
+        {
+            IsDialogClosed = true;
+            base.OnClosed(e);
+        }
+
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = false;
@@ -120,6 +127,11 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.UnmountImage
             // rather than the worker.
             var progress = new Progress<(bool Succeeded, string ErrorMessage)>(state =>
             {
+                if (IsDialogClosed)
+                {
+                    return;
+                }
+
                 var succeeded = state.Succeeded;
                 var message   = succeeded ? string.Format(MelsaRa.DiskImage.Resources.Properties.Resources.UnmountImageDialog_Msg_UnmountingSucceeded, string.Empty)
                                           : state.ErrorMessage ?? MelsaRa.DiskImage.Resources.Properties.Resources.UnmountImageDialog_Msg_UnmountingFailed;
