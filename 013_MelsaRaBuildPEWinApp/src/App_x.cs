@@ -195,6 +195,7 @@ public partial class App : Application
         Application.Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
 
         _initWorker.DoWork += InitWorker_DoWork;
+        _initWorker.RunWorkerCompleted += ( s, args ) => { if ( args.Error != null ) { LogClass.LogException( args.Error ); } };
         // The worker runs on a pool thread while the window is built and shown. This is why
         // InitPercent is guarded by a lock.
         _initWorker.RunWorkerAsync();
