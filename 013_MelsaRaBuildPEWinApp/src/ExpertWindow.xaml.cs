@@ -124,7 +124,7 @@ public partial class ExpertWindow
     /// </summary>
     public static bool IsActiveDriver(string infName, Version driverVersion)
     {
-        bool sameInfName = DriverInf_Version_FriendlyName.Any(q => q.Item1.Equals(infName)); 
+        bool sameInfName = DriverInf_Version_FriendlyName.Any(q => q.Item1.Equals(infName) && q.Item2.Equals(driverVersion));
         bool sameVersion = DriverInf_Version_FriendlyName.Any(q => q.Item2.Equals(driverVersion));
 
         return sameInfName && sameVersion;
