@@ -130,6 +130,11 @@ namespace MelsaRa.BuildPE.WinApp
 
         private void CreateWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Failed = true;
+                MelsaRa.BuildPE.Core.LogClass.LogException(e.Error);
+            }
             // Closing takes priority over showing results, so a close requested during the build
             // never lands on the result panels.
             if (this.closeWhenFinished)
