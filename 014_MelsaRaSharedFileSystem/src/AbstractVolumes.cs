@@ -159,10 +159,10 @@ namespace MelsaRa.Shared.FileSystem
                 DiskImagePasswordManager.Instance.StorePassword(filename, password);
             }
 
-            // Unlike the extension matching above, this comparison is case-sensitive, so "X.OMG"
-            // yields CannotOpen; VHD-type files are never accepted here.
-            bool isDiskImage  = filename.EndsWith(FileExtension_DiskImage);
-            bool isFileBackup = filename.EndsWith(FileExtension_FileBackup);
+            // Like the extension matching above, this comparison ignores case, so "X.OMG"
+            // is accepted; VHD-type files are never accepted here.
+            bool isDiskImage  = filename.ToLower().EndsWith(FileExtension_DiskImage);
+            bool isFileBackup = filename.ToLower().EndsWith(FileExtension_FileBackup);
             if (!isDiskImage && !isFileBackup)
             {
                 return PasswordCheckResult.CannotOpen;
