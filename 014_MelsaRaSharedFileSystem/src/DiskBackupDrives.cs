@@ -44,9 +44,9 @@ namespace MelsaRa.Shared.FileSystem
                         // as contributing no drives.
                         List<DiskBackupDrive> DiskImageDriveListTemp = LoadOneBackup(sDiskImageFile, out ImageOpenFailure _, out BackupInformation? openBackup);
 
-                        // A backup is handed on only when it produced at least one drive;
-                        // otherwise it is disposed at once so no file handle stays open.
-                        if (openBackup == null || DiskImageDriveListTemp.Count == 0)
+                        // A backup is handed on only when it produced at least one drive and a
+                        // collection was passed; otherwise it is disposed at once so no file handle stays open.
+                        if (openBackup == null || DiskImageDriveListTemp.Count == 0 || openFiles == null)
                             openBackup?.Dispose();
                         else
                             openFiles?.Add(openBackup);
@@ -87,7 +87,9 @@ namespace MelsaRa.Shared.FileSystem
         /// </summary>
         public static List<DiskBackupDrive> LoadOneBackup(string fullPath, out ImageOpenFailure failure)
         {
-            return LoadOneBackup(fullPath, out failure, out _);
+            List<DiskBackupDrive> drives = LoadOneBackup(fullPath, out failure, out BackupInformation? openBackup);
+            openBackup?.Dispose();
+            return drives;
         }
 
         /// <summary>
