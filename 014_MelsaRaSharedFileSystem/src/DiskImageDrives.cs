@@ -45,7 +45,12 @@ namespace MelsaRa.Shared.FileSystem
                         // because LoadOneImage already disposes an image that produced no drives
                         // and returns it as null.
                         if (openImage != null)
-                            openFiles?.Add(openImage);
+                        {
+                            if (openFiles != null)
+                                openFiles.Add(openImage);
+                            else
+                                openImage.Dispose();
+                        }
                         // Each VHD/VHDX volume holds the file open by itself, so it is closed with the image.
                         foreach (var vhdFileSystem in DiskImageDriveListTemp.Select(d => d.VolumeFilesystem).OfType<VhdImageFileSystem>())
                             openFiles?.Add(vhdFileSystem);
