@@ -179,7 +179,9 @@ namespace MelsaRa.Shared.FileSystem
             internal LargeInteger AllocationSize;
             internal LargeInteger EndOfFile;
             internal UInt32 NumberOfLinks;
+            [MarshalAs(UnmanagedType.U1)]
             internal Boolean DeletePending;
+            [MarshalAs(UnmanagedType.U1)]
             internal Boolean Directory;
         }
 
