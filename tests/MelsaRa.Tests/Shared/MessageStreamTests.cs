@@ -22,6 +22,33 @@ public class MessageStreamTests
     }
 
     [Fact]
+    public void Receive_ReadsABodyThatArrivesInPieces()
+    {
+        var id = Guid.NewGuid();
+        var ms = new MemoryStream();
+        new MessageStream(ms).SendMessageToServer(new StatusMessage(id) { Text = "Sichern 7%" });
+        ms.Position = 0;
+
+        StatusMessage msg = new MessageStream(new PieceStream(ms)).ReceiveMessageFromClient();
+        Assert.Equal((id, "Sichern 7%"), (msg.BackupID, msg.Text));
+    }
+
+    /// <summary>Hands over at most 64 bytes per read, as a pipe may.</summary>
+    private sealed class PieceStream(Stream inner) : Stream
+    {
+        public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, Math.Min(count, 64));
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+    }
+
+    [Fact]
     public void Checksum_IgnoresCase_ButNotProgress()
     {
         var a = new StatusMessage(7) { Text = "x" };
