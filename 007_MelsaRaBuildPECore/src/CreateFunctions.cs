@@ -668,12 +668,11 @@ namespace MelsaRa.BuildPE.Core
         }
 
         /// <summary>
-        /// True when any entry has this INF name and any entry has this version. The two matches
-        /// are not required to come from the same entry.
+        /// True when one entry has both this INF name and this version.
         /// </summary>
         public static bool IsActiveDriver(string infName, Version driverVersion)
         {
-            var nameResult = DriverInf_Version.Any(q => q.Key.Equals(infName));
+            var nameResult = DriverInf_Version.Any(q => q.Key.Equals(infName) && q.Value.Equals(driverVersion));
             var versionResult = DriverInf_Version.Any(q => q.Value.Equals(driverVersion));
             // The non-short-circuit & evaluates both scans. For bools the result equals &&.
             return nameResult & versionResult;
