@@ -89,7 +89,9 @@ namespace MelsaRa.Shared.FileSystem
         /// </summary>
         public static List<DiskImageDrive> LoadOneImage(string fullPath, out ImageOpenFailure failure)
         {
-            return LoadOneImage(fullPath, out failure, out _);
+            List<DiskImageDrive> drives = LoadOneImage(fullPath, out failure, out ImageInformation? openImage);
+            openImage?.Dispose();
+            return drives;
         }
 
         /// <summary>
