@@ -416,6 +416,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls.SchedulingControl
 
         private void InitStartTime(Schedule schedule)
         {
+            // Cleared before the date is set, so a range left by an earlier Initialize cannot
+            // cover the new start date.
+            StartDate.BlackoutDates.Clear();
             StartDate.SelectedDate = schedule.StartBoundary.Date;
             var maxBlackoutDate = schedule.StartBoundary.Date;
             // The start date's blackout ends the day before whichever is earlier, the stored start
@@ -424,8 +427,6 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup.Controls.SchedulingControl
             {
                 maxBlackoutDate = DateTime.Now;
             }
-            // DatePicker blackouts accumulate, and this range is added without clearing, unlike
-            // UpdateEndDateBlackoutDates.
             StartDate.BlackoutDates.Add(new CalendarDateRange(DateTime.MinValue, maxBlackoutDate.AddDays(-1)));
             StartTime.Init(schedule.StartBoundary);
         }
