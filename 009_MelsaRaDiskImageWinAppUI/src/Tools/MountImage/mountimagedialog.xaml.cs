@@ -48,6 +48,7 @@ public partial class MountImageDialog : Window
     }
 
     private CancellationTokenSource? _cancellationTokenSource;
+    private bool _isClosed;
     private const int MountOperationTimeoutSeconds = 300;
 
     [DllImport("kernel32.dll", SetLastError = false)]
@@ -206,6 +207,12 @@ public partial class MountImageDialog : Window
             MountButton.IsEnabled = false;
             CancelButton.Focus();
         }
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        _isClosed = true;
+        base.OnClosed(e);
     }
 
     private void CancelButton_Click(object sender, RoutedEventArgs e)
@@ -369,6 +376,17 @@ public partial class MountImageDialog : Window
 
         IProgress<(int Percent, bool? Result, string? ResultDetails)> progress = new Progress<(int Percent, bool? Result, string? ResultDetails)>(state =>
         {
+            // A window closed while the mount ran shows no message and gets no DialogResult,
+            // which would throw on a closed window; a finished mount still counts as verified.
+            if (_isClosed)
+            {
+                if (state.Result == true)
+                {
+                    ProtectionSetupTracker.MarkRestoreVerified();
+                }
+                return;
+            }
+
             ProgressBar.Value = state.Percent;
             ProgressBarText.Text = $"{state.Percent}%";
 
@@ -546,6 +564,11 @@ public partial class MountImageDialog : Window
 
             // Verified mount
             ProtectionSetupTracker.MarkRestoreVerified();
+
+            if (_isClosed)
+            {
+                return;
+            }
 
             if (mountedDisk.DriveLetters.Count > 0)
             {
