@@ -116,11 +116,9 @@ public static class ServiceRetention
     if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
       return candidates;
 
-    var prefix = string.IsNullOrEmpty(stem) ? null : stem + "_";
-
-    static bool IsOwnRunFile(string fileName, string prefix, IReadOnlyDictionary<string, DateTime> startedByName)
-      => prefix != null && fileName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
-         || startedByName.ContainsKey(fileName);
+    static bool IsOwnRunFile(string path, string stem, IReadOnlyDictionary<string, DateTime> startedByName)
+      => !string.IsNullOrEmpty(stem) && TrySplitRunPath(path, out _, out var runStem, out _) && string.Equals(runStem, stem, StringComparison.OrdinalIgnoreCase)
+         || startedByName.ContainsKey(Path.GetFileName(path));
 
     List<string> files;
 
@@ -137,7 +135,7 @@ public static class ServiceRetention
     }
 
     var scheduledChainFiles = files
-      .Where(p => IsOwnRunFile(Path.GetFileName(p), prefix, startedByName))
+      .Where(p => IsOwnRunFile(p, stem, startedByName))
       .ToList();
 
     if (scheduledChainFiles.Count == 0)
