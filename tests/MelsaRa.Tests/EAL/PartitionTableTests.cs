@@ -114,4 +114,25 @@ public sealed class PartitionTableTests : IDisposable
         using var disk = VirtualDisk.OpenDisk(path, FileAccess.Read);
         Assert.Throws<InvalidDataException>(() => disk.Partitions);
     }
+
+    [Fact]
+    public void NtfsWith4KSectorsOpensWithItsUpdateSequenceEvery512Bytes()
+    {
+        var boot = new byte[Sector];
+        "NTFS    "u8.CopyTo(boot.AsSpan(3));
+        BinaryPrimitives.WriteUInt16LittleEndian(boot.AsSpan(11), 4096);
+        boot[13] = 1;
+        BinaryPrimitives.WriteInt64LittleEndian(boot.AsSpan(40), 2048);
+        BinaryPrimitives.WriteInt64LittleEndian(boot.AsSpan(48), 2);
+        boot[64] = unchecked((byte)-12);
+        // A 4096-byte MFT record without attributes; its update sequence has 4096 / 512 + 1 entries.
+        var mft = new byte[4096];
+        "FILE"u8.CopyTo(mft);
+        mft[4] = 48; mft[6] = 9; mft[20] = 72; mft[24] = 80;
+        BinaryPrimitives.WriteUInt32LittleEndian(mft.AsSpan(72), 0xFFFFFFFF);
+        string path = DiskWith("ntfs4k.vhd", (0, boot), (8192, mft));
+
+        using var disk = VirtualDisk.OpenDisk(path, FileAccess.Read);
+        using var fileSystem = new DetectedFileSystem().Open(Assert.Single(new VolumeManager(disk).GetLogicalVolumes()));
+    }
 }
