@@ -162,6 +162,29 @@ public class ServiceRuleTests : IDisposable
         }
     }
 
+    [Fact]
+    public void APlanLeavesTheBackupsOfAPlanNamedLikeItWithASuffixAlone()
+    {
+        string own = Path.Combine(_dir, "Plan_20240101_010000.omg"), other = Path.Combine(_dir, "Plan_2_20240105_010000.omg");
+        File.WriteAllText(own, "x");
+        File.WriteAllText(other, "x");
+        var readIsIncremental = ScheduledBackupPath.ReadIsIncremental;
+        var readHeader = ServiceRetention.ReadHeader;
+        try
+        {
+            ScheduledBackupPath.ReadIsIncremental = _ => false;
+            ServiceRetention.ReadHeader = _ => new(false, [], null);
+
+            Assert.Equal(own, ScheduledBackupPath.Resolve(_dir, "Plan", true, new DateTime(2024, 1, 10, 1, 0, 0, DateTimeKind.Utc)).BaseImagePath);
+            Assert.Empty(ServiceRetention.Apply(own, new HistoryRetentionRules(0, 0, 0, 0, KeepNewestAtLeast: 1)).Deleted);
+        }
+        finally
+        {
+            ScheduledBackupPath.ReadIsIncremental = readIsIncremental;
+            ServiceRetention.ReadHeader = readHeader;
+        }
+    }
+
     private sealed class Stores(Func<IChecksummedFileStore> open) : IRemoteStoreFactory
     {
         public IChecksummedFileStore Open(RemoteDestinationDto remote) => open();
