@@ -185,6 +185,18 @@ public class ServiceRuleTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task CancellingAQueuedJobReportsItsEnd()
+    {
+        using var jobs = new JobManager(NullLogger<JobManager>.Instance, Path.Combine(_dir, "jobs.json"));
+        var job = await jobs.CreateBackupJobAsync(new StartBackupRequestDto { DestinationPath = _dir });
+        JobDto? ended = null;
+        jobs.JobReachedTerminalState += j => ended = j;
+
+        Assert.True(await jobs.CancelJobAsync(job.Id));
+        Assert.Equal(JobState.Cancelled, ended?.State);
+    }
+
     private sealed class Stores(Func<IChecksummedFileStore> open) : IRemoteStoreFactory
     {
         public IChecksummedFileStore Open(RemoteDestinationDto remote) => open();
