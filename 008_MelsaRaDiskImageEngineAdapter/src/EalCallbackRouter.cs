@@ -51,7 +51,7 @@ public sealed class EalCallbackRouter
 
     /// <summary>
     /// Deletes the file at the given path. Applied whenever the engine reports an incomplete image
-    /// left behind, including the nonzero silent case (issue #36).
+    /// left behind, including the nonzero silent case.
     /// Null = leave whatever is there.
     /// </summary>
     public Action<string>? DeleteFile { get; init; }
@@ -65,7 +65,7 @@ public sealed class EalCallbackRouter
 
     /// <summary>
     /// The written file's byte length for the written check, or null when the file is not
-    /// present/readable (issue #7). Default null: the real length is never invented.
+    /// present/readable. Default null: the real length is never invented.
     /// </summary>
     public Func<string, long?>? BackupFileLength { get; init; }
 
@@ -86,7 +86,7 @@ public sealed class EalCallbackRouter
     /// <param name="imageWritten">
     /// Invoked once the backup has passed the result and written checks, before the
     /// verify pass — the seam the caller records backup evidence through, so verify
-    /// failure cannot veto backup truth (issue #21).
+    /// failure cannot veto backup truth.
     /// </param>
     /// <exception cref="EalBusyException">Another operation is already showing progress in this process.</exception>
     public void RunBackup(
@@ -204,7 +204,7 @@ public sealed class EalCallbackRouter
                 }
             }
 
-            // The written file is truth and survives a later verify throw (issue #21).
+            // The written file is truth and survives a later verify throw.
             try
             {
                 imageWritten?.Invoke();

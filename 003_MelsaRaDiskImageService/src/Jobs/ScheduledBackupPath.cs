@@ -133,7 +133,7 @@ public static class ScheduledBackupPath
             return new Resolved(destinationPath, null, FullBackupReason.Full);
         }
 
-        // #13: the facts that distinguish "no previous backup" from "a previous backup vanished / became
+        // The facts that distinguish "no previous backup" from "a previous backup vanished / became
         // unreadable" are established while the existing backups are listed.
         var facts = new ListingFacts();
         // Chain file names and the definition's own run file names are listed even when they do not
@@ -554,7 +554,7 @@ public static class ScheduledBackupPath
     /// <summary>Sanitizes a name for use in a file name through <see cref="BackupFileNaming"/>.</summary>
     private static string Sanitize(string name) => BackupFileNaming.Sanitize(name);
 
-    /// <summary>The facts of a base listing that distinguish "nothing there" from "something there is unusable" (#13).</summary>
+    /// <summary>The facts of a base listing that distinguish "nothing there" from "something there is unusable".</summary>
     internal sealed class ListingFacts
     {
         /// <summary>Files of the definition's chain that could not serve as bases because their header could not be read.</summary>

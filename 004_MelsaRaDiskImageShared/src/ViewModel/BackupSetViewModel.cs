@@ -424,7 +424,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
 
         #endregion
 
-        #region Storage-unreachable detection (Bug #61)
+        #region Storage-unreachable detection
 
         /// <summary>
         /// True when every non-deleted backup file of the set is <see cref="FileAccessibilityStatusEnum.Inaccessible"/>,
@@ -463,7 +463,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
 
         #endregion
 
-        #region Worst-file status rollup (Bug #70 + Bug #73)
+        #region Worst-file status rollup
 
         /// <summary>
         /// Folds the set's <see cref="BackupFile.FileStatus"/> values into a single status:

@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 namespace MelsaRa.DiskImage.Shared.Logic.Backup;
 
 /// <summary>
-/// Brings a cloud copy back down in full (Epic #2064, #2132) — the second copy's
+/// Brings a cloud copy back down in full — the second copy's
 /// own files, readable with DiskImg without a connection afterwards. The cloud
 /// copy is read in place by design: the backup wizard can take over from it, and
 /// taking over the one it was browsing settles who holds the link and repositions
@@ -78,8 +78,8 @@ public static class CloudCopyDownload
 
 
 	/// <summary>
-	/// Downloads everything <paramref name="plan"/> says is not already in the folder
-	/// (#2132). Safe to run again after an interruption: what got there, got there in
+	/// Downloads everything <paramref name="plan"/> says is not already in the folder.
+	/// Safe to run again after an interruption: what got there, got there in
 	/// full, and a part-copied file is gone before the next try starts — a damaged one
 	/// is not kept, so there is no other way that file would end up where it belongs.
 	/// </summary>
@@ -140,7 +140,7 @@ public static class CloudCopyDownload
 
 
 	/// <summary>
-	/// Takes back the files <see cref="Run"/> added (#2132), named as <see cref="Run"/>
+	/// Takes back the files <see cref="Run"/> added, named as <see cref="Run"/>
 	/// returns them, for below the version that was brought down — every file of a
 	/// version is in the everything below it, so they are no use once it is gone.
 	/// </summary>
@@ -207,7 +207,7 @@ public static class CloudCopyDownload
 
 
 	/// <remarks>
-	/// The length is what the store reported when the copy was read (#2339 step 2) — so
+	/// The length is what the store reported when the copy was read — so
 	/// one already in the folder is left alone only when it is the same size. A copy that
 	/// stopped in a download, or from an earlier backup of the same name, is fetched
 	/// again and its place in the folder taken by the verified file.

@@ -6,7 +6,7 @@ using MelsaRa.Shared.Lib.Base.Storage;
 namespace MelsaRa.DiskImage.Shared.Logic.Backup;
 
 /// <summary>
-/// The cloud copy, opened for the desktop to read (Epic #2064, #2158): the same store
+/// The cloud copy, opened for the desktop to read: the same store
 /// the engine writes it to, but over credentials this side holds. The engine is not
 /// loaded here, so the store is opened beside it — a store has nothing of the engine's
 /// in it, and the protocol code behind it ships with this client already.
@@ -16,7 +16,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup;
 /// The second copy's slot stays where the backup wrote it. The browser reads the cloud
 /// copy in place rather than taking it over for the job — taking over a cloud copy
 /// settles which side holds the link and, afterwards, stands at the backup's mercy for
-/// what it is made of (Epic #2064); the backup wizard is the one that still does that.
+/// what it is made of; the backup wizard is the one that still does that.
 /// </para>
 /// <para>
 /// A credential the destination names and this side does not hold is refused — the
@@ -26,7 +26,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup;
 public static class CloudCopyStore
 {
 	/// <summary>
-	/// The store a remote destination names, opened for the browser to read (Epic #2064).
+	/// The store a remote destination names, opened for the browser to read.
 	/// Internal seam for tests: set it, and everything here opens that instead of the real
 	/// protocol over a real connection.
 	/// </summary>
@@ -34,7 +34,7 @@ public static class CloudCopyStore
 
 
 	/// <summary>
-	/// The store a remote destination names, opened for the browser to read (Epic #2064).
+	/// The store a remote destination names, opened for the browser to read.
 	/// The caller disposes it — the connection is closed there.
 	/// </summary>
 	public static IChecksummedFileStore Open(RemoteDestinationDto remote)
@@ -83,7 +83,7 @@ public static class CloudCopyStore
 
 
 	/// <summary>
-	/// What the copy holds, by bare file name (#2360) — downloads go by what the store
+	/// What the copy holds, by bare file name — downloads go by what the store
 	/// says it holds, rather than trusting what the engine's log last said it wrote.
 	/// </summary>
 	public static Dictionary<string, FileStoreEntry> Files(IFileStore store)

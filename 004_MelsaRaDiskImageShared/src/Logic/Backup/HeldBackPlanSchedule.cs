@@ -4,7 +4,7 @@ using MelsaRa.Shared.Lib.Base.Logging;
 namespace MelsaRa.DiskImage.Shared.Logic.Backup;
 
 /// <summary>
-/// Keeps a held-back plan's service task (#2355): a schedule is installed by the commit of
+/// Keeps a held-back plan's service task: a schedule is installed by the commit of
 /// the plan it wakes, so turning the backup off while its preferences were still being
 /// applied produced a service that runs nothing the user asked for.
 /// </summary>
@@ -12,7 +12,7 @@ public static class HeldBackPlanSchedule
 {
     /// <summary>
     /// Removes the schedule from a plan the user turned off while its settings were still
-    /// being applied (#2355): the commit installed the service task before the turn-off
+    /// being applied: the commit installed the service task before the turn-off
     /// could break the job. Kept when the plan was saved, or turned on, or never scheduled —
     /// nothing was installed over it, and <c>DeleteTask</c> says so on its own.
     /// </summary>

@@ -14,7 +14,7 @@ public static class HotplugThrottle
 	/// <remarks>
 	/// The newer of the two is the clock. A scheduled run that starts while a hotplug wake-up is still
 	/// waiting out its delay has already done the backup, so the wake-up sees it and steps back rather
-	/// than starting a second one (#2222). A hotplug job takes the clock too, so back-to-back insertions
+	/// than starting a second one. A hotplug job takes the clock too, so back-to-back insertions
 	/// respect the delay between themselves.
 	/// </remarks>
 	public static bool IsDelayElapsed(DateTime? lastBackup, DateTime? lastServiceRun, int delaySeconds, DateTime now)

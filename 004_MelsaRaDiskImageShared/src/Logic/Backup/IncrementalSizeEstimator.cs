@@ -2,7 +2,7 @@
 namespace MelsaRa.DiskImage.Shared.Logic.Backup;
 
 /// <summary>
-/// Estimates the size of the next incremental backup from a set's own history (#2323). Pure
+/// Estimates the size of the next incremental backup from a set's own history. Pure
 /// on its inputs so it is testable without a file system: the caller reads the versions and
 /// the volume's capacity, the engine reads the verdict.
 /// </summary>
@@ -14,7 +14,7 @@ public static class IncrementalSizeEstimator
     /// <summary>
     /// The mean size of the incremental versions a chain wrote lately, or
     /// <see langword="null"/> where the history says nothing and the engine has to keep its
-    /// estimate of a full (#384).
+    /// estimate of a full.
     /// </summary>
     /// <remarks>
     /// The newest versions only, and incrementals only: a version that wrote a full copy cost

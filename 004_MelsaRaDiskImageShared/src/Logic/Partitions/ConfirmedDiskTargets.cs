@@ -10,7 +10,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Partitions;
 
 /// <summary>
 /// Snapshot of the physical disks a backup or restore plan was confirmed for
-/// (confirm-on-demand rule, #175): every disk the confirmed plan reads or writes,
+/// (confirm-on-demand rule): every disk the confirmed plan reads or writes,
 /// read the moment the confirmation is written — before the engine runs.
 /// <para>
 /// The resolved <c>\\.\PhysicalDriveN</c> device path must never be passed around,

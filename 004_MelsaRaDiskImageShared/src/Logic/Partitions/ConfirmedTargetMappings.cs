@@ -7,7 +7,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Partitions;
 
 /// <summary>
 /// Compares a confirmed plan with a plan rebuilt just before it runs (confirm-on-
-/// demand rule, #175): the unattended path must reproduce the exact mapping the
+/// demand rule): the unattended path must reproduce the exact mapping the
 /// operator confirmed, or it must not start.
 /// </summary>
 public static class ConfirmedTargetMappings

@@ -8,7 +8,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Partitions;
 
 /// <summary>
 /// Reads the physical drives for a <see cref="DiskImagePartitionCollection"/> while
-/// that list may already be on screen (issue #206).
+/// that list may already be on screen.
 /// <para>
 /// Reading the drives is the slow part: Windows may have to wake a sleeping USB
 /// disk. So the drives are read once, into a list that is not yet shown, and the

@@ -8,10 +8,9 @@ namespace MelsaRa.DiskImage.Shared.Logic.Partitions;
 
 /// <summary>
 /// Re-binds a partition remembered in catalog settings to the live copy found on
-/// the current hardware (partition source selection issue #197 and target
-/// selection issue #203): a copy kept in the settings must not stay bound to a
+/// the current hardware (partition source and target selection): a copy kept in the settings must not stay bound to a
 /// previous instance once the list is re-read, and it must not be bound to a
-/// partition on a different disk (issue #198).
+/// partition on a different disk.
 /// </summary>
 public static class LivePartitionResolver
 {
@@ -96,8 +95,7 @@ public static class LivePartitionResolver
 
 /// <summary>
 /// A physical disk as far as its identity can be determined without touching its
-/// usage: the four values a disk carries whatever happens to its partitions
-/// (Feature 5, issue #249).
+/// usage: the four values a disk carries whatever happens to its partitions.
 /// </summary>
 /// <param name="diskGuid">The ID GPT keeps over its partition table.</param>
 /// <param name="signature">The signature a master boot record disk carries.</param>

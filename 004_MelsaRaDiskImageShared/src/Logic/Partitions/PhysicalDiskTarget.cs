@@ -8,7 +8,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Partitions;
 /// A physical disk bound to a restore or backup: the device path of the disk
 /// beside the identity it carried when the operation was confirmed — the same
 /// <see cref="PhysicalDiskIdentity"/> a drive or a catalog setup link is verified
-/// against (Feature 5, issue #249).
+/// against.
 /// <para>
 /// A restore or backup may run days later, by which time another USB drive may sit
 /// under the same device path. The identity is read before the operation starts and
@@ -97,7 +97,7 @@ public static class PhysicalDiskTarget
 }
 
 /// <summary>
-/// A physical disk at the moment an operation on it was confirmed (issue #249):
+/// A physical disk at the moment an operation on it was confirmed:
 /// its device path beside the identity carried then.
 /// </summary>
 public sealed class PhysicalDiskSnapshot(string physicalPath, PhysicalDiskIdentity identity, ulong size)

@@ -423,7 +423,7 @@ public partial class MainWindow : Window
 
     #endregion
 
-    #region Background service support (issue #65)
+    #region Background service support
 
     /// <summary>
     /// Reattaches the cold-started process to a clone the service is
