@@ -24,7 +24,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                 {
                     ProcessStatus(99001, 0, 0, string.Empty, true);
                     // The created file name is written into sb; 2048 is passed as its capacity.
-                    var ret = CreateImageEx(imageInterface, (UInt16)imageType, (UInt16)compression, (UInt16)encryption, (UInt16)checksum, (UInt16)deviceType, filename, imageParameter.parameterObject, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, comment ?? string.Empty, imageSizeInMByte, (Int32)parameterFlags | (Int32)dataProtection, jobId, xmlInformationFile, sb, 2048u, (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    var ret = CreateImageEx(imageInterface, (UInt16)imageType, (UInt16)compression, (UInt16)encryption, (UInt16)checksum, (UInt16)deviceType, filename, imageParameter.parameterObject, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, comment ?? string.Empty, imageSizeInMByte, (Int32)parameterFlags | (Int32)dataProtection, jobId, xmlInformationFile, sb, 2048u, CommunicateStatus, CommunicateCallback);
                     // The raw engine code is mapped through CheckSilentEngineError, so an engine
                     // OK becomes 0 instead of being passed through.
                     return CheckSilentEngineError(nameof(CreateImageEx), ret);
@@ -54,7 +54,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                     ProcessStatus(99001, 0, 0, string.Empty, true);
                     // With no new password, the base password is reused for the increment.
                     // deviceType serves both the base file and the new file.
-                    var ret = CreateIncrementalImageEx(imageInterface, (UInt16)deviceType, baseFilename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, (UInt16)compression, (UInt16)encryption, (UInt16)deviceType, newFilename, imageParameter.parameterObject, (newPassword ?? password) is SecureString newSecret ? SecureStringEx.ConvertToString(newSecret) ?? string.Empty : string.Empty, comment ?? string.Empty, imageSizeInMByte, (Int32)parameterFlags | (Int32)dataProtection, jobId, xmlInformationFile, sb, 2048u, (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    var ret = CreateIncrementalImageEx(imageInterface, (UInt16)deviceType, baseFilename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, (UInt16)compression, (UInt16)encryption, (UInt16)deviceType, newFilename, imageParameter.parameterObject, (newPassword ?? password) is SecureString newSecret ? SecureStringEx.ConvertToString(newSecret) ?? string.Empty : string.Empty, comment ?? string.Empty, imageSizeInMByte, (Int32)parameterFlags | (Int32)dataProtection, jobId, xmlInformationFile, sb, 2048u, CommunicateStatus, CommunicateCallback);
                     // The engine code is mapped through CheckSilentEngineError before it is
                     // returned.
                     return CheckSilentEngineError(nameof(CreateIncrementalImageEx), ret);
@@ -78,7 +78,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                     ProcessStatus(99001, 0, 0, string.Empty, true);
                     // The engine code is mapped to a wrapper code below, unlike the backup
                     // restore, which passes it through.
-                    var ret = RestoreImageEx(imageInterface, (UInt16)deviceType, filename, imageParameter.parameterObject, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    var ret = RestoreImageEx(imageInterface, (UInt16)deviceType, filename, imageParameter.parameterObject, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, CommunicateStatus, CommunicateCallback);
                     return CheckSilentEngineError(nameof(RestoreImageEx), ret);
                 }
             } catch {
@@ -96,7 +96,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
             try {
                 {
                     ProcessStatus(99001, 0, 0, string.Empty, true);
-                    return CloneDeviceEx(imageInterface, (UInt16)imageType, imageParameter.parameterObject, (Int32)parameterFlags | (Int32)dataProtection, (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    return CloneDeviceEx(imageInterface, (UInt16)imageType, imageParameter.parameterObject, (Int32)parameterFlags | (Int32)dataProtection, CommunicateStatus, CommunicateCallback);
                 }
             } catch {
             } finally {

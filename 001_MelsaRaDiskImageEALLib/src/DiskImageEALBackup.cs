@@ -35,7 +35,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                     // to UInt16, and the parameter flags and data protection flags are ORed into
                     // one Int32, so their bit values must not overlap. A null password or a failed
                     // conversion is passed on as an empty string, never as null.
-                    return CreateBackupEx(backupInterface, backupSet.Build(), (UInt16)backupType, (UInt16)compression, (UInt16)encryption, (UInt16)checksum, (UInt16)deviceType, filename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, comment ?? string.Empty, backupSizeInMByte, (Int32)parameterFlags | (Int32)dataProtection, jobId, (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    return CreateBackupEx(backupInterface, backupSet.Build(), (UInt16)backupType, (UInt16)compression, (UInt16)encryption, (UInt16)checksum, (UInt16)deviceType, filename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, comment ?? string.Empty, backupSizeInMByte, (Int32)parameterFlags | (Int32)dataProtection, jobId, CommunicateStatus, CommunicateCallback);
                 }
             } catch {
             } finally {
@@ -66,7 +66,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                     // null keeps the base file's password for the increment. deviceType is passed
                     // twice, once for the base file and once for the new file, so both must live
                     // on the same kind of device.
-                    return CreateIncrementalBackupEx(backupInterface, (UInt16)deviceType, baseFilename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, (UInt16)compression, (UInt16)encryption, (UInt16)checksum, (UInt16)deviceType, newFilename, (newPassword ?? password) is SecureString newSecret ? SecureStringEx.ConvertToString(newSecret) ?? string.Empty : string.Empty, comment ?? string.Empty, backupSizeInMByte, (Int32)parameterFlags | (Int32)dataProtection, jobId, (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    return CreateIncrementalBackupEx(backupInterface, (UInt16)deviceType, baseFilename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, (UInt16)compression, (UInt16)encryption, (UInt16)checksum, (UInt16)deviceType, newFilename, (newPassword ?? password) is SecureString newSecret ? SecureStringEx.ConvertToString(newSecret) ?? string.Empty : string.Empty, comment ?? string.Empty, backupSizeInMByte, (Int32)parameterFlags | (Int32)dataProtection, jobId, CommunicateStatus, CommunicateCallback);
                 }
             } catch {
             } finally {
@@ -88,7 +88,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                     ProcessStatus(99001, 0, 0, string.Empty, true);
                     // A null targetPath is passed on unchanged, unlike the password, which becomes
                     // an empty string when missing.
-                    return RestoreBackupEx(backupInterface, (UInt16)deviceType, filename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, targetPath, (Int32)parameterFlags, (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    return RestoreBackupEx(backupInterface, (UInt16)deviceType, filename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, targetPath, (Int32)parameterFlags, CommunicateStatus, CommunicateCallback);
                 }
             } catch {
             } finally {
@@ -110,7 +110,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                     ProcessStatus(99001, 0, 0, string.Empty, true);
                     // With allSplits set, every split part of the backup is passed to validation
                     // rather than a single file.
-                    return ValidateBackupEx(backupInterface, (UInt16)deviceType, filename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, allSplits, (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    return ValidateBackupEx(backupInterface, (UInt16)deviceType, filename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, allSplits, CommunicateStatus, CommunicateCallback);
                 }
             } catch {
             } finally {
@@ -349,7 +349,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                     ProcessStatus(99001, 0, 0, string.Empty, true);
                     // The backup type is fixed to 2 for this call; forceDismount is passed as the
                     // flag 1 or 0.
-                    return CreateBackup(backupInterface, backupSet.Build(), filename, (UInt16)2, (UInt16)compression, (UInt16)encryption, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, comment ?? string.Empty, (UInt16)(forceDismount ? 1 : 0), (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    return CreateBackup(backupInterface, backupSet.Build(), filename, (UInt16)2, (UInt16)compression, (UInt16)encryption, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, comment ?? string.Empty, (UInt16)(forceDismount ? 1 : 0), CommunicateStatus, CommunicateCallback);
                 }
             } catch {
             } finally {
@@ -377,7 +377,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                     ProcessStatus(99001, 0, 0, string.Empty, true);
                     // Unlike CreateIncrementalBackupEx, there is no separate new password here;
                     // the same password is used for both files.
-                    return CreateIncrementalBackup(backupInterface, baseFilename, newFilename, (UInt16)compression, (UInt16)encryption, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, comment ?? string.Empty, (UInt16)(forceDismount ? 1 : 0), (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    return CreateIncrementalBackup(backupInterface, baseFilename, newFilename, (UInt16)compression, (UInt16)encryption, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, comment ?? string.Empty, (UInt16)(forceDismount ? 1 : 0), CommunicateStatus, CommunicateCallback);
                 }
             } catch {
             } finally {
@@ -398,7 +398,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                 {
                     ProcessStatus(99001, 0, 0, string.Empty, true);
                     // A null password is sent as an empty string.
-                    return RestoreBackup(backupInterface, filename, targetPath, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    return RestoreBackup(backupInterface, filename, targetPath, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, CommunicateStatus, CommunicateCallback);
                 }
             } catch {
             } finally {
@@ -419,7 +419,7 @@ namespace MelsaRa.DiskImage.EAL.Lib {
                 {
                     ProcessStatus(99001, 0, 0, string.Empty, true);
                     // A null password is sent as an empty string.
-                    return ValidateBackup(backupInterface, filename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, (TFPCommunicateStatus?)CommunicateStatus, (TFPCommunicateCallback?)CommunicateCallback);
+                    return ValidateBackup(backupInterface, filename, password != null ? SecureStringEx.ConvertToString(password) ?? string.Empty : string.Empty, CommunicateStatus, CommunicateCallback);
                 }
             } catch {
             } finally {

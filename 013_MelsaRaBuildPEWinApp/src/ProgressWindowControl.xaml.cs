@@ -142,7 +142,7 @@ namespace MelsaRa.BuildPE.WinApp
                 this.closeWhenFinished = false;
                 // BeginInvoke queues the close, so it runs after this handler has returned instead
                 // of inside the worker's completion callback.
-                Dispatcher.BeginInvoke((Action)(() => MelsaRa.BuildPE.WinApp.Main.MainWindow.Instance?.Close()));
+                Dispatcher.BeginInvoke(() => MelsaRa.BuildPE.WinApp.Main.MainWindow.Instance?.Close());
                 return;
             }
             // Nothing is updated if the main window is already gone.

@@ -446,7 +446,7 @@ public sealed class RealBackupExecutor : IBackupExecutor
         // the decision below is skipped. Any FullBackupReason already on the request is still
         // recorded.
         IReadOnlyCollection<string> failedRunFiles = definition is null
-            ? (IReadOnlyCollection<string>)Array.Empty<string>()
+            ? Array.Empty<string>()
             : ScheduledBackupRequestFactory.FailedRunFileNames(_jobManager.GetJobsAsync().GetAwaiter().GetResult());
 
         // DecideAgainAfterConnecting can change the request in place, including Incremental,

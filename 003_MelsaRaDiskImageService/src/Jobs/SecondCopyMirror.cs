@@ -236,7 +236,7 @@ public sealed class SecondCopyMirror : ISecondCopyMirror
             }
             catch
             {
-                ((IDisposable)store).Dispose();
+                store.Dispose();
                 throw;
             }
         }

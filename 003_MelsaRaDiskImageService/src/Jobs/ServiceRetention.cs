@@ -168,7 +168,7 @@ public static class ServiceRetention
         continue;
 
       var modified = SafeWriteTimeUtc(path);
-      var runStarted = header.CreatedLocal ?? ScheduledBackupPath.RunTimeLocal(new ScheduledBackupPath.ExistingBackup(path, modified, header.IsIncremental, startedByName.TryGetValue(Path.GetFileName(path), out var s) ? s : (DateTime?)null));
+      var runStarted = header.CreatedLocal ?? ScheduledBackupPath.RunTimeLocal(new ScheduledBackupPath.ExistingBackup(path, modified, header.IsIncremental, startedByName.TryGetValue(Path.GetFileName(path), out var s) ? s : null));
 
       // Files outside this job's naming, listed chain files and pinned files are passed as
       // protected, so the planner keeps them.

@@ -1559,7 +1559,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
                                         bool fileWasAbsent = currentFileSystem is ImageFileSystem
                                                              && (selectedObject as AbstractFile) is { } absentFile
                                                              && (currentFileSystem is VhdImageFileSystem
-                                                                 || !File.Exists(Path.Combine(entryPath, ((AbstractObject)absentFile).Name)));
+                                                                 || !File.Exists(Path.Combine(entryPath, absentFile.Name)));
 
                                         // A missing file system yields 1, which is not NO_ERROR
                                         // and stops the loop like an extraction failure.
@@ -1581,7 +1581,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 
                                         // Verify the restored file's content.
                                         string? verifyError = !Cancelled && selectedObject as AbstractFile is { } restoredFile
-                                            ? RestoredFileCheck.Verify(entryPath, ((AbstractObject)restoredFile).Name, restoredFile.Size, null)
+                                            ? RestoredFileCheck.Verify(entryPath, restoredFile.Name, restoredFile.Size, null)
                                             : null;
                                         if (verifyError is not null)
                                         {
@@ -1593,7 +1593,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
                                             AbstractFile? preservedMeta = selectedObject as AbstractFile;
                                             if (preservedMeta != null)
                                             {
-                                                string? preserveError = RestoredFileTimes.Apply(Path.Combine(entryPath, ((AbstractObject)preservedMeta).Name), preservedMeta.CreationTime, preservedMeta.LastWriteTime);
+                                                string? preserveError = RestoredFileTimes.Apply(Path.Combine(entryPath, preservedMeta.Name), preservedMeta.CreationTime, preservedMeta.LastWriteTime);
                                                 if (preserveError != null)
                                                     Internals.Log?.Warning($"DiskImageControl.RestoreBackup: {preserveError}");
                                             }

@@ -281,7 +281,7 @@ namespace MelsaRa.DiskImage.Shared.Logic
 
             // The verify phase starts where the bar already stands, but never below the imaging share
             // and never above 100.
-            PhaseFloor = (ulong?)AllPhasesProgress > ImagingShareWithVerify ? (ulong)AllPhasesProgress : ImagingShareWithVerify;
+            PhaseFloor = AllPhasesProgress > ImagingShareWithVerify ? (ulong)AllPhasesProgress : ImagingShareWithVerify;
             PhaseCeiling = 100;
             if (PhaseFloor > 100)
                 PhaseFloor = 100;

@@ -163,8 +163,8 @@ namespace MelsaRa.DiskImage.Shared.ViewModel
         /// <summary>
         /// IsOnlyAsInformation is always false here, so these pass the model values through.
         /// </summary>
-        public ulong? Free => IsOnlyAsInformation ? (ulong?)0 : DiskImagePartition.Free;
-        public ulong? UsedSpaceSize => IsOnlyAsInformation ? (ulong?)0 : DiskImagePartition.UsedSpaceSize;
+        public ulong? Free => IsOnlyAsInformation ? 0 : DiskImagePartition.Free;
+        public ulong? UsedSpaceSize => IsOnlyAsInformation ? 0 : DiskImagePartition.UsedSpaceSize;
         /// <summary>
         /// Percent used, truncated; 30 used of 120 gives 25, and a zero size gives 0 instead of
         /// dividing by zero.

@@ -130,17 +130,17 @@ public class FileFolderObjectViewModel : ObservableObject
                         }
                         else
                         {
-                            _FreeSpace = (ulong)0;
+                            _FreeSpace = 0;
                         }
                     }
                     catch
                     {
-                        _FreeSpace = (ulong)0;
+                        _FreeSpace = 0;
                     }
                 }
                 else
                 {
-                    _FreeSpace = (ulong)0;
+                    _FreeSpace = 0;
                 }
             }
             return _FreeSpace.Value;

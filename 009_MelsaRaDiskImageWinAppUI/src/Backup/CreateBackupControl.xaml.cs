@@ -348,7 +348,7 @@ public partial class CreateBackupControl: BaseControl
         {
             return CurrentStage switch
             {
-                CreateBackupStage.SelectDrives => (BaseControl?)SelectDrivesForImagingControl,
+                CreateBackupStage.SelectDrives => SelectDrivesForImagingControl,
                 CreateBackupStage.SelectFiles => SelectFilesForBackupControl,
                 CreateBackupStage.Plan => BackupPlanControl,
                 CreateBackupStage.Backup => BackupProgressControl,

@@ -133,7 +133,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Dialogs
 
         private void ModernDataGrid_LoadingRow(object sender, DataGridRowEventArgs e)
         {
-            if (((FrameworkElement)e.Row).DataContext is DiskImagePartitionBaseViewModel partition)
+            if (e.Row.DataContext is DiskImagePartitionBaseViewModel partition)
             {
                 TargetPartitionValidationResult validation = _viewModel.GetValidationFor(partition);
                 // Invalid partitions are dimmed but drives stay fully opaque; rows are recycled,

@@ -855,7 +855,7 @@ public partial class ManageOneBackupControl : BaseControl
                                           }
                                       }
                                       // No readable copy.
-                                      return (PasswordCheckResult?)null;
+                                      return null;
                                   });
         }
         finally

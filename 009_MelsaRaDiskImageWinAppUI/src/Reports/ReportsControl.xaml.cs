@@ -56,7 +56,7 @@ public partial class ReportsControl : BaseControl
     private void OnViewReport(ReportFileViewModel reportVm)
     {
         // Opens the restore info dialog with no backup file view model, for viewing a report only.
-        var dialog = new RestoreInfoDialog(reportVm.ReportFile, (BackupFileViewModel?)null, reportVm, false, false);
+        var dialog = new RestoreInfoDialog(reportVm.ReportFile, null, reportVm, false, false);
         dialog.ShowDialog();
     }
 

@@ -439,7 +439,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Shared
                 // the second copy is not a progress of its own: phase, percentage and status line become a
                 // view onto the fan-out, so the bar keeps climbing while a remote destination is uploading
                 ProgressStatus.ApplyExternalProgress(status.PercentComplete, phase,
-                    secondCopyPhase ? null : (long?)status.BytesProcessed,
+                    secondCopyPhase ? null : status.BytesProcessed,
                     secondCopyPhase ? null : status.ItemName, status.EtaSeconds);
 
                 // Once the second copy or verification has begun, changing the validate option can

@@ -248,7 +248,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Shared
             this.SuitableColumn = this.ModernSelection.ExtraColumns[1];
 
             this.SortKeepingDataGrid = this.DataGrid;
-            ((SortKeepingDataGrid)this.SortKeepingDataGrid).FilterItemCallback = this.FilterItem;
+            this.SortKeepingDataGrid.FilterItemCallback = this.FilterItem;
 
             // Sizes again on load; Init also queues its own sizing pass.
             this.Loaded += (_, _) => this.AutoSizeAllGrids();
@@ -562,7 +562,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Shared
             object legacySelection = this.DataGrid.SelectedItem;
             object modernSelection = this.ModernSelection.Grid.SelectedItem;
 
-            ((SortKeepingDataGrid)this.SortKeepingDataGrid)?.RefreshFilter();
+            this.SortKeepingDataGrid?.RefreshFilter();
 
             if (this.ViewMode == DiskImagePartitionViewMode.Modern)
             {

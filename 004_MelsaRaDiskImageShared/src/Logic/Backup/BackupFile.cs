@@ -108,7 +108,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
         {
             // Zero or negative ticks mean "no duration", so a record without the element
             // deserializes to null instead of a zero span.
-            get => DurationTicks <= 0 ? (TimeSpan?)null : TimeSpan.FromTicks(DurationTicks);
+            get => DurationTicks <= 0 ? null : TimeSpan.FromTicks(DurationTicks);
             // A null or non-positive span is stored as 0, which keeps the getter's null mapping
             // consistent both ways.
             set => DurationTicks = value.HasValue && value.Value.Ticks > 0 ? value.Value.Ticks : 0;

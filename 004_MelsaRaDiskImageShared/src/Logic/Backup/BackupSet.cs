@@ -317,7 +317,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
 
         [XmlIgnore]
         public IEnumerable<string> ServiceOwnRunFileNames
-            => (IEnumerable<string>)Schedule.StatusProvider?.GetStatus(ID)?.OwnRunFiles?.Select(Path.GetFileName) ?? Array.Empty<string>();
+            => Schedule.StatusProvider?.GetStatus(ID)?.OwnRunFiles?.Select(Path.GetFileName) ?? Array.Empty<string>();
 
         /// <summary>The file name template the service renders for the plan's runs.</summary>
         [XmlIgnore] public string ServiceFileNameTemplate => BackupSettings.TemplateFileName;

@@ -29,7 +29,7 @@ public class DiskImageBase
     /// <summary>
     /// RegionOffset takes precedence over VolumeOffset. If neither is set, the offset is 0.
     /// </summary>
-    public ulong Offset => RegionOffset == null ? VolumeOffset ?? (ulong)0 : RegionOffset.Value;
+    public ulong Offset => RegionOffset == null ? VolumeOffset ?? 0 : RegionOffset.Value;
 
     public bool IsDrive { get; set; }
 

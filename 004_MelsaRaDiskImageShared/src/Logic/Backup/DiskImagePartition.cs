@@ -87,7 +87,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
                 }
                 else if (Free != null && Size > Free.Value)
                 {
-                    return (ulong)(Size - Free.Value);
+                    return Size - Free.Value;
                 }
                 else if (Free != null)
                 {

@@ -84,7 +84,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Communication
 			// is dropped.
 			if (len > UInt16.MaxValue)
 			{
-				len = (int)UInt16.MaxValue;
+				len = UInt16.MaxValue;
 			}
 			ioStream.WriteByte((byte)(len / 256));
 			ioStream.WriteByte((byte)(len & 255));

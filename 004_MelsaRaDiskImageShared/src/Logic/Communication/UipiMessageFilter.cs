@@ -22,7 +22,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Communication
 		/// MSGFLT_ALLOW with no extra info structure allows the message for this one window only.
 		/// </summary>
 		private static bool DefaultFilter(IntPtr hwnd, uint message) =>
-			NativeMethods.ChangeWindowMessageFilterEx(hwnd, message, (uint)NativeMethods.MSGFLT_ALLOW, IntPtr.Zero);
+			NativeMethods.ChangeWindowMessageFilterEx(hwnd, message, NativeMethods.MSGFLT_ALLOW, IntPtr.Zero);
 
 		/// <summary>
 		/// Allows the given window message ids through UIPI for the window. Returns the
@@ -45,7 +45,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Communication
 				{
 					// A refusal or an exception is logged per id and does not stop the remaining
 					// ids.
-					if (Filter((IntPtr)hwnd, (uint)id))
+					if (Filter(hwnd, (uint)id))
 					{
 						allowed++;
 					}

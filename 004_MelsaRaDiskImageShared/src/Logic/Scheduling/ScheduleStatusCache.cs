@@ -66,7 +66,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
 
         public ScheduleStatus? GetStatus(Guid backupSetId)
         {
-            return _cache.TryGetValue(backupSetId, out ScheduleStatus status) ? status : (ScheduleStatus?)null;
+            return _cache.TryGetValue(backupSetId, out ScheduleStatus status) ? status : null;
         }
 
         public SecondCopyUpload? GetSecondCopyUpload(Guid backupSetId)
@@ -122,7 +122,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Scheduling
 
             ScheduleStatus? current = fresh.TryGetValue(backupSetId, out ScheduleStatus status)
                 ? status
-                : (ScheduleStatus?)null;
+                : null;
 
             // A changed answer is published, so the workspaces that poll on their own
             // timers aren't showing something else until their next one.

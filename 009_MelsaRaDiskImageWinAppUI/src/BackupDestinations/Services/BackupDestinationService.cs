@@ -117,7 +117,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.BackupDestinations.Services
         public static IEnumerable<string> GetConfiguredPaths() =>
             SharedConfig.UserSettings?.BackupSettings
                       ?.GetTargetFoldersSave
-                      ?.Select(tp => ((DriveInfoEx)tp).Path)
+                      ?.Select(tp => tp.Path)
             ?? Enumerable.Empty<string>();
 
         public void SaveChanges()

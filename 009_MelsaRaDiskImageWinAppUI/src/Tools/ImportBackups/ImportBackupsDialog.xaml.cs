@@ -73,7 +73,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.ImportBackups
             _stage = stage;
             Pages.SelectedItem = stage switch
             {
-                Stage.Welcome => (object)WelcomeTab,
+                Stage.Welcome => WelcomeTab,
                 Stage.Select => SelectTab,
                 Stage.Importing => ProgressTab,
                 _ => SummaryTab

@@ -125,7 +125,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Tools.Validate
             // the user cannot pick a tab.
             Pages.SelectedItem = stage switch
             {
-                Stage.Start => (TabItem)StartTab,
+                Stage.Start => StartTab,
                 Stage.Running => CheckTab,
                 _ => ResultTab
             };

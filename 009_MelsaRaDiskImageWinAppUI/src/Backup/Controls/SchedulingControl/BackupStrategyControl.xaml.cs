@@ -18,7 +18,7 @@ public partial class BackupStrategyControl : UserControl
             2 => ScheduledBackupStrategy.Differential,
             3 => ScheduledBackupStrategy.ForcedDifferential,
             4 => ScheduledBackupStrategy.Incremental,
-            _ => (ScheduledBackupStrategy?)null
+            _ => null
         };
         set
         {

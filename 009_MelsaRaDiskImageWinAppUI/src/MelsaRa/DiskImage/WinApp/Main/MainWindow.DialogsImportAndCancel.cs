@@ -200,7 +200,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 				// Click-through setting dialogs (banner, backup sets, WinRE launcher) must continue the
 				// backup/restore wizard that is waiting for them - offering a restart here would discard
 				// the whole flow just like moving the window away from the parent.
-				var forceParentModality = initialPage != null || owner != null && owner != (Window)this;
+				var forceParentModality = initialPage != null || owner != null && owner != this;
 
 				if (sdlg.RestartApp && !SharedConfig.IsFortressMode && !forceParentModality)
 				{
