@@ -900,9 +900,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Shared
 
             _FinishRun(taskResult);
 
-            bool wouldShutdownAfterFinished = IsShutdownAfterFinishedEnabled;
-
-            return wouldShutdownAfterFinished;
+            return IsShutdownAfterFinishedEnabled;
         }
 
         public void Cleanup()

@@ -75,8 +75,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
             {
                 // Sets with equal dates keep list order, because OrderByDescending is a stable
                 // sort. An empty collection gives null.
-                var r = this.OrderByDescending(p => p.LastBackupDate).FirstOrDefault();
-                return r;
+                return this.OrderByDescending(p => p.LastBackupDate).FirstOrDefault();
             }
         }
 
@@ -98,8 +97,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Backup
             {
                 // This is the date of the set that sorts first by LastBackupDate. It is null when
                 // the collection is empty.
-                DateTime? result = this.MostRecentBackupSet?.LastBackupDate ?? null;
-                return result;
+                return this.MostRecentBackupSet?.LastBackupDate;
             }
         }
 

@@ -351,9 +351,7 @@ public class DiskImagePartitionCollection : List<DiskImagePartition>
         {
             // Only entries of fully read disks are copied; items of the disk being read are past
             // _entriesOfDisksRead.
-            DiskImagePartitionCollection partitionCollection = new(GetRange(0, _entriesOfDisksRead));
-
-            return partitionCollection;
+            return new DiskImagePartitionCollection(GetRange(0, _entriesOfDisksRead));
         }
     }
 

@@ -65,9 +65,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Communication
 					throw new IOException($"Expected to read {len} bytes but only read {bytesRead} bytes");
 				}
 
-				string retVal = streamEncoding.GetString(inBuffer);
-
-				return retVal;
+				return streamEncoding.GetString(inBuffer);
 			}
 			catch (Exception ex) when (ex is System.IO.IOException || ex is System.ObjectDisposedException)
 			{

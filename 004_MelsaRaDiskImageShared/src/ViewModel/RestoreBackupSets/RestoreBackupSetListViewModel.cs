@@ -348,8 +348,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel.RestoreBackupSets
 
         private RestoreBackupSetViewModel CreateCardViewModel(BackupSetViewModel backupSetVm)
         {
-            RestoreBackupSetViewModel restoreVm = new RestoreBackupSetViewModel(backupSetVm);
-            return restoreVm;
+            return new RestoreBackupSetViewModel(backupSetVm);
         }
 
         /// <summary>

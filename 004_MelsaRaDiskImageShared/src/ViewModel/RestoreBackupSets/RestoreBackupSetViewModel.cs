@@ -133,8 +133,7 @@ namespace MelsaRa.DiskImage.Shared.ViewModel.RestoreBackupSets
                 if (!IsShowingAllRestorePoints)
                     return RecentRestorePoints;
 
-                IReadOnlyList<RestorePointViewModel> all = _restorePoints.ToList();
-                return all;
+                return _restorePoints.ToList();
             }
         }
 

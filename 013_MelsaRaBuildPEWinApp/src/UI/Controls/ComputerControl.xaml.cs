@@ -165,8 +165,7 @@ public partial class ComputerControl : UserControl
                     // row is returned, and null is returned on failure.
                     foreach (ManagementObject mObject in new ManagementObjectSearcher(new SelectQuery("SELECT LastBootUpTime FROM Win32_OperatingSystem WHERE Primary='true'")).Get()) {
                         // Converts the CIM datetime string into a local DateTime.
-                        DateTime lastBootUp = ManagementDateTimeConverter.ToDateTime(mObject.Properties["LastBootUpTime"].Value.ToString());
-                        return lastBootUp;
+                        return ManagementDateTimeConverter.ToDateTime(mObject.Properties["LastBootUpTime"].Value.ToString());
                     }
                 } catch {
                 }

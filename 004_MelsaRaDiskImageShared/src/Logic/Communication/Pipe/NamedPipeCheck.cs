@@ -16,7 +16,6 @@ namespace MelsaRa.DiskImage.Shared.Logic.Communication.Pipe
 		{
 			if (!WaitNamedPipe(@"\\.\pipe\" + pipeName, 0))
 			{
-				int err = Marshal.GetLastWin32Error();
 				return false;
 			}
 			return true;
