@@ -115,28 +115,28 @@ namespace MelsaRa.DiskImage.EAL.Lib
         public string GetBackupCreationDate()
         {
             // The engine writes the text into this 2048-character buffer.
-            var buf = new StringBuilder(2048);
+            var buf = new StringBuilder(DiskImageEAL.STRINGBUILDER_INITIAL_SIZE);
             DiskImageEAL.GetBackupCreationDate(backupInformation, buf);
             return buf.ToString();
         }
 
         public string GetBackupCreationUser()
         {
-            var buf = new StringBuilder(2048);
+            var buf = new StringBuilder(DiskImageEAL.STRINGBUILDER_INITIAL_SIZE);
             DiskImageEAL.GetBackupCreationUser(backupInformation, buf);
             return buf.ToString();
         }
 
         public string GetBackupCreationComputer()
         {
-            var buf = new StringBuilder(2048);
+            var buf = new StringBuilder(DiskImageEAL.STRINGBUILDER_INITIAL_SIZE);
             DiskImageEAL.GetBackupCreationComputer(backupInformation, buf);
             return buf.ToString();
         }
 
         public string GetBackupComments()
         {
-            var buf = new StringBuilder(2048);
+            var buf = new StringBuilder(DiskImageEAL.STRINGBUILDER_INITIAL_SIZE);
             DiskImageEAL.GetBackupComments(backupInformation, buf);
             return buf.ToString();
         }
@@ -169,7 +169,7 @@ namespace MelsaRa.DiskImage.EAL.Lib
                 // The list size is queried again on each pass of the loop.
                 for (ulong i = 0; i < DiskImageEAL.GetStringListSize(backupParentList); i++)
                 {
-                    StringBuilder buffer = new StringBuilder(2048);
+                    StringBuilder buffer = new StringBuilder(DiskImageEAL.STRINGBUILDER_INITIAL_SIZE);
                     DiskImageEAL.GetStringFromList(backupParentList, i, buffer);
                     list.Add(buffer.ToString());
                 }

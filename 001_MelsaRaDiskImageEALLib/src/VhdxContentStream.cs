@@ -133,7 +133,7 @@ namespace MelsaRa.DiskImage.EAL.Lib
                     throw new InvalidDataException("Unknown required VHDX metadata item.");
                 // Item offsets are relative to the metadata region and must lie past its 64 KiB
                 // table.
-                if (itemOffset < 64 * 1024 || itemLength > 1024 * 1024 ||
+                if (itemOffset < 64 * 1024 || itemLength > MiB ||
                     itemOffset > metadataLength - itemLength)
                     throw new InvalidDataException("Invalid VHDX metadata bounds.");
                 if (!values.TryAdd(new Guid(metadata.AsSpan(entry, 16)), ReadFile(metadataOffset + itemOffset, (int)itemLength)))

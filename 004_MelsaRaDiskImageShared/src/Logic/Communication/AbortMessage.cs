@@ -54,9 +54,8 @@ namespace MelsaRa.DiskImage.Shared.Logic.Communication
 			try
 			{
 				MelsaRa.Shared.Lib.Base.Logging.Internals.Log?.Debug("AbortMessage: PostMessage");
-				// 0xFFFF is HWND_BROADCAST; the post is fire-and-forget, so no reply or delivery
-				// result comes back.
-				NativeMethods.PostMessage((IntPtr)0xFFFF, WindowsMessageAbort, IntPtr.Zero, IntPtr.Zero);
+				// The post is fire-and-forget, so no reply or delivery result comes back.
+				NativeMethods.PostMessage((IntPtr)NativeMethods.HWND_BROADCAST, WindowsMessageAbort, IntPtr.Zero, IntPtr.Zero);
 			}
 			catch (Exception ex)
 			{

@@ -14,7 +14,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Communication
 		public static extern bool IsWindowEnabled(IntPtr hwnd);
 
 		/// <summary>
-		/// Same value as the broadcast handle cast inline by the message senders.
+		/// The window handle that posts a message to all top-level windows.
 		/// </summary>
 		public const Int32 HWND_BROADCAST = 0xffff;
 

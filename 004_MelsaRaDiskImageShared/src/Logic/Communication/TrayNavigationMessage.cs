@@ -57,7 +57,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.Communication
 					NavigationTarget.Reports => WindowsMessageShowReports,
 					_ => WindowsMessageShowBackups,
 				};
-				NativeMethods.PostMessage((IntPtr)0xFFFF, msg, IntPtr.Zero, IntPtr.Zero);
+				NativeMethods.PostMessage((IntPtr)NativeMethods.HWND_BROADCAST, msg, IntPtr.Zero, IntPtr.Zero);
 			}
 			catch (Exception ex)
 			{
