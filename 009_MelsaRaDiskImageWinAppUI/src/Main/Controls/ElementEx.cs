@@ -26,9 +26,8 @@ public static class ElementEx
 		{
 			return;
 		}
-		RoutedEventHandlerInfo[] array2 = array;
 		// The handler array is a snapshot, so removing entries while looping over it is allowed.
-		foreach (RoutedEventHandlerInfo routedEventHandlerInfo in array2)
+		foreach (RoutedEventHandlerInfo routedEventHandlerInfo in array)
 		{
 			element.RemoveHandler(routedEvent, routedEventHandlerInfo.Handler);
 		}
