@@ -170,53 +170,53 @@ public class AppParameters : BaseParameters
                 Internals.Log?.Info("Parse parameters");
 
                 // The GetArgument checks receive the untrimmed argument, while SwitchValue and the
-                // prefix checks below use the trimmed copy str1.
-                foreach (string value1 in args)
+                // prefix checks below use the trimmed copy.
+                foreach (string argument in args)
                 {
-                    string str1 = value1.Trim();
+                    string trimmed = argument.Trim();
 
-                    if (GetArgument(value1, PARAMETER_BACKGROUND))
+                    if (GetArgument(argument, PARAMETER_BACKGROUND))
                     {
                         this.RunApplicationInBackground = true;
                     }
-                    else if (GetArgument(value1, PARAMETER_REMOVETASKS))
+                    else if (GetArgument(argument, PARAMETER_REMOVETASKS))
                     {
                         this.RemoveAllTasks = true;
                     }
-                    else if (GetArgument(value1, PARAMETER_PREPAREUNINSTALL))
+                    else if (GetArgument(argument, PARAMETER_PREPAREUNINSTALL))
                     {
                         // Each maintenance keyword overwrites MaintenanceToken, so when several
                         // are given, the last one decides the token.
                         this.PrepareUninstall = true;
-                        this.MaintenanceToken = SwitchValue(str1, PARAMETER_PREPAREUNINSTALL);
+                        this.MaintenanceToken = SwitchValue(trimmed, PARAMETER_PREPAREUNINSTALL);
                     }
-                    else if (GetArgument(value1, PARAMETER_PREPAREUPDATE))
+                    else if (GetArgument(argument, PARAMETER_PREPAREUPDATE))
                     {
                         this.PrepareUpdate = true;
-                        this.MaintenanceToken = SwitchValue(str1, PARAMETER_PREPAREUPDATE);
+                        this.MaintenanceToken = SwitchValue(trimmed, PARAMETER_PREPAREUPDATE);
                     }
-                    else if (GetArgument(value1, PARAMETER_SYNCSCHEDULES))
+                    else if (GetArgument(argument, PARAMETER_SYNCSCHEDULES))
                     {
                         this.SyncSchedules = true;
-                        this.MaintenanceToken = SwitchValue(str1, PARAMETER_SYNCSCHEDULES);
+                        this.MaintenanceToken = SwitchValue(trimmed, PARAMETER_SYNCSCHEDULES);
                     }
-                    else if (GetArgument(value1, PARAMETER_CLEANUP))
+                    else if (GetArgument(argument, PARAMETER_CLEANUP))
                     {
                         this.Cleanup = true;
                     }
-                    else if (GetArgument(value1, PARAMETER_SHOWBACKUPS))
+                    else if (GetArgument(argument, PARAMETER_SHOWBACKUPS))
                     {
                         this.ShowBackups = true;
                     }
-                    else if (GetArgument(value1, PARAMETER_SHOWSETTINGS))
+                    else if (GetArgument(argument, PARAMETER_SHOWSETTINGS))
                     {
                         this.ShowSettings = true;
                     }
-                    else if (GetArgument(value1, PARAMETER_SHOWREPORTS))
+                    else if (GetArgument(argument, PARAMETER_SHOWREPORTS))
                     {
                         this.ShowReports = true;
                     }
-                    else if (GetArgument(value1, PARAMETER_SHOWTASKS))
+                    else if (GetArgument(argument, PARAMETER_SHOWTASKS))
                     {
                         this.ShowTasks = true;
                     }
@@ -224,24 +224,24 @@ public class AppParameters : BaseParameters
                     {
                         // Prefix match ignoring case; the part after "/BACKUP:" must be a GUID in
                         // any format that Guid.Parse accepts.
-                        if (str1.IndexOf(PARAMETER_BACKUP, StringComparison.InvariantCultureIgnoreCase) == 0)
+                        if (trimmed.IndexOf(PARAMETER_BACKUP, StringComparison.InvariantCultureIgnoreCase) == 0)
                         {
                             try
                             {
                                 // "/BACKUP:" with nothing after it is rejected here instead of
                                 // reaching Guid.Parse.
-                                if (str1.Length <= PARAMETER_BACKUP.Length)
+                                if (trimmed.Length <= PARAMETER_BACKUP.Length)
                                 {
-                                    Internals.Log?.Error("Backup parameter missing GUID value: " + str1);
+                                    Internals.Log?.Error("Backup parameter missing GUID value: " + trimmed);
                                     this.IsValid = false;
                                     continue;
                                 }
 
-                                string guidValue = str1.Substring(PARAMETER_BACKUP.Length);
+                                string guidValue = trimmed.Substring(PARAMETER_BACKUP.Length);
 
                                 if (string.IsNullOrWhiteSpace(guidValue))
                                 {
-                                    Internals.Log?.Error("Backup parameter GUID is empty: " + str1);
+                                    Internals.Log?.Error("Backup parameter GUID is empty: " + trimmed);
                                     this.IsValid = false;
                                     continue;
                                 }
@@ -255,42 +255,42 @@ public class AppParameters : BaseParameters
                             }
                             catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is ArgumentNullException || ex is ArgumentOutOfRangeException)
                             {
-                                Internals.Log?.Error("Invalid GUID format in parameter: " + str1, ex);
+                                Internals.Log?.Error("Invalid GUID format in parameter: " + trimmed, ex);
                                 this.IsValid = false;
                                 continue;
                             }
                         }
 
-                        if (str1.IndexOf("/LANG:", StringComparison.InvariantCultureIgnoreCase) == 0)
+                        if (trimmed.IndexOf("/LANG:", StringComparison.InvariantCultureIgnoreCase) == 0)
                         {
-                            if (str1.Length <= "/LANG:".Length)
+                            if (trimmed.Length <= "/LANG:".Length)
                             {
-                                Internals.Log?.Error("Language parameter missing value: " + str1);
+                                Internals.Log?.Error("Language parameter missing value: " + trimmed);
                                 IsValid = false;
                             }
                             else
                             {
                                 // The code is taken untrimmed from after the prefix;
                                 // whitespace-only values are rejected below.
-                                LangCode = str1.Substring("/LANG:".Length);
+                                LangCode = trimmed.Substring("/LANG:".Length);
 
                                 if (string.IsNullOrWhiteSpace(LangCode))
                                 {
-                                    Internals.Log?.Error("Invalid language code parameter: " + str1);
+                                    Internals.Log?.Error("Invalid language code parameter: " + trimmed);
                                     IsValid = false;
                                 }
                             }
                         }
-                        else if (str1.IndexOf(PARAMETER_OPENFILE, StringComparison.InvariantCultureIgnoreCase) == 0)
+                        else if (trimmed.IndexOf(PARAMETER_OPENFILE, StringComparison.InvariantCultureIgnoreCase) == 0)
                         {
-                            if (str1.Length <= PARAMETER_OPENFILE.Length)
+                            if (trimmed.Length <= PARAMETER_OPENFILE.Length)
                             {
-                                Internals.Log?.Error("File parameter missing filename: " + str1);
+                                Internals.Log?.Error("File parameter missing filename: " + trimmed);
                                 IsValid = false;
                             }
                             else
                             {
-                                string filePath = str1.Substring(PARAMETER_OPENFILE.Length);
+                                string filePath = trimmed.Substring(PARAMETER_OPENFILE.Length);
                                 // A path on a mapped drive letter is stored as its UNC form when
                                 // the resolver returns one, otherwise as given.
                                 Filename = NetworkDrivePathResolver.ResolveMappedDriveToUnc(filePath) ?? filePath;
@@ -300,12 +300,12 @@ public class AppParameters : BaseParameters
 
                                 if (string.IsNullOrWhiteSpace(Filename))
                                 {
-                                    Internals.Log?.Error("Invalid filename parameter: " + str1);
+                                    Internals.Log?.Error("Invalid filename parameter: " + trimmed);
                                     IsValid = false;
                                 }
                             }
                         }
-                        else if (string.Equals(str1, PARAMETER_TOASTACTIVATED, StringComparison.OrdinalIgnoreCase))
+                        else if (string.Equals(trimmed, PARAMETER_TOASTACTIVATED, StringComparison.OrdinalIgnoreCase))
                         {
                             // Launched by a toast notification click. A normal app launch — nothing more to do here.
                             Internals.Log?.Info("Launched by a toast notification click");
@@ -317,7 +317,7 @@ public class AppParameters : BaseParameters
                                 // Any argument not matched above is accepted as a bare file path,
                                 // but only if the file exists; note that IsFileOpen is not set on
                                 // this path.
-                                string candidatePath = NetworkDrivePathResolver.ResolveMappedDriveToUnc(str1) ?? str1;
+                                string candidatePath = NetworkDrivePathResolver.ResolveMappedDriveToUnc(trimmed) ?? trimmed;
 
                                 if (NetworkAwareFile.Exists(candidatePath))
                                 {
@@ -325,13 +325,13 @@ public class AppParameters : BaseParameters
                                 }
                                 else
                                 {
-                                    Internals.Log?.Warning("Unknown parameter: " + str1);
+                                    Internals.Log?.Warning("Unknown parameter: " + trimmed);
                                     IsValid = false;
                                 }
                             }
                             catch (Exception ex) when (ex is ArgumentException || ex is System.IO.PathTooLongException || ex is NotSupportedException)
                             {
-                                Internals.Log?.Error("Invalid file path in parameter: " + str1, ex);
+                                Internals.Log?.Error("Invalid file path in parameter: " + trimmed, ex);
                                 IsValid = false;
                             }
                         }

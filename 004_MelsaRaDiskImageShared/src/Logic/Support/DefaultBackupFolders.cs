@@ -243,15 +243,15 @@ namespace MelsaRa.DiskImage.Shared.Logic.Support
             {
                 // The parent's trailing separator is removed so the label reads "Pictures
                 // (D:\Data)" rather than ending in a backslash.
-                string text = FileOps.RemoveLastDirectorySeparator(FileOps.GetParent(path));
-                string text2 = FileOps.RemoveParent(path);
+                string parent = FileOps.RemoveLastDirectorySeparator(FileOps.GetParent(path));
+                string name = FileOps.RemoveParent(path);
                 if (IsPathInUserProfile(path))
                 {
                     // Folders directly in the profile show their bare name; others also show their
                     // parent folder to tell them apart.
-                    return text2;
+                    return name;
                 }
-                return string.Format("{0} ({1})", text2, text);
+                return string.Format("{0} ({1})", name, parent);
             }
             else
             {

@@ -37,13 +37,13 @@ public partial class ImageVolumeSelectionControl : UserControl
 	{
 		get
 		{
-			ulong num = 0uL;
+			ulong total = 0uL;
 			{
 				foreach (DiskImagePartitionViewModel volume in _volumes)
 				{
-					num += volume.Size;
+					total += volume.Size;
 				}
-				return num;
+				return total;
 			}
 		}
 	}
@@ -72,36 +72,36 @@ public partial class ImageVolumeSelectionControl : UserControl
 		{
 			_volumes = all.Where((DiskImagePartitionViewModel v) => !v.IsDrive && v.IsInImageContained).ToList();
 		}
-		HashSet<DiskImagePartitionViewModel> hashSet = new HashSet<DiskImagePartitionViewModel>(_volumes);
+		HashSet<DiskImagePartitionViewModel> shownRows = new HashSet<DiskImagePartitionViewModel>(_volumes);
 		foreach (DiskImagePartitionViewModel volume in _volumes)
 		{
 			// Adds the parent disk row of each volume so volumes appear under their disk.
 			DiskImagePartitionViewModel viewModel = volumes?.GetViewModel(volume.DiskImagePartition.ParentDisk);
 			if (viewModel != null)
 			{
-				hashSet.Add(viewModel);
+				shownRows.Add(viewModel);
 			}
 		}
 		// Only when no parent was found through the collection are disk rows matched by disk index
 		// instead.
-		if (hashSet.Count == _volumes.Count)
+		if (shownRows.Count == _volumes.Count)
 		{
 			HashSet<long> selectedDisks = new HashSet<long>(_volumes.Select((DiskImagePartitionViewModel v) => v.DiskIndex));
-			foreach (DiskImagePartitionViewModel item2 in all)
+			foreach (DiskImagePartitionViewModel row in all)
 			{
-				if (item2.IsDrive && selectedDisks.Contains(item2.DiskIndex))
+				if (row.IsDrive && selectedDisks.Contains(row.DiskIndex))
 				{
-					hashSet.Add(item2);
+					shownRows.Add(row);
 				}
 			}
 		}
 		// True only when at least one disk row was added beyond the volumes themselves.
-		HasDiskRows = hashSet.Count > _volumes.Count;
+		HasDiskRows = shownRows.Count > _volumes.Count;
 		// Filtering the source list keeps the original disk-then-volume order; the set alone has
 		// none.
-		List<DiskImagePartitionViewModel> value = all.Where(hashSet.Contains).ToList();
-		VolumeGrid.ItemsSource = value;
-		VolumeGrid.Visibility = ((value.Count != 0) ? Visibility.Visible : Visibility.Collapsed);
-		EmptyText.Visibility = ((value.Count != 0) ? Visibility.Collapsed : Visibility.Visible);
+		List<DiskImagePartitionViewModel> rows = all.Where(shownRows.Contains).ToList();
+		VolumeGrid.ItemsSource = rows;
+		VolumeGrid.Visibility = ((rows.Count != 0) ? Visibility.Visible : Visibility.Collapsed);
+		EmptyText.Visibility = ((rows.Count != 0) ? Visibility.Collapsed : Visibility.Visible);
 	}
 }

@@ -49,9 +49,9 @@ namespace MelsaRa.DiskImage.WinApp.Main
                     }
                     await App.Engine.StoreRemoteCredentialAsync(eng).ConfigureAwait(continueOnCapturedContext: true);
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    Logging.Internals.Log?.Warning("Service backup: could not hand the credential for '" + remote.CredentialKey + "' to the service: " + ex3.Message);
+                    Logging.Internals.Log?.Warning("Service backup: could not hand the credential for '" + remote.CredentialKey + "' to the service: " + ex.Message);
                 }
                 return;
             }
@@ -85,9 +85,9 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 };
                 await App.Engine.StoreNetworkCredentialAsync(eng2).ConfigureAwait(continueOnCapturedContext: true);
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                Logging.Internals.Log?.Warning("Service backup: could not sync credential for second destination '" + unc + "': " + ex4.Message);
+                Logging.Internals.Log?.Warning("Service backup: could not sync credential for second destination '" + unc + "': " + ex.Message);
             }
         }
 
@@ -112,9 +112,9 @@ namespace MelsaRa.DiskImage.WinApp.Main
                     };
                     await App.Engine.StoreNetworkCredentialAsync(eng).ConfigureAwait(continueOnCapturedContext: true);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Logging.Internals.Log?.Warning("Service backup: could not sync credential for source share '" + root + "': " + ex2.Message);
+                    Logging.Internals.Log?.Warning("Service backup: could not sync credential for source share '" + root + "': " + ex.Message);
                 }
             }
         }

@@ -240,26 +240,26 @@ namespace MelsaRa.DiskImage.WinApp.Main
                 switch (StartParameters.OpenAction)
                 {
                     case AppParameters.FileOpenAction.Manage:
-                        var result1 = LoadOrImportBackupFile(StartParameters.Filename, true);
-                        if (result1 is not null)
+                        var toManage = LoadOrImportBackupFile(StartParameters.Filename, true);
+                        if (toManage is not null)
                         {
-                            ManageOneBackupSet(result1.Value.BackupSet, result1.Value.BackupFile);
+                            ManageOneBackupSet(toManage.Value.BackupSet, toManage.Value.BackupFile);
                         }
                         break;
 
                     case AppParameters.FileOpenAction.Mount:
-                        var result2 = LoadOrImportBackupFile(StartParameters.Filename, true);
-                        if (result2 is not null)
+                        var toMount = LoadOrImportBackupFile(StartParameters.Filename, true);
+                        if (toMount is not null)
                         {
-                            MountOneBackupFile(false, result2.Value.BackupFile);
+                            MountOneBackupFile(false, toMount.Value.BackupFile);
                         }
                         break;
 
                     case AppParameters.FileOpenAction.Restore:
-                        var result3 = LoadOrImportBackupFile(StartParameters.Filename, true);
-                        if (result3 is not null)
+                        var toRestore = LoadOrImportBackupFile(StartParameters.Filename, true);
+                        if (toRestore is not null)
                         {
-                            RestoreOneBackupFile(result3.Value.BackupSet, result3.Value.BackupFile);
+                            RestoreOneBackupFile(toRestore.Value.BackupSet, toRestore.Value.BackupFile);
                         }
                         break;
                 }
@@ -364,16 +364,16 @@ namespace MelsaRa.DiskImage.WinApp.Main
             {
                 try
                 {
-                    ResourceDictionary r1 = new ResourceDictionary { Source = new Uri(ResourceDictionaries.GetColorsPath(styleDictionary, ResourceDictionaries.ThemeLoaded.Default), UriKind.Absolute) };
-                    Application.Current.Resources.MergedDictionaries.Add(r1);
+                    ResourceDictionary colors = new ResourceDictionary { Source = new Uri(ResourceDictionaries.GetColorsPath(styleDictionary, ResourceDictionaries.ThemeLoaded.Default), UriKind.Absolute) };
+                    Application.Current.Resources.MergedDictionaries.Add(colors);
                 }
                 catch
                 { }
 
                 try
                 {
-                    ResourceDictionary r2 = new ResourceDictionary { Source = new Uri(ResourceDictionaries.GetStylesPath(styleDictionary), UriKind.Absolute) };
-                    Application.Current.Resources.MergedDictionaries.Add(r2);
+                    ResourceDictionary styles = new ResourceDictionary { Source = new Uri(ResourceDictionaries.GetStylesPath(styleDictionary), UriKind.Absolute) };
+                    Application.Current.Resources.MergedDictionaries.Add(styles);
                 }
                 catch
                 { }
