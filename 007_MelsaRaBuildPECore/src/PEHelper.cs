@@ -20,7 +20,7 @@ namespace MelsaRa.BuildPE.Core
         public static readonly Dictionary<string, string> Vars = [];
         public static readonly List<string> Pckgs = [];
         public static readonly List<BuildStep> Steps = [];
-        public static readonly Dictionary<string, BuildStep> Fcts = [];
+        public static readonly Dictionary<string, BuildStep> Functions = [];
         public static readonly List<OOProductXML> OOPCKGS = [];
         public static readonly List<string> OODRVS = [];
         public static string OOBCBaseName = string.Empty;
@@ -51,7 +51,7 @@ namespace MelsaRa.BuildPE.Core
         {
             Vars.Clear();
             Steps.Clear();
-            Fcts.Clear();
+            Functions.Clear();
             Pckgs.Clear();
         }
 
@@ -323,7 +323,7 @@ namespace MelsaRa.BuildPE.Core
 
         public static void FillFunctions(XmlDocument doc)
         {
-            Fcts.Clear();
+            Functions.Clear();
             XmlNodeList? functions = doc.SelectNodes("cycle/functions/function");
             if (functions == null)
             {
@@ -340,7 +340,7 @@ namespace MelsaRa.BuildPE.Core
                     {
                         // A duplicate function name makes Add throw. The key is the raw name,
                         // before variable substitution.
-                        Fcts.Add(function.Attributes["name"]!.Value, s);
+                        Functions.Add(function.Attributes["name"]!.Value, s);
                     }
                 }
             }

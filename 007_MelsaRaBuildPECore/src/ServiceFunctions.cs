@@ -561,7 +561,7 @@ public static class ServiceFunctions
                     var expRegistryValues = new List<xmlRegistryValue>();
 
                     RegistryKey rootKey = null;
-                    RegistryKey querieKey = null;
+                    RegistryKey queriedKey = null;
 
                     if (xmlRegistrySingle.Root.StartsWith("Host"))
                     {
@@ -571,15 +571,15 @@ public static class ServiceFunctions
 
                             rootKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
-                            querieKey = rootKey.OpenSubKey(xmlRegistrySingle.Subkey);
-                            if (querieKey == null)
+                            queriedKey = rootKey.OpenSubKey(xmlRegistrySingle.Subkey);
+                            if (queriedKey == null)
                                 continue;
 
                             if (xmlRegistrySingle.RegistryValue == null ||
                                 xmlRegistrySingle.RegistryValue.Count() == 0)
                             {
                                 var xmlRegistry2 = new List<xmlRegistry>();
-                                TraverseSubKey(xmlRegistry2, querieKey, null, xmlRegistrySingle.SubkeySinglePattern, null);
+                                TraverseSubKey(xmlRegistry2, queriedKey, null, xmlRegistrySingle.SubkeySinglePattern, null);
                                 ProcessRegistry(imageRoot, xmlRegistry2.ToArray(), mainProduct, edition);
                             }
 
@@ -588,7 +588,7 @@ public static class ServiceFunctions
                                 foreach (var regValue in xmlRegistrySingle.RegistryValue)
                                     if (!string.IsNullOrWhiteSpace(regValue.ValueName))
                                     {
-                                        var val = querieKey.GetValue(regValue.ValueName);
+                                        var val = queriedKey.GetValue(regValue.ValueName);
                                         if (val != null)
                                         {
                                             var xmlrv = new xmlRegistryValue(regValue.ValueSubkey, regValue.ValueName,
@@ -598,11 +598,11 @@ public static class ServiceFunctions
                                     }
                                     else
                                     {
-                                        foreach (var valName in querieKey.GetValueNames())
+                                        foreach (var valName in queriedKey.GetValueNames())
                                             if (valName.Contains(regValue.ValuePattern))
                                             {
                                                 string value = null;
-                                                var val = querieKey.GetValue(valName);
+                                                var val = queriedKey.GetValue(valName);
 
                                                 if (val != null)
                                                 {
@@ -638,7 +638,7 @@ public static class ServiceFunctions
                     }
 
                     if (rootKey != null) rootKey.Close();
-                    if (querieKey != null) querieKey.Close();
+                    if (queriedKey != null) queriedKey.Close();
 
                     if (!buildEntries)
                         foreach (var xmlRegistryValueSingle in xmlRegistrySingle.RegistryValue)

@@ -53,11 +53,11 @@ namespace MelsaRa.DiskImage.WinApp.UI.ManageBackups
         {
             // Subscribed once at construction. Refresh replaces the list's DataContext but does
             // not subscribe again.
-            var crd = this.BackupListControl?.BackupSetsView;
-            if (crd == null) 
+            var backupSetsView = this.BackupListControl?.BackupSetsView;
+            if (backupSetsView == null) 
                 return;
-            crd.ImportBackupRequested += ImportBackup;
-            crd.CreateBackupRequested += CreateBackup;
+            backupSetsView.ImportBackupRequested += ImportBackup;
+            backupSetsView.CreateBackupRequested += CreateBackup;
         }
 
         public void Init()

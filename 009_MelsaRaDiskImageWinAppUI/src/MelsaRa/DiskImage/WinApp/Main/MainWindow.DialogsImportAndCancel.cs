@@ -185,15 +185,15 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
 		public Boolean OpenSettingsDialog(String initialPage = null, Window owner = null)
 		{
-			var sdlg = new AppSettingsDialog(SharedConfig.UserSettings, initialPage);
-			var result = sdlg.ShowDialog(owner ?? this);
+			var settingsDialog = new AppSettingsDialog(SharedConfig.UserSettings, initialPage);
+			var result = settingsDialog.ShowDialog(owner ?? this);
 			if (result)
 			{
 				// A changed set is stored as a clone of the dialog's copy, so later edits inside
 				// the dialog cannot alter the stored settings.
-				if (sdlg.HaveSettingsChanged)
+				if (settingsDialog.HaveSettingsChanged)
 				{
-					SharedConfig.UserSettings = sdlg.NewUserSettings.Clone();
+					SharedConfig.UserSettings = settingsDialog.NewUserSettings.Clone();
 					SharedConfig.UserSettings.Save(false);
 				}
 
@@ -202,7 +202,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 				// the whole flow just like moving the window away from the parent.
 				var forceParentModality = initialPage != null || owner != null && owner != this;
 
-				if (sdlg.RestartApp && !SharedConfig.IsFortressMode && !forceParentModality)
+				if (settingsDialog.RestartApp && !SharedConfig.IsFortressMode && !forceParentModality)
 				{
 					// The new culture is applied before the restart message, so the message
 					// already uses the chosen language.
@@ -214,7 +214,7 @@ namespace MelsaRa.DiskImage.WinApp.Main
 
 					return result;
 				}
-				else if (sdlg.AppViewModeChanged)
+				else if (settingsDialog.AppViewModeChanged)
 				{
 					// A view-mode change alone is applied in place. It is skipped when a restart
 					// was just triggered above.

@@ -575,23 +575,23 @@ public partial class MainWindow : Window
         }
 
         // For backup set file
-        FileAssociationManager sfam = new("JalbeVo_OMG", ".omg", Product.ExecutablePath, "/FILE:");
+        FileAssociationManager imageAssociation = new("JalbeVo_OMG", ".omg", Product.ExecutablePath, "/FILE:");
         bool notify = false;
 
         // Each file type is registered only when it is not yet associated; Explorer is notified
         // only when something changed, because the shell-wide refresh is expensive.
-        if (!sfam.IsAssociated)
+        if (!imageAssociation.IsAssociated)
         {
-            sfam.Associate();
+            imageAssociation.Associate();
             notify = true;
         }
 
         // For backup file
-        FileAssociationManager fam = new("JalbeVo_OBK", ".obk", Product.ExecutablePath, "/FILE:");
+        FileAssociationManager fileBackupAssociation = new("JalbeVo_OBK", ".obk", Product.ExecutablePath, "/FILE:");
 
-        if (!fam.IsAssociated)
+        if (!fileBackupAssociation.IsAssociated)
         {
-            fam.Associate();
+            fileBackupAssociation.Associate();
             notify = true;
         }
 
