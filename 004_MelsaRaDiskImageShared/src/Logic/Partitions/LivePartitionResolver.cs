@@ -8,7 +8,8 @@ namespace MelsaRa.DiskImage.Shared.Logic.Partitions;
 
 /// <summary>
 /// Re-binds a partition remembered in catalog settings to the live copy found on
-/// the current hardware (partition source and target selection): a copy kept in the settings must not stay bound to a
+/// the current hardware (partition source and target selection): a copy kept in
+/// the settings must not stay bound to a
 /// previous instance once the list is re-read, and it must not be bound to a
 /// partition on a different disk.
 /// </summary>
