@@ -43,7 +43,7 @@ public static class TargetDiskOverlap
     }
 
     // Same physical disk: matching disk ORDINAL when both descriptors carry one,
-    // else matching non-empty GUID.
+    // else matching non-empty GUID, else matching signature / serial.
     internal static bool IsOnSameDisk(TargetPartitionDescriptor a, TargetPartitionDescriptor b)
     {
         // Ordinals win when both sides have one, even if the GUIDs differ.
@@ -52,8 +52,16 @@ public static class TargetDiskOverlap
             return a.DiskOrdinal == b.DiskOrdinal;
         }
 
-        // An empty GUID never matches, so two guid-less targets without ordinals count as
-        // different disks.
+        // Two guid-less targets without a pair of ordinals fall back to the signature and serial
+        // they carry: one of them must be present on both sides, and none may differ. With neither
+        // they count as different disks.
+        if (a.Guid.Length == 0 && b.Guid.Length == 0)
+        {
+            return (a.DiskSignature > 0 || !string.IsNullOrWhiteSpace(a.DiskSerial) && !string.IsNullOrWhiteSpace(b.DiskSerial))
+                && GuidlessDiskIdentity.Matches(b, a.DiskSignature, a.DiskSerial);
+        }
+
+        // An empty GUID never matches.
         return a.Guid.Length > 0 && string.Equals(a.Guid, b.Guid, StringComparison.OrdinalIgnoreCase);
     }
 

@@ -285,4 +285,14 @@ public class ServiceRuleTests : IDisposable
             [Part(RestoreMappingKind.Disk, "A", 0, 9, ordinal: 2), Part(RestoreMappingKind.Region, "B", 1, 2, ordinal: 2)], "Clone"));
         TargetDiskOverlap.Guard([Part(RestoreMappingKind.Disk, "A", 0, 9, ordinal: 1), Part(RestoreMappingKind.Volume, "A", 1, 2, ordinal: 2)], "Clone");
     }
+
+    [Fact]
+    public void TargetDiskOverlapKnowsAGuidlessDiskBySignatureOrSerial()
+    {
+        Assert.Throws<InvalidOperationException>(() => TargetDiskOverlap.Guard(
+            [Part(RestoreMappingKind.Disk, "", 0, 9) with { DiskSignature = 7 }, Part(RestoreMappingKind.Volume, "", 1, 2) with { DiskSignature = 7 }], "Restore"));
+        Assert.Throws<InvalidOperationException>(() => TargetDiskOverlap.Guard(
+            [Part(RestoreMappingKind.Disk, "", 0, 9) with { DiskSerial = "S1" }, Part(RestoreMappingKind.Region, "", 1, 2) with { DiskSerial = "S1" }], "Clone"));
+        TargetDiskOverlap.Guard([Part(RestoreMappingKind.Disk, "", 0, 9) with { DiskSerial = "S1" }, Part(RestoreMappingKind.Volume, "", 1, 2) with { DiskSerial = "S2" }], "Clone");
+    }
 }
