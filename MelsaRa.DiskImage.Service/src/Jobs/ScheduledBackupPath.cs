@@ -508,7 +508,10 @@ public static class ScheduledBackupPath
                 var isOwnRun = fileName.StartsWith(fileNamePrefix, StringComparison.OrdinalIgnoreCase)
                     && nameWithoutExtension.Length >= fileNamePrefix.Length
                     && DateTime.TryParseExact(nameWithoutExtension[fileNamePrefix.Length..], RunStampFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
-                if (!isOwnRun && !chainNames.Contains(fileName))
+                // The extension is checked again because the "*.vhd" search pattern on Windows can
+                // also match longer extensions, such as ".vhdx".
+                if (!isOwnRun && !chainNames.Contains(fileName)
+                    || !string.Equals(Path.GetExtension(fileName), extension, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 // Only a file with a readable backup header can be a base; any other chain file is
