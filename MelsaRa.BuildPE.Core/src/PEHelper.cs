@@ -552,7 +552,7 @@ namespace MelsaRa.BuildPE.Core
             return false;
         }
 
-        public static bool SetEveryoneAccess(string dirName)
+        public static bool SetAdministratorsAccess(string dirName)
         {
             try
             {
@@ -569,20 +569,20 @@ namespace MelsaRa.BuildPE.Core
                 DirectoryInfo targetDir = new(dirName);
                 DirectorySecurity dirSec = targetDir.GetAccessControl();
                 SecurityIdentifier mySid =
-                    new (WellKnownSidType.WorldSid, null);
+                    new (WellKnownSidType.BuiltinAdministratorsSid, null);
                 InheritanceFlags inheritanceFlags =
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
                 // NoPropagateInherit limits inheritance of this rule to the directory's immediate
                 // children. AddAccessRule merges the rule with any existing Allow rule for
-                // Everyone.
-                FileSystemAccessRule everyonefsAccRule = new (mySid,
+                // Administrators.
+                FileSystemAccessRule adminsfsAccRule = new (mySid,
                     FileSystemRights.FullControl,
                     inheritanceFlags,
                     PropagationFlags.NoPropagateInherit,
                     AccessControlType.Allow);
-                dirSec.AddAccessRule(everyonefsAccRule);
+                dirSec.AddAccessRule(adminsfsAccRule);
                 targetDir.SetAccessControl(dirSec);
-                LogClass.WriteToLog("Everyone FullControl Permissions were set for directory " + dirName);
+                LogClass.WriteToLog("Administrators FullControl Permissions were set for directory " + dirName);
                 return true;
             }
             catch (Exception ex)
@@ -607,9 +607,9 @@ namespace MelsaRa.BuildPE.Core
             }
             else
             {
-                // Only a destination that already exists is opened up to Everyone before files are
-                // overwritten. A newly created folder keeps its inherited permissions.
-                SetEveryoneAccess(destFolder);
+                // Only a destination that already exists is opened up to Administrators before files
+                // are overwritten. A newly created folder keeps its inherited permissions.
+                SetAdministratorsAccess(destFolder);
             }
             string[] files = Directory.GetFiles(sourceFolder);
 

@@ -804,7 +804,7 @@ public static class ServiceFunctions
                 Directory.CreateDirectory(parent);
             }
 
-            PEHelper.SetEveryoneAccess(parent);
+            PEHelper.SetAdministratorsAccess(parent);
 
             if (!Directory.Exists(imageRootDirectory))
             {
@@ -812,7 +812,7 @@ public static class ServiceFunctions
                 Directory.CreateDirectory(imageRootDirectory);
             }
 
-            PEHelper.SetEveryoneAccess(imageRootDirectory);
+            PEHelper.SetAdministratorsAccess(imageRootDirectory);
 
 
             foreach (var pattern in xmlHostFile.FilePattern)
