@@ -152,8 +152,10 @@ public class StatusFileRestore : StatusBase
             // twice.
             BytesProcessed += CurrentObjectSizeInBytes;
 
-            // Integer percentage of entries restored: 3 of 8 gives 300 / 8 = 37. A total of zero
-            // throws a division-by-zero exception.
+            // Integer percentage of entries restored: 3 of 8 gives 300 / 8 = 37. Like
+            // FilesRestored, it waits for a valid total, so a total of zero divides nothing.
+            if (!DiskImageControl.IsTotalNumberOfBackupEntriesValid)
+                return;
             var percent = filesRestored * 100 / DiskImageControl.TotalNumberOfBackupEntries;
 
             CurrentPhaseProgress = percent;

@@ -285,9 +285,11 @@ namespace MelsaRa.DiskImage.Shared.Logic
 
 			ProcessedNumberOfBackupEntries = filesRestored;
 
-			// Integer percentage, e.g. 37 of 200 entries gives 3700 / 200 = 18. A total of 0
-			// throws DivideByZeroException, and filesRestored * 100 can overflow for counts above
-			// ulong.MaxValue / 100.
+			// Integer percentage, e.g. 37 of 200 entries gives 3700 / 200 = 18. Like
+			// FilesRestored, it waits for a valid total, so a total of 0 divides nothing;
+			// filesRestored * 100 can overflow for counts above ulong.MaxValue / 100.
+			if (!DiskImageControl.IsTotalNumberOfBackupEntriesValid)
+				return;
 			var percentProcessed = filesRestored * 100 / DiskImageControl.TotalNumberOfBackupEntries;
 
 			CurrentPhaseProgress = percentProcessed;
