@@ -261,7 +261,8 @@ namespace MelsaRa.DiskImage.Shared.Logic.FileObjects
         public AbstractObject AbstractObject { get; set; }
         public BackupFileObject Parent { get; set; }
         /// <summary>
-        /// True once a list exists, even an empty one. Reading Children sets it for folders.
+        /// True once a list exists, even an empty one. Reading Children sets it for folders whose
+        /// listing was read.
         /// </summary>
         public bool HasChildren => _Children != null;
 
@@ -290,8 +291,8 @@ namespace MelsaRa.DiskImage.Shared.Logic.FileObjects
         }
 
         /// <summary>
-        /// The list is assigned before the search, so a failed search keeps what was found and is
-        /// not retried.
+        /// The list is assigned before the search. A failed search drops what was found, so the
+        /// folder has no list and the next read searches again.
         /// </summary>
         private void InitChildren()
         {
@@ -302,7 +303,7 @@ namespace MelsaRa.DiskImage.Shared.Logic.FileObjects
                     _Children = [];
                     _Children.FindFiles(this);
                 }
-                catch { }
+                catch { _Children = null; }
             }
         }
 
