@@ -103,6 +103,7 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Support
             progress.Report(0);
 
             lock (_scanLock)
+            lock (CallbackSlotLock)
             {
                 // Checked inside the lock: a consumer that waited for another's scan finds the
                 // tree filled and must not scan twice.
@@ -298,5 +299,9 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Support
         // the engine's volume scan (AbstractVolumes + its callback state) is one shared
         // instance - concurrent builds would mix up their volume sets
         private readonly object _scanLock = new object();
+
+        // the engine's read-sectors callback slot is one for the whole process, so scans of
+        // different backup files take turns instead of overwriting each other's handler
+        private static readonly object CallbackSlotLock = new object();
     }
 }
