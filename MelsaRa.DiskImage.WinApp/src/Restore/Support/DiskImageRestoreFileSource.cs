@@ -133,8 +133,15 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Support
                 try
                 {
                     // Any exception from the scan propagates after the handler slot is restored; a
-                    // partial tree may remain in _root.
+                    // cancelled or failed scan leaves no partial tree in _root, so the next Build
+                    // scans again.
                     InitRoot();
+                    token.ThrowIfCancellationRequested();
+                }
+                catch
+                {
+                    _root.CreateEmptyChildren();
+                    throw;
                 }
                 finally
                 {
