@@ -166,6 +166,10 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Support
             _validDrives.Reset();
             _validDrives.InitDiskImageFiles(new List<string> { _backupFile.Filename });
 
+            // volumes without an exact match are paired loosely only after every volume had its
+            // exact pass, so a loose match cannot take an entry a later volume matches exactly
+            List<AbstractVolume> looseCandidates = new List<AbstractVolume>();
+
             foreach (AbstractVolume volume in _validDrives)
             {
                 // Containers are never shown as nodes, in any backup kind.
@@ -186,15 +190,22 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Support
                     if (volume.IsBackupDriveOrContainer) continue;
                 }
 
-                // volumes that don't match a backed up partition are skipped
-                if (expectedVolumes is not null && volume.IsVolume && !MatchAndConsumeExpectedVolume(volume, expectedVolumes))
+                // volumes that don't match a backed up partition exactly wait for the loose pass
+                if (expectedVolumes is not null && volume.IsVolume && !MatchAndConsumeExpectedVolume(volume, expectedVolumes, false))
                 {
+                    looseCandidates.Add(volume);
                     continue;
                 }
 
                 // Non-volume entries also reach AddVolume but get no parent there, so they are not
                 // attached to the tree.
                 AddVolume(volume);
+            }
+
+            // volumes that match no backed up partition even loosely are skipped
+            foreach (AbstractVolume volume in looseCandidates)
+            {
+                if (MatchAndConsumeExpectedVolume(volume, expectedVolumes, true)) AddVolume(volume);
             }
         }
 
@@ -255,8 +266,8 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Support
 
         // the exact file system and label match is consumed right away, so two volumes with
         // the same label bind to different expectations; after that, a volume with the same
-        // label is paired when either file system is ambiguous
-        private static bool MatchAndConsumeExpectedVolume(AbstractVolume volume, List<(DiskImageEAL.FileSystemType? fileSystem, string volumeLabel)> expectedVolumes)
+        // label is paired when either file system is ambiguous, if allowLoose is set
+        private static bool MatchAndConsumeExpectedVolume(AbstractVolume volume, List<(DiskImageEAL.FileSystemType? fileSystem, string volumeLabel)> expectedVolumes, bool allowLoose)
         {
             // Null labels compare as empty, the same as in the expected list.
             string volumeLabel = volume.VolumeLabel ?? string.Empty;
@@ -264,14 +275,17 @@ namespace MelsaRa.DiskImage.WinApp.UI.Restore.Support
             for (int i = 0; i < expectedVolumes.Count; i++)
             {
                 (DiskImageEAL.FileSystemType? expectedFileSystem, string expectedLabel) = expectedVolumes[i];
-                // Exact pass runs over the whole list first, so a loose match cannot take an entry
-                // another volume would match exactly.
+                // Exact pass runs over the whole list first; InitRoot asks for the loose pass only
+                // after every volume's exact pass, so a loose match cannot take an entry another
+                // volume would match exactly.
                 if (volume.FileSystem == expectedFileSystem && string.Equals(volumeLabel, expectedLabel, StringComparison.OrdinalIgnoreCase))
                 {
                     expectedVolumes.RemoveAt(i);
                     return true;
                 }
             }
+
+            if (!allowLoose) return false;
 
             bool volumeAmbiguous = IsFileSystemAmbiguous(volume.FileSystem);
 
