@@ -230,7 +230,7 @@ internal sealed class BackupOptionsPages
         }
 
         // Turning this on restores the remembered type, and turning it off stores NONE. It is
-        // enabled only for the native format.
+        // enabled only for the native format and when the options are not read-only.
         var compressionOn = new SettingsToggle
         {
             Key = $"{PageFormat}.compression",
@@ -238,7 +238,7 @@ internal sealed class BackupOptionsPages
             Description = Resources.Properties.Settings.CompressionType_Enabled_Info,
             Getter = () => _settings.Compression != DiskImageEAL.CompressionTypes.NonCompression,
             Setter = on => _settings.Compression = on ? _lastCompression : DiskImageEAL.CompressionTypes.NonCompression,
-            EnabledWhen = () => IsRalleTor,
+            EnabledWhen = () => !IsReadOnly && IsRalleTor,
         };
 
         // While compression is off, the getter and description show the remembered type rather
@@ -267,7 +267,7 @@ internal sealed class BackupOptionsPages
                 }
             },
             Describe = () => DescribeCompression(_settings.Compression == DiskImageEAL.CompressionTypes.NonCompression ? _lastCompression : _settings.Compression),
-            EnabledWhen = () => IsRalleTor && _settings.Compression != DiskImageEAL.CompressionTypes.NonCompression,
+            EnabledWhen = () => !IsReadOnly && IsRalleTor && _settings.Compression != DiskImageEAL.CompressionTypes.NonCompression,
             ControlMinWidth = 260,
         }
             .Add(DiskImageEAL.CompressionTypes.LZNT1Standard, Resources.Properties.Settings.CompressionType_LZNT1Standard)
