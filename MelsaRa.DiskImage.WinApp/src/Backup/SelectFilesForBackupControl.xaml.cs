@@ -183,20 +183,20 @@ namespace MelsaRa.DiskImage.WinApp.UI.Backup
                 foreach (string fileName in fileNames)
                 {
                     // A duplicate or a network path stops the whole loop. Files added earlier in
-                    // this loop are kept, but UpdateScan is not called for them.
+                    // this loop are kept and saved by the UpdateScan below.
                     if (DIFOC.FindExistingFileObject(fileName) != null)
                     {
                         MessageBoxEx.Show(string.Format(DiskImageResources.FoldersControl_Msg_AddFile_AlreadyExists, fileName),
                                           DiskImageResources.FoldersControl_Msg_AddFile_AlreadyExists_Title,
                                           MessageBoxButton.OK, MessageBoxImage.Information);
-                        return;
+                        break;
                     }
                     if (FileOps.IsNetworkPath(fileName) || FileOps.IsNetworkDrive(fileName))
                     {
                         MessageBoxEx.Show(string.Format(DiskImageResources.FoldersControl_Msg_AddFile_NetworkPath, fileName),
                                           DiskImageResources.FoldersControl_Msg_AddFile_NetworkPath_Title,
                                           MessageBoxButton.OK, MessageBoxImage.Information);
-                        return;
+                        break;
                     }
                     // When editing, the old entry is removed only after the first chosen file
                     // passes both checks. On later files it has already been removed.
